@@ -1,0 +1,18 @@
+using Avalonia.Controls;
+
+namespace RenlaNor.App.Views;
+
+/// <summary>
+/// Status row content: Connection · AudioOut · AudioIn · Battery,
+/// separated by vertical bars.
+/// </summary>
+internal partial class CardStatusRowView : UserControl
+{
+    /// <summary>
+    /// DataContext must be a CardViewModel; the markup compiles its bindings against it.
+    /// </summary>
+    public CardStatusRowView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,165 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using RenlaNor.Common.Controls;
+
+namespace RenlaNor.App.Views.DeviceDetailsSections
+{
+    partial class ExtendedKeysSectionView : global::Avalonia.Controls.UserControl
+    {
+        private partial class XamlClosure_11
+        {
+            /// <summary>
+            /// Builds a fresh row tree each time it is called, one per assignment. The row's
+            /// DataContext supplies every binding path, and serviceProvider is not read here.
+            /// </summary>
+            public static object Build_4(IServiceProvider? serviceProvider)
+            {
+                var row = new Border();
+                row.Classes.Add("extendedKeyRow");
+
+                // There is one column per child, in the order of the Children comments. Only the
+                // note column is star-sized, so the other columns shrink to their content. A
+                // column whose child is hidden collapses to zero width.
+                var grid = new Grid
+                {
+                    ColumnDefinitions = new ColumnDefinitions("Auto,Auto,Auto,Auto,Auto,*,Auto"),
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+                row.Child = grid;
+
+                // Children[0]/StackPanel: key chip and its code
+                var keyPanel = new StackPanel
+                {
+                    Spacing = 2D,
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+                Grid.SetColumn(keyPanel, 0);
+                grid.Children.Add(keyPanel);
+
+                var keyChip = new Border { HorizontalAlignment = HorizontalAlignment.Center };
+                keyChip.Classes.Add("extendedKeyChip");
+                keyPanel.Children.Add(keyChip);
+
+                var keyText = new TextBlock();
+                keyText.Bind(TextBlock.TextProperty, new Binding("Key"));
+                keyChip.Child = keyText;
+
+                var codeText = new TextBlock();
+                codeText.Classes.Add("extendedKeyPriorityTag");
+                codeText.Bind(TextBlock.ForegroundProperty, new Binding("AccentBrush"));
+                codeText.Bind(TextBlock.TextProperty, new Binding("CodeText"));
+                // When ShowCode is false, the key chip stands alone and the panel shrinks to the
+                // chip's height.
+                codeText.Bind(Visual.IsVisibleProperty, new Binding("ShowCode"));
+                keyPanel.Children.Add(codeText);
+
+                // Children[1]/Border: modifiers badge
+                var badge = new Border { Margin = new Thickness(8D, 0D, 8D, 0D) };
+                Grid.SetColumn(badge, 1);
+                badge.Classes.Add("extendedKeyBadge");
+                // Both the badge background and the code text colour use AccentBrush, so one value
+                // keeps the row's accent consistent.
+                badge.Bind(Border.BackgroundProperty, new Binding("AccentBrush"));
+                grid.Children.Add(badge);
+
+                var modifiersText = new TextBlock();
+                modifiersText.Bind(TextBlock.TextProperty, new Binding("ModifiersCaption"));
+                badge.Child = modifiersText;
+
+                // Children[2]/StackPanel: post modifier chip and its code
+                var postPanel = new StackPanel
+                {
+                    Spacing = 2D,
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+                Grid.SetColumn(postPanel, 2);
+                // Hiding the panel hides the chip and its code together, so ShowPostCode only
+                // matters when HasPostModifier is true.
+                postPanel.Bind(Visual.IsVisibleProperty, new Binding("HasPostModifier"));
+                grid.Children.Add(postPanel);
+
+                var postChip = new Border { HorizontalAlignment = HorizontalAlignment.Center };
+                postChip.Classes.Add("extendedKeyChip");
+                postPanel.Children.Add(postChip);
+
+                var postText = new TextBlock();
+                postText.Bind(TextBlock.TextProperty, new Binding("PostModifier"));
+                postChip.Child = postText;
+
+                var postCodeText = new TextBlock();
+                postCodeText.Classes.Add("extendedKeyPriorityTag");
+                postCodeText.Bind(TextBlock.ForegroundProperty, new Binding("AccentBrush"));
+                postCodeText.Bind(TextBlock.TextProperty, new Binding("PostCodeText"));
+                postCodeText.Bind(Visual.IsVisibleProperty, new Binding("ShowPostCode"));
+                postPanel.Children.Add(postCodeText);
+
+                // Children[3]/Border: HID chip
+                var hidChip = new Border { Margin = new Thickness(0D, 0D, 4D, 0D) };
+                Grid.SetColumn(hidChip, 3);
+                hidChip.Classes.Add("extendedKeyChip");
+                hidChip.Bind(Visual.IsVisibleProperty, new Binding("ShowHid"));
+                grid.Children.Add(hidChip);
+
+                var hidText = new TextBlock();
+                hidText.Bind(TextBlock.TextProperty, new Binding("HidText"));
+                hidChip.Child = hidText;
+
+                // Children[4]/Border: virtual key chip
+                var virtualChip = new Border();
+                Grid.SetColumn(virtualChip, 4);
+                virtualChip.Classes.Add("extendedKeyChip");
+                virtualChip.Bind(Visual.IsVisibleProperty, new Binding("ShowVirtual"));
+                grid.Children.Add(virtualChip);
+
+                var virtualText = new TextBlock();
+                virtualText.Bind(TextBlock.TextProperty, new Binding("VirtualText"));
+                virtualChip.Child = virtualText;
+
+                // Children[5]/TextBlock: note
+                var note = new TextBlock { Margin = new Thickness(12D, 0D, 8D, 0D) };
+                Grid.SetColumn(note, 5);
+                note.Classes.Add("extendedKeysNote");
+                note.Bind(TextBlock.TextProperty, new Binding("Caption"));
+                note.Bind(Visual.IsVisibleProperty, new Binding("CaptionVisible"));
+                note.VerticalAlignment = VerticalAlignment.Center;
+                // The ellipsis only appears once the star column bounds the width. Text wraps to
+                // at most two lines, and the overflow on the second line is trimmed.
+                note.TextTrimming = TextTrimming.CharacterEllipsis;
+                note.TextWrapping = TextWrapping.Wrap;
+                note.MaxLines = 2;
+                grid.Children.Add(note);
+
+                // Children[6]/Button: delete
+                var deleteButton = new Button();
+                Grid.SetColumn(deleteButton, 6);
+                deleteButton.Classes.Add("extendedKeyDelete");
+                // A resource observable re-reads the tooltip whenever the "ExtendedKeys_Delete"
+                // resource changes, so it follows theme or language swaps without rebuilding the
+                // row.
+                deleteButton.Bind(ToolTip.TipProperty, deleteButton.GetResourceObservable("ExtendedKeys_Delete"));
+                // RemoveCommand is resolved on the row's DataContext, so each item must expose it.
+                deleteButton.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
+                // An empty Binding has no path, so it passes the row's DataContext (the assignment
+                // itself) as the parameter. RemoveCommand therefore knows which item to delete.
+                deleteButton.Bind(Button.CommandParameterProperty, new Binding());
+                grid.Children.Add(deleteButton);
+
+                var deleteIcon = new SvgImageView
+                {
+                    SourceUri = "avares://RenlaNor.Common/Assets/Icons/Delete-Small.svg",
+                    TintColor = Color.FromUInt32(0xB2BEBCEA),
+                    Width = 16D,
+                    Height = 16D,
+                    Stretch = Stretch.Uniform
+                };
+                deleteButton.Content = deleteIcon;
+
+                return row;
+            }
+        }
+    }
+}

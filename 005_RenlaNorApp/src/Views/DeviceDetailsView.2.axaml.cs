@@ -1,0 +1,58 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using RenlaNor.App.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
+
+namespace RenlaNor.App.Views;
+
+public partial class DeviceDetailsView : UserControl
+{
+    /// <summary>
+    /// Each realized item gets its own Path built by CreateGlowPath; the template ignores its
+    /// parameters because all values arrive through bindings.
+    /// </summary>
+    public static readonly FuncDataTemplate<object> GlowPathTemplate = new((_, _) => CreateGlowPath());
+
+    public DeviceDetailsView()
+    {
+        InitializeComponent();
+    }
+
+    private static Path CreateGlowPath()
+    {
+        var path = new Path
+        {
+            StrokeLineCap = PenLineCap.Round,
+            StrokeJoin = PenLineJoin.Round,
+            IsHitTestVisible = false
+        };
+
+        path.Bind(Path.DataProperty, new Binding("PathData"));
+        // Fill and stroke resolve against the nearest enclosing ItemsControl's DataContext, not
+        // the item, so every glow in one list shares that list's accent brush.
+        path.Bind(Path.FillProperty, CreateAncestorBinding("DataContext.AccentBrush"));
+        path.Bind(Path.StrokeProperty, CreateAncestorBinding("DataContext.AccentBrush"));
+        path.Bind(Path.StrokeThicknessProperty, new Binding("StrokeThickness"));
+
+        var blur = new BlurEffect();
+        // Blur radius binds per item, so each item controls its own glow width.
+        blur.Bind(BlurEffect.RadiusProperty, new Binding("BlurRadius"));
+        path.Effect = blur;
+
+        return path;
+    }
+
+    private static Binding CreateAncestorBinding(string propertyPath)
+    {
+        return new Binding(propertyPath)
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
+            {
+                AncestorType = typeof(ItemsControl)
+            }
+        };
+    }
+}

@@ -1,0 +1,19 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using RenlaNor.Common.Controls;
+
+namespace RenlaNor.App.Views.Information;
+
+public partial class TermsOfServiceUkView : UserControl
+{
+    public TermsOfServiceUkView()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// Both inline e-mail buttons share this handler; sender is the clicked button.
+    /// </summary>
+    private void OnEmailLinkClicked(object? sender, RoutedEventArgs e) =>
+        LegalEmailLink.OpenFrom(sender);
+}

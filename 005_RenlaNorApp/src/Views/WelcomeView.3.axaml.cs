@@ -1,0 +1,13 @@
+using Avalonia.Controls;
+using Avalonia.Media;
+using Avalonia.Threading;
+using RenlaNor.App.Animations;
+using RenlaNor.App.Services.UI;
+using RenlaNor.App.ViewModels;
+
+namespace RenlaNor.App.Views
+{
+    public partial class WelcomeView : UserControl
+    {
+    }
+}
