@@ -56,6 +56,13 @@ internal sealed class SmartInfiniteTransport
     public string DevicePath => _devicePath;
 
     /// <summary>
+    /// Runs one attempt body up to MaxAttempts times, RetryDelayMs apart: a null result, an
+    /// IOException or a TimeoutException counts as a failed attempt. Null when none succeeded.
+    /// </summary>
+    public T? WithRetry<T>(Func<T?> body, string tag, CancellationToken cancellationToken) =>
+        HidRetry.Run(body, MaxAttempts, RetryDelayMs, _logger, $"{_tag} {tag}", _devicePath, cancellationToken);
+
+    /// <summary>
     /// Opens the device for ONE handle over several exchanges and closes it
     /// whatever the body does. Returns default when it can't open at all.
     /// </summary>
@@ -258,14 +265,4 @@ internal sealed class SmartInfiniteTransport
         public void Write(byte[] buffer) => _stream.Write(buffer);
         public void Dispose() => _stream.Dispose();
     }
-}
-
-/// <summary>
-/// The only two operations performed on a report. Exists so a protocol test
-/// can hand the transport BYTES instead of an open HID stream.
-/// </summary>
-internal interface ISmartInfiniteIo : IDisposable
-{
-    int Read(byte[] buffer);
-    void Write(byte[] buffer);
 }

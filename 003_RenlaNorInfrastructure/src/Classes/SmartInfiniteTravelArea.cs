@@ -53,7 +53,7 @@ public static class SmartInfiniteTravelArea
         => (int)((long)centiMm * 10 + stepMicrometres / 2) / stepMicrometres;
 
     /// <summary>Decode one slot record (LSB-first, structurally bounded).</summary>
-    public static (int DownSteps, int UpSteps, bool RtEnable, int RtSensitivity, int QuickUpSteps)
+    public static (int Press, int Release, bool RapidTrigger, int QuickPress, int QuickRelease)
         ReadSlot(ReadOnlySpan<byte> area, int recordBytes, int slot)
     {
         // Slice throws when the slot lies past the end of the area, so callers must keep the slot
@@ -117,11 +117,11 @@ public static class SmartInfiniteTravelArea
     }
 
     /// <summary>All-slot decode for diagnostics.</summary>
-    public static Dictionary<int, (int DownSteps, int UpSteps, bool RtEnable, int RtSensitivity, int QuickUpSteps)>
+    public static Dictionary<int, (int Press, int Release, bool RapidTrigger, int QuickPress, int QuickRelease)>
         ReadAllSlots(ReadOnlySpan<byte> area, int recordBytes)
     {
         var slotCount = area.Length / recordBytes;
-        var result = new Dictionary<int, (int DownSteps, int UpSteps, bool RtEnable, int RtSensitivity, int QuickUpSteps)>(slotCount);
+        var result = new Dictionary<int, (int Press, int Release, bool RapidTrigger, int QuickPress, int QuickRelease)>(slotCount);
         for (int slot = 0; slot < slotCount; slot++)
             result[slot] = ReadSlot(area, recordBytes, slot);
         return result;
@@ -132,7 +132,7 @@ public static class SmartInfiniteTravelArea
     /// Per-slot scalar fields are majority-voted across all slots; RTEnable is
     /// tie-FALSE.
     /// </summary>
-    public static (int DownSteps, int UpSteps, bool RtEnable, int RtSensitivity, int QuickUpSteps)
+    public static (int Press, int Release, bool RapidTrigger, int QuickPress, int QuickRelease)
         ReduceMajority(ReadOnlySpan<byte> area, int recordBytes)
     {
         // An empty area gives zero slots. Every Winner call then returns 0 and RtEnable comes out

@@ -1,67 +1,7 @@
 namespace RenlaNor.Infrastructure.Classes;
 
-/// <summary>Physical mouse button identity.</summary>
-public enum MouseButton
-{
-    Left = 0,
-    Right = 1,
-    Wheel = 2,
-    Forward = 3,
-    Back = 4
-}
-
-/// <summary>App-level button actions.</summary>
-public enum MouseButtonAction
-{
-    Null = 128,
-    LeftClick = 129,
-    RightClick = 130,
-    WheelClick = 131,
-    Back = 132,
-    Forward = 133,
-    PlayPause = 134,
-    BrightnessCycle = 135,
-    DpiLoop = 136,
-    DpiUp = 137,
-    DpiDown = 138,
-    WheelUp = 139,
-    WheelDown = 140,
-    ProfileLoop = 141,
-    ConsumerControl = 142,
-    GeneralKey = 143,
-    Disable = 144,
-    Macro = 145,
-    FireInterval = 146,
-    Snipe = 147,
-    MediaPlayer = 148,
-    Email = 149,
-    Dictionary = 150,
-    PollRateCycle = 151,
-    LowPerformance = 152,
-    TaipanOnboard = 153,
-    MyComputer = 154,
-    Desktop = 155,
-    NextTrack = 0xB50300,
-    PreviousTrack = 0xB60300,
-    Stop = 0xB70300,
-    Mute = 0xE20300,
-    VolumeUp = 0xE90300,
-    VolumeDown = 0xEA0300,
-    WwwSearch = 0x210200,
-    WwwHome = 0x230200
-}
-
-/// <summary>A button and the action bound to it, with optional macro settings.</summary>
-public record ButtonBinding(
-    MouseButton Button,
-    MouseButtonAction Action,
-    int MacroSlot = 0,
-    MacroRepeatMode MacroMode = MacroRepeatMode.Toggle,
-    int MacroRepeatCount = 1,
-    int MacroTimeMs = 0,
-    int[]? MacroCycleSlots = null,
-    int MacroCycleTimeMs = 1000,
-    SmartSwitchCycleMode MacroCycleMode = SmartSwitchCycleMode.Loop);
+/// <summary>A button and the action bound to it, with the macro it plays when the action is Macro.</summary>
+public record ButtonBinding(MouseButton Button, MouseButtonAction Action, MacroDefinition? Macro = null);
 
 public static class TaipanButtonMap
 {
@@ -171,7 +111,7 @@ public static class TaipanButtonMap
         // infinite and interrupt flags.
         if (slot < 0 || slot >= 20)
             throw new ArgumentOutOfRangeException(nameof(slot), slot, "TAIPAN has 20 macro slots");
-        return mode == MacroRepeatMode.Single
+        return mode == MacroRepeatMode.PlayCount
             ? new[] { FnMacro, (byte)slot, (byte)Math.Clamp(repeatCount, 1, 255), (byte)0 }
             : new[] { FnMacro, (byte)(slot | MacroInfiniteBit | MacroInterruptBit), (byte)0, (byte)0 };
     }

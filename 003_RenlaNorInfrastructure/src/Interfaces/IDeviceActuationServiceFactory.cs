@@ -5,5 +5,5 @@ public interface IDeviceActuationServiceFactory
     /// <summary>
     /// Returns the actuation service matching this vendor and product id pair.
     /// </summary>
-    IKeyboardActuationService CreateForDevice(int vendorId, int productId);
+    IKeyboardActuationService? CreateForDevice(int vendorId, int productId);
 }

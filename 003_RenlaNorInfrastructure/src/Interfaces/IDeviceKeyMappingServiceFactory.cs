@@ -5,5 +5,5 @@ public interface IDeviceKeyMappingServiceFactory
     /// <summary>
     /// Returns the key-mapping service matching this vendor and product id pair.
     /// </summary>
-    IKeyboardKeyMappingService CreateForDevice(int vendorId, int productId);
+    IKeyboardKeyMappingService? CreateForDevice(int vendorId, int productId);
 }

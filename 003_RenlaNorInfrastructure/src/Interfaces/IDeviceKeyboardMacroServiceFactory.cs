@@ -5,5 +5,5 @@ public interface IDeviceKeyboardMacroServiceFactory
     /// <summary>
     /// Returns the macro service matching this vendor and product id pair.
     /// </summary>
-    IKeyboardMacroService CreateForDevice(int vendorId, int productId);
+    IKeyboardMacroService? CreateForDevice(int vendorId, int productId);
 }

@@ -7,7 +7,7 @@ namespace RenlaNor.Infrastructure.Interfaces
         /// <summary>
         /// deviceKey is passed along with VID and PID to pick or identify the device instance.
         /// </summary>
-        IDeviceRgbService CreateForDevice(int vendorId, int productId, string deviceKey);
+        IDeviceRgbService? CreateForDevice(int vendorId, int productId, string deviceKey);
 
         bool IsCatalogMouse(int vendorId, int productId);
     }

@@ -12,11 +12,18 @@ public enum ExtendedKeysReadStatus
 }
 
 /// <summary>
-/// Entries is expected only when Status is Read; otherwise it may be null.
+/// State is expected only when Status is Read; otherwise it is null.
 /// </summary>
 public sealed record ExtendedKeysReadResult(
     ExtendedKeysReadStatus Status,
-    IReadOnlyList<ExtendedKeyEntry>? Entries);
+    ExtendedKeysState? State)
+{
+    public static ExtendedKeysReadResult Failed { get; } = new(ExtendedKeysReadStatus.Failed, null);
+
+    public static ExtendedKeysReadResult Unsupported { get; } = new(ExtendedKeysReadStatus.Unsupported, null);
+
+    public static ExtendedKeysReadResult Read(ExtendedKeysState state) => new(ExtendedKeysReadStatus.Read, state);
+}
 
 public enum ExtendedKeysWriteResult
 {

@@ -17,18 +17,18 @@ public interface IKeyboardKeyMappingService
     /// <summary>
     /// Scans slots up to maxSlot, 128 by default, for the factory mapping.
     /// </summary>
-    Task<IReadOnlyDictionary<byte, byte>> ProbeDefaultMatrixAsync(
+    Task<IReadOnlyDictionary<byte, byte>?> ProbeDefaultMatrixAsync(
         int maxSlot = 128,
         CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Scans the same range for user changes only, keyed by slot.
     /// </summary>
-    Task<IReadOnlyDictionary<byte, byte>> ProbeUserOverridesAsync(
+    Task<IReadOnlyDictionary<byte, byte>?> ProbeUserOverridesAsync(
         int maxSlot = 128,
         CancellationToken cancellationToken = default);
 
-    Task<IReadOnlyDictionary<byte, KeyMatrixRecord>> ReadKeyMatrixAsync(
+    Task<IReadOnlyDictionary<byte, KeyMatrixRecord>?> ReadKeyMatrixAsync(
         int maxSlot = 128,
         CancellationToken cancellationToken = default);
 }

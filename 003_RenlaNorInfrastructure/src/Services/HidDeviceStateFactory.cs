@@ -138,6 +138,8 @@ public class HidDeviceStateFactory : IHidDeviceStateFactory
         cloned.FileSystemName = deviceState.FileSystemName;
         cloned.FriendlyName = deviceState.FriendlyName;
         cloned.ProductName = deviceState.ProductName;
+        cloned.FullString = deviceState.FullString;
+        cloned.ClientName = deviceState.ClientName;
         
         // A null array stays null in the clone rather than becoming an empty array.
         if (deviceState.RawReportDescriptor != null)

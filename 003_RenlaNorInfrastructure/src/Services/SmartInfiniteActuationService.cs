@@ -11,7 +11,6 @@ namespace RenlaNor.Infrastructure.Services;
 // travel area is read from table 56 (0x38) and written back whole to table 57 (0x39); every
 // record carries a slot's press, release, rapid-trigger flag, quick press and quick release in
 // device steps whose size in micrometres comes from Device Info.
-[SupportedOSPlatform("windows")]
 public class SmartInfiniteActuationService : IKeyboardActuationService
 {
     private readonly string _devicePath;
@@ -172,7 +171,7 @@ public class SmartInfiniteActuationService : IKeyboardActuationService
         });
 
     private WriteOutcome? WriteOnce(KeyboardActuationValues values, CancellationToken cancellationToken) =>
-        _transport.OnHandle(io =>
+        _transport.OnHandle<WriteOutcome?>(io =>
         {
             // Same validity checks as every read.
             var (info, area) = ReadValidatedArea(io, cancellationToken);
@@ -197,8 +196,8 @@ public class SmartInfiniteActuationService : IKeyboardActuationService
 
             // Patch every slot to the request and write the whole area back.
             SmartInfiniteTravelArea.PatchAllSlots(area, info.TravelRecordBytes,
-                keyBottomSteps: press,
-                keyTopSteps: release,
+                pressSteps: press,
+                releaseSteps: release,
                 rapidTrigger: values.RapidTrigger,
                 quickPressSteps: quickPress,
                 quickReleaseSteps: quickRelease);
@@ -246,7 +245,7 @@ public class SmartInfiniteActuationService : IKeyboardActuationService
     // slot read back at the requested values and every other slot kept its bytes.
     private WriteOutcome? WriteKeysOnce(IReadOnlyCollection<int> slots,
         KeyboardActuationValues values, CancellationToken cancellationToken) =>
-        _transport.OnHandle(io =>
+        _transport.OnHandle<WriteOutcome?>(io =>
         {
             var (info, area) = ReadValidatedArea(io, cancellationToken);
             if (info is null || area is null) return null;

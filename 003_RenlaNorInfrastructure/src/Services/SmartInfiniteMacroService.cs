@@ -218,7 +218,7 @@ public class SmartInfiniteMacroService : IKeyboardMacroService
         var read = verified.AsSpan(0, total);
         var result = MacroLibraryVerification.Classify(sent, read);
 
-        if (result.Outcome == MacroVerifyOutcome.Identical)
+        if (result.Outcome == MacroVerifyOutcome.Match)
         {
             _logger?.LogInformation(
                 "[{Tag}] macro library verified on a fresh handle: {Bytes} bytes read back identical",
