@@ -15,7 +15,7 @@ namespace RenlaNor.Stubs.Devices;
 public sealed class TaipanStandInDevice : StandInHidDevice
 {
     /// <summary>The ids the stand-in enumerates with (no file in the tree names the Taipan's).</summary>
-    public const int DefaultVendorId = 0x248A, DefaultProductId = 0x5B4A;
+    public const int DefaultVendorId = 0x3554, DefaultProductId = 0xF58A;
     public const byte ReplyMarker = 0xFA;
     public const byte ChunkFirst = 0xD1, ChunkNext = 0xD2, Commit = 0xD3;
     public const byte ReadMsConfig = 0x41, ReadDpi = 0x42;
