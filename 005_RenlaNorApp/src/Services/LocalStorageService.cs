@@ -2,7 +2,6 @@ using System.Data.Common;
 using Microsoft.Data.Sqlite;
 using RenlaNor.App.Models;
 using RenlaNor.Common;
-using RenlaNor.GrpcDependencies.Connectivity;
 using RenlaNor.GrpcDependencies.Device;
 using Serilog;
 
@@ -575,10 +574,10 @@ public sealed partial class LocalStorageService : IDisposable
             var elapsed = DateTime.UtcNow - startedAt;
             // The session expires once the elapsed time reaches SessionTimeHours. For example,
             // with a limit of 24, a session started 24.0 hours ago is Expired, and one started
-            // 23.9 hours ago is Connected.
+            // 23.9 hours ago is Active.
             var state = elapsed.TotalHours >= AppSettings.SessionTimeHours
                 ? SessionState.Expired
-                : SessionState.Connected;
+                : SessionState.Active;
 
             Guid? sessionId = null;
             // An unparsable or NULL uuid yields a null SessionId but does not change the state.
@@ -616,6 +615,8 @@ public sealed partial class LocalStorageService : IDisposable
                 DELETE FROM device_rgb WHERE owner_kind = 'guest';
                 DELETE FROM device_rgb_effect WHERE owner_kind = 'guest';
                 DELETE FROM button_bindings WHERE owner_kind = 'guest';
+                DELETE FROM key_bindings WHERE owner_kind = 'guest';
+                DELETE FROM device_applied_preset WHERE owner_kind = 'guest';
                 DELETE FROM key_macro_bindings WHERE owner_kind = 'guest';
                 DELETE FROM device_actuation WHERE owner_kind = 'guest';
                 DELETE FROM device_extended_keys WHERE owner_kind = 'guest';

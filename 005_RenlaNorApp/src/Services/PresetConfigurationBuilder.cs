@@ -31,25 +31,25 @@ public sealed class PresetConfigurationBuilder
             foreach (var effect in persistedRgb.Effects)
                 rgbEffects.Add(new
                 {
-                    key = effect.EffectKey,
+                    effect_key = effect.EffectKey,
                     hex = effect.Hex,
                     brightness = effect.Brightness,
                     speed = effect.Speed,
-                    isRainbow = effect.IsRainbow
+                    is_rainbow = effect.IsRainbow
                 });
 #pragma warning restore CS0618
         }
 
         var actuation = new List<object>();
         foreach (var a in _storage.GetPresetActuation(presetId))
-            actuation.Add(new { slot = a.Slot, pressCenti = a.PressCentiMm, releaseCenti = a.ReleaseCentiMm, rapidTrigger = a.RapidTrigger, quickPressCenti = a.QuickPressCentiMm, quickReleaseCenti = a.QuickReleaseCentiMm });
+            actuation.Add(new { slot = a.Slot, press_centi_mm = a.PressCentiMm, release_centi_mm = a.ReleaseCentiMm, rapid_trigger = a.RapidTrigger, quick_press_centi_mm = a.QuickPressCentiMm, quick_release_centi_mm = a.QuickReleaseCentiMm });
 
         var extendedKeys = new List<object>();
         foreach (var ek in _storage.GetPresetExtendedKeys(presetId))
         {
             // Pair modes carry no separate hold/tap codes.
             bool isPair = ExtendedKeyMode.IsPair(ek.Mode);
-            // For pair modes holdKey and tapKey are emitted as null rather than left out, so every
+            // For pair modes hold_key and tap_key are emitted as null rather than left out, so every
             // entry has the same shape.
             extendedKeys.Add(new
             {
@@ -57,24 +57,24 @@ public sealed class PresetConfigurationBuilder
                 slot1 = ek.Slot1,
                 slot2 = ek.Slot2,
                 priority = ek.Priority,
-                timeMs = ek.TimeMs,
-                holdKey = isPair ? null : SerializeCode(ek.HoldKey),
-                tapKey = isPair ? null : SerializeCode(ek.TapKey)
+                time_ms = ek.TimeMs,
+                hold_key = isPair ? null : SerializeCode(ek.HoldKey),
+                tap_key = isPair ? null : SerializeCode(ek.TapKey)
             });
         }
         var keyBindings = new List<object>();
-        foreach (var (keyIndex, actuationMode, keyType, keyCode) in _storage.GetPresetKeyBindings(presetId))
-            keyBindings.Add(new { keyIndex, actuationMode, keyType, keyCode });
+        foreach (var (phys_scancode, type_byte, bitmask, target_code) in _storage.GetPresetKeyBindings(presetId))
+            keyBindings.Add(new { phys_scancode, type_byte, bitmask, target_code });
 
         var buttonBindings = new List<object>();
-        foreach (var (g, b, macroId) in _storage.GetPresetButtonBindings(presetId))
+        foreach (var (b, action, macroId) in _storage.GetPresetButtonBindings(presetId))
         {
-            // With macro references off, button bindings drop macroUid entirely and
+            // With macro references off, button bindings drop macro_uid entirely and
             // key_macro_bindings is not emitted.
             if (IncludeMacroReferences)
-                buttonBindings.Add(new { group = g, button = b, macroUid = ResolveMacroUid(macroId, macroUidsById) });
+                buttonBindings.Add(new { button = b, action, macro_uid = ResolveMacroUid(macroId, macroUidsById) });
             else
-                buttonBindings.Add(new { group = g, button = b });
+                buttonBindings.Add(new { button = b, action });
         }
 
         // Section names here are the keys consumers read; renaming one changes the synced shape.
@@ -82,8 +82,8 @@ public sealed class PresetConfigurationBuilder
         {
             ["rgb"] = new
             {
-                enabled = persistedRgb?.IsEnabled ?? true,
-                selectedEffect = persistedRgb?.SelectedEffect ?? "",
+                is_enabled = persistedRgb?.IsEnabled ?? true,
+                selected_effect = persistedRgb?.SelectedEffect ?? "",
                 effects = rgbEffects
             },
             ["settings"] = _storage.GetPresetSettings(presetId),
@@ -96,8 +96,8 @@ public sealed class PresetConfigurationBuilder
         if (IncludeMacroReferences)
         {
             var keyMacroBindings = new List<object>();
-            foreach (var (keyIndex, macroId) in _storage.GetPresetKeyMacroBindings(presetId))
-                keyMacroBindings.Add(new { keyIndex, macroUid = ResolveMacroUid(macroId, macroUidsById) });
+            foreach (var (matrix_index, macroId) in _storage.GetPresetKeyMacroBindings(presetId))
+                keyMacroBindings.Add(new { matrix_index, macro_uid = ResolveMacroUid(macroId, macroUidsById) });
             cfg["key_macro_bindings"] = keyMacroBindings;
         }
 
@@ -106,7 +106,7 @@ public sealed class PresetConfigurationBuilder
 
     private static object SerializeCode(ExtendedKeyCodeRecord code) => new
     {
-        typeByte = code.TypeByte,
+        type_byte = code.TypeByte,
         code1 = code.Code1,
         code2 = code.Code2
     };

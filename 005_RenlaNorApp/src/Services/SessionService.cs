@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace RenlaNor.App.Services;
 
-public sealed class SessionService : ObservableObject, IDisposable
+public sealed partial class SessionService : ObservableObject, IDisposable
 {
     [ObservableProperty] private bool _isGuest;
 
