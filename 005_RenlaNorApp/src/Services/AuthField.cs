@@ -2,7 +2,7 @@ namespace RenlaNor.App.Services;
 
 /// <summary>
 /// Identifies the input a backend validation/availability error should be
-/// shown against. The mapper in <see cref="ApiErrorDisplay"/> converts
+/// shown against. The mapper in <see cref="ApiErrorMessages"/> converts
 /// (<see cref="AuthField"/>, server message) into the per-field UI string;
 /// <see cref="None"/> means "render as a form-level footer message".
 /// </summary>

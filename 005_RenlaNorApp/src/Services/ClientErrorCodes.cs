@@ -6,7 +6,7 @@ namespace RenlaNor.App.Services;
 ///
 /// These are emitted by the app itself, so they live in their own namespace (<c>CLIENT_…</c>)
 /// and are NEVER sent to the backend. They flow through the same per-page routing as server
-/// codes (<c>ApiErrorDisplay</c>), and once routed they substitute into a warning dialog's
+/// codes (<c>ApiErrorMessages</c>), and once routed they substitute into a warning dialog's
 /// <c>{errorCode}</c> on the phone/help/general pages.
 /// </summary>
 public static class ClientErrorCodes

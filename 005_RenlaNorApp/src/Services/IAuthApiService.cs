@@ -13,7 +13,7 @@ public interface IAuthApiService
     Task<ApiResponse> ForgottenPasswordAsync(string email);
 
     /// <summary>Customer contact-us path.</summary>
-    Task<ApiResponse> ContactUsAsync(string email, string topic, string message, string token, CancellationToken ct = default);
+    Task<ApiResponse> ContactUsAsync(string email, string topic, string message, string? token, CancellationToken ct = default);
 
     Task<ApiResponse<CustomerDto>> GetProfileAsync(string token);
 

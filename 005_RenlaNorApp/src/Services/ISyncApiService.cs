@@ -20,7 +20,7 @@ public interface ISyncApiService
     /// Deletes carry the updatedAt the client last saw alongside the uid, not the uid alone.
     /// </summary>
     Task<ApiResponse> DeleteMacroAsync(
-        string token, string uid, string updatedAt, CancellationToken ct = default);
+        string token, string uid, string? updatedAt, CancellationToken ct = default);
 
     // --- Schema shape: presets ---
     Task<PresetCreateResponse> CreatePresetAsync(
@@ -36,7 +36,7 @@ public interface ISyncApiService
     /// Like macro deletes, passes the last-seen updatedAt with the uid.
     /// </summary>
     Task<ApiResponse> DeletePresetAsync(
-        string token, string uid, string updatedAt, CancellationToken ct = default);
+        string token, string uid, string? updatedAt, CancellationToken ct = default);
 
     // --- Reads: macros + presets + preferences + per-model device state ---
     Task<MacroListResponse> ListMacrosAsync(

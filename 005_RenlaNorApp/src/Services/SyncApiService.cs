@@ -50,7 +50,7 @@ public sealed class SyncApiService : ISyncApiService
     /// sent unchanged in the delete request.
     /// </summary>
     public Task<ApiResponse> DeleteMacroAsync(
-        string token, string uid, string updatedAt, CancellationToken ct = default)
+        string token, string uid, string? updatedAt, CancellationToken ct = default)
         => _api.PostAsync<ApiResponse>(
             "api/macros/delete",
             new DeleteByUidRequest { Uid = uid, UpdatedAt = updatedAt },
@@ -67,7 +67,7 @@ public sealed class SyncApiService : ISyncApiService
     /// Same contract as macro delete: uid plus the last known updatedAt go to the server as given.
     /// </summary>
     public Task<ApiResponse> DeletePresetAsync(
-        string token, string uid, string updatedAt, CancellationToken ct = default)
+        string token, string uid, string? updatedAt, CancellationToken ct = default)
         => _api.PostAsync<ApiResponse>(
             "api/presets/delete",
             new DeleteByUidRequest { Uid = uid, UpdatedAt = updatedAt },

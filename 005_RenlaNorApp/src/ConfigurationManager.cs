@@ -1,0 +1,39 @@
+using System.Globalization;
+using Microsoft.Extensions.Configuration;
+
+namespace RenlaNor.App;
+
+/// <summary>
+/// The App's settings: appsettings.json shipped beside the executable, then environment
+/// variables prefixed <c>RENLANOR_</c> (e.g. <c>RENLANOR_ApiSettings__UsersApiBaseUrl</c>), which win.
+/// </summary>
+public sealed class ConfigurationManager
+{
+    public const string EnvironmentPrefix = "RENLANOR_";
+
+    public ApiSettings ApiSettings { get; }
+
+    public ConfigurationManager(IConfiguration configuration)
+    {
+        var api = configuration.GetSection("ApiSettings");
+        ApiSettings = new ApiSettings
+        {
+            UsersApiBaseUrl = api["UsersApiBaseUrl"] ?? string.Empty,
+            AppUpdateManifestUrl = string.IsNullOrWhiteSpace(api["AppUpdateManifestUrl"]) ? null : api["AppUpdateManifestUrl"],
+        };
+
+        var app = configuration.GetSection("AppSettings");
+        if (double.TryParse(app["SessionTimeHours"], NumberStyles.Float, CultureInfo.InvariantCulture, out var hours))
+            AppSettings.SessionTimeHours = hours;
+        if (int.TryParse(app["SessionExpiryWarningMinutes"], NumberStyles.Integer, CultureInfo.InvariantCulture, out var minutes))
+            AppSettings.SessionExpiryWarningMinutes = minutes;
+    }
+
+    /// <summary>Reads appsettings.json from <paramref name="baseDirectory"/> (the App's folder by default) and the environment.</summary>
+    public static ConfigurationManager Load(string? baseDirectory = null) =>
+        new(new ConfigurationBuilder()
+            .SetBasePath(baseDirectory ?? AppContext.BaseDirectory)
+            .AddJsonFile("appsettings.json", optional: false)
+            .AddEnvironmentVariables(EnvironmentPrefix)
+            .Build());
+}
