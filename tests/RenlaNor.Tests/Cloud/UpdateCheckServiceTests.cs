@@ -1,0 +1,43 @@
+using Microsoft.Extensions.Logging.Abstractions;
+using RenlaNor.App;
+using RenlaNor.App.Services;
+
+namespace RenlaNor.Tests.Cloud;
+
+public sealed class UpdateCheckServiceTests(CloudStandIn cloud) : IClassFixture<CloudStandIn>
+{
+    [Fact]
+    public async Task OnlyAReleaseNewerThanTheAppIsOffered()
+    {
+        // The shipped settings file, with the manifest URL pointed at the stand-in through the environment.
+        const string variable = ConfigurationManager.EnvironmentPrefix + "ApiSettings__AppUpdateManifestUrl";
+        Environment.SetEnvironmentVariable(variable, cloud.Server.HttpsBaseUrl + "updates/manifest.json");
+        ConfigurationManager config;
+        try
+        {
+            config = ConfigurationManager.Load();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(variable, null);
+        }
+        using var updates = new UpdateCheckService(config, NullLogger<UpdateCheckService>.Instance);
+        using var publisher = new HttpClient { BaseAddress = new Uri(cloud.Server.HttpsBaseUrl) };
+        async Task Publish(string version) =>
+            (await publisher.PostAsync($"updates/publish?version={version}", new ByteArrayContent([1, 2, 3]))).EnsureSuccessStatusCode();
+
+        var unpublished = await updates.CheckNowAsync();
+        await Publish("99.0.0");
+        var newer = await updates.CheckNowAsync();
+        await Publish("0.9.0");
+        var older = await updates.CheckNowAsync();
+
+        Assert.True(unpublished.ManifestMissing);
+        Assert.True(newer.Success);
+        Assert.Equal("99.0.0", newer.AvailableUpdate?.Version);
+        Assert.True(UpdateCheckService.IsInstallable(newer.AvailableUpdate!));
+        Assert.True(older.Success);
+        Assert.Null(older.AvailableUpdate);
+        Assert.Equal(24, AppSettings.SessionTimeHours);
+    }
+}
