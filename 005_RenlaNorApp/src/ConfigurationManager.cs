@@ -1,5 +1,6 @@
 using System.Globalization;
 using Microsoft.Extensions.Configuration;
+using RenlaNor.App.Services;
 
 namespace RenlaNor.App;
 
@@ -23,7 +24,7 @@ public sealed class ConfigurationManager
         };
 
         var app = configuration.GetSection("AppSettings");
-        if (double.TryParse(app["SessionTimeHours"], NumberStyles.Float, CultureInfo.InvariantCulture, out var hours))
+        if (int.TryParse(app["SessionTimeHours"], NumberStyles.Integer, CultureInfo.InvariantCulture, out var hours))
             AppSettings.SessionTimeHours = hours;
         if (int.TryParse(app["SessionExpiryWarningMinutes"], NumberStyles.Integer, CultureInfo.InvariantCulture, out var minutes))
             AppSettings.SessionExpiryWarningMinutes = minutes;
