@@ -7,7 +7,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Avalonia.Metadata;
-using Avalonia.Platform;
 using RenlaNor.Common.Classes;
 
 [assembly: XmlnsDefinition("https://github.com/avaloniaui", "RenlaNor.Common.Localization")]
@@ -96,7 +95,15 @@ namespace RenlaNor.Common.Localization
         private static IResourceProvider? LoadDictionary(string? assembly, string code)
         {
             var uri = new Uri($"avares://{assembly}/{LocalizationConstants.StringsResourceSegment}{code}.axaml");
-            return AssetLoader.Exists(uri) ? AvaloniaXamlLoader.Load(uri) as IResourceProvider : null;
+            try
+            {
+                return AvaloniaXamlLoader.Load(uri) as IResourceProvider;
+            }
+            catch (XamlLoadException)
+            {
+                // That assembly ships no dictionary for this language.
+                return null;
+            }
         }
 
         private static string LanguageFilePath => Path.Combine(
