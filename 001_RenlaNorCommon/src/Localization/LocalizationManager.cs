@@ -85,9 +85,14 @@ namespace RenlaNor.Common.Localization
                 }
             }
 
+            // The start-up call passes the kept language, so only a real switch writes the file.
+            if (code != CurrentLanguageCode)
+            {
+                KeepLanguage(code);
+            }
+
             CurrentLanguageCode = code;
             CultureInfo.CurrentUICulture = CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.GetCultureInfo(code);
-            KeepLanguage(code);
             Instance.PropertyChanged?.Invoke(Instance, new PropertyChangedEventArgs(null));
             LanguageChanged?.Invoke();
         }

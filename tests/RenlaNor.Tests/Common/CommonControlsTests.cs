@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.VisualTree;
+using RenlaNor.Common.Classes;
 using RenlaNor.Common.Controls;
 using RenlaNor.Common.Layouts;
 using RenlaNor.Common.Localization;
@@ -49,6 +50,9 @@ public class CommonControlsTests
             Assert.Equal("Оберіть дату", LocalizationManager.GetString("DatePicker_Placeholder"));
             Assert.Equal("Оберіть дату", placeholder.PlaceholderText);
             Assert.Equal("No_Such_Key", LocalizationManager.GetString("No_Such_Key"));
+            var kept = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                InstallLayout.AppDataFolderName, "language");
+            Assert.Equal("uk", File.ReadAllText(kept)); // read as CurrentLanguageCode at the next start
         }
         finally
         {
