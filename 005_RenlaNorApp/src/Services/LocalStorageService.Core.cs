@@ -49,9 +49,6 @@ public sealed partial class LocalStorageService
     /// <summary>True once <see cref="Dispose"/> has begun; queued work then yields default.</summary>
     public bool IsShutDown => _isShutDown;
 
-    /// <summary>Full path of the database file.</summary>
-    public string DatabasePath { get; }
-
     /// <summary>
     /// Opens (and on first start creates) the database in the App's data folder, RenlaNor under
     /// local application data, and starts the storage thread.
@@ -61,11 +58,10 @@ public sealed partial class LocalStorageService
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             InstallLayout.AppDataFolderName);
         Directory.CreateDirectory(folder);
-        DatabasePath = Path.Combine(folder, DatabaseFileName);
 
         _connection = new SqliteConnection(new SqliteConnectionStringBuilder
         {
-            DataSource = DatabasePath,
+            DataSource = Path.Combine(folder, DatabaseFileName),
             Pooling = false,
         }.ToString());
         _connection.Open();
