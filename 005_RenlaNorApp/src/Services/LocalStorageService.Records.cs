@@ -377,22 +377,25 @@ public sealed partial class LocalStorageService
         return macros;
     });
 
+    private static string NewUidUnlessGiven(string uid) => uid.Length > 0 ? uid : Guid.NewGuid().ToString();
+
     /// <summary>
     /// Saves a macro and its events and returns its id. A new macro (Id of zero or less) gets a
-    /// fresh uid; an existing one keeps its uid and server timestamp. Either way it is marked dirty.
+    /// fresh uid unless it carries one; an existing one keeps its uid. A record without a server
+    /// timestamp is a local edit and is marked dirty; one with it (a pulled copy) is stored clean.
     /// </summary>
     public int SaveMacro(string ownerKind, string ownerId, int vendorId, int productId, MacroRecord macro)
     {
         var id = Locked(() =>
         {
             using var tx = _connection.BeginTransaction();
-            (string, object?)[] values = [("$name", macro.Name), ("$count", macro.RepeatCount), ("$mode", (int)macro.Mode), ("$id", macro.Id)];
-            if (macro.Id <= 0 || Execute("UPDATE macros SET name = $name, repeat_count = $count, repeat_mode = $mode, is_dirty = 1, local_rev = local_rev + 1 WHERE id = $id", tx, values) == 0)
+            (string, object?)[] values = [("$name", macro.Name), ("$count", macro.RepeatCount), ("$mode", (int)macro.Mode), ("$id", macro.Id), ("$at", macro.ServerUpdatedAt)];
+            if (macro.Id <= 0 || Execute("UPDATE macros SET name = $name, repeat_count = $count, repeat_mode = $mode, server_updated_at = COALESCE($at, server_updated_at), is_dirty = $at IS NULL, local_rev = local_rev + 1 WHERE id = $id", tx, values) == 0)
             {
                 using var insert = Command("""
-                    INSERT INTO macros (owner_kind, owner_id, uid, name, repeat_count, repeat_mode, vendor_id, product_id, is_dirty, local_rev)
-                    VALUES ($ok, $oi, $uid, $name, $count, $mode, $v, $p, 1, 1) RETURNING id
-                    """, tx, [.. values, ("$ok", ownerKind), ("$oi", ownerId), ("$uid", Guid.NewGuid().ToString()), ("$v", vendorId), ("$p", productId)]);
+                    INSERT INTO macros (owner_kind, owner_id, uid, name, repeat_count, repeat_mode, vendor_id, product_id, server_updated_at, is_dirty, local_rev)
+                    VALUES ($ok, $oi, $uid, $name, $count, $mode, $v, $p, $at, $at IS NULL, 1) RETURNING id
+                    """, tx, [.. values, ("$ok", ownerKind), ("$oi", ownerId), ("$uid", NewUidUnlessGiven(macro.Uid)), ("$v", vendorId), ("$p", productId)]);
                 macro.Id = Convert.ToInt32(insert.ExecuteScalar(), CultureInfo.InvariantCulture);
             }
             Execute("DELETE FROM macro_events WHERE macro_id = $id", tx, ("$id", macro.Id));
@@ -402,7 +405,7 @@ public sealed partial class LocalStorageService
             tx.Commit();
             return macro.Id;
         });
-        if (ownerKind == OwnerKindUser) RaiseSyncRelevantDataChanged();
+        if (ownerKind == OwnerKindUser && macro.ServerUpdatedAt is null) RaiseSyncRelevantDataChanged();
         return id;
     }
 
@@ -432,29 +435,28 @@ public sealed partial class LocalStorageService
     // ---- Presets ----
 
     /// <summary>
-    /// Saves a preset row and returns its id. A new preset (Id of zero or less) gets a fresh uid;
-    /// an existing one keeps its uid and server timestamp. A default preset clears the flag on the
-    /// device's other presets.
+    /// Saves a preset row and returns its id, with uid, server timestamp and dirty flag handled as in
+    /// <see cref="SaveMacro"/>. A default preset clears the flag on the device's other presets.
     /// </summary>
     public int SavePreset(string ownerKind, string ownerId, int vendorId, int productId, PresetRecord preset)
     {
         var id = Locked(() =>
         {
             using var tx = _connection.BeginTransaction();
-            (string, object?)[] values = [("$name", preset.Name), ("$desc", preset.Description), ("$def", preset.IsDefault ? 1 : 0), ("$id", preset.Id)];
-            if (preset.Id <= 0 || Execute("UPDATE presets SET name = $name, description = $desc, is_default = $def, is_dirty = 1, local_rev = local_rev + 1 WHERE id = $id", tx, values) == 0)
+            (string, object?)[] values = [("$name", preset.Name), ("$desc", preset.Description), ("$def", preset.IsDefault ? 1 : 0), ("$id", preset.Id), ("$at", preset.ServerUpdatedAt)];
+            if (preset.Id <= 0 || Execute("UPDATE presets SET name = $name, description = $desc, is_default = $def, server_updated_at = COALESCE($at, server_updated_at), is_dirty = $at IS NULL, local_rev = local_rev + 1 WHERE id = $id", tx, values) == 0)
             {
                 using var insert = Command("""
-                    INSERT INTO presets (owner_kind, owner_id, uid, name, description, is_default, vendor_id, product_id, is_dirty, local_rev)
-                    VALUES ($ok, $oi, $uid, $name, $desc, $def, $v, $p, 1, 1) RETURNING id
-                    """, tx, [.. values, ("$ok", ownerKind), ("$oi", ownerId), ("$uid", Guid.NewGuid().ToString()), ("$v", vendorId), ("$p", productId)]);
+                    INSERT INTO presets (owner_kind, owner_id, uid, name, description, is_default, vendor_id, product_id, server_updated_at, is_dirty, local_rev)
+                    VALUES ($ok, $oi, $uid, $name, $desc, $def, $v, $p, $at, $at IS NULL, 1) RETURNING id
+                    """, tx, [.. values, ("$ok", ownerKind), ("$oi", ownerId), ("$uid", NewUidUnlessGiven(preset.Uid)), ("$v", vendorId), ("$p", productId)]);
                 preset.Id = Convert.ToInt32(insert.ExecuteScalar(), CultureInfo.InvariantCulture);
             }
             if (preset.IsDefault) ClearOtherDefaultsCore(tx, preset.Id);
             tx.Commit();
             return preset.Id;
         });
-        if (ownerKind == OwnerKindUser) RaiseSyncRelevantDataChanged();
+        if (ownerKind == OwnerKindUser && preset.ServerUpdatedAt is null) RaiseSyncRelevantDataChanged();
         return id;
     }
 

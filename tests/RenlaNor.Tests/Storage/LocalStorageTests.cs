@@ -104,6 +104,11 @@ public sealed class LocalStorageTests : IDisposable
         Assert.Equal((uid, 1, 2, "2026-01-01T00:00:00Z"), tombstone);
         Assert.Equal(1, raised);
         Assert.Empty(_storage.GetMacros(User, "7", 1, 2));
+
+        // A pulled copy keeps the server's uid and is stored clean, so it is not pushed back.
+        var pulled = _storage.SaveMacro(User, "7", 1, 2, new MacroRecord { Name = "pulled", Uid = "srv-1", ServerUpdatedAt = "t1" });
+        Assert.Equal(pulled, _storage.GetMacroIdsByUid(User, "7")["srv-1"]);
+        Assert.Empty(_storage.GetDirtyMacros(User, "7"));
     }
 
     [Fact]
