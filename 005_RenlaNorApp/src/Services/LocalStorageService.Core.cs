@@ -202,7 +202,14 @@ public sealed partial class LocalStorageService
             }
         }
 
-        if (!_isShutDown && _storageQueue.TryAdd(Run)) return completion.Task;
+        try
+        {
+            if (!_isShutDown && _storageQueue.TryAdd(Run)) return completion.Task;
+        }
+        catch (InvalidOperationException)
+        {
+            // Shutdown closed the queue between the check and the add.
+        }
         completion.SetResult(default);
         return completion.Task;
     }
