@@ -19,7 +19,8 @@ public sealed class StandInHidDeviceProvider : IHidDeviceProvider
         new RampageStandInDevice(),
         new T800StandInDevice(),
         new RasterStandInDevice(),
-        new TaipanStandInDevice());
+        new TaipanStandInDevice(),
+        new SmartInfiniteReceiverStandInDevice());
 
     public void SubscribeToDeviceListChanged(EventHandler<DeviceListChangedEventArgs> eventHandler)
     {

@@ -1,4 +1,3 @@
-using RenlaNor.GrpcDependencies.Device;
 using RenlaNor.Infrastructure.Classes;
 
 namespace RenlaNor.DeviceHost.Helpers;
@@ -100,8 +99,16 @@ internal static class ProtoInput
         var result = new List<MacroEvent>(events.Count);
         foreach (var ev in events)
         {
+            // A key code outside a byte is refused, as extended keys refuse theirs, rather than
+            // recorded as another key.
+            if (ev.KeyCode > 0xFF)
+            {
+                error = $"macro key code {ev.KeyCode} is outside a byte";
+                return null;
+            }
+
             result.Add(new MacroEvent(
-                KeyCode: (byte)Math.Min(ev.KeyCode, 0xFF),
+                KeyCode: (byte)ev.KeyCode,
                 IsPress: ev.IsPress,
                 DelayMs: (int)Math.Min(ev.DelayMs, int.MaxValue)));
         }

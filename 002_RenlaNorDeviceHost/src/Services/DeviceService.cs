@@ -9,6 +9,7 @@ using RenlaNor.Infrastructure.Classes;
 using Device = RenlaNor.GrpcDependencies.Device.Device;
 using ExtendedKeyCode = RenlaNor.Infrastructure.Classes.ExtendedKeyCode;
 using ExtendedKeyCodeProto = RenlaNor.GrpcDependencies.Device.ExtendedKeyCode;
+using ButtonBinding = RenlaNor.Infrastructure.Classes.ButtonBinding;
 
 namespace RenlaNor.DeviceHost.Services;
 
@@ -138,6 +139,51 @@ public class DeviceService : Device.DeviceBase
     }
 
     // ========================================================================
+    //  Battery
+    // ========================================================================
+
+    /// <summary>
+    /// The fresh reading a monitor already holds (dongle keyboards, then Taipan mice), else the
+    /// Cosmo dongle's status report, else a read through discovery with the catalogue's battery
+    /// command. Success = false when none gives a level in 1..100.
+    /// </summary>
+    public override async Task<GetBatteryLevelResponse> GetBatteryLevel(
+        GetBatteryLevelRequest request,
+        ServerCallContext context)
+    {
+        try
+        {
+            int vid = request.VendorId, pid = request.ProductId;
+            if (_smartInfiniteBatteryMonitor.TryGetBattery(vid, pid, SmartInfiniteBatteryMonitor.CacheFreshness, out var reading)
+                || _taipanStateMonitor.TryGetBattery(vid, pid, SmartInfiniteBatteryMonitor.CacheFreshness, out reading))
+                return BatteryResponse(reading.Percent, reading.IsCharging);
+
+            if (vid == CosmoStateReader.VendorId && pid == CosmoStateReader.ProductId)
+            {
+                // A headset that is off has no level to give, though its dongle answers.
+                var cosmo = TryReadCosmoState(request.DeviceKey);
+                return cosmo is { PoweredOn: true }
+                    ? BatteryResponse(cosmo.BatteryPercent, cosmo.IsCharging)
+                    : new GetBatteryLevelResponse { Success = false };
+            }
+
+            // The read blocks on device I/O, so it runs off the request thread.
+            var (percent, charging) = await Task.Run(() => _hidDeviceDiscoveryService.TryGetBatteryLevel(vid, pid));
+            return BatteryResponse(percent, charging);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Exception in {Operation}", nameof(GetBatteryLevel));
+            return new GetBatteryLevelResponse { Success = false };
+        }
+    }
+
+    private static GetBatteryLevelResponse BatteryResponse(int percent, bool charging) =>
+        percent is >= 1 and <= 100
+            ? new GetBatteryLevelResponse { Success = true, BatteryValue = percent, IsCharging = charging }
+            : new GetBatteryLevelResponse { Success = false };
+
+    // ========================================================================
     //  RGB
     // ========================================================================
 
@@ -164,7 +210,7 @@ public class DeviceService : Device.DeviceBase
             var speedByte = (byte)Math.Clamp(request.Speed, 0, 255);
 
             var success = await service.SetLedColorAsync(
-                (byte)request.R, (byte)request.G, (byte)request.B,
+                (byte)Math.Clamp(request.R, 0, 255), (byte)Math.Clamp(request.G, 0, 255), (byte)Math.Clamp(request.B, 0, 255),
                 effectByte, brightnessByte, speedByte);
             return new SetDeviceLedColorResponse { Success = success };
         }
@@ -394,7 +440,7 @@ public class DeviceService : Device.DeviceBase
                         R: (byte)Math.Clamp(led.R, 0, 255),
                         G: (byte)Math.Clamp(led.G, 0, 255),
                         B: (byte)Math.Clamp(led.B, 0, 255),
-                        Effect: (byte)led.Effect,
+                        Effect: (byte)Math.Clamp(led.Effect, 0, 255),
                         Brightness: (byte)Math.Clamp(led.Brightness, 0, 255),
                         Speed: (byte)Math.Clamp(led.Speed, 0, 255))
                     : null,
@@ -412,7 +458,7 @@ public class DeviceService : Device.DeviceBase
                         B: (byte)Math.Clamp(s.B, 0, 255))).ToArray()
                     : null,
                 ActiveStage = request.HasActiveStage
-                    ? (byte)Math.Clamp(request.ActiveStage, 0, 255)
+                    ? (byte)Math.Clamp(request.ActiveStage, 0, 7)
                     : null,
                 ReportRateHz = request.HasReportRateHz ? request.ReportRateHz : null,
             };
@@ -781,14 +827,14 @@ public class DeviceService : Device.DeviceBase
                     tap));
             }
 
-            // WriteAsync returns an ExtendedKeysWriteResult rather than a bool; only its Success
+            // WriteAsync returns an ExtendedKeysWriteResult rather than a bool; only its Verified
             // value counts.
             var success = await service.WriteAsync(entries, context.CancellationToken);
             return new SetExtendedKeysResponse
             {
                 // Only a verified write counts; any other outcome, or none,
                 // is reported as a failure.
-                Success = success == ExtendedKeysWriteResult.Success,
+                Success = success == ExtendedKeysWriteResult.Verified,
             };
         }
         catch (Exception ex)
@@ -986,7 +1032,7 @@ public class DeviceService : Device.DeviceBase
             var response = new SubscribeOnDevicesResponse
             {
                 RequestId = requestId,
-                SenderType = SenderType.Device,
+                SenderType = SenderType.Usb,
             };
             foreach (var device in hidDevices)
                 response.HidEntries.Add(MapHidWithCatalog(device));
@@ -1022,7 +1068,7 @@ public class DeviceService : Device.DeviceBase
             var response = new SubscribeOnDevicesResponse
             {
                 RequestId = requestId,
-                SenderType = SenderType.BluetoothDevice,
+                SenderType = SenderType.Bluetooth,
                 BluetoothEntry = MapBluetoothWithCatalog(bluetoothDevice),
             };
 
@@ -1109,7 +1155,7 @@ public class DeviceService : Device.DeviceBase
                 await writer.WriteAsync(new SubscribeOnDevicesResponse
                 {
                     RequestId = 0,
-                    SenderType = SenderType.Device,
+                    SenderType = SenderType.Usb,
                     BatteryChange = new BatteryChange
                     {
                         VendorId = e.VendorId,
@@ -1152,7 +1198,7 @@ public class DeviceService : Device.DeviceBase
             // explicitly.
             await writer.WriteAsync(new SubscribeOnDevicesResponse
             {
-                SenderType = SenderType.Device,
+                SenderType = SenderType.Usb,
                 DpiStageChange = new DpiStageChange
                 {
                     VendorId = vendorId,
@@ -1187,7 +1233,7 @@ public class DeviceService : Device.DeviceBase
         {
             await writer.WriteAsync(new SubscribeOnDevicesResponse
             {
-                SenderType = SenderType.Device,
+                SenderType = SenderType.Usb,
                 ReportRateChange = new ReportRateChange
                 {
                     VendorId = vendorId,

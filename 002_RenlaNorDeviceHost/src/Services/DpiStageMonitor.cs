@@ -377,6 +377,9 @@ public sealed class DpiStageMonitor : BackgroundService
     /// </remarks>
     public void RequestStateRefresh()
     {
+        // The readers use Windows APIs, as ExecuteAsync does; elsewhere there is nothing to refresh.
+        if (!OperatingSystem.IsWindows()) return;
+
         // Update the reader dictionary first; this could be due to hotplug events
         try
         {
