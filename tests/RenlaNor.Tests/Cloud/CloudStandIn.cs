@@ -1,6 +1,8 @@
+extern alias cloudapi;
+
 using RenlaNor.App;
 using RenlaNor.App.Services;
-using RenlaNor.Stubs.CloudApi;
+using cloudapi::RenlaNor.Stubs.CloudApi;
 
 namespace RenlaNor.Tests.Cloud;
 
