@@ -29,7 +29,7 @@ public sealed class AuthApiServiceTests(CloudStandIn cloud) : IClassFixture<Clou
     {
         using var http = cloud.NewClient();
         var auth = new AuthApiService(http);
-        var (email, _) = await cloud.SignedInAsync(auth);
+        var (email, _, _) = await cloud.SignedInAsync(auth);
 
         var badPassword = await auth.LoginAsync(email, "Wrong0ne");
         var invalidEmail = await auth.CheckEmailAsync("not-an-address", "short");
@@ -49,7 +49,7 @@ public sealed class AuthApiServiceTests(CloudStandIn cloud) : IClassFixture<Clou
     {
         using var http = cloud.NewClient();
         var auth = new AuthApiService(http);
-        var (_, token) = await cloud.SignedInAsync(auth);
+        var (_, token, _) = await cloud.SignedInAsync(auth);
         var rejected = new List<string>();
         http.TokenRejected += rejected.Add;
 
@@ -84,7 +84,7 @@ public sealed class AuthApiServiceTests(CloudStandIn cloud) : IClassFixture<Clou
     {
         using var http = cloud.NewClient();
         var auth = new AuthApiService(http);
-        var (_, token) = await cloud.SignedInAsync(auth);
+        var (_, token, _) = await cloud.SignedInAsync(auth);
         byte[] picture = [0x89, 0x50, 0x4E, 0x47, 1, 2, 3];
 
         var upload = await auth.UploadAvatarAsync(token, new MemoryStream(picture), "me.png", "image/png");

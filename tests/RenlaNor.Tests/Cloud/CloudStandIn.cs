@@ -16,12 +16,12 @@ public sealed class CloudStandIn : IAsyncLifetime
 
     public ApiHttpClient NewClient() => new(new ApiSettings { UsersApiBaseUrl = Server.HttpBaseUrl });
 
-    /// <summary>Registers a fresh account and signs it in; returns its e-mail and token.</summary>
-    public async Task<(string Email, string Token)> SignedInAsync(AuthApiService auth)
+    /// <summary>Registers a fresh account and signs it in.</summary>
+    public async Task<(string Email, string Token, int CustomerId)> SignedInAsync(AuthApiService auth)
     {
         var email = $"u{Guid.NewGuid():N}@example.test";
         await auth.RegisterAsync(email, "Passw0rd", "n" + Guid.NewGuid().ToString("N")[..12], true, false);
         var login = await auth.LoginAsync(email, "Passw0rd");
-        return (email, login.Token!);
+        return (email, login.Token!, login.Data!.CustomerId);
     }
 }
