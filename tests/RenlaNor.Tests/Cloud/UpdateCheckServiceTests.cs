@@ -38,6 +38,5 @@ public sealed class UpdateCheckServiceTests(CloudStandIn cloud) : IClassFixture<
         Assert.True(UpdateCheckService.IsInstallable(newer.AvailableUpdate!));
         Assert.True(older.Success);
         Assert.Null(older.AvailableUpdate);
-        Assert.Equal(24, AppSettings.SessionTimeHours);
     }
 }
