@@ -266,7 +266,12 @@ public sealed class SettingsSyncService : ISettingsSyncService
     public static bool AppliedPresetRowsDisagree(List<(string DeviceKey, int PresetId)> rows, int presetId) =>
         rows.Any(r => r.PresetId != presetId);
 
-    /// <summary>The (vendor, product) pair a device's settings, and so its cloud state, are kept under.</summary>
+    /// <summary>
+    /// The (vendor, product) pair a device's settings, and so its cloud state and roster mark, are kept under: its
+    /// settings ids, or its own ids while those are unset (as storage marks the roster).
+    /// </summary>
     public static (int VendorId, int ProductId) SettingsBucketOf(DeviceRecord device) =>
-        (device.SettingsVendorId, device.SettingsProductId);
+        device.SettingsVendorId > 0 && device.SettingsProductId > 0
+            ? (device.SettingsVendorId, device.SettingsProductId)
+            : (device.VendorId, device.ProductId);
 }
