@@ -102,12 +102,21 @@ public sealed class SettingsSyncService : ISettingsSyncService
         var list = await _syncApi.ListMacrosAsync(token, ct);
         if (!ConfirmedSuccess(list) || list.Macros is null)
             return Skipped("macros/list", list);
-        var stored = await _storage.RunOnStorageAsync(() => list.Macros.Count(m => _storage.StorePulledMacro(OwnerKind, ownerId, m.VendorId, m.ProductId,
-            new MacroRecord
-            {
-                Uid = m.Uid, Name = m.Name, RepeatCount = m.RepeatCount, Mode = (MacroRepeatMode)m.RepeatMode, ServerUpdatedAt = m.UpdatedAt,
-                Events = m.Events.Select(e => new MacroEventRecord { KeyCode = (byte)e.KeyCode, IsPress = e.IsPress, DelayMs = e.DelayMs }).ToList(),
-            }) != null));
+        var stored = await _storage.RunOnStorageAsync(() =>
+        {
+            // A local macro with unpushed edits wins over the server copy.
+            var ids = _storage.GetMacroIdsByUid(OwnerKind, ownerId);
+            var dirty = _storage.GetDirtyMacros(OwnerKind, ownerId).Select(d => d.Macro.Uid).ToHashSet();
+            var pulled = list.Macros.Where(m => !dirty.Contains(m.Uid)).ToList();
+            foreach (var m in pulled)
+                _storage.SaveMacro(OwnerKind, ownerId, m.VendorId, m.ProductId, new MacroRecord
+                {
+                    Id = ids.GetValueOrDefault(m.Uid), Uid = m.Uid, Name = m.Name, RepeatCount = m.RepeatCount,
+                    Mode = (MacroRepeatMode)m.RepeatMode, ServerUpdatedAt = m.UpdatedAt,
+                    Events = m.Events.Select(e => new MacroEventRecord { KeyCode = (byte)e.KeyCode, IsPress = e.IsPress, DelayMs = e.DelayMs }).ToList(),
+                });
+            return pulled.Count;
+        });
         return stored > 0;
     }
 
@@ -120,19 +129,20 @@ public sealed class SettingsSyncService : ISettingsSyncService
         var stored = await _storage.RunOnStorageAsync(() =>
         {
             var macroIdsByUid = _storage.GetMacroIdsByUid(OwnerKind, ownerId);
-            var count = 0;
-            foreach (var p in list.Presets)
+            var ids = _storage.GetPresetIdsByUid(OwnerKind, ownerId);
+            var dirty = _storage.GetDirtyPresets(OwnerKind, ownerId).Select(d => d.Preset.Uid).ToHashSet();
+            var pulled = list.Presets.Where(p => !dirty.Contains(p.Uid)).ToList();
+            foreach (var p in pulled)
             {
-                var id = _storage.StorePulledPreset(OwnerKind, ownerId, p.VendorId, p.ProductId, new PresetRecord
+                var presetId = _storage.SavePreset(OwnerKind, ownerId, p.VendorId, p.ProductId, new PresetRecord
                 {
-                    Uid = p.Uid, Name = p.Name, Description = p.Description, IsDefault = p.IsDefault, ServerUpdatedAt = p.UpdatedAt,
+                    Id = ids.GetValueOrDefault(p.Uid), Uid = p.Uid, Name = p.Name, Description = p.Description,
+                    IsDefault = p.IsDefault, ServerUpdatedAt = p.UpdatedAt,
                 });
-                if (id is not { } presetId) continue;
                 _storage.ClearPresetSnapshot(presetId);
                 _applier.Apply(presetId, p.Configuration, macroIdsByUid);
-                count++;
             }
-            return count;
+            return pulled.Count;
         });
 
         var changed = stored > 0;

@@ -4,7 +4,7 @@ using RenlaNor.App.Services;
 
 namespace RenlaNor.Tests.Cloud;
 
-public sealed class AuthApiServiceTests(CloudStandIn cloud) : IClassFixture<CloudStandIn>
+public sealed class AuthApiServiceTests(CloudStandIn cloud)
 {
     [Fact]
     public async Task RegisterThenSignInLoadsTheProfile()

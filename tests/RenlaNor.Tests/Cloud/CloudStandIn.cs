@@ -2,6 +2,10 @@ using RenlaNor.App;
 using RenlaNor.App.Services;
 using RenlaNor.Stubs.CloudApi;
 
+// One stand-in for the run: .NET rereads the trusted roots only every few seconds, so its certificate is trusted
+// once, before any test makes a TLS connection.
+[assembly: AssemblyFixture(typeof(RenlaNor.Tests.Cloud.CloudStandIn))]
+
 namespace RenlaNor.Tests.Cloud;
 
 /// <summary>The cloud API stand-in on free 127.0.0.1 ports, its certificate trusted while it runs.</summary>

@@ -11,7 +11,7 @@ namespace RenlaNor.Tests.Cloud;
 public sealed class FreshDatabases;
 
 [Collection(nameof(FreshDatabases))]
-public sealed class SettingsSyncTests(CloudStandIn cloud) : IClassFixture<CloudStandIn>, IDisposable
+public sealed class SettingsSyncTests(CloudStandIn cloud) : IDisposable
 {
     private const string User = LocalStorageService.OwnerKindUser;
     private const int Vid = 0x3554, Pid = 0xF58A;

@@ -4,7 +4,7 @@ using RenlaNor.App.Services;
 
 namespace RenlaNor.Tests.Cloud;
 
-public sealed class UpdateCheckServiceTests(CloudStandIn cloud) : IClassFixture<CloudStandIn>
+public sealed class UpdateCheckServiceTests(CloudStandIn cloud)
 {
     [Fact]
     public async Task OnlyAReleaseNewerThanTheAppIsOffered()
