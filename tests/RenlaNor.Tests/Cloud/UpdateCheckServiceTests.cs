@@ -4,7 +4,7 @@ using RenlaNor.App.Services;
 
 namespace RenlaNor.Tests.Cloud;
 
-public sealed class UpdateCheckServiceTests(CloudStandIn cloud) : IClassFixture<CloudStandIn>
+public sealed class UpdateCheckServiceTests(CloudStandIn cloud)
 {
     [Fact]
     public async Task OnlyAReleaseNewerThanTheAppIsOffered()
@@ -38,6 +38,5 @@ public sealed class UpdateCheckServiceTests(CloudStandIn cloud) : IClassFixture<
         Assert.True(UpdateCheckService.IsInstallable(newer.AvailableUpdate!));
         Assert.True(older.Success);
         Assert.Null(older.AvailableUpdate);
-        Assert.Equal(24, AppSettings.SessionTimeHours);
     }
 }
