@@ -1,5 +1,4 @@
 using System.Threading;
-using RenlaNor.GrpcDependencies.AudioDevice;
 
 namespace RenlaNor.App.Services;
 

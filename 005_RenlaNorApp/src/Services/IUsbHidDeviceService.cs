@@ -26,7 +26,7 @@ public interface IUsbHidDeviceService
     /// <summary>
     /// Reads the device's battery percentage and charging state.
     /// </summary>
-    Task<(int Percent, bool Charging)> GetBatteryLevelAsync(int vendorId, int productId, string deviceKey);
+    Task<(int Level, bool IsCharging)> GetBatteryLevelAsync(int vendorId, int productId, string deviceKey);
 
     // ─── Write methods ────────────────────────────────────────────────────────
     Task<bool> SetDeviceLedColorAsync(
@@ -34,11 +34,11 @@ public interface IUsbHidDeviceService
         byte r, byte g, byte b, byte effect, byte brightness, byte speed);
 
     /// <summary>
-    /// Push all DPI stages at once. Each tuple is (DpiHz, ColorR, ColorG, ColorB).
+    /// Push all DPI stages at once. Each tuple is (DpiValue, R, G, B).
     /// </summary>
     Task<bool> SetDpiStagesAsync(
         int vendorId, int productId, string deviceKey,
-        IReadOnlyList<(int DpiHz, byte ColorR, byte ColorG, byte ColorB)> stages);
+        IReadOnlyList<(int DpiValue, byte R, byte G, byte B)> stages);
 
     /// <summary>Pick which stage is active (0-indexed).</summary>
     Task<bool> SetActiveDpiStageAsync(
@@ -55,7 +55,7 @@ public interface IUsbHidDeviceService
     /// </summary>
     Task<bool> SetButtonBindingsAsync(
         int vendorId, int productId, string deviceKey,
-        IReadOnlyList<(MouseButton Button, MouseButtonAction Action, MacroDefinition? PressRelease)> bindings);
+        IReadOnlyList<(MouseButton Button, MouseButtonAction Action, MacroDefinition? Macro)> bindings);
 
     /// <summary>
     /// Push a whole device configuration at once: lighting, button bindings, mouse settings,
@@ -64,18 +64,18 @@ public interface IUsbHidDeviceService
     Task<bool> ApplyDeviceConfigurationAsync(
         int vendorId, int productId, string deviceKey,
         (byte R, byte G, byte B, byte Effect, byte Brightness, byte Speed)? led,
-        IReadOnlyList<(MouseButton Button, MouseButtonAction Action, MacroDefinition? PressRelease)> bindings,
-        (byte, byte)? mouseSettings,
-        IReadOnlyList<(int DpiHz, byte ColorR, byte ColorG, byte ColorB)> dpiStages,
+        IReadOnlyList<(MouseButton Button, MouseButtonAction Action, MacroDefinition? Macro)>? bindings,
+        (byte BtnDebounceMs, byte LiftOffMm)? mouseSettings,
+        IReadOnlyList<(int DpiValue, byte R, byte G, byte B)>? dpiStages,
         int? activeStage,
         int? reportRateHz);
 
     /// <summary>
-    /// Push the macro table at once. Each tuple is (VirtualKeyId, RepeatMode, Events, IntervalMs).
+    /// Push the macro table at once. Each tuple is (Index, RepeatMode, Events, RepeatCount).
     /// </summary>
     Task<bool> SetMacrosAsync(
         int vendorId, int productId, string deviceKey,
-        IReadOnlyList<(int VirtualKeyId, MacroRepeatMode Mode, IReadOnlyList<MacroEvent> Events, int IntervalMs)> entries);
+        IReadOnlyList<(int Index, MacroRepeatMode Mode, IReadOnlyList<MacroEvent> Events, int RepeatCount)> entries);
 
     // ─── Last-applied reads ──────────────────────────────────────────────────
     /// <summary>
@@ -95,22 +95,22 @@ public interface IUsbHidDeviceService
         int vendorId, int productId, byte matrixIndex, byte type, byte code1, byte code2);
 
     /// <summary>
-    /// Enumerate the keyboard's matrix slots as two parallel maps (key codes and key types),
-    /// bounded by <paramref name="maxSlot"/>.
+    /// Enumerate the keyboard's matrix slots as two maps (scancode to slot, and the user's
+    /// overrides), bounded by <paramref name="maxSlot"/>. Null when the probe fails.
     /// </summary>
-    Task<(IReadOnlyDictionary<byte, byte> KeyCodes, IReadOnlyDictionary<byte, byte> KeyTypes)?>
+    Task<(IReadOnlyDictionary<byte, byte> ScancodeToSlot, IReadOnlyDictionary<byte, byte> UserOverrides)?>
         ProbeKeyMatrixAsync(int vendorId, int productId, int maxSlot = 128);
 
     /// <summary>
     /// Read the key configuration of each matrix slot up to <paramref name="maxSlot"/>.
     /// </summary>
-    Task<IReadOnlyDictionary<byte, (byte, byte, byte)>> ReadKeyMatrixAsync(
+    Task<IReadOnlyDictionary<byte, (byte Type, byte Code1, byte Code2)>?> ReadKeyMatrixAsync(
         int vendorId, int productId, int maxSlot = 128);
 
     /// <summary>
     /// Current key-actuation settings of the keyboard.
     /// </summary>
-    Task<KeyActuationInfo> GetKeyActuationAsync(int vendorId, int productId);
+    Task<KeyActuationInfo?> GetKeyActuationAsync(int vendorId, int productId);
 
     /// <summary>
     /// Push key-actuation values to the keyboard.
@@ -132,7 +132,7 @@ public interface IUsbHidDeviceService
     /// <summary>
     /// Reads the extended-key table that SetExtendedKeysAsync writes.
     /// </summary>
-    Task<ExtendedKeysInfo> GetExtendedKeysAsync(int vendorId, int productId);
+    Task<ExtendedKeysInfo?> GetExtendedKeysAsync(int vendorId, int productId);
 
     /// <summary>
     /// Writes the whole set of entries in one call.

@@ -1,6 +1,8 @@
 using System;
 using Microsoft.Extensions.Logging;
+#if WINDOWS
 using Microsoft.Toolkit.Uwp.Notifications;
+#endif
 
 namespace RenlaNor.App.Services;
 
@@ -19,10 +21,16 @@ public class SystemNotificationService
         // swallowed so a missing or disabled notification service never breaks the caller.
         try
         {
+#if WINDOWS
             new ToastContentBuilder()
                 .AddText(title)
                 .AddText(subtitle)
                 .Show();
+#else
+            // The Windows toast builder exists only on a Windows target; elsewhere the desktop's
+            // notification service is reached through notify-send.
+            System.Diagnostics.Process.Start("notify-send", [title, subtitle])?.Dispose();
+#endif
         }
         catch (Exception ex)
         {

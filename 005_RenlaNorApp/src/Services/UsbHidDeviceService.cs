@@ -305,7 +305,8 @@ namespace RenlaNor.App.Services
 
         /// <summary>
         /// Every null argument leaves its part of the request unset. The host can then tell "leave
-        /// as is" apart from "clear", while an empty list still counts as present but empty.
+        /// as is" apart from "clear"; an empty list reaches the host as "not given" (repeated fields
+        /// carry no presence), so it cannot clear a table.
         /// </summary>
         public async Task<bool> ApplyDeviceConfigurationAsync(int vendorId, int productId, string deviceKey,
             (byte R, byte G, byte B, byte Effect, byte Brightness, byte Speed)? led,
@@ -427,7 +428,7 @@ namespace RenlaNor.App.Services
                     MacroLibraryEntry entry = new()
                     {
                         Index = (uint)index,
-                        Mode = mode,
+                        Mode = (RenlaNor.GrpcDependencies.Device.MacroRepeatMode)mode,
                         RepeatCount = (uint)Math.Clamp(repeatCount, 1, 65535),
                     };
                     foreach (MacroEvent stroke in events)

@@ -121,11 +121,14 @@ public partial class DeviceDetailsViewModel : ViewModelBase, IDeviceDetailsExit
         }
 
         var device = Device;
-        await _usbHidDeviceService.ApplyDeviceConfigurationAsync(device.VendorId, device.ProductId, device.DeviceKey,
-            ledConfig, bindings, settings, dpiStages, dpiStageIndex, reportRateHz);
+        if (!await _usbHidDeviceService.ApplyDeviceConfigurationAsync(device.VendorId, device.ProductId, device.DeviceKey ?? string.Empty,
+            ledConfig, bindings, settings, dpiStages, dpiStageIndex, reportRateHz))
+        {
+            return;
+        }
 
-        // Only values that were actually sent are recorded as asserted, against the device
-        // captured before the await.
+        // Only values that were actually sent and accepted are recorded as asserted, against the
+        // device captured before the await.
         if (dpiStageIndex is int assertedStage)
         {
             NoteAssertedDpiStage(device, assertedStage);

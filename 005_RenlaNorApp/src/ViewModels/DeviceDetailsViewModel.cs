@@ -182,7 +182,7 @@ public partial class DeviceDetailsViewModel : ViewModelBase, IDeviceDetailsExit
     private readonly ISettingsRepository _settings;
     private readonly ICurrentOwnerProvider _ownerProvider;
     private readonly IAudioEndpointService _audioEndpoints;
-    private readonly ISettingsSyncService _settingsSync;
+    private readonly ISettingsSyncService? _settingsSync;
     private readonly ILogger<DeviceDetailsViewModel> _logger;
 
     /// <summary>
@@ -191,7 +191,7 @@ public partial class DeviceDetailsViewModel : ViewModelBase, IDeviceDetailsExit
     /// </summary>
     private DeviceCardViewModel _device = null!;
     private DevicePartHotspotViewModel? _selectedHotspot;
-    private NavSection _activeSection = NavSection.Lighting;
+    private NavSection _activeSection = NavSection.RgbLighting;
 
     /// <summary>
     /// Pixel size the device + hotspot overlay was drawn at in SVG coordinate

@@ -8,7 +8,6 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using RenlaNor.App.Classes;
 using RenlaNor.App.Models;
 using RenlaNor.App.Services;
 using RenlaNor.GrpcDependencies.Device;
@@ -303,7 +302,7 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
     }
 
     private static readonly HomeViewModel.NotificationIcon DefaultIcon =
-        new HomeViewModel.NotificationIcon(string.Empty, string.Empty, 0, 0, "info");
+        HomeViewModel.NotificationIcon.ForType("info");
 
     private static readonly HomeViewModel.NotificationIcon DeviceConnectedIcon =
         HomeViewModel.NotificationIcon.ForType("device_connected");
@@ -595,10 +594,10 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
         {
             // Event failures are logged and the gate is always released, so one bad event does not
             // stop later ones.
-            if (response.SenderType is SenderType.CatalogSync or SenderType.HotplugAdd)
+            if (response.SenderType == SenderType.Usb)
                 await HandleUsbHidDeviceFoundAsync(response.HidEntries.ToList());
 
-            if (response.SenderType == SenderType.ReceiverGattLink)
+            if (response.SenderType == SenderType.Bluetooth)
                 await HandleBluetoothDeviceFoundAsync(response.BluetoothEntry);
         }
         catch (Exception ex)
@@ -618,7 +617,7 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
         // Cards that dropped off HID → inactive, unless a Bluetooth link keeps them live.
         foreach (var card in allCards
             .Where(x => x.Connected && !devicesModels.Any(dm =>
-                string.Equals(dm.ClientName.ToUpper(), x.Name, StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(dm.ClientName?.ToUpperInvariant(), x.Name, StringComparison.OrdinalIgnoreCase) &&
                 (x.MergeTransports || string.IsNullOrEmpty(x.DeviceKey) ||
                  string.Equals(dm.DeviceKey, x.DeviceKey, StringComparison.OrdinalIgnoreCase)))))
         {
@@ -1289,7 +1288,7 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
         _logger.LogInformation(
             "[Catalog] {Name}: defaultDpi={Dpi} defaultRateHz={Rate} defaultDebounceMs={Debounce} defaultLiftOffMm={LiftOff} defaultRgbEffect='{Effect}' configUnsupported={NoConfig} audioSettings=[{Audio}] audioTarget='{AudioTarget}' batteryUnsupported={NoBattery} (0/''/false/empty = not sent by the DeviceHost — check it was rebuilt and restarted)",
             entry.Name, entry.DefaultDpi, entry.DefaultReportRateHz, entry.DefaultButtonDebounceMs, entry.DefaultLiftOffDistanceMm, entry.DefaultRgbEffect, entry.ConfigurationUnsupported, string.Join(',', entry.SupportedAudioSettings), entry.AudioVolumeTarget, entry.BatteryUnsupported);
-        card.Name = entry.DeviceName ?? entry.Name;
+        card.Name = string.IsNullOrEmpty(entry.DeviceName) ? entry.Name : entry.DeviceName;
         card.CatalogDisplayName = string.IsNullOrEmpty(entry.DisplayName) ? null : entry.DisplayName;
         card.DeviceTypeLabel = entry.DeviceType ?? string.Empty;
         card.ImagePath = string.IsNullOrEmpty(entry.ImagePath) ? null : entry.ImagePath;
@@ -1348,7 +1347,7 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
         bool isConnected,
         string? bluetoothDeviceId = null)
     {
-        card.Name = entry.DeviceName ?? entry.Name;
+        card.Name = string.IsNullOrEmpty(entry.DeviceName) ? entry.Name : entry.DeviceName;
         card.CatalogDisplayName = string.IsNullOrEmpty(entry.DisplayName) ? null : entry.DisplayName;
         card.DeviceTypeLabel = entry.DeviceType ?? string.Empty;
         card.ImagePath = string.IsNullOrEmpty(entry.ImagePath) ? null : entry.ImagePath;
@@ -1488,8 +1487,8 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
         return new DeviceDefaults(
             Dpi:            entry.DefaultDpi              is > 0 ? entry.DefaultDpi : null,
             ReportRateHz:   entry.DefaultReportRateHz     is > 0 ? entry.DefaultReportRateHz : null,
-            DebounceMs:     entry.DefaultButtonDebounceMs is > 0 ? entry.DefaultButtonDebounceMs : null,
-            LiftOffMm:      entry.DefaultLiftOffDistanceMm is > 0 ? entry.DefaultLiftOffDistanceMm : null,
+            ButtonDebounceMs: entry.DefaultButtonDebounceMs is > 0 ? entry.DefaultButtonDebounceMs : null,
+            LiftOffDistanceMm: entry.DefaultLiftOffDistanceMm is > 0 ? entry.DefaultLiftOffDistanceMm : null,
             // No effect sent → no RGB default at all.
             RgbEnabled:     rgbEffect != null ? entry.DefaultRgbEnabled : null,
             RgbEffect:      rgbEffect,

@@ -141,7 +141,7 @@ public static class RampageKeyCatalog
 
         // Alpha row 3
         // Modifier keys use a zero HID usage and carry their key in the modifier byte instead.
-        new PhysicalKey("LeftShift",    "SHIFT (L)",   CategoryAlphaRow3,   0x40, 0x00, modifierValue: ModShiftL),
+        new PhysicalKey("LeftShift",    "SHIFT (L)",   CategoryAlphaRow3,   0x40, 0x00, ModShiftL),
         new PhysicalKey("Z",            "Z",           CategoryAlphaRow3,   0x42, 0x1D),
         new PhysicalKey("X",            "X",           CategoryAlphaRow3,   0x43, 0x1B),
         new PhysicalKey("C",            "C",           CategoryAlphaRow3,   0x44, 0x06),
@@ -152,17 +152,17 @@ public static class RampageKeyCatalog
         new PhysicalKey("Comma",        ", <",         CategoryAlphaRow3,   0x49, 0x36),
         new PhysicalKey("Period",       ". >",         CategoryAlphaRow3,   0x4A, 0x37),
         new PhysicalKey("Slash",        "/ ?",        CategoryAlphaRow3,   0x4B, 0x38),
-        new PhysicalKey("RightShift",   "SHIFT (R)",   CategoryAlphaRow3,   0x4C, 0x00, modifierValue: ModShiftR),
+        new PhysicalKey("RightShift",   "SHIFT (R)",   CategoryAlphaRow3,   0x4C, 0x00, ModShiftR),
         new PhysicalKey("Up",           "↑",           CategoryNavigation,  0x4E, 0x52),
 
         // Bottom row
-        new PhysicalKey("LeftCtrl",     "CTRL (L)",    CategoryBottomRow,   0x50, 0x00, modifierValue: ModCtrlL),
-        new PhysicalKey("LeftWin",      "WIN (L)",     CategoryBottomRow,   0x51, 0x00, modifierValue: ModWinL),
-        new PhysicalKey("LeftAlt",      "ALT (L)",     CategoryBottomRow,   0x52, 0x00, modifierValue: ModAltL),
+        new PhysicalKey("LeftCtrl",     "CTRL (L)",    CategoryBottomRow,   0x50, 0x00, ModCtrlL),
+        new PhysicalKey("LeftWin",      "WIN (L)",     CategoryBottomRow,   0x51, 0x00, ModWinL),
+        new PhysicalKey("LeftAlt",      "ALT (L)",     CategoryBottomRow,   0x52, 0x00, ModAltL),
         new PhysicalKey("Space",        "SPACE",       CategoryBottomRow,   0x56, 0x2C),
-        new PhysicalKey("RightAlt",     "ALT (R)",     CategoryBottomRow,   0x59, 0x00, modifierValue: ModAltR),
+        new PhysicalKey("RightAlt",     "ALT (R)",     CategoryBottomRow,   0x59, 0x00, ModAltR),
         new PhysicalKey("Menu",         "MENU",        CategoryBottomRow,   0x5B, 0x65),
-        new PhysicalKey("RightCtrl",    "CTRL (R)",    CategoryBottomRow,   0x5C, 0x00, modifierValue: ModCtrlR),
+        new PhysicalKey("RightCtrl",    "CTRL (R)",    CategoryBottomRow,   0x5C, 0x00, ModCtrlR),
         new PhysicalKey("Left",         "←",          CategoryNavigation,  0x5D, 0x50),
         new PhysicalKey("Down",         "↓",          CategoryNavigation,  0x5E, 0x51),
         new PhysicalKey("Right",        "→",          CategoryNavigation,  0x5F, 0x4F),

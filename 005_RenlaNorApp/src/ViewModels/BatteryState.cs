@@ -1,0 +1,13 @@
+namespace RenlaNor.App.ViewModels;
+
+/// <summary>
+/// Which battery glyph a card shows.
+/// </summary>
+public enum BatteryState
+{
+    Full,
+    Normal,
+    Low,
+    Critical,
+    Charging,
+}
