@@ -1,0 +1,70 @@
+using Microsoft.Extensions.DependencyInjection;
+using RenlaNor.App.Models;
+using RenlaNor.App.Services;
+using RenlaNor.App.ViewModels;
+
+namespace RenlaNor.App;
+
+/// <summary>
+/// The App's services and view models in one container. The App's start builds a
+/// ServiceCollection, calls AddAppServices, and resolves the view models from the provider once
+/// Avalonia's dispatcher runs (HomeViewModel posts to it while it is built).
+/// </summary>
+public static class ServiceRegistration
+{
+    public static IServiceCollection AddAppServices(this IServiceCollection services, ConfigurationManager? configuration = null)
+    {
+        // Loading the settings file also sets the static AppSettings the session code reads.
+        configuration ??= ConfigurationManager.Load();
+        services.AddLogging();
+        services.AddSingleton(configuration);
+        services.AddSingleton(configuration.ApiSettings);
+
+        // Cloud.
+        services.AddSingleton<ApiHttpClient>();
+        services.AddSingleton<IAuthApiService, AuthApiService>();
+        services.AddSingleton<ISyncApiService, SyncApiService>();
+        services.AddSingleton<UpdateCheckService>();
+
+        // Session, storage and settings.
+        services.AddSingleton<SessionService>();
+        services.AddSingleton<LocalStorageService>();
+        services.AddSingleton<UserProfile>();
+        services.AddSingleton<ICurrentOwnerProvider, CurrentOwnerProvider>();
+        services.AddSingleton<ISettingsRepository, SettingsRepository>();
+
+        // Devices (the DeviceHost over its pipe) and audio endpoints.
+        services.AddSingleton<IUsbHidDeviceService, UsbHidDeviceService>();
+        services.AddSingleton<IDeviceCatalogResolver, DeviceCatalogResolver>();
+        services.AddSingleton<IAudioEndpointService, OsAudioEndpointService>();
+        services.AddSingleton<AudioMuteMonitor>();
+
+        // Notices.
+        services.AddSingleton<NotificationService>();
+        services.AddSingleton<SystemNotificationService>();
+
+        // View models: one of each page, the interfaces they serve pointing at the same instance.
+        services.AddSingleton<HomeViewModel>();
+        services.AddSingleton<IOwnerScopedState>(sp => sp.GetRequiredService<HomeViewModel>());
+        services.AddSingleton<DeviceDetailsViewModel>();
+        services.AddSingleton<IDeviceDetailsExit>(sp => sp.GetRequiredService<DeviceDetailsViewModel>());
+        services.AddSingleton(sp =>
+        {
+            var profile = ActivatorUtilities.CreateInstance<ProfileViewModel>(sp);
+            // Home shows the avatar the profile page sets.
+            profile.AvatarChanged += bitmap => sp.GetRequiredService<HomeViewModel>().AvatarImage = bitmap;
+            return profile;
+        });
+        services.AddSingleton<IProfileSession>(sp => sp.GetRequiredService<ProfileViewModel>());
+        services.AddSingleton<MainWindowViewModel>();
+
+        // One per card or per visit.
+        services.AddTransient<SingleCardViewModel>();
+        services.AddTransient<DoubleCardViewModel>();
+        services.AddTransient<InactiveDeviceCardViewModel>();
+        services.AddTransient<AddDeviceCardViewModel>();
+        services.AddTransient<WelcomeViewModel>();
+        services.AddTransient<SupportedDevicesViewModel>();
+        return services;
+    }
+}
