@@ -186,7 +186,10 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
         _user.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(UserProfile.DisplayName))
+            {
                 OnPropertyChanged(nameof(GreetingText));
+                OnPropertyChanged(nameof(UserName));
+            }
             if (e.PropertyName == nameof(UserProfile.CustomerId))
                 RestoreConnectedDevicesForNewOwner();
         };
@@ -1365,6 +1368,15 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
         card.AudioVolumeTarget = AudioVolumeTargetParser.Parse(entry.AudioVolumeTarget);
         card.SupportsBattery = !entry.BatteryUnsupported;
         card.KeyOverlayArtDim           = entry.KeyOverlayArtDim;
+        card.DpiStages = entry.DpiStages.ToArray();
+        card.DpiMin = entry.DpiMin;
+        card.DpiMax = entry.DpiMax;
+        card.DpiStep = entry.DpiStep;
+        card.DpiSlotMin = entry.DpiSlotMin;
+        card.DpiSlotMax = entry.DpiSlotMax;
+        card.Hotspots = entry.Hotspots
+            .Select(h => new DeviceHotspotInfo(h.Id, h.ButtonX, h.ButtonY, h.TargetX, h.TargetY, h.LabelSide, h.Disabled))
+            .ToList();
         // Audio-capable cards route audio to the connected Bluetooth device; empty when
         // it is not connected or its id is unknown.
         if (card.SupportedAudioSettings.Count > 0)
@@ -2269,6 +2281,9 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
     }
 
     public bool HasAvatar => AvatarImage != null;
+
+    /// <summary>The signed-in user's nickname, shown in the profile menu.</summary>
+    public string UserName => _user.DisplayName;
 
     // ── Greeting ────────────────────────────────────────────────────────
 

@@ -34,7 +34,7 @@ public partial class MouseSettingViewModel : CommunityToolkit.Mvvm.ComponentMode
     /// <summary>
     /// An unknown key yields null. Type is never set here.
     /// </summary>
-    public static MouseSettingViewModel Create(string key) => key switch
+    public static MouseSettingViewModel? Create(string key) => key switch
     {
         "ButtonDebounce" => new()
         {
@@ -52,6 +52,6 @@ public partial class MouseSettingViewModel : CommunityToolkit.Mvvm.ComponentMode
         {
             Key = key, Min = 0, Max = 100, Unit = "%", Value = 50, DefaultValue = 50
         },
-        _ => null!
+        _ => null
     };
 }
