@@ -34,11 +34,13 @@ public partial class DeviceDetailsViewModel
     ];
 
     private const string ButtonSettingPrefix = "button.";
+    private const string ButtonMacroSuffix = ".macro";
 
     private readonly SemaphoreSlim _loadGate = new(1, 1);
     private readonly Dictionary<(int Vid, int Pid, string Key), int> _assertedDpiStage = new();
     private readonly Dictionary<(int Vid, int Pid, string Key), int> _assertedReportRate = new();
     private readonly Dictionary<MouseButton, MouseButtonAction> _buttonBindings = new();
+    private readonly Dictionary<MouseButton, int> _buttonMacros = new();
     private bool _isRgbEnabled = true;
 
     public DeviceDetailsViewModel(
@@ -118,6 +120,7 @@ public partial class DeviceDetailsViewModel
             _selectedHotspot = null;
             _deviceOnlyBitmap = null;
             _buttonBindings.Clear();
+            _buttonMacros.Clear();
         }
 
         var (vid, pid, key) = SettingsIdentity(card);
@@ -188,13 +191,22 @@ public partial class DeviceDetailsViewModel
             && await bindingsTask is { } values)
         {
             _buttonBindings.Clear();
+            _buttonMacros.Clear();
             foreach (var (settingKey, value) in values)
-                if (settingKey.StartsWith(ButtonSettingPrefix) && int.TryParse(settingKey.AsSpan(ButtonSettingPrefix.Length), out var button))
+            {
+                if (!settingKey.StartsWith(ButtonSettingPrefix)) continue;
+                var rest = settingKey[ButtonSettingPrefix.Length..];
+                if (int.TryParse(rest, out var button))
                     _buttonBindings[(MouseButton)button] = (MouseButtonAction)(int)value;
+                else if (rest.EndsWith(ButtonMacroSuffix) && int.TryParse(rest[..^ButtonMacroSuffix.Length], out button))
+                    _buttonMacros[(MouseButton)button] = (int)value;
+            }
             if (_buttonBindings.Count > 0) stored |= DeviceApplyAspects.Buttons;
         }
 
         LoadSectionsForDevice(card);
+        // Macro bindings are written with their macros, so the list is in before any write.
+        await LoadMacrosAsync(card);
         RaiseDeviceChanged();
         return stored;
     }
@@ -461,16 +473,29 @@ public partial class DeviceDetailsViewModel
 
     /// <summary>The bindings written to a mouse: every button that has one.</summary>
     internal IReadOnlyList<(MouseButton Button, MouseButtonAction Action, MacroDefinition? Macro)> CurrentBindingSet() =>
-        _buttonBindings.OrderBy(b => b.Key).Select(b => (b.Key, b.Value, (MacroDefinition?)null)).ToList();
+        _buttonBindings.OrderBy(b => b.Key).Select(b => (b.Key, b.Value, b.Value == MouseButtonAction.Macro ? MacroDefinitionFor(b.Key) : null)).ToList();
+
+    /// <summary>The wire form of the saved macro bound to <paramref name="button"/>, or null when it is gone.</summary>
+    private MacroDefinition? MacroDefinitionFor(MouseButton button)
+    {
+        if (Macros.FirstOrDefault(m => m.Id == _buttonMacros.GetValueOrDefault(button)) is not { } macro) return null;
+        var definition = new MacroDefinition
+        {
+            Name = macro.Name, RepeatCount = (uint)macro.RepeatCount, Mode = (RenlaNor.GrpcDependencies.Device.MacroRepeatMode)macro.Mode,
+        };
+        definition.Events.Add(macro.Events.Select(e => new MacroEvent { KeyCode = e.KeyCode, IsPress = e.IsPress, DelayMs = (uint)Math.Max(0, e.DelayMs) }));
+        return definition;
+    }
 
     /// <summary>Binds <paramref name="button"/> to <paramref name="action"/>, stores it and writes the table.</summary>
-    internal Task SetButtonBindingAsync(MouseButton button, MouseButtonAction action)
+    internal Task SetButtonBindingAsync(MouseButton button, MouseButtonAction action, int macroId = 0)
     {
         if (_device is not { } card || _ownerProvider.GetCurrent() is not { } owner) return Task.CompletedTask;
         _buttonBindings[button] = action;
+        _buttonMacros[button] = macroId;
         var (vid, pid, key) = SettingsIdentity(card);
-        return SaveAndPushAsync(() => _localStorage.RunOnStorageAsync(() =>
-            _localStorage.SetDeviceSetting(owner.Kind, owner.Id, vid, pid, key, ButtonSettingPrefix + (int)button, (int)action)),
+        return SaveAndPushAsync(() => _localStorage.RunOnStorageAsync(() => _localStorage.SetDeviceSettings(owner.Kind, owner.Id, vid, pid, key,
+                [(ButtonSettingPrefix + (int)button, (int)action), (ButtonSettingPrefix + (int)button + ButtonMacroSuffix, macroId)])),
             DeviceApplyAspects.Buttons);
     }
 

@@ -26,7 +26,12 @@ public partial class DeviceDetailsViewModel
         SelectRgbEffectCommand = new RelayCommand<string>(SelectRgbEffect);
         SelectSectionCommand = new RelayCommand<NavSection>(s => ActiveSection = s);
         SelectPartCommand = new RelayCommand<DevicePartHotspotViewModel>(SelectPart);
-        UnassignMacroCommand = new RelayCommand<DevicePartHotspotViewModel>(h => { if (h is not null) h.AssignedMacroName = null; });
+        UnassignMacroCommand = new RelayCommand<DevicePartHotspotViewModel>(h =>
+        {
+            if (ButtonOf(h) is not { } button) return;
+            _ = SetButtonBindingAsync(button, (MouseButtonAction)(int)button);
+            RefreshAssignedMacros();
+        });
         ResetButtonCommand = new RelayCommand(ResetSelectedButton, () => CanResetButton);
         DeselectPhysicalKeyCommand = new RelayCommand(() => _selectedPhysicalKey = null);
         SelectKeyDialogKeysTabCommand = new RelayCommand(() => SetKeyDialogTab(KeyDialogTab.Keys));
@@ -82,7 +87,6 @@ public partial class DeviceDetailsViewModel
         if (!Enum.IsDefined(_activeSection) || !IsSectionAvailable(_activeSection))
             _activeSection = AvailableSections().FirstOrDefault();
         _ = LoadPresetsAsync(card);
-        _ = LoadMacrosAsync(card);
         _ = LoadExtendedKeysAsync(card);
         _ = LoadDeviceImageAsync(card);
     }
@@ -118,6 +122,8 @@ public partial class DeviceDetailsViewModel
             OnPropertyChanged(nameof(IsRgbSectionVisible));
             OnPropertyChanged(nameof(IsExtendedKeysSectionVisible));
             OnPropertyChanged(nameof(IsMacrosSectionVisible));
+            OnPropertyChanged(nameof(IsMacroInspectMode));
+            OnPropertyChanged(nameof(ShowPartHotspots));
         }
     }
 
@@ -279,6 +285,9 @@ public partial class DeviceDetailsViewModel
             }
             ButtonActionGroups.Add(group);
         }
+        // Saved macros are offered as one more group once they are loaded.
+        _macrosesGroup.Options.Clear();
+        if (_device?.SupportsMacros == true) ButtonActionGroups.Add(_macrosesGroup);
     }
 
     private static MouseButton? ButtonOf(DevicePartHotspotViewModel? hotspot) =>
@@ -293,13 +302,16 @@ public partial class DeviceDetailsViewModel
     {
         var button = ButtonOf(SelectedButtonHotspot);
         var action = button is { } b ? _buttonBindings.GetValueOrDefault(b, (MouseButtonAction)(int)b) : MouseButtonAction.Unspecified;
+        var macroId = button is { } bound ? _buttonMacros.GetValueOrDefault(bound) : 0;
         foreach (var group in ButtonActionGroups)
-            group.SelectOption(group.Options.FirstOrDefault(o => button is not null && o.Action == action));
+            group.SelectOption(group.Options.FirstOrDefault(o => button is not null && o.Action == action
+                && (action != MouseButtonAction.Macro || o.Macro?.Id == macroId)));
     }
 
     private void AssignSelectedButton(ButtonActionOptionViewModel? option)
     {
         if (option is null || ButtonOf(SelectedButtonHotspot) is not { } button) return;
+        if (option.Macro is { } macro) { AssignMacroToSelectedButton(macro); MarkSelectedButtonAction(); return; }
         _ = SetButtonBindingAsync(button, option.Action);
         MarkSelectedButtonAction();
         OnPropertyChanged(nameof(CanResetButton));
@@ -313,6 +325,7 @@ public partial class DeviceDetailsViewModel
         if (ButtonOf(SelectedButtonHotspot) is not { } button) return;
         _ = SetButtonBindingAsync(button, (MouseButtonAction)(int)button);
         MarkSelectedButtonAction();
+        RefreshAssignedMacros();
     }
 
     // ── Key dialog ──────────────────────────────────────────────────────
@@ -331,7 +344,7 @@ public partial class DeviceDetailsViewModel
     public bool IsKeyAssignmentDialogOpen
     {
         get => _isKeyAssignmentDialogOpen;
-        set => SetProperty(ref _isKeyAssignmentDialogOpen, value);
+        set { if (SetProperty(ref _isKeyAssignmentDialogOpen, value)) OnPropertyChanged(nameof(IsMacroAssignMode)); }
     }
 
     public string KeyDialogTitle => LocalizationManager.GetString(
@@ -354,6 +367,7 @@ public partial class DeviceDetailsViewModel
         OnPropertyChanged(nameof(IsKeyDialogMacrosTabActive));
         OnPropertyChanged(nameof(IsKeyDialogRemapKeysHintVisible));
         OnPropertyChanged(nameof(IsKeyDialogPickKeysHintVisible));
+        OnPropertyChanged(nameof(IsMacroAssignMode));
     }
 
     private string _macroSearchText = string.Empty;
@@ -375,7 +389,75 @@ public partial class DeviceDetailsViewModel
         var records = await _localStorage.RunOnStorageAsync(() => _localStorage.GetMacros(owner.Kind, owner.Id, vid, pid));
         if (!ReferenceEquals(card, _device)) return;
         Macros.Clear();
-        foreach (var record in records ?? []) Macros.Add(MacroViewModel.FromRecord(record));
+        _macrosesGroup.Options.Clear();
+        _inspectedMacro = null;
+        MacroRecorder.Steps.Clear();
+        var assign = new RelayCommand<MacroViewModel>(AssignMacroToSelectedButton);
+        var inspect = new RelayCommand<MacroViewModel>(InspectMacro);
+        var remove = new AsyncRelayCommand<MacroViewModel>(RemoveMacroAsync);
+        foreach (var record in records ?? [])
+        {
+            var macro = MacroViewModel.FromRecord(record);
+            macro.AssignCommand = assign;
+            macro.InspectCommand = inspect;
+            macro.RemoveCommand = remove;
+            Macros.Add(macro);
+            _macrosesGroup.Options.Add(new ButtonActionOptionViewModel
+            {
+                GroupName = MacrosesOptionsGroupName, Label = macro.DisplayName, Action = MouseButtonAction.Macro, Macro = macro,
+                SelectCommand = new RelayCommand<ButtonActionOptionViewModel>(AssignSelectedButton),
+            });
+        }
+        RefreshAssignedMacros();
+    }
+
+    /// <summary>The macro rows offer assigning while the key dialog's macros tab is open, inspecting in the Macros section.</summary>
+    public bool IsMacroAssignMode => IsKeyAssignmentDialogOpen && IsKeyDialogMacrosTabActive;
+    public bool IsMacroInspectMode => IsMacrosSectionVisible;
+
+    private void AssignMacroToSelectedButton(MacroViewModel? macro)
+    {
+        if (macro is null || ButtonOf(SelectedButtonHotspot) is not { } button) return;
+        _buttonMacros[button] = macro.Id;
+        _ = SetButtonBindingAsync(button, MouseButtonAction.Macro, macro.Id);
+        foreach (var m in Macros) m.IsSelected = ReferenceEquals(m, macro);
+        RefreshAssignedMacros();
+        IsKeyAssignmentDialogOpen = false;
+    }
+
+    private void InspectMacro(MacroViewModel? macro)
+    {
+        _inspectedMacro = macro;
+        foreach (var m in Macros) m.IsInspected = ReferenceEquals(m, macro);
+        MacroRecorder.Steps.Clear();
+        if (macro is null) return;
+        var remove = new RelayCommand<RecordedStepViewModel>(step => { if (step is not null) MacroRecorder.Steps.Remove(step); });
+        foreach (var e in macro.Events)
+            MacroRecorder.Steps.Add(new RecordedStepViewModel
+            {
+                IsKeyboard = true, Label = HidKeyCodeMap.LabelFor(e.KeyCode), DelayMs = e.DelayMs, IsPress = e.IsPress,
+                Iteration = MacroRecorder.Steps.Count + 1, RemoveCommand = remove,
+            });
+    }
+
+    /// <summary>Deletes a saved macro; buttons bound to it go back to their own action.</summary>
+    private async Task RemoveMacroAsync(MacroViewModel? macro)
+    {
+        if (macro is null) return;
+        await _localStorage.RunOnStorageAsync(() => _localStorage.DeleteMacro(macro.Id));
+        Macros.Remove(macro);
+        if (ReferenceEquals(macro, _inspectedMacro)) InspectMacro(null);
+        foreach (var button in _buttonMacros.Where(b => b.Value == macro.Id).Select(b => b.Key).ToList())
+            await SetButtonBindingAsync(button, (MouseButtonAction)(int)button);
+        RefreshAssignedMacros();
+    }
+
+    private void RefreshAssignedMacros()
+    {
+        foreach (var hotspot in PartHotspots)
+            hotspot.AssignedMacroName = ButtonOf(hotspot) is { } b && _buttonBindings.GetValueOrDefault(b) == MouseButtonAction.Macro
+                ? Macros.FirstOrDefault(m => m.Id == _buttonMacros.GetValueOrDefault(b))?.Name
+                : null;
     }
 
     // ── DPI cells and the custom DPI editor ─────────────────────────────
