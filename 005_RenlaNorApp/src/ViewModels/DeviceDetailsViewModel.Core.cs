@@ -500,11 +500,9 @@ public partial class DeviceDetailsViewModel
     }
 
     // ── Keyboard writes ─────────────────────────────────────────────────
-    // Per-key overrides, key-macro bindings, actuation and extended keys are kept only in presets
-    // (LocalStorageService holds no per-device bucket for them), so a reconnect has nothing stored
-    // to re-send; presets write them when applied.
-
-    private Task ApplyKeyOverridesToDeviceAsync() => Task.CompletedTask;
+    // Key-macro bindings, actuation and extended keys have no per-device store here
+    // (LocalStorageService keeps them only in preset snapshots), so a reconnect has nothing of
+    // theirs to re-send. Key overrides are in DeviceDetailsViewModel.Keys.cs.
 
     private Task ResyncKeyMacroBindingsAsync() => Task.CompletedTask;
 

@@ -33,11 +33,16 @@ public partial class DeviceDetailsViewModel
             RefreshAssignedMacros();
         });
         ResetButtonCommand = new RelayCommand(ResetSelectedButton, () => CanResetButton);
-        DeselectPhysicalKeyCommand = new RelayCommand(() => _selectedPhysicalKey = null);
+        DeselectPhysicalKeyCommand = new RelayCommand(() =>
+        {
+            if (_selectedPhysicalKey is { } key) key.IsSelected = false;
+            _selectedPhysicalKey = null;
+            OnPropertyChanged(nameof(SelectedPhysicalKey));
+        });
         SelectKeyDialogKeysTabCommand = new RelayCommand(() => SetKeyDialogTab(KeyDialogTab.Keys));
         SelectKeyDialogSystemTabCommand = new RelayCommand(() => SetKeyDialogTab(KeyDialogTab.System));
         SelectKeyDialogMacrosTabCommand = new RelayCommand(() => SetKeyDialogTab(KeyDialogTab.Macros));
-        ResetKeyFromDialogCommand = new RelayCommand(() => IsKeyAssignmentDialogOpen = false);
+        ResetKeyFromDialogCommand = new RelayCommand(ResetSelectedKey);
         ResetSelectedMacroTargetCommand = new RelayCommand(() => { });
         CloseKeyAssignmentDialogCommand = new RelayCommand(() => IsKeyAssignmentDialogOpen = false);
         AddDpiPointCommand = new RelayCommand(AddDpiPoint);
@@ -83,6 +88,7 @@ public partial class DeviceDetailsViewModel
         foreach (var h in PartHotspots) h.SetCanvasWidth(HotspotCanvasWidth);
         SelectedButton = null;
         BuildButtonActionGroups();
+        LoadKeysForDevice(card);
         RebuildDpiCells();
         if (!Enum.IsDefined(_activeSection) || !IsSectionAvailable(_activeSection))
             _activeSection = AvailableSections().FirstOrDefault();

@@ -16,6 +16,7 @@ internal sealed class RecordingDeviceService : IUsbHidDeviceService
         IReadOnlyList<(MouseButton Button, MouseButtonAction Action, MacroDefinition? Macro)>? Bindings,
         IReadOnlyList<(int DpiValue, byte R, byte G, byte B)>? Stages, int? ActiveStage, int? RateHz)> Applied { get; } = [];
     public List<(byte R, byte G, byte B, byte Effect, byte Brightness, byte Speed)> Leds { get; } = [];
+    public List<(byte Matrix, byte Type, byte Code1, byte Code2)> KeyMaps { get; } = [];
 
     public void Raise(SubscribeOnDevicesResponse response) => DeviceFound?.Invoke(this, response);
 
@@ -51,7 +52,11 @@ internal sealed class RecordingDeviceService : IUsbHidDeviceService
         IReadOnlyList<(int Index, RenlaNor.App.MacroRepeatMode Mode, IReadOnlyList<MacroEvent> Events, int RepeatCount)> entries) => Task.FromResult(WritesSucceed);
     public bool TryGetLastDpiStage(int vendorId, int productId, string deviceKey, out int stageIndex) { stageIndex = 0; return false; }
     public bool TryGetLastReportRate(int vendorId, int productId, string deviceKey, out int hz) { hz = 0; return false; }
-    public Task<bool> SetKeyMappingAsync(int vendorId, int productId, byte matrixIndex, byte type, byte code1, byte code2) => Task.FromResult(WritesSucceed);
+    public Task<bool> SetKeyMappingAsync(int vendorId, int productId, byte matrixIndex, byte type, byte code1, byte code2)
+    {
+        KeyMaps.Add((matrixIndex, type, code1, code2));
+        return Task.FromResult(WritesSucceed);
+    }
     public Task<(IReadOnlyDictionary<byte, byte> ScancodeToSlot, IReadOnlyDictionary<byte, byte> UserOverrides)?> ProbeKeyMatrixAsync(int vendorId, int productId, int maxSlot = 128) =>
         Task.FromResult<(IReadOnlyDictionary<byte, byte>, IReadOnlyDictionary<byte, byte>)?>(null);
     public Task<IReadOnlyDictionary<byte, (byte Type, byte Code1, byte Code2)>?> ReadKeyMatrixAsync(int vendorId, int productId, int maxSlot = 128) =>
