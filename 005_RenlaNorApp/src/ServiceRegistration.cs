@@ -32,6 +32,8 @@ public static class ServiceRegistration
         services.AddSingleton<UserProfile>();
         services.AddSingleton<ICurrentOwnerProvider, CurrentOwnerProvider>();
         services.AddSingleton<ISettingsRepository, SettingsRepository>();
+        services.AddSingleton<PresetConfigurationApplier>();
+        services.AddSingleton<ISettingsSyncService, SettingsSyncService>();
 
         // Devices (the DeviceHost over its pipe) and audio endpoints.
         services.AddSingleton<IUsbHidDeviceService, UsbHidDeviceService>();

@@ -13,7 +13,7 @@ public sealed class WelcomeViewModelTests(CloudStandIn cloud) : IClassFixture<Cl
     {
         using var http = cloud.NewClient();
         var auth = new AuthApiService(http);
-        var (email, _) = await cloud.SignedInAsync(auth);
+        var (email, _, _) = await cloud.SignedInAsync(auth);
         var user = new UserProfile();
         using var welcome = new WelcomeViewModel(auth, user);
         var signedIn = 0;
@@ -37,7 +37,7 @@ public sealed class WelcomeViewModelTests(CloudStandIn cloud) : IClassFixture<Cl
     {
         using var http = cloud.NewClient();
         var auth = new AuthApiService(http);
-        var (taken, _) = await cloud.SignedInAsync(auth);
+        var (taken, _, _) = await cloud.SignedInAsync(auth);
         using var welcome = new WelcomeViewModel(auth, new UserProfile());
         IReadOnlyList<string>? offered = null;
         welcome.SignUpSucceeded += nicknames => offered = nicknames;
