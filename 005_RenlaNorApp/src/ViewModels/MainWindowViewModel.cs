@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using Avalonia.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -22,8 +23,8 @@ public partial class MainWindowViewModel : ViewModelBase
 }
 
 /// <summary>
-/// The window's notification panel. It lists Home's notifications (the same items, so reading
-/// or deleting one here does it there) and opens when a new one arrives.
+/// The window's pop-up panel of notifications that arrived since it was last closed. The items
+/// are Home's own, so reading or deleting one here does it in Home's list and storage.
 /// </summary>
 public partial class NotificationPanelViewModel : ViewModelBase
 {
@@ -32,6 +33,8 @@ public partial class NotificationPanelViewModel : ViewModelBase
 
     [ObservableProperty] private bool _isPanelVisible;
 
+    public ObservableCollection<NotificationItemViewModel> Items { get; } = [];
+
     public NotificationPanelViewModel(HomeViewModel home, NotificationService? toasts)
     {
         _home = home;
@@ -39,30 +42,43 @@ public partial class NotificationPanelViewModel : ViewModelBase
         home.Notifications.CollectionChanged += OnHomeNotificationsChanged;
     }
 
-    public System.Collections.ObjectModel.ObservableCollection<NotificationItemViewModel> Items => _home.Notifications;
-
     [RelayCommand]
-    private void ClosePanel() => IsPanelVisible = false;
+    private void ClosePanel()
+    {
+        IsPanelVisible = false;
+        Items.Clear();
+    }
 
     /// <summary>
     /// Waits for the current owner's stored notifications; with <paramref name="fireToastsForUnread"/>
-    /// the unread ones are announced and the panel opens.
+    /// the unread ones are announced and shown in the panel.
     /// </summary>
     public async Task LoadFromCAsync(bool fireToastsForUnread)
     {
         await _home.NotificationsLoaded;
         if (!fireToastsForUnread) return;
-        var unread = Items.Where(n => !n.IsRead).ToList();
-        foreach (var item in unread) _toasts?.Show(item.Title);
-        if (unread.Count > 0) IsPanelVisible = true;
+        foreach (var item in _home.Notifications.Where(n => !n.IsRead && !Items.Contains(n)))
+        {
+            Items.Add(item);
+            _toasts?.Show(item.Title);
+        }
+        if (Items.Count > 0) IsPanelVisible = true;
     }
 
     private void OnHomeNotificationsChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
-        // A single new item is a fresh notification; a reload arrives as a reset followed by inserts
-        // at the end and does not open the panel.
+        // A fresh notification is inserted alone at the top before it is stored; a reload inserts
+        // stored ones and does not pop up.
         if (e.Action == NotifyCollectionChangedAction.Add && e.NewStartingIndex == 0 && e.NewItems is { Count: 1 }
-            && e.NewItems[0] is NotificationItemViewModel { IsRead: false, StorageId: 0 })
+            && e.NewItems[0] is NotificationItemViewModel { IsRead: false, StorageId: 0 } item)
+        {
+            Items.Insert(0, item);
             IsPanelVisible = true;
+            return;
+        }
+        // Items deleted or cleared in Home leave the panel too.
+        foreach (var gone in Items.Where(i => !_home.Notifications.Contains(i)).ToList())
+            Items.Remove(gone);
+        if (Items.Count == 0) IsPanelVisible = false;
     }
 }
