@@ -6,7 +6,7 @@ using RenlaNor.Tests.Cloud;
 namespace RenlaNor.Tests.AppViewModels;
 
 /// <summary>The Welcome screen's sign-in and first sign-up step against the cloud stand-in.</summary>
-public sealed class WelcomeViewModelTests(CloudStandIn cloud) : IClassFixture<CloudStandIn>
+public sealed class WelcomeViewModelTests(CloudStandIn cloud)
 {
     [Fact]
     public async Task SignInCountsFailedAttemptsAndFillsTheProfileOnSuccess()
