@@ -1,5 +1,4 @@
 using RenlaNor.App.ViewModels;
-using RenlaNor.Common.Domain;
 using Avalonia.Controls;
 using Avalonia.Input;
 
