@@ -16,11 +16,6 @@ public partial class DeviceDetailsView : UserControl
     /// </summary>
     public static readonly FuncDataTemplate<object> GlowPathTemplate = new((_, _) => CreateGlowPath());
 
-    public DeviceDetailsView()
-    {
-        InitializeComponent();
-    }
-
     private static Path CreateGlowPath()
     {
         var path = new Path

@@ -16,7 +16,7 @@ namespace RenlaNor.App.Views
         public DeviceDetailsView()
         {
             InitializeComponent();
-            FindControl<Button>("BackButton")!.Click += OnBackClick;
+            this.FindControl<Button>("BackButton")!.Click += OnBackClick;
         }
 
         private void OnBackClick(object? sender, RoutedEventArgs e)

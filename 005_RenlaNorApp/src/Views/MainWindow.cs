@@ -6,7 +6,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Svg.Skia;
 using RenlaNor.App.ViewModels;
-using RenlaNor.App.Services.Auth.Model;
 using Path = Avalonia.Controls.Shapes.Path;
 
 namespace RenlaNor.App.Views;

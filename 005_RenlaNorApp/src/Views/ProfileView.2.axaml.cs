@@ -9,11 +9,6 @@ namespace RenlaNor.App.Views;
 
 public partial class ProfileView : UserControl
 {
-    public ProfileView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Control BuildCloseTab(INameScope nameScope)
     {
         var canvas = new Canvas

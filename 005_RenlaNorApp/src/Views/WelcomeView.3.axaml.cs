@@ -1,8 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
-using RenlaNor.App.Animations;
-using RenlaNor.App.Services.UI;
 using RenlaNor.App.ViewModels;
 
 namespace RenlaNor.App.Views
