@@ -240,7 +240,7 @@ public partial class HomeView : UserControl
         toolbar.Children.Add(HelpButton);
 
         NotifButton = Register(nameScope, "NotifButton", CreateToolbarButton(true));
-        NotifButton.Bind(Button.CommandProperty, new Binding("OpenNotificationsCommand"));
+        NotifButton.Bind(Button.CommandProperty, new Binding("ToggleNotificationsCommand"));
         var notifContent = new Canvas { Width = 56, Height = 56 };
         NotifBg = Register(nameScope, "NotifBg", CreateFrame(SelectedTabBrush));
         notifContent.Children.Add(NotifBg);
@@ -252,7 +252,7 @@ public partial class HomeView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        badgeText.Bind(TextBlock.TextProperty, new Binding("UnreadNotificationCount"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("UnreadNotificationsCount"));
         BindResource(badgeText, TextBlock.FontFamilyProperty, PixelFontKey);
         var badge = new Border
         {
@@ -286,7 +286,7 @@ public partial class HomeView : UserControl
         var avatar = CreateFrame(null);
         avatar.Bind(IsVisibleProperty, new Binding("HasAvatar"));
         RenderOptions.SetBitmapInterpolationMode(avatar, BitmapInterpolationMode.HighQuality);
-        avatar.Bind(Shape.FillProperty, new Binding("Avatar") { Converter = AvatarBrushConverter });
+        avatar.Bind(Shape.FillProperty, new Binding("AvatarImage") { Converter = AvatarBrushConverter });
         profileContent.Children.Add(avatar);
         var avatarFallback = new Path
         {
@@ -326,12 +326,12 @@ public partial class HomeView : UserControl
         {
             ClipToBounds = false,
             Margin = new Thickness(0, 10, 0, 0),
-            ItemsPanel = new FuncTemplate<Panel?>(BuildDevicesItemsPanel)
+            ItemsPanel = new FuncTemplate<Panel?>(BuildDevicesPanel)
         };
-        cards.Bind(ItemsControl.ItemsSourceProperty, new Binding("DeviceCards"));
+        cards.Bind(ItemsControl.ItemsSourceProperty, new Binding("Devices"));
         cards.DataTemplates.Add(new FuncDataTemplate<SingleCardViewModel>((_, _) => BuildSingleCard()));
         cards.DataTemplates.Add(new FuncDataTemplate<DoubleCardViewModel>((_, _) => BuildDoubleCard()));
-        cards.DataTemplates.Add(new FuncDataTemplate<InactiveDeviceCardViewModel>((_, _) => BuildInactiveDeviceCard()));
+        cards.DataTemplates.Add(new FuncDataTemplate<InactiveDeviceCardViewModel>((_, _) => BuildInactiveCard()));
         cards.DataTemplates.Add(new FuncDataTemplate<AddDeviceCardViewModel>((_, _) => BuildAddDeviceCard()));
         DevicesSection.Content = cards;
         ContentGrid.Children.Add(DevicesSection);
@@ -369,7 +369,7 @@ public partial class HomeView : UserControl
         informationItem.Click += OnMenuInformationClick;
         profileMenu.Children.Add(informationItem);
         var logOutItem = CreateMenuItem(MenuLogOutIconGeometry, "HomeView_ProfileMenu_LogOut", false);
-        logOutItem.Bind(Button.CommandProperty, new Binding("LogOutCommand"));
+        logOutItem.Bind(Button.CommandProperty, new Binding("LogoutCommand"));
         profileMenu.Children.Add(logOutItem);
 
         ProfilePopup = Register(nameScope, "ProfilePopup", CreateMenuPopup(ProfileButton, profileMenu));

@@ -7,7 +7,7 @@ using Avalonia.Layout;
 namespace RenlaNor.App.Views;
 public partial class HomeView : UserControl
 {
-  private static Control BuildDevicesPanel()
+  private static Panel BuildDevicesPanel()
   {
     return new WrapPanel
     {
@@ -40,11 +40,11 @@ public partial class HomeView : UserControl
     InactiveDeviceCard inactiveDeviceCard = new InactiveDeviceCard();
     root.Children.Add(inactiveDeviceCard);
     // Both placeholders share one Panel. The negated binding keeps exactly one visible, chosen by
-    // IsDoubleDevice on the inherited DataContext.
-    inactiveDeviceCard.Bind(Visual.IsVisibleProperty, new Binding("!IsDoubleDevice"));
+    // IsDouble on the inherited DataContext.
+    inactiveDeviceCard.Bind(Visual.IsVisibleProperty, new Binding("!IsDouble"));
     InactiveDoubleCard inactiveDoubleCard = new InactiveDoubleCard();
     root.Children.Add(inactiveDoubleCard);
-    inactiveDoubleCard.Bind(Visual.IsVisibleProperty, new Binding("IsDoubleDevice"));
+    inactiveDoubleCard.Bind(Visual.IsVisibleProperty, new Binding("IsDouble"));
     return root;
   }
 

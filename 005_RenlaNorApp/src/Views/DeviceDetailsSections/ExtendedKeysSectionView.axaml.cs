@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using RenlaNor.App.ViewModels;
 
@@ -6,7 +7,12 @@ namespace RenlaNor.App.Views.DeviceDetailsSections;
 
 internal partial class ExtendedKeysSectionView : UserControl
 {
-    public ExtendedKeysSectionView() => InitializeComponent();
+    public ExtendedKeysSectionView()
+    {
+        InitializeComponent();
+        // The row is the decompiled builder in ExtendedKeysSectionView.cs.
+        ExtendedKeysList.ItemTemplate = new FuncDataTemplate<ExtendedKeyRowViewModel>((_, _) => (Control)XamlClosure_11.Build_4(null));
+    }
 
     /// <summary>
     /// Handles the editor's time-fraction event; the fraction is passed through unchanged, with no

@@ -45,16 +45,16 @@ namespace RenlaNor.App.Views.DeviceDetailsSections
                 keyPanel.Children.Add(keyChip);
 
                 var keyText = new TextBlock();
-                keyText.Bind(TextBlock.TextProperty, new Binding("Key"));
+                keyText.Bind(TextBlock.TextProperty, new Binding("Key1Label"));
                 keyChip.Child = keyText;
 
                 var codeText = new TextBlock();
                 codeText.Classes.Add("extendedKeyPriorityTag");
-                codeText.Bind(TextBlock.ForegroundProperty, new Binding("AccentBrush"));
-                codeText.Bind(TextBlock.TextProperty, new Binding("CodeText"));
+                codeText.Bind(TextBlock.ForegroundProperty, new Binding("BadgeBrush"));
+                codeText.Bind(TextBlock.TextProperty, new Binding("Key1BadgeText"));
                 // When ShowCode is false, the key chip stands alone and the panel shrinks to the
                 // chip's height.
-                codeText.Bind(Visual.IsVisibleProperty, new Binding("ShowCode"));
+                codeText.Bind(Visual.IsVisibleProperty, new Binding("HasKey1Badge"));
                 keyPanel.Children.Add(codeText);
 
                 // Children[1]/Border: modifiers badge
@@ -63,11 +63,11 @@ namespace RenlaNor.App.Views.DeviceDetailsSections
                 badge.Classes.Add("extendedKeyBadge");
                 // Both the badge background and the code text colour use AccentBrush, so one value
                 // keeps the row's accent consistent.
-                badge.Bind(Border.BackgroundProperty, new Binding("AccentBrush"));
+                badge.Bind(Border.BackgroundProperty, new Binding("BadgeBrush"));
                 grid.Children.Add(badge);
 
                 var modifiersText = new TextBlock();
-                modifiersText.Bind(TextBlock.TextProperty, new Binding("ModifiersCaption"));
+                modifiersText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
                 badge.Child = modifiersText;
 
                 // Children[2]/StackPanel: post modifier chip and its code
@@ -79,7 +79,7 @@ namespace RenlaNor.App.Views.DeviceDetailsSections
                 Grid.SetColumn(postPanel, 2);
                 // Hiding the panel hides the chip and its code together, so ShowPostCode only
                 // matters when HasPostModifier is true.
-                postPanel.Bind(Visual.IsVisibleProperty, new Binding("HasPostModifier"));
+                postPanel.Bind(Visual.IsVisibleProperty, new Binding("HasKey2"));
                 grid.Children.Add(postPanel);
 
                 var postChip = new Border { HorizontalAlignment = HorizontalAlignment.Center };
@@ -87,44 +87,44 @@ namespace RenlaNor.App.Views.DeviceDetailsSections
                 postPanel.Children.Add(postChip);
 
                 var postText = new TextBlock();
-                postText.Bind(TextBlock.TextProperty, new Binding("PostModifier"));
+                postText.Bind(TextBlock.TextProperty, new Binding("Key2Label"));
                 postChip.Child = postText;
 
                 var postCodeText = new TextBlock();
                 postCodeText.Classes.Add("extendedKeyPriorityTag");
-                postCodeText.Bind(TextBlock.ForegroundProperty, new Binding("AccentBrush"));
-                postCodeText.Bind(TextBlock.TextProperty, new Binding("PostCodeText"));
-                postCodeText.Bind(Visual.IsVisibleProperty, new Binding("ShowPostCode"));
+                postCodeText.Bind(TextBlock.ForegroundProperty, new Binding("BadgeBrush"));
+                postCodeText.Bind(TextBlock.TextProperty, new Binding("Key2BadgeText"));
+                postCodeText.Bind(Visual.IsVisibleProperty, new Binding("HasKey2Badge"));
                 postPanel.Children.Add(postCodeText);
 
                 // Children[3]/Border: HID chip
                 var hidChip = new Border { Margin = new Thickness(0D, 0D, 4D, 0D) };
                 Grid.SetColumn(hidChip, 3);
                 hidChip.Classes.Add("extendedKeyChip");
-                hidChip.Bind(Visual.IsVisibleProperty, new Binding("ShowHid"));
+                hidChip.Bind(Visual.IsVisibleProperty, new Binding("HasHoldLabel"));
                 grid.Children.Add(hidChip);
 
                 var hidText = new TextBlock();
-                hidText.Bind(TextBlock.TextProperty, new Binding("HidText"));
+                hidText.Bind(TextBlock.TextProperty, new Binding("HoldLabel"));
                 hidChip.Child = hidText;
 
                 // Children[4]/Border: virtual key chip
                 var virtualChip = new Border();
                 Grid.SetColumn(virtualChip, 4);
                 virtualChip.Classes.Add("extendedKeyChip");
-                virtualChip.Bind(Visual.IsVisibleProperty, new Binding("ShowVirtual"));
+                virtualChip.Bind(Visual.IsVisibleProperty, new Binding("HasTapLabel"));
                 grid.Children.Add(virtualChip);
 
                 var virtualText = new TextBlock();
-                virtualText.Bind(TextBlock.TextProperty, new Binding("VirtualText"));
+                virtualText.Bind(TextBlock.TextProperty, new Binding("TapLabel"));
                 virtualChip.Child = virtualText;
 
                 // Children[5]/TextBlock: note
                 var note = new TextBlock { Margin = new Thickness(12D, 0D, 8D, 0D) };
                 Grid.SetColumn(note, 5);
                 note.Classes.Add("extendedKeysNote");
-                note.Bind(TextBlock.TextProperty, new Binding("Caption"));
-                note.Bind(Visual.IsVisibleProperty, new Binding("CaptionVisible"));
+                note.Bind(TextBlock.TextProperty, new Binding("ParameterText"));
+                note.Bind(Visual.IsVisibleProperty, new Binding("HasParameterText"));
                 note.VerticalAlignment = VerticalAlignment.Center;
                 // The ellipsis only appears once the star column bounds the width. Text wraps to
                 // at most two lines, and the overflow on the second line is trimmed.
@@ -141,10 +141,10 @@ namespace RenlaNor.App.Views.DeviceDetailsSections
                 // resource changes, so it follows theme or language swaps without rebuilding the
                 // row.
                 deleteButton.Bind(ToolTip.TipProperty, deleteButton.GetResourceObservable("ExtendedKeys_Delete"));
-                // RemoveCommand is resolved on the row's DataContext, so each item must expose it.
-                deleteButton.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
+                // DeleteCommand is resolved on the row's DataContext, so each item must expose it.
+                deleteButton.Bind(Button.CommandProperty, new Binding("DeleteCommand"));
                 // An empty Binding has no path, so it passes the row's DataContext (the assignment
-                // itself) as the parameter. RemoveCommand therefore knows which item to delete.
+                // itself) as the parameter. DeleteCommand therefore knows which item to delete.
                 deleteButton.Bind(Button.CommandParameterProperty, new Binding());
                 grid.Children.Add(deleteButton);
 
