@@ -13,7 +13,7 @@ namespace RenlaNor.App.Views.DeviceDetailsSections
         /// The frame takes its background and border from the templated control, so set these on
         /// the control, not here.
         /// </summary>
-        internal static readonly IControlTemplate BorderedContentTemplate =
+        public static readonly IControlTemplate BorderedContentTemplate =
             new FuncControlTemplate<ContentControl>((owner, scope) =>
             {
                 var border = new Border();
@@ -34,7 +34,7 @@ namespace RenlaNor.App.Views.DeviceDetailsSections
         /// <summary>
         /// Builds a new panel per use, since a control can have only one parent.
         /// </summary>
-        internal static readonly FuncTemplate<Panel> StackItemsPanelTemplate =
+        public static readonly FuncTemplate<Panel> StackItemsPanelTemplate =
             new FuncTemplate<Panel>(() => new StackPanel());
     }
 }
