@@ -1,9 +1,11 @@
 namespace RenlaNor.App.Models;
 
-/// <summary>The legal documents the App shows (Information tabs, sign-up agreement links).</summary>
+/// <summary>
+/// The legal documents the Welcome and Information screens show.
+/// </summary>
 public enum LegalDocument
 {
     PrivacyPolicy,
     TermsOfService,
-    LicenseAgreement
+    LicenseAgreement,
 }
