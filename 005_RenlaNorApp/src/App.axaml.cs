@@ -1,6 +1,11 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using RenlaNor.App.Services;
+using RenlaNor.App.ViewModels;
+using RenlaNor.App.Views;
 using RenlaNor.Common.Classes;
 using Serilog;
 
@@ -11,7 +16,8 @@ public partial class App : Application
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
 
     /// <summary>
-    /// Settings file, then the log, then the kept language, then the main window.
+    /// Settings file, then the log, then the services, then the kept language, then the main window
+    /// (which picks the first screen), then the background update check.
     /// </summary>
     public override void OnFrameworkInitializationCompleted()
     {
@@ -26,8 +32,19 @@ public partial class App : Application
                 .CreateLogger();
             desktop.Exit += (_, _) => Log.CloseAndFlush();
 
+            var services = new ServiceCollection().AddAppServices(configuration);
+            // The session coordinator and the settings sync it drives.
+            services.TryAddSingleton<PresetConfigurationApplier>();
+            services.TryAddSingleton<ISettingsSyncService, SettingsSyncService>();
+            services.TryAddSingleton<AuthSessionCoordinator>();
+            var provider = services.BuildServiceProvider();
+            desktop.Exit += (_, _) => provider.Dispose();
+
             LocalizationManager.SetLanguage(LocalizationManager.CurrentLanguageCode);
-            desktop.MainWindow = new Avalonia.Controls.Window { Content = new Views.SplashView() };
+            var window = new MainWindow { DataContext = provider.GetRequiredService<MainWindowViewModel>() };
+            desktop.MainWindow = window;
+            window.Start(provider);
+            provider.GetRequiredService<UpdateCheckService>().Start();
         }
 
         base.OnFrameworkInitializationCompleted();

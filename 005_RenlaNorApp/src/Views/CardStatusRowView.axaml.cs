@@ -9,7 +9,7 @@ namespace RenlaNor.App.Views;
 internal partial class CardStatusRowView : UserControl
 {
     /// <summary>
-    /// DataContext must be a CardViewModel; the markup compiles its bindings against it.
+    /// DataContext must be a DeviceCardViewModel; the markup compiles its bindings against it.
     /// </summary>
     public CardStatusRowView()
     {

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using RenlaNor.App.ViewModels;
@@ -25,11 +26,11 @@ public partial class DeviceDetailsView : UserControl
             IsHitTestVisible = false
         };
 
-        path.Bind(Path.DataProperty, new Binding("PathData"));
+        path.Bind(Path.DataProperty, new Binding("Geometry") { Converter = new FuncValueConverter<string, Geometry>(Geometry.Parse) });
         // Fill and stroke resolve against the nearest enclosing ItemsControl's DataContext, not
         // the item, so every glow in one list shares that list's accent brush.
-        path.Bind(Path.FillProperty, CreateAncestorBinding("DataContext.AccentBrush"));
-        path.Bind(Path.StrokeProperty, CreateAncestorBinding("DataContext.AccentBrush"));
+        path.Bind(Path.FillProperty, CreateAncestorBinding("DataContext.DeviceGlowBrush"));
+        path.Bind(Path.StrokeProperty, CreateAncestorBinding("DataContext.DeviceGlowBrush"));
         path.Bind(Path.StrokeThicknessProperty, new Binding("StrokeThickness"));
 
         var blur = new BlurEffect();

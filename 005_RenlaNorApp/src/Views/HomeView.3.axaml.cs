@@ -3,6 +3,7 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia;
 #nullable disable
 namespace RenlaNor.App.Views;
 public partial class HomeView : UserControl

@@ -29,14 +29,16 @@ public partial class MainWindow : Window
         }
         else
         {
-            // If the DataContext is set after construction, the load starts on the change instead.
-            // The handler is never removed, so each later change to a MainWindowViewModel triggers
-            // another load.
-            DataContextChanged += (_, __) =>
+            // If the DataContext is set after construction, the load starts on the first change to a
+            // MainWindowViewModel instead, and the handler then removes itself.
+            void OnFirstDataContext(object? sender, EventArgs args)
             {
-                if (DataContext is MainWindowViewModel vm2)
-                    _ = vm2.Notifications.LoadFromCAsync(fireToastsForUnread: false);
-            };
+                if (DataContext is not MainWindowViewModel vm2)
+                    return;
+                DataContextChanged -= OnFirstDataContext;
+                _ = vm2.Notifications.LoadFromCAsync(fireToastsForUnread: false);
+            }
+            DataContextChanged += OnFirstDataContext;
         }
     }
 
@@ -58,7 +60,7 @@ public partial class MainWindow : Window
 
         if (e.GetCurrentPoint(b).Properties.PointerUpdateKind != PointerUpdateKind.LeftButtonPressed)
             return;
-        if (b.DataContext is not AppNotificationViewModel item)
+        if (b.DataContext is not NotificationItemViewModel item)
             return;
         if (DataContext is not MainWindowViewModel vmRoot)
             return;
@@ -298,7 +300,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void OnGlobalPointerPressed(object? sender, PointerPressedEventArgs e)
     {
-        if (DataContext is not MainWindowViewModel)
+        if (DataContext is not MainWindowViewModel vm)
             return;
 
         // We need access to NotificationPanelBorder from XAML:
@@ -314,9 +316,11 @@ public partial class MainWindow : Window
             return;
         }
 
-        // Every path returns without acting, so the handler has no effect for now.
         if (IsInteractiveSource(e.Source))
             return;
+
+        // A click outside the panel closes it.
+        vm.Notifications.IsPanelVisible = false;
     }
 
     /// <summary>

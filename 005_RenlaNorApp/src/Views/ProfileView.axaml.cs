@@ -15,6 +15,9 @@ public partial class ProfileView : UserControl
     public ProfileView()
     {
         InitializeComponent();
+        var closeTabScope = new NameScope();
+        CloseTabButton.Content = BuildCloseTab(closeTabScope);
+        NameScope.SetNameScope((Avalonia.StyledElement)CloseTabButton.Content, closeTabScope);
 
         var picker = this.FindControl<Common.Controls.CountrySelectView>("CountrySelect");
         if (picker is not null)
