@@ -32,12 +32,7 @@ public partial class App : Application
                 .CreateLogger();
             desktop.Exit += (_, _) => Log.CloseAndFlush();
 
-            var services = new ServiceCollection().AddAppServices(configuration);
-            // The session coordinator and the settings sync it drives.
-            services.TryAddSingleton<PresetConfigurationApplier>();
-            services.TryAddSingleton<ISettingsSyncService, SettingsSyncService>();
-            services.TryAddSingleton<AuthSessionCoordinator>();
-            var provider = services.BuildServiceProvider();
+            var provider = BuildServices(configuration);
             desktop.Exit += (_, _) => provider.Dispose();
 
             LocalizationManager.SetLanguage(LocalizationManager.CurrentLanguageCode);
@@ -48,5 +43,15 @@ public partial class App : Application
         }
 
         base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>The App's services, with the session coordinator and the settings sync it drives.</summary>
+    internal static ServiceProvider BuildServices(ConfigurationManager configuration)
+    {
+        var services = new ServiceCollection().AddAppServices(configuration);
+        services.TryAddSingleton<PresetConfigurationApplier>();
+        services.TryAddSingleton<ISettingsSyncService, SettingsSyncService>();
+        services.TryAddSingleton<AuthSessionCoordinator>();
+        return services.BuildServiceProvider();
     }
 }

@@ -1,0 +1,213 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using RenlaNor.App;
+using RenlaNor.App.Controls;
+using RenlaNor.App.Models;
+using RenlaNor.App.Services;
+using RenlaNor.App.ViewModels;
+using RenlaNor.App.Views;
+using RenlaNor.App.Views.DeviceDetailsSections;
+using RenlaNor.App.Views.Information;
+using RenlaNor.Common.Localization;
+
+namespace RenlaNor.Tests.AppViews;
+
+/// <summary>
+/// The App's window as its start builds it: its services on a fresh data folder (no device host,
+/// no account server), its styles and English strings on the headless application.
+/// </summary>
+[Collection("FreshDatabases")]
+public sealed class AppViewsTests : IDisposable
+{
+    private readonly string _dataHome = Directory.CreateTempSubdirectory("renlanor-appviews-").FullName;
+    private readonly List<ServiceProvider> _providers = [];
+
+    public void Dispose()
+    {
+        foreach (var provider in _providers)
+            provider.Dispose();
+        Directory.Delete(_dataHome, recursive: true);
+    }
+
+    [AvaloniaFact]
+    public void Start_OpensWelcome_GuestReachesHome_AndARestartResumesTheGuestOnHome()
+    {
+        var (window, services) = StartWindow();
+        Assert.True(Shown<WelcomeView>(window)?.IsVisible);
+
+        Welcome(window).GetStartedCommand.Execute(null);
+        Assert.True(Shown<HomeView>(window)?.IsVisible);
+        Assert.True(services.GetRequiredService<SessionService>().IsGuest);
+        window.Close();
+        services.Dispose();
+
+        var (again, _) = StartWindow();
+        Assert.Null(Shown<WelcomeView>(again));
+        Assert.True(Shown<HomeView>(again)?.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void AgreementTerms_ShowTheDocumentInTheCurrentLanguage_AndBackKeepsTheForm()
+    {
+        var (window, _) = StartWindow();
+        var form = Welcome(window);
+        form.SignUpEmail = "new@example.com";
+        LocalizationManager.SetLanguage("uk");
+        try
+        {
+            form.ShowTermsCommand.Execute(LegalDocument.PrivacyPolicy);
+            var terms = Shown<AgreementTermsView>(window)!;
+            Assert.IsType<PrivacyPolicyUkView>(terms.FindControl<ContentControl>("DocumentHost")!.Content);
+            Assert.False(Shown<WelcomeView>(window)!.IsVisible);
+
+            terms.FindControl<Button>("BackButton")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            Assert.Null(Shown<AgreementTermsView>(window));
+            Assert.Same(form, Shown<WelcomeView>(window)!.DataContext);
+            Assert.Equal("new@example.com", form.SignUpEmail);
+        }
+        finally
+        {
+            LocalizationManager.SetLanguage("en");
+        }
+    }
+
+    [AvaloniaFact]
+    public void DeviceCard_TapOpensItsDetails_ButATapOnItsMenuDoesNot()
+    {
+        var (window, services) = StartWindow();
+        Welcome(window).GetStartedCommand.Execute(null);
+        var card = new SingleCardViewModel { Name = "Test Mouse", HasWire = true, SupportsButtonRemap = true };
+        services.GetRequiredService<HomeViewModel>().Devices.Insert(0, card);
+        Dispatcher.UIThread.RunJobs();
+        var cardView = window.GetVisualDescendants().OfType<SingleCard>().Single();
+
+        Tap(window, cardView.FindControl<Button>("DotsButton")!);
+        Assert.Null(Shown<DeviceDetailsView>(window));
+
+        Tap(window, cardView);
+        var details = Shown<DeviceDetailsView>(window)!;
+        Assert.False(Shown<HomeView>(window)!.IsVisible);
+        Assert.Same(card, services.GetRequiredService<DeviceDetailsViewModel>().Device);
+        List<NavSection> ShownSections() => details.FindControl<StackPanel>("NavPanel")!.Children
+            .OfType<NavSectionButton>().Where(b => b.IsVisible).Select(b => b.Section).ToList();
+        WaitUntil(() => ShownSections().Count > 2);
+        var shownSections = ShownSections();
+        Assert.Contains(NavSection.Buttons, shownSections);
+        Assert.DoesNotContain(NavSection.RgbLighting, shownSections);
+
+        details.FindControl<Button>("BackButton")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.True(Shown<HomeView>(window)!.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void NotificationPanel_ClosesOnAClickOutsideIt_AndCloseSendsTheAppToTheTray()
+    {
+        var (window, services) = StartWindow();
+        var notifications = ((MainWindowViewModel)window.DataContext!).Notifications;
+        notifications.IsPanelVisible = true;
+
+        var titleBar = window.FindControl<Grid>("TitleBar")!;
+        window.MouseDown(titleBar.TranslatePoint(new Point(300, 20), window)!.Value, MouseButton.Left);
+        Assert.False(notifications.IsPanelVisible);
+
+        window.FindControl<Button>("CloseWindowButton")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal(WindowState.Minimized, window.WindowState);
+        Assert.True(services.GetRequiredService<SessionService>().IsInTray);
+    }
+
+    [AvaloniaFact]
+    public void HueStrip_PickedHueIsTheHueDrawnUnderThePointer()
+    {
+        UseAppResources();
+        var effect = new RgbEffectSettingsViewModel("Static", "DeviceDetails_Rgb_LightingEffect", true, true, false, _ => { });
+        var picker = new RgbColorPickerControl { DataContext = effect };
+        var window = new Window { Content = picker, Width = 400, Height = 600 };
+        window.Show();
+        effect.OpenPickerCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+
+        var strip = picker.GetVisualDescendants().OfType<Image>().Single(i => i.Height == 22);
+        var x = 150;
+        window.MouseDown(strip.TranslatePoint(new Point(x + 0.5, 11), window)!.Value, MouseButton.Left);
+        window.MouseUp(strip.TranslatePoint(new Point(x + 0.5, 11), window)!.Value, MouseButton.Left);
+
+        var drawn = HueAt((WriteableBitmap)strip.Source!, x);
+        Assert.Equal(drawn, effect.PickerHueNormalized * 360.0, 3.0);
+    }
+
+    private (MainWindow Window, ServiceProvider Services) StartWindow()
+    {
+        UseAppResources();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+        Environment.SetEnvironmentVariable("LOCALAPPDATA", _dataHome);
+        var configuration = new App.ConfigurationManager(new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["ApiSettings:UsersApiBaseUrl"] = "http://127.0.0.1:9/" })
+            .Build());
+        var services = App.App.BuildServices(configuration);
+        _providers.Add(services);
+        services.GetRequiredService<LocalStorageService>();
+        var window = new MainWindow { DataContext = services.GetRequiredService<MainWindowViewModel>() };
+        window.Show();
+        window.Start(services);
+        Dispatcher.UIThread.RunJobs();
+        return (window, services);
+    }
+
+    private static WelcomeViewModel Welcome(MainWindow window) =>
+        (WelcomeViewModel)Shown<WelcomeView>(window)!.DataContext!;
+
+    private static T? Shown<T>(MainWindow window) where T : Control =>
+        window.FindControl<Grid>("BeddedContent")!.Children.OfType<T>().SingleOrDefault();
+
+    private static void Tap(Window window, Control target)
+    {
+        var point = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static void WaitUntil(Func<bool> done)
+    {
+        for (var tries = 0; tries < 100 && !done(); tries++)
+        {
+            Thread.Sleep(20);
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+
+    private static double HueAt(WriteableBitmap bitmap, int x)
+    {
+        using var frame = bitmap.Lock();
+        var pixel = new byte[4];
+        System.Runtime.InteropServices.Marshal.Copy(frame.Address + x * 4, pixel, 0, 4);
+        return Color.FromRgb(pixel[2], pixel[1], pixel[0]).ToHsv().H;
+    }
+
+    /// <summary>The App's styles, the frame geometry App.axaml holds, and its English strings.</summary>
+    private static void UseAppResources()
+    {
+        var app = Application.Current!;
+        if (app.Resources.ContainsKey("CutCornerFrameGeometry"))
+            return;
+        app.Resources["CutCornerFrameGeometry"] = Geometry.Parse("M0,0 L44,0 L56,12 L56,56 L12,56 L0,44 Z");
+        app.Styles.Add(new StyleInclude(new Uri("avares://RenlaNor.Tests/"))
+        {
+            Source = new Uri("avares://RenlaNor.App/src/Styles/AppStyles.axaml")
+        });
+        app.Resources.MergedDictionaries.Add((IResourceProvider)AvaloniaXamlLoader.Load(
+            new Uri("avares://RenlaNor.App/Resources/Strings.en.axaml")));
+    }
+}
