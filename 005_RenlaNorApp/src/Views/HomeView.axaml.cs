@@ -26,6 +26,7 @@ public partial class HomeView : UserControl
     public HomeView()
     {
         InitializeComponent();
+        ((Panel)Content!).Children.Add(new HomeOverlaysView());
         SetPrimarySection(false);
     }
 
