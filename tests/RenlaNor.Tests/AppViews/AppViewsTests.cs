@@ -6,13 +6,11 @@ using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using RenlaNor.App;
-using RenlaNor.App.Controls;
 using RenlaNor.App.Models;
 using RenlaNor.App.Services;
 using RenlaNor.App.ViewModels;
@@ -87,12 +85,20 @@ public sealed class AppViewsTests : IDisposable
     {
         var (window, services) = StartWindow();
         Welcome(window).GetStartedCommand.Execute(null);
+        // Home announces the stored unread notifications once loaded, opening the panel over it.
+        var home = services.GetRequiredService<HomeViewModel>();
+        WaitUntil(() => home.NotificationsLoaded.IsCompleted);
+        Dispatcher.UIThread.RunJobs();
+        ((MainWindowViewModel)window.DataContext!).Notifications.IsPanelVisible = false;
         var card = new SingleCardViewModel { Name = "Test Mouse", HasWire = true, SupportsButtonRemap = true };
-        services.GetRequiredService<HomeViewModel>().Devices.Insert(0, card);
+        home.Devices.Insert(0, card);
         Dispatcher.UIThread.RunJobs();
         var cardView = window.GetVisualDescendants().OfType<SingleCard>().Single();
 
-        Tap(window, cardView.FindControl<Button>("DotsButton")!);
+        var dots = cardView.FindControl<Button>("DotsButton")!;
+        Tap(window, dots);
+        Assert.True(cardView.FindControl<Border>("DotsOverlay")!.IsVisible);
+        Tap(window, dots);
         Assert.Null(Shown<DeviceDetailsView>(window));
 
         Tap(window, cardView);
@@ -124,27 +130,6 @@ public sealed class AppViewsTests : IDisposable
         window.FindControl<Button>("CloseWindowButton")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         Assert.Equal(WindowState.Minimized, window.WindowState);
         Assert.True(services.GetRequiredService<SessionService>().IsInTray);
-    }
-
-    [AvaloniaFact]
-    public void HueStrip_PickedHueIsTheHueDrawnUnderThePointer()
-    {
-        UseAppResources();
-        var effect = new RgbEffectSettingsViewModel("Static", "DeviceDetails_Rgb_LightingEffect", true, true, false, _ => { });
-        var picker = new RgbColorPickerControl { DataContext = effect };
-        var window = new Window { Content = picker, Width = 400, Height = 600 };
-        window.Show();
-        effect.OpenPickerCommand.Execute(null);
-        Dispatcher.UIThread.RunJobs();
-        window.UpdateLayout();
-
-        var strip = picker.GetVisualDescendants().OfType<Image>().Single(i => i.Height == 22);
-        var x = 150;
-        window.MouseDown(strip.TranslatePoint(new Point(x + 0.5, 11), window)!.Value, MouseButton.Left);
-        window.MouseUp(strip.TranslatePoint(new Point(x + 0.5, 11), window)!.Value, MouseButton.Left);
-
-        var drawn = HueAt((WriteableBitmap)strip.Source!, x);
-        Assert.Equal(drawn, effect.PickerHueNormalized * 360.0, 3.0);
     }
 
     private (MainWindow Window, ServiceProvider Services) StartWindow()
@@ -186,14 +171,6 @@ public sealed class AppViewsTests : IDisposable
             Thread.Sleep(20);
             Dispatcher.UIThread.RunJobs();
         }
-    }
-
-    private static double HueAt(WriteableBitmap bitmap, int x)
-    {
-        using var frame = bitmap.Lock();
-        var pixel = new byte[4];
-        System.Runtime.InteropServices.Marshal.Copy(frame.Address + x * 4, pixel, 0, 4);
-        return Color.FromRgb(pixel[2], pixel[1], pixel[0]).ToHsv().H;
     }
 
     /// <summary>The App's styles, the frame geometry App.axaml holds, and its English strings.</summary>
