@@ -111,6 +111,9 @@ public sealed class AppViewsTests : IDisposable
         var shownSections = ShownSections();
         Assert.Contains(NavSection.Buttons, shownSections);
         Assert.DoesNotContain(NavSection.RgbLighting, shownSections);
+        var buttonsNav = details.FindControl<StackPanel>("NavPanel")!.Children.OfType<NavSectionButton>().Single(b => b.Section == NavSection.Buttons);
+        Tap(window, buttonsNav);
+        Assert.True(services.GetRequiredService<DeviceDetailsViewModel>().IsButtonsSectionVisible);
 
         details.FindControl<Button>("BackButton")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         Assert.True(Shown<HomeView>(window)!.IsVisible);
