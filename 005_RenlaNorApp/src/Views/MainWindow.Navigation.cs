@@ -209,23 +209,7 @@ public partial class MainWindow
             _home.GuestRequested += () => ShowWelcome(signUpTab: true);
             _home.LogoutRequested += OnLogoutRequested;
             BeddedContent.Children.Insert(0, _home);
-            if (DataContext is MainWindowViewModel window)
-            {
-                // Home's bell opens the window's notification panel, and closing the panel clears it.
-                var home = (HomeViewModel)_home.DataContext!;
-                var panel = window.Notifications;
-                home.PropertyChanged += (_, e) =>
-                {
-                    if (e.PropertyName == nameof(HomeViewModel.IsNotificationsOpen))
-                        panel.IsPanelVisible = home.IsNotificationsOpen;
-                };
-                panel.PropertyChanged += (_, e) =>
-                {
-                    if (e.PropertyName == nameof(NotificationPanelViewModel.IsPanelVisible) && !panel.IsPanelVisible)
-                        home.CloseNotificationsCommand.Execute(null);
-                };
-                _ = panel.LoadFromCAsync(fireToastsForUnread: true);
-            }
+            _ = (DataContext as MainWindowViewModel)?.Notifications.LoadFromCAsync(fireToastsForUnread: true);
         }
 
         SetStep(AppStep.Home, null);
