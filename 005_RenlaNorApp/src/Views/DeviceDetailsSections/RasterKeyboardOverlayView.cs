@@ -13,7 +13,7 @@ namespace RenlaNor.App.Views.DeviceDetailsSections;
 /// <summary>
 /// The keyboard's keys as buttons placed at each key's canvas bounds (CanvasX/Y, PixelWidth/Height).
 /// A click runs the key's SelectCommand with the key. As a target picker (the key-assignment dialog)
-/// the selected key is drawn in the accent colour.
+/// the selected key is drawn in the accent colour. The view is as large as the keys' extent.
 /// </summary>
 internal sealed class RasterKeyboardOverlayView : UserControl
 {
@@ -34,6 +34,7 @@ internal sealed class RasterKeyboardOverlayView : UserControl
             ItemTemplate = new FuncDataTemplate<KeyAssignmentOptionViewModel>((_, _) => BuildKey())
         };
         keys.Bind(ItemsControl.ItemsSourceProperty, this.GetObservable(KeysProperty));
+        keys.Items.CollectionChanged += (_, _) => InvalidateMeasure();
         keys.ContainerPrepared += (_, e) =>
         {
             if (e.Container.DataContext is KeyAssignmentOptionViewModel key)
@@ -55,6 +56,15 @@ internal sealed class RasterKeyboardOverlayView : UserControl
     {
         get => GetValue(KeysProperty);
         set => SetValue(KeysProperty, value);
+    }
+
+    protected override Size MeasureOverride(Size availableSize)
+    {
+        base.MeasureOverride(availableSize);
+        var keys = Keys?.OfType<KeyAssignmentOptionViewModel>().ToList() ?? [];
+        return keys.Count == 0
+            ? default
+            : new Size(keys.Max(k => k.CanvasX + k.PixelWidth), keys.Max(k => k.CanvasY + k.PixelHeight));
     }
 
     private Control BuildKey()
