@@ -56,6 +56,25 @@ public sealed class AppViewsTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void Start_ResumesARememberedSignInOnHome_UnlessItsTokenExpired()
+    {
+        var (_, services) = StartWindow();
+        services.GetRequiredService<LocalStorageService>()
+            .SaveAuth(7, "kept@example.com", "kept", "token-1", DateTime.UtcNow.AddDays(1));
+        services.Dispose();
+
+        var (window, resumed) = StartWindow();
+        Assert.True(Shown<HomeView>(window)?.IsVisible);
+        Assert.Equal("token-1", resumed.GetRequiredService<UserProfile>().SessionToken);
+        resumed.GetRequiredService<LocalStorageService>()
+            .SaveAuth(7, "kept@example.com", "kept", "token-1", DateTime.UtcNow.AddMinutes(-1));
+        resumed.Dispose();
+
+        var (expired, _) = StartWindow();
+        Assert.True(Shown<WelcomeView>(expired)?.IsVisible);
+    }
+
+    [AvaloniaFact]
     public void AgreementTerms_ShowTheDocumentInTheCurrentLanguage_AndBackKeepsTheForm()
     {
         var (window, _) = StartWindow();
