@@ -5,7 +5,7 @@ using RenlaNor.App.Services;
 namespace RenlaNor.App;
 
 /// <summary>
-/// The App's settings: appsettings.json shipped beside the executable, then environment
+/// The App's settings: appsettings.json shipped beside the executable, then for <c>ApiSettings</c> environment
 /// variables prefixed <c>RENLANOR_</c> (e.g. <c>RENLANOR_ApiSettings__UsersApiBaseUrl</c>), which win.
 /// </summary>
 public sealed class ConfigurationManager
@@ -30,11 +30,20 @@ public sealed class ConfigurationManager
             AppSettings.SessionExpiryWarningMinutes = minutes;
     }
 
-    /// <summary>Reads appsettings.json from <paramref name="baseDirectory"/> (the App's folder by default) and the environment.</summary>
-    public static ConfigurationManager Load(string? baseDirectory = null) =>
-        new(new ConfigurationBuilder()
+    /// <summary>
+    /// Reads appsettings.json from <paramref name="baseDirectory"/> (the App's folder by default) and the environment.
+    /// The guest session's length is an expiry check: only the shipped file sets it, no environment variable.
+    /// </summary>
+    public static ConfigurationManager Load(string? baseDirectory = null)
+    {
+        var file = new ConfigurationBuilder()
             .SetBasePath(baseDirectory ?? AppContext.BaseDirectory)
             .AddJsonFile("appsettings.json", optional: false)
-            .AddEnvironmentVariables(EnvironmentPrefix)
+            .Build();
+        var environment = new ConfigurationBuilder().AddEnvironmentVariables(EnvironmentPrefix).Build();
+        return new(new ConfigurationBuilder()
+            .AddConfiguration(file)
+            .AddInMemoryCollection(environment.GetSection("ApiSettings").AsEnumerable().Where(p => p.Value is not null))
             .Build());
+    }
 }

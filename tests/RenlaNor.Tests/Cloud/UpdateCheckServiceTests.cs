@@ -10,8 +10,11 @@ public sealed class UpdateCheckServiceTests(CloudStandIn cloud)
     public async Task OnlyAReleaseNewerThanTheAppIsOffered()
     {
         // The shipped settings file, with the manifest URL pointed at the stand-in through the environment.
+        // The guest session's length is an expiry check that no environment variable may lengthen.
         const string variable = ConfigurationManager.EnvironmentPrefix + "ApiSettings__AppUpdateManifestUrl";
+        const string sessionVariable = ConfigurationManager.EnvironmentPrefix + "AppSettings__SessionTimeHours";
         Environment.SetEnvironmentVariable(variable, cloud.Server.HttpsBaseUrl + "updates/manifest.json");
+        Environment.SetEnvironmentVariable(sessionVariable, "100000");
         ConfigurationManager config;
         try
         {
@@ -20,7 +23,9 @@ public sealed class UpdateCheckServiceTests(CloudStandIn cloud)
         finally
         {
             Environment.SetEnvironmentVariable(variable, null);
+            Environment.SetEnvironmentVariable(sessionVariable, null);
         }
+        Assert.Equal(24, AppSettings.SessionTimeHours);
         using var updates = new UpdateCheckService(config, NullLogger<UpdateCheckService>.Instance);
         using var publisher = new HttpClient { BaseAddress = new Uri(cloud.Server.HttpsBaseUrl) };
         async Task Publish(string version) =>
