@@ -38,6 +38,7 @@ public static class ServiceRegistration
         // Devices (the DeviceHost over its pipe) and audio endpoints.
         services.AddSingleton<IUsbHidDeviceService, UsbHidDeviceService>();
         services.AddSingleton<IDeviceCatalogResolver, DeviceCatalogResolver>();
+        services.AddSingleton<RenlaNor.Stubs.Audio.StandInAudioEndpointStore>();
         services.AddSingleton<IAudioEndpointService, OsAudioEndpointService>();
         services.AddSingleton<AudioMuteMonitor>();
 
