@@ -86,6 +86,7 @@ public partial class DeviceDetailsViewModel
             });
         }
         foreach (var h in PartHotspots) h.SetCanvasWidth(HotspotCanvasWidth);
+        _ = LoadAudioAsync(card);
         SelectedButton = null;
         BuildButtonActionGroups();
         LoadKeysForDevice(card);
@@ -121,6 +122,7 @@ public partial class DeviceDetailsViewModel
         {
             if (!IsSectionAvailable(value) || !SetProperty(ref _activeSection, value)) return;
             OnPropertyChanged(nameof(IsPresetsSectionVisible));
+            OnPropertyChanged(nameof(IsAudioSectionVisible));
             OnPropertyChanged(nameof(IsButtonsSectionVisible));
             OnPropertyChanged(nameof(IsDpiSectionVisible));
             OnPropertyChanged(nameof(IsSettingsSectionVisible));
