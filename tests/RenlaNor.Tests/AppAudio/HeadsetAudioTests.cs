@@ -1,0 +1,123 @@
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using RenlaNor.App;
+using RenlaNor.App.Models;
+using RenlaNor.App.Models.Settings;
+using RenlaNor.App.Services;
+using RenlaNor.App.ViewModels;
+using RenlaNor.GrpcDependencies.Device;
+using RenlaNor.Stubs.Audio;
+using RenlaNor.Tests.AppViewModels;
+
+namespace RenlaNor.Tests.AppAudio;
+
+/// <summary>
+/// A headset's audio through the App's view models as ServiceRegistration builds them (temporary
+/// data folder, customer 7, the device seam replaced by the recorder), with the stand-in OS
+/// endpoint store that registration puts behind IAudioEndpointService.
+/// </summary>
+[Collection(nameof(AppDataFolder))]
+public sealed class HeadsetAudioTests : IDisposable
+{
+    private const string Container = "{0c1f-headset}";
+    private readonly string _dataHome = Directory.CreateTempSubdirectory("renlanor-audio-").FullName;
+    private readonly RecordingDeviceService _devices = new();
+    private readonly ServiceProvider _provider;
+
+    public HeadsetAudioTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+        Environment.SetEnvironmentVariable("LOCALAPPDATA", _dataHome);
+        var config = new RenlaNor.App.ConfigurationManager(new ConfigurationBuilder().AddInMemoryCollection(
+            new Dictionary<string, string?> { ["ApiSettings:UsersApiBaseUrl"] = "http://127.0.0.1:9/" }).Build());
+        _provider = new ServiceCollection().AddAppServices(config).AddSingleton<IUsbHidDeviceService>(_devices).BuildServiceProvider();
+        _provider.GetRequiredService<UserProfile>().CustomerId = 7;
+        Store.Connect(Container, AudioFlow.Render, 30);
+        Store.Connect(Container, AudioFlow.Capture, 40);
+    }
+
+    public void Dispose()
+    {
+        _provider.GetRequiredService<LocalStorageService>().Dispose();
+        Directory.Delete(_dataHome, recursive: true);
+    }
+
+    private StandInAudioEndpointStore Store => _provider.GetRequiredService<StandInAudioEndpointStore>();
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 400 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(10);
+        }
+        Assert.True(done());
+    }
+
+    private static SingleCardViewModel Headset(AudioVolumeTarget target = AudioVolumeTarget.OperatingSystem) => new()
+    {
+        Name = "Cosmo", VendorId = 3468, ProductId = 820, HasBluetooth = true, AudioVolumeTarget = target,
+        SupportedAudioSettings = ["OutputVolume", "MicrophoneVolume"], AudioContainerId = Container,
+    };
+
+    [AvaloniaFact]
+    public async Task AudioSectionSetsTheEndpointVolumeStoresItAndFollowsTheOs()
+    {
+        var details = _provider.GetRequiredService<DeviceDetailsViewModel>();
+        await details.SetDevice(Headset());
+        await Until(() => details.OutputVolumeSetting?.Value == 30);
+        Assert.Equal(40, details.MicrophoneVolumeSetting!.Value);
+        details.SelectSectionCommand.Execute(NavSection.Audio);
+        Assert.True(details.IsAudioSectionVisible);
+
+        details.OutputVolumeSetting!.SetSliderFromPct(0.75);
+        await Until(() => Store.GetState(Container, AudioFlow.Render).VolumePercent == 75);
+        var repository = _provider.GetRequiredService<ISettingsRepository>();
+        Assert.Equal(new AudioSettingsPayload(75, 40), await repository.LoadAudioSettingsAsync(3468, 820, string.Empty));
+
+        // A change made in the system shows on the slider and is not written back as the user's.
+        Store.SetVolume(Container, AudioFlow.Capture, 10);
+        await Until(() => details.MicrophoneVolumeSetting.Value == 10);
+        Assert.Equal(new AudioSettingsPayload(75, 40), await repository.LoadAudioSettingsAsync(3468, 820, string.Empty));
+    }
+
+    [AvaloniaFact]
+    public async Task DeviceTargetedLevelsAreStoredButLeaveTheOsEndpointAlone()
+    {
+        var details = _provider.GetRequiredService<DeviceDetailsViewModel>();
+        await details.SetDevice(Headset(AudioVolumeTarget.Device));
+        await Until(() => details.OutputVolumeSetting is not null);
+
+        details.OutputVolumeSetting!.SetSliderFromPct(0.9);
+        await Task.Delay(400);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(30, Store.GetState(Container, AudioFlow.Render).VolumePercent);
+        var stored = await _provider.GetRequiredService<ISettingsRepository>().LoadAudioSettingsAsync(3468, 820, string.Empty);
+        Assert.Equal(90, stored!.OutputVolume);
+    }
+
+    [AvaloniaFact]
+    public async Task MuteInTheSystemShowsOnTheHeadsetCard()
+    {
+        Store.SetMuted(Container, AudioFlow.Capture, true);
+        var home = _provider.GetRequiredService<HomeViewModel>();
+        home.Start();
+
+        _devices.Raise(new SubscribeOnDevicesResponse
+        {
+            SenderType = SenderType.Bluetooth,
+            BluetoothEntry = new BluetoothDeviceResponse
+            {
+                DeviceId = Container, ClientName = "Cosmo", IsConnected = true, BatteryLevel = 70,
+                CatalogEntry = new DeviceCatalogEntry { Name = "Cosmo", DeviceType = "Headset", SupportedAudioSettings = { "OutputVolume", "MicrophoneVolume" } },
+            },
+        });
+        await Until(() => home.Devices.OfType<DeviceCardViewModel>().SingleOrDefault()?.IsAudioInMuted == true);
+
+        var card = home.Devices.OfType<DeviceCardViewModel>().Single();
+        Assert.Equal((Container, false, true), (card.AudioContainerId, card.IsAudioOutMuted, card.ShowAudioStatus));
+        home.Stop();
+    }
+}
