@@ -3,7 +3,7 @@ using System.Threading;
 namespace RenlaNor.App.Services;
 
 /// <summary>
-/// App-facing surface around the gRPC <see cref="AudioDeviceService.AudioDeviceServiceClient"/>.
+/// App-facing surface around the OS audio endpoints of a device, matched by its container id.
 /// </summary>
 public interface IAudioEndpointService
 {
