@@ -500,15 +500,11 @@ public partial class DeviceDetailsViewModel
     }
 
     // ── Keyboard writes ─────────────────────────────────────────────────
-    // Key-macro bindings, actuation and extended keys have no per-device store here
-    // (LocalStorageService keeps them only in preset snapshots), so a reconnect has nothing of
-    // theirs to re-send. Key overrides are in DeviceDetailsViewModel.Keys.cs.
+    // Key-macro bindings have no per-device store here (LocalStorageService keeps them only in
+    // preset snapshots), so a reconnect has nothing of theirs to re-send. Key overrides are in
+    // DeviceDetailsViewModel.Keys.cs, actuation and extended keys in their own files.
 
     private Task ResyncKeyMacroBindingsAsync() => Task.CompletedTask;
-
-    private Task ApplyStoredActuationToDeviceAsync(bool restoreUnsetToDefaults) => Task.CompletedTask;
-
-    private Task<bool> ApplyStoredExtendedKeysToDeviceAsync() => Task.FromResult(true);
 
     // ── Save then write ─────────────────────────────────────────────────
 

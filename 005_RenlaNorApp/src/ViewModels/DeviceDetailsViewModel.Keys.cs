@@ -60,7 +60,7 @@ public partial class DeviceDetailsViewModel
 
     private void PickKey(KeyAssignmentOptionViewModel? key)
     {
-        if (key is null) return;
+        if (key is null || RoutePickedKey(key)) return;
         if (IsKeyAssignmentDialogOpen && _selectedPhysicalKey is { } source)
         {
             _ = RemapKeyAsync(source, key.TypeByte, key.ScanCode, key.Bitmask);

@@ -94,6 +94,7 @@ public partial class DeviceDetailsViewModel
             _activeSection = AvailableSections().FirstOrDefault();
         _ = LoadPresetsAsync(card);
         _ = LoadExtendedKeysAsync(card);
+        _ = LoadActuationAsync(card);
         _ = LoadDeviceImageAsync(card);
     }
 
@@ -124,6 +125,7 @@ public partial class DeviceDetailsViewModel
             OnPropertyChanged(nameof(IsButtonsSectionVisible));
             OnPropertyChanged(nameof(IsDpiSectionVisible));
             OnPropertyChanged(nameof(IsSettingsSectionVisible));
+            OnPropertyChanged(nameof(IsActuationSectionVisible));
             OnPropertyChanged(nameof(IsFirmwareSectionVisible));
             OnPropertyChanged(nameof(IsRgbSectionVisible));
             OnPropertyChanged(nameof(IsExtendedKeysSectionVisible));
@@ -900,6 +902,9 @@ public partial class DeviceDetailsViewModel
                 BadgeText = LocalizationManager.GetString("ExtendedKeys_Mode_" + record.Mode),
                 BadgeBrush = ExtendedKeyRowViewModel.BadgeBrushFor(record.Mode),
                 ParameterText = record.TimeMs > 0 ? $"{record.TimeMs} ms" : null,
+                HoldLabel = ExtendedKeyOutputLabel(record.HoldKey),
+                TapLabel = ExtendedKeyOutputLabel(record.TapKey),
+                DeleteCommand = new RelayCommand<ExtendedKeyRowViewModel>(DeleteExtendedKey),
             });
         }
         SocdPriorityOptions.Clear();
