@@ -626,6 +626,7 @@ namespace RenlaNor.App.Services
                 Dictionary<int, KeyActuationKeyValues> perKeyValues = new(response.PerKeyValues.Count);
                 foreach ((int slot, KeyActuationValues v) in response.PerKeyValues)
                 {
+                    if (v.Equals(response.Values)) continue;
                     perKeyValues[slot] = new KeyActuationKeyValues(
                         (int)v.PressCentiMm, (int)v.ReleaseCentiMm, v.RapidTrigger,
                         (int)v.QuickPressCentiMm, (int)v.QuickReleaseCentiMm);

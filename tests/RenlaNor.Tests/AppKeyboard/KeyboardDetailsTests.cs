@@ -1,0 +1,175 @@
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using RenlaNor.App;
+using RenlaNor.App.Models;
+using RenlaNor.App.Services;
+using RenlaNor.App.ViewModels;
+using RenlaNor.Tests.DeviceHost;
+
+namespace RenlaNor.Tests.AppKeyboard;
+
+/// <summary>
+/// The DeviceHost on its pipe with the stand-in devices. Not run beside other collections: a second
+/// host on the same pipe would take it over, and the App's data folder is set per test.
+/// </summary>
+[CollectionDefinition(nameof(KeyboardOnDeviceHost), DisableParallelization = true)]
+public sealed class KeyboardOnDeviceHost : ICollectionFixture<DeviceHostFixture>;
+
+/// <summary>
+/// The App's DeviceDetailsViewModel, built by ServiceRegistration on a temporary data folder and
+/// signed in as customer 7, with the real UsbHidDeviceService talking to the DeviceHost's stand-in
+/// Aress (a SmartInfinite keyboard).
+/// </summary>
+[Collection(nameof(KeyboardOnDeviceHost))]
+public sealed class KeyboardDetailsTests : IDisposable
+{
+    private const int SmartVid = 0x28E9, AressPid = 0x326E;
+    private readonly string _dataHome = Directory.CreateTempSubdirectory("renlanor-appkbd-").FullName;
+    private readonly DeviceHostFixture _host;
+    private readonly ServiceProvider _provider;
+
+    public KeyboardDetailsTests(DeviceHostFixture host)
+    {
+        _host = host;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+        Environment.SetEnvironmentVariable("LOCALAPPDATA", _dataHome);
+        var config = new RenlaNor.App.ConfigurationManager(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["ApiSettings:UsersApiBaseUrl"] = "http://127.0.0.1:9/",
+        }).Build());
+        _provider = new ServiceCollection().AddAppServices(config)
+            .AddSingleton<IUsbHidDeviceService>(new UsbHidDeviceService(host.Client))
+            .BuildServiceProvider();
+        _provider.GetRequiredService<UserProfile>().CustomerId = 7;
+    }
+
+    public void Dispose()
+    {
+        _provider.GetRequiredService<LocalStorageService>().Dispose();
+        Directory.Delete(_dataHome, recursive: true);
+    }
+
+    private IUsbHidDeviceService Hid => _provider.GetRequiredService<IUsbHidDeviceService>();
+
+    private static async Task Until(Func<Task<bool>> done)
+    {
+        for (var i = 0; i < 300; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (await done()) return;
+            await Task.Delay(20);
+        }
+        Assert.True(await done());
+    }
+
+    private async Task<(DeviceDetailsViewModel Details, DeviceCardViewModel Card)> ShownAressAsync(NavSection section)
+    {
+        // The stand-in keeps its state across tests: start from the firmware's defaults and no entries.
+        var info = (await Hid.GetKeyActuationAsync(SmartVid, AressPid))!;
+        Assert.True(await Hid.SetKeyActuationAsync(SmartVid, AressPid, info.DefaultPressCentiMm, info.DefaultReleaseCentiMm,
+            info.DefaultRapidTrigger, info.DefaultQuickPressCentiMm, info.DefaultQuickReleaseCentiMm));
+        Assert.True(await Hid.SetExtendedKeysAsync(SmartVid, AressPid, []));
+        var card = new SingleCardViewModel
+        {
+            Name = "Aress", DeviceTypeLabel = "Keyboard", VendorId = SmartVid, ProductId = AressPid, DeviceKey = "unit-1",
+            SettingsDeviceKey = "unit-1", HasWire = true, SupportsActuation = true, SupportsExtendedKeys = true,
+        };
+        var details = _provider.GetRequiredService<DeviceDetailsViewModel>();
+        await details.SetDevice(card);
+        await Until(() => Task.FromResult(details.IsActuationSupported));
+        details.ActiveSection = section;
+        return (details, card);
+    }
+
+    private KeyAssignmentOptionViewModel Pick(DeviceDetailsViewModel details, string name)
+    {
+        var key = details.PhysicalKeys.Single(k => k.DevKeyName == name);
+        key.SelectCommand!.Execute(key);
+        return key;
+    }
+
+    [AvaloniaFact]
+    public async Task ActuationEditsAreStoredAndWrittenForAllKeysThenForOneKey()
+    {
+        var (details, _) = await ShownAressAsync(NavSection.Actuation);
+
+        details.ActuationRapidTrigger = true;
+        details.SetActuationFromFraction("Press", 1);
+        var press = details.ActuationPressCentiMm;
+        await Until(async () => await Hid.GetKeyActuationAsync(SmartVid, AressPid) is { PressCentiMm: var p, RapidTrigger: true } && p == press);
+        var storage = _provider.GetRequiredService<LocalStorageService>();
+        Assert.Equal(press, storage.GetDeviceActuation("user", "7", SmartVid, AressPid, "unit-1").Single(r => r.Slot == ActuationRecord.AllKeysSlot).PressCentiMm);
+
+        // "Edit by key": a key picked on the keyboard takes the next edit; the other keys keep theirs.
+        details.ActuationPerKeyMode = true;
+        Assert.False(details.IsActuationEditable);
+        var a = Pick(details, "A");
+        Assert.False(details.IsKeyAssignmentDialogOpen);
+        Assert.Equal("A", details.ActuationSelectedKeyLabel);
+        details.SetActuationFromFraction("Release", 0);
+        var release = details.ActuationReleaseCentiMm;
+        await Until(async () => (await Hid.GetKeyActuationAsync(SmartVid, AressPid))!.PerKeyValues.TryGetValue(a.MatrixIndex, out var v) && v.ReleaseCentiMm == release);
+        var read = (await Hid.GetKeyActuationAsync(SmartVid, AressPid))!;
+        Assert.Equal((press, true), (read.PressCentiMm, read.RapidTrigger));
+        Assert.Single(read.PerKeyValues);
+    }
+
+    [AvaloniaFact]
+    public async Task ExtendedKeyIsAddedWrittenAndDeletedAndAKeyInUseIsRefused()
+    {
+        var (details, _) = await ShownAressAsync(NavSection.ExtendedKeys);
+
+        details.OpenExtendedKeyEditorCommand.Execute(ExtendedKeyMode.RapidSnap);
+        await details.ConfirmExtendedKeyEditorCommand.ExecuteAsync(null);
+        Assert.True(details.HasExtendedKeyBlockedMessage);
+        var d = Pick(details, "D");
+        var a = Pick(details, "A");
+        await details.ConfirmExtendedKeyEditorCommand.ExecuteAsync(null);
+
+        Assert.False(details.IsExtendedKeyEditorOpen);
+        var entry = Assert.Single((await Hid.GetExtendedKeysAsync(SmartVid, AressPid))!.Entries);
+        Assert.Equal((ExtendedKeyMode.RapidSnap, a.MatrixIndex, d.MatrixIndex), (entry.Mode, entry.Slot1, entry.Slot2));
+        Assert.Equal(entry, Assert.Single(details.ExtendedKeys).Record);
+
+        // A SOCD pair on a key that is already in an entry is refused and nothing is written.
+        details.OpenExtendedKeyEditorCommand.Execute(ExtendedKeyMode.Socd);
+        Pick(details, "A");
+        Pick(details, "W");
+        await details.ConfirmExtendedKeyEditorCommand.ExecuteAsync(null);
+        Assert.Equal("ExtendedKeys_Blocked_InUse", details.ExtendedKeyBlockedMessage);
+        Assert.Single((await Hid.GetExtendedKeysAsync(SmartVid, AressPid))!.Entries);
+
+        details.ExtendedKeys.Single().DeleteCommand!.Execute(details.ExtendedKeys.Single());
+        await Until(async () => (await Hid.GetExtendedKeysAsync(SmartVid, AressPid))!.Entries.Count == 0);
+        await Until(() => Task.FromResult(details.ExtendedKeys.Count == 0));
+    }
+
+    [AvaloniaFact]
+    public async Task StoredActuationAndExtendedKeysAreResentOnReconnect()
+    {
+        var (details, card) = await ShownAressAsync(NavSection.ExtendedKeys);
+        details.OpenExtendedKeyEditorCommand.Execute(ExtendedKeyMode.Toggle);
+        Pick(details, "S");
+        details.PickExtendedKeyOutputCommand.Execute("Hold");
+        Assert.True(details.IsKeyAssignmentDialogOpen);
+        Pick(details, "W");
+        await details.ConfirmExtendedKeyEditorCommand.ExecuteAsync(null);
+        var written = Assert.Single((await Hid.GetExtendedKeysAsync(SmartVid, AressPid))!.Entries);
+        Assert.Equal(0x1A, written.HoldKey.Code1);
+        details.SetActuationFromFraction("Press", 0);
+        var press = details.ActuationPressCentiMm;
+        await Until(async () => (await Hid.GetKeyActuationAsync(SmartVid, AressPid))!.PressCentiMm == press);
+
+        // The keyboard loses both (as after its own reset), then comes back.
+        var info = (await Hid.GetKeyActuationAsync(SmartVid, AressPid))!;
+        Assert.True(await Hid.SetKeyActuationAsync(SmartVid, AressPid, info.DefaultPressCentiMm, info.DefaultReleaseCentiMm,
+            info.DefaultRapidTrigger, info.DefaultQuickPressCentiMm, info.DefaultQuickReleaseCentiMm));
+        Assert.True(await Hid.SetExtendedKeysAsync(SmartVid, AressPid, []));
+        await details.ReapplyOnConnectAsync(card, resetWhenUnset: false);
+
+        Assert.Equal(written, Assert.Single((await Hid.GetExtendedKeysAsync(SmartVid, AressPid))!.Entries));
+        Assert.Equal(press, (await Hid.GetKeyActuationAsync(SmartVid, AressPid))!.PressCentiMm);
+    }
+}
