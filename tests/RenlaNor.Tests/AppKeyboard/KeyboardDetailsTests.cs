@@ -6,16 +6,54 @@ using RenlaNor.App;
 using RenlaNor.App.Models;
 using RenlaNor.App.Services;
 using RenlaNor.App.ViewModels;
-using RenlaNor.Tests.DeviceHost;
+using RenlaNor.GrpcDependencies;
+using RenlaNor.GrpcDependencies.Device;
+using RenlaNor.Stubs.Devices;
+using Grpc.Net.Client;
+using Microsoft.AspNetCore.Builder;
 
 namespace RenlaNor.Tests.AppKeyboard;
 
 /// <summary>
-/// The DeviceHost on its pipe with the stand-in devices. Not run beside other collections: a second
-/// host on the same pipe would take it over, and the App's data folder is set per test.
+/// The DeviceHost as Program builds it, on its pipe, with a stand-in Aress. .NET fixes the folder
+/// of its pipes at a process's first pipe connection and DeviceHostFixture (tests/DeviceHost) makes
+/// its folder under the current one, so this host takes that same folder whichever starts first;
+/// the collection runs alone, as two hosts on one pipe would take it from each other.
 /// </summary>
+public sealed class AressHostFixture : IAsyncLifetime
+{
+    private readonly string? _tmpDir = Environment.GetEnvironmentVariable("TMPDIR");
+    private GrpcChannel? _channel;
+    private WebApplication? _app;
+
+    public Device.DeviceClient Client { get; private set; } = null!;
+
+    public async ValueTask InitializeAsync()
+    {
+        var folder = "renlanor-devicehost-" + Environment.ProcessId;
+        if (Path.GetFileName(Path.TrimEndingDirectorySeparator(Path.GetTempPath())) != folder)
+        {
+            folder = Path.Combine(Path.GetTempPath(), folder);
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("TMPDIR", folder);
+        }
+        _app = Program.BuildApp([], new StandInHidDeviceProvider(new SmartInfiniteStandInDevice()));
+        await _app.StartAsync();
+        _channel = DeviceHostPipe.CreateChannel(true);
+        Client = new Device.DeviceClient(_channel);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        _channel?.Dispose();
+        await _app!.StopAsync();
+        await _app.DisposeAsync();
+        Environment.SetEnvironmentVariable("TMPDIR", _tmpDir);
+    }
+}
+
 [CollectionDefinition(nameof(KeyboardOnDeviceHost), DisableParallelization = true)]
-public sealed class KeyboardOnDeviceHost : ICollectionFixture<DeviceHostFixture>;
+public sealed class KeyboardOnDeviceHost : ICollectionFixture<AressHostFixture>;
 
 /// <summary>
 /// The App's DeviceDetailsViewModel, built by ServiceRegistration on a temporary data folder and
@@ -27,12 +65,10 @@ public sealed class KeyboardDetailsTests : IDisposable
 {
     private const int SmartVid = 0x28E9, AressPid = 0x326E;
     private readonly string _dataHome = Directory.CreateTempSubdirectory("renlanor-appkbd-").FullName;
-    private readonly DeviceHostFixture _host;
     private readonly ServiceProvider _provider;
 
-    public KeyboardDetailsTests(DeviceHostFixture host)
+    public KeyboardDetailsTests(AressHostFixture host)
     {
-        _host = host;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
         Environment.SetEnvironmentVariable("LOCALAPPDATA", _dataHome);
         var config = new RenlaNor.App.ConfigurationManager(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
@@ -138,7 +174,7 @@ public sealed class KeyboardDetailsTests : IDisposable
         Pick(details, "A");
         Pick(details, "W");
         await details.ConfirmExtendedKeyEditorCommand.ExecuteAsync(null);
-        Assert.Equal("ExtendedKeys_Blocked_InUse", details.ExtendedKeyBlockedMessage);
+        Assert.Equal(RenlaNor.Common.Localization.LocalizationManager.GetString("ExtendedKeys_Blocked_InUse"), details.ExtendedKeyBlockedMessage);
         Assert.Single((await Hid.GetExtendedKeysAsync(SmartVid, AressPid))!.Entries);
 
         details.ExtendedKeys.Single().DeleteCommand!.Execute(details.ExtendedKeys.Single());
