@@ -87,6 +87,10 @@ public partial class DeviceDetailsViewModel
                      nameof(ExtendedKeyEditorTargetIsKey2), nameof(ExtendedKeyEditorKey1Label), nameof(ExtendedKeyEditorKey2Label),
                      nameof(ExtendedKeyEditorHoldLabel), nameof(ExtendedKeyEditorTapLabel) })
             OnPropertyChanged(name);
+        // The two absolute-priority options name the key that wins.
+        foreach (var option in SocdPriorityOptions)
+            option.KeyLabel = option.Priority == SocdPriority.Key1 ? _extendedKeyEditorKey1?.KeyLabel
+                : option.Priority == SocdPriority.Key2 ? _extendedKeyEditorKey2?.KeyLabel : null;
     }
 
     /// <summary>
