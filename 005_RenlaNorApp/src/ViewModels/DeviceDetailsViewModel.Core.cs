@@ -121,6 +121,8 @@ public partial class DeviceDetailsViewModel
             _deviceOnlyBitmap = null;
             _buttonBindings.Clear();
             _buttonMacros.Clear();
+            _macroBindingsBySlot = null;
+            _appliedMacroSlots = null;
         }
 
         var (vid, pid, key) = SettingsIdentity(card);
@@ -500,11 +502,8 @@ public partial class DeviceDetailsViewModel
     }
 
     // ── Keyboard writes ─────────────────────────────────────────────────
-    // Key-macro bindings have no per-device store here (LocalStorageService keeps them only in
-    // preset snapshots), so a reconnect has nothing of theirs to re-send. Key overrides are in
-    // DeviceDetailsViewModel.Keys.cs, actuation and extended keys in their own files.
-
-    private Task ResyncKeyMacroBindingsAsync() => Task.CompletedTask;
+    // Key overrides are in DeviceDetailsViewModel.Keys.cs, key macro bindings in
+    // DeviceDetailsViewModel.Macros.cs, actuation and extended keys in their own files.
 
     // ── Save then write ─────────────────────────────────────────────────
 

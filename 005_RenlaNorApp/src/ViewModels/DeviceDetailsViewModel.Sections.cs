@@ -43,7 +43,7 @@ public partial class DeviceDetailsViewModel
         SelectKeyDialogSystemTabCommand = new RelayCommand(() => SetKeyDialogTab(KeyDialogTab.System));
         SelectKeyDialogMacrosTabCommand = new RelayCommand(() => SetKeyDialogTab(KeyDialogTab.Macros));
         ResetKeyFromDialogCommand = new RelayCommand(ResetSelectedKey);
-        ResetSelectedMacroTargetCommand = new RelayCommand(() => { });
+        ResetSelectedMacroTargetCommand = new RelayCommand(() => { if (_selectedPhysicalKey is { } key) _ = UnbindKeyMacrosAsync([key.MatrixIndex]); });
         CloseKeyAssignmentDialogCommand = new RelayCommand(() => IsKeyAssignmentDialogOpen = false);
         AddDpiPointCommand = new RelayCommand(AddDpiPoint);
         DeleteDpiPointCommand = new RelayCommand<DpiPresetViewModel>(DeleteDpiPoint);
@@ -67,6 +67,7 @@ public partial class DeviceDetailsViewModel
         CancelUnsavedChangesCommand = new RelayCommand(() => IsUnsavedChangesOpen = false);
         BackCommand = new RelayCommand(RequestBack);
         CheckForUpdatesCommand = new RelayCommand(() => { }, () => FirmwareUpdateEnabled);
+        InitializeMacroCommands();
     }
 
     /// <summary>Builds the per-device rows once a card's state is loaded.</summary>
@@ -367,7 +368,7 @@ public partial class DeviceDetailsViewModel
     public bool IsKeyDialogRemapPurpose => _keyDialogPurpose == KeyDialogPurpose.Remap;
     public bool IsKeyDialogRemapKeysHintVisible => IsKeyDialogRemapPurpose && IsKeyDialogKeysTabActive;
     public bool IsKeyDialogPickKeysHintVisible => !IsKeyDialogRemapPurpose && IsKeyDialogKeysTabActive;
-    public bool CanResetSelectedMacroTarget => false;
+    public bool CanResetSelectedMacroTarget => _selectedPhysicalKey is { } key && _macroBindingsBySlot?.ContainsKey(key.MatrixIndex) == true;
 
     private void SetKeyDialogTab(KeyDialogTab tab)
     {
@@ -404,13 +405,15 @@ public partial class DeviceDetailsViewModel
         MacroRecorder.Steps.Clear();
         var assign = new RelayCommand<MacroViewModel>(AssignMacroToSelectedButton);
         var inspect = new RelayCommand<MacroViewModel>(InspectMacro);
-        var remove = new AsyncRelayCommand<MacroViewModel>(RemoveMacroAsync);
+        // Removing asks for confirmation first (PendingDeleteMacro).
+        var remove = RequestDeleteMacroCommand;
         foreach (var record in records ?? [])
         {
             var macro = MacroViewModel.FromRecord(record);
             macro.AssignCommand = assign;
             macro.InspectCommand = inspect;
             macro.RemoveCommand = remove;
+            macro.EditCommand = EditMacroCommand;
             Macros.Add(macro);
             _macrosesGroup.Options.Add(new ButtonActionOptionViewModel
             {
@@ -427,6 +430,7 @@ public partial class DeviceDetailsViewModel
 
     private void AssignMacroToSelectedButton(MacroViewModel? macro)
     {
+        if (macro is not null && IsKeyboardDevice && _selectedPhysicalKey is not null) { _ = BindSelectedKeyToMacroAsync(macro); return; }
         if (macro is null || ButtonOf(SelectedButtonHotspot) is not { } button) return;
         _buttonMacros[button] = macro.Id;
         _ = SetButtonBindingAsync(button, MouseButtonAction.Macro, macro.Id);

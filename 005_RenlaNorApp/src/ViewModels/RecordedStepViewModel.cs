@@ -16,6 +16,9 @@ public sealed class RecordedStepViewModel : ObservableObject
     /// <summary>Key or button name, for display — e.g. “a”, “MouseLeft”, “PAUSE”.</summary>
     public required string Label { get; init; }
 
+    /// <summary>The event's HID key code, saved with the macro.</summary>
+    public byte KeyCode { get; init; }
+
     /// <summary>Measured gap since the previous event, ms.</summary>
     public required int DelayMs { get; init; }
 
