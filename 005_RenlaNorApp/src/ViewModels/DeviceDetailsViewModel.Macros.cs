@@ -190,11 +190,18 @@ public partial class DeviceDetailsViewModel
 
     public bool IsDeleteMacroOpen => _pendingDeleteMacro is not null;
 
-    /// <summary>Deletes the macro waiting for confirmation; keys bound to it get their own output back.</summary>
+    /// <summary>Deletes the macro waiting for confirmation.</summary>
     private async Task ConfirmDeleteMacroAsync()
     {
         if (_pendingDeleteMacro is not { } macro) return;
         PendingDeleteMacro = null;
+        await DeleteMacroAsync(macro);
+    }
+
+    /// <summary>Deletes a saved macro; buttons and keys bound to it get their own output back.</summary>
+    private async Task DeleteMacroAsync(MacroViewModel? macro)
+    {
+        if (macro is null) return;
         await RemoveMacroAsync(macro);
         var keys = _macroBindingsBySlot?.Where(b => b.Value == macro.Id).Select(b => b.Key).ToList() ?? [];
         if (keys.Count > 0) await UnbindKeyMacrosAsync(keys);

@@ -405,8 +405,7 @@ public partial class DeviceDetailsViewModel
         MacroRecorder.Steps.Clear();
         var assign = new RelayCommand<MacroViewModel>(AssignMacroToSelectedButton);
         var inspect = new RelayCommand<MacroViewModel>(InspectMacro);
-        // Removing asks for confirmation first (PendingDeleteMacro).
-        var remove = RequestDeleteMacroCommand;
+        var remove = new AsyncRelayCommand<MacroViewModel>(DeleteMacroAsync);
         foreach (var record in records ?? [])
         {
             var macro = MacroViewModel.FromRecord(record);

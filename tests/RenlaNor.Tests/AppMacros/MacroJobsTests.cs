@@ -1,0 +1,170 @@
+using System.Reflection;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using RenlaNor.App;
+using RenlaNor.App.Models;
+using RenlaNor.App.Services;
+using RenlaNor.App.ViewModels;
+using RenlaNor.Infrastructure.Classes;
+using RenlaNor.Infrastructure.Interfaces;
+using RenlaNor.Stubs.Devices;
+using RenlaNor.Tests.AppKeyboard;
+using HostMacroEvent = RenlaNor.Infrastructure.Classes.MacroEvent;
+using HostRepeatMode = RenlaNor.Infrastructure.Classes.MacroRepeatMode;
+
+namespace RenlaNor.Tests.AppMacros;
+
+/// <summary>
+/// The App's DeviceDetailsViewModel (built by ServiceRegistration, signed in as customer 7) with the
+/// real UsbHidDeviceService on AppKeyboard's DeviceHost and its stand-in Aress; the stand-in's macro
+/// region and key table are read from the host's device provider.
+/// </summary>
+[Collection(nameof(KeyboardOnDeviceHost))]
+public sealed class MacroJobsTests : IDisposable
+{
+    private const int SmartVid = 0x28E9, AressPid = 0x326E;
+    private readonly string _dataHome = Directory.CreateTempSubdirectory("renlanor-appmacros-").FullName;
+    private readonly ServiceProvider _provider;
+    private readonly SmartInfiniteStandInDevice _aress;
+
+    public MacroJobsTests(AressHostFixture host)
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+        Environment.SetEnvironmentVariable("LOCALAPPDATA", _dataHome);
+        var config = new RenlaNor.App.ConfigurationManager(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["ApiSettings:UsersApiBaseUrl"] = "http://127.0.0.1:9/",
+        }).Build());
+        _provider = new ServiceCollection().AddAppServices(config)
+            .AddSingleton<IUsbHidDeviceService>(new UsbHidDeviceService(host.Client))
+            .BuildServiceProvider();
+        _provider.GetRequiredService<UserProfile>().CustomerId = 7;
+        var app = (WebApplication)typeof(AressHostFixture).GetField("_app", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(host)!;
+        _aress = app.Services.GetRequiredService<IHidDeviceProvider>().GetDevices().OfType<SmartInfiniteStandInDevice>().Single();
+    }
+
+    public void Dispose()
+    {
+        _provider.GetRequiredService<LocalStorageService>().Dispose();
+        Directory.Delete(_dataHome, recursive: true);
+    }
+
+    private IUsbHidDeviceService Hid => _provider.GetRequiredService<IUsbHidDeviceService>();
+    private byte[] MacroRegion => _aress.Snapshot(SmartInfiniteProtocol.CmdReadMacroInfo);
+    private KeyMatrixRecord Slot(byte matrix) => SmartInfiniteProtocol.ReadSlot(_aress.Snapshot(SmartInfiniteProtocol.CmdReadKeyInfo), matrix);
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 300 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        Assert.True(done());
+    }
+
+    private static byte[] Library(MacroViewModel macro, HostRepeatMode mode) => SmartInfiniteMacroEncoder.EncodePacked(
+        [new MacroLibraryEntry(0, mode, [.. macro.Events.Select(e => new HostMacroEvent(e.KeyCode, e.IsPress, e.DelayMs))], macro.RepeatCount)],
+        SmartInfiniteStandInDevice.MacroBytes).Buffer;
+
+    /// <summary>Shows the Aress (no stored macros yet, an empty library on the board), records A then B and saves them as "Combo".</summary>
+    private async Task<(DeviceDetailsViewModel Details, DeviceCardViewModel Card, MacroViewModel Macro)> RecordedComboAsync()
+    {
+        Assert.True(await Hid.SetMacrosAsync(SmartVid, AressPid, "unit-1", []));
+        var card = new SingleCardViewModel
+        {
+            Name = "Aress", DeviceTypeLabel = "Keyboard", VendorId = SmartVid, ProductId = AressPid, DeviceKey = "unit-1",
+            SettingsDeviceKey = "unit-1", HasWire = true, SupportsMacros = true,
+        };
+        var details = _provider.GetRequiredService<DeviceDetailsViewModel>();
+        await details.SetDevice(card);
+        details.ActiveSection = NavSection.Macros;
+
+        details.StartCreateMacroCommand.Execute(null);
+        Assert.True(details.IsCreateMacroOpen);
+        Assert.False(details.RecordMacroKey(Key.A, true)); // not recording yet
+        details.ToggleMacroRecordingCommand.Execute(null);
+        Assert.True(details.RecordMacroKey(Key.A, true));
+        await Task.Delay(30);
+        Assert.False(details.RecordMacroKey(Key.A, true)); // the held key's repeat
+        Assert.True(details.RecordMacroKey(Key.A, false));
+        Assert.True(details.RecordMacroKey(Key.B, true));
+        Assert.True(details.RecordMacroKey(Key.B, false));
+        Assert.False(details.CanSaveMacro); // no name yet
+        details.NewMacroName = " Combo ";
+        details.NewMacroRepeatCount = 3;
+        await details.SaveMacroCommand.ExecuteAsync(null);
+
+        Assert.False(details.IsCreateMacroOpen);
+        var macro = Assert.Single(details.Macros);
+        Assert.Equal(("Combo", 3), (macro.Name, macro.RepeatCount));
+        Assert.Equal([(0x04, true), (0x04, false), (0x05, true), (0x05, false)], macro.Events.Select(e => ((int)e.KeyCode, e.IsPress)));
+        Assert.True(macro.Events[1].DelayMs >= 30);
+        Assert.Equal(macro.Id, Assert.Single(_provider.GetRequiredService<LocalStorageService>().GetMacros("user", "7", SmartVid, AressPid)).Id);
+        return (details, card, macro);
+    }
+
+    private static KeyAssignmentOptionViewModel BindToKey(DeviceDetailsViewModel details, string keyName, MacroViewModel macro)
+    {
+        var key = details.PhysicalKeys.Single(k => k.DevKeyName == keyName);
+        key.SelectCommand!.Execute(key);
+        details.SelectKeyDialogMacrosTabCommand.Execute(null);
+        Assert.True(details.IsMacroAssignMode);
+        macro.AssignCommand!.Execute(macro);
+        return key;
+    }
+
+    [AvaloniaFact]
+    public async Task RecordedMacroIsSavedListedBoundToAKeyWrittenAndResentOnReconnect()
+    {
+        var (details, card, macro) = await RecordedComboAsync();
+        var f = BindToKey(details, "F", macro);
+
+        var library = Library(macro, HostRepeatMode.PlayCount);
+        await Until(() => MacroRegion.SequenceEqual(library) && Slot(f.MatrixIndex) == new KeyMatrixRecord(SmartInfiniteProtocol.TypeMacroPlayCount, 0, 0));
+        Assert.False(details.IsKeyAssignmentDialogOpen);
+
+        // The keyboard loses its library and the key's binding, then comes back.
+        Assert.True(await Hid.SetMacrosAsync(SmartVid, AressPid, "unit-1", []));
+        Assert.True(await Hid.SetKeyMappingAsync(SmartVid, AressPid, f.MatrixIndex, f.TypeByte, f.ScanCode, f.Bitmask));
+        await details.ReapplyOnConnectAsync(card, resetWhenUnset: false);
+
+        Assert.Equal(library, MacroRegion);
+        Assert.Equal(new KeyMatrixRecord(SmartInfiniteProtocol.TypeMacroPlayCount, 0, 0), Slot(f.MatrixIndex));
+    }
+
+    [AvaloniaFact]
+    public async Task EditedBoundMacroIsRewrittenAndDeletingAsksFirstThenFreesTheKey()
+    {
+        var (details, _, macro) = await RecordedComboAsync();
+        var g = BindToKey(details, "G", macro);
+        await Until(() => Slot(g.MatrixIndex).Type == SmartInfiniteProtocol.TypeMacroPlayCount);
+
+        // Editing keeps the macro's id; while-held plays through a stop-mode binding.
+        macro.EditCommand!.Execute(macro);
+        Assert.Equal(4, details.MacroRecorder.Steps.Count);
+        details.MacroRecorder.Steps[3].RemoveCommand.Execute(details.MacroRecorder.Steps[3]);
+        details.NewMacroRepeatUntilReleased = true;
+        await details.SaveMacroCommand.ExecuteAsync(null);
+        var edited = Assert.Single(details.Macros);
+        Assert.Equal((macro.Id, 3), (edited.Id, edited.Events.Count));
+        await Until(() => Slot(g.MatrixIndex).Type == SmartInfiniteProtocol.TypeMacroStopMode
+            && MacroRegion.SequenceEqual(Library(edited, HostRepeatMode.WhileHeld)));
+
+        // Deleting asks first; cancelling keeps the macro.
+        details.RequestDeleteMacroCommand.Execute(edited);
+        Assert.True(details.IsDeleteMacroOpen);
+        details.CancelDeleteMacroCommand.Execute(null);
+        Assert.Single(details.Macros);
+
+        details.RequestDeleteMacroCommand.Execute(edited);
+        await details.ConfirmDeleteMacroCommand.ExecuteAsync(null);
+        Assert.Empty(details.Macros);
+        Assert.Empty(_provider.GetRequiredService<LocalStorageService>().GetDeviceKeyMacroBindings("user", "7", SmartVid, AressPid, "unit-1"));
+        await Until(() => Slot(g.MatrixIndex) == new KeyMatrixRecord(g.TypeByte, g.ScanCode, g.Bitmask) && MacroRegion.All(b => b == 0));
+    }
+}
