@@ -48,6 +48,7 @@ public partial class DeviceDetailsViewModel
     }
 
     public bool IsEditingMacro => _editingMacroId > 0;
+    public string MacroEditorTitle => LocalizationManager.GetString(IsEditingMacro ? "Macros_Editor_Title_Edit" : "Macros_Editor_Title_New");
 
     public string NewMacroName
     {
@@ -149,6 +150,7 @@ public partial class DeviceDetailsViewModel
             AddRecordedStep(e.KeyCode, HidKeyCodeMap.LabelFor(e.KeyCode), e.IsPress, e.DelayMs);
         IsRecordLimitReached = MacroRecorder.Steps.Count >= MaxMacroEvents;
         OnPropertyChanged(nameof(IsEditingMacro));
+        OnPropertyChanged(nameof(MacroEditorTitle));
         OnPropertyChanged(nameof(CanSaveMacro));
         IsCreateMacroOpen = true;
     }
@@ -185,10 +187,16 @@ public partial class DeviceDetailsViewModel
     public MacroViewModel? PendingDeleteMacro
     {
         get => _pendingDeleteMacro;
-        private set { if (SetProperty(ref _pendingDeleteMacro, value)) OnPropertyChanged(nameof(IsDeleteMacroOpen)); }
+        private set
+        {
+            if (!SetProperty(ref _pendingDeleteMacro, value)) return;
+            OnPropertyChanged(nameof(IsDeleteMacroOpen));
+            OnPropertyChanged(nameof(DeleteMacroBody));
+        }
     }
 
     public bool IsDeleteMacroOpen => _pendingDeleteMacro is not null;
+    public string DeleteMacroBody => string.Format(LocalizationManager.GetString("Macros_Delete_Body_Format"), _pendingDeleteMacro?.Name ?? string.Empty);
 
     /// <summary>Deletes the macro waiting for confirmation.</summary>
     private async Task ConfirmDeleteMacroAsync()

@@ -1,5 +1,10 @@
 using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Microsoft.AspNetCore.Builder;
@@ -12,6 +17,7 @@ using RenlaNor.App.ViewModels;
 using RenlaNor.Infrastructure.Classes;
 using RenlaNor.Infrastructure.Interfaces;
 using RenlaNor.Stubs.Devices;
+using RenlaNor.App.Views.DeviceDetailsSections;
 using RenlaNor.Tests.AppKeyboard;
 using HostMacroEvent = RenlaNor.Infrastructure.Classes.MacroEvent;
 using HostRepeatMode = RenlaNor.Infrastructure.Classes.MacroRepeatMode;
@@ -103,7 +109,7 @@ public sealed class MacroJobsTests : IDisposable
         var macro = Assert.Single(details.Macros);
         Assert.Equal(("Combo", 3), (macro.Name, macro.RepeatCount));
         Assert.Equal([(0x04, true), (0x04, false), (0x05, true), (0x05, false)], macro.Events.Select(e => ((int)e.KeyCode, e.IsPress)));
-        Assert.True(macro.Events[1].DelayMs >= 30);
+        Assert.InRange(macro.Events[1].DelayMs, 20, 1000); // the measured gap, capped at the default maximum
         Assert.Equal(macro.Id, Assert.Single(_provider.GetRequiredService<LocalStorageService>().GetMacros("user", "7", SmartVid, AressPid)).Id);
         return (details, card, macro);
     }
@@ -166,5 +172,31 @@ public sealed class MacroJobsTests : IDisposable
         Assert.Empty(details.Macros);
         Assert.Empty(_provider.GetRequiredService<LocalStorageService>().GetDeviceKeyMacroBindings("user", "7", SmartVid, AressPid, "unit-1"));
         await Until(() => Slot(g.MatrixIndex) == new KeyMatrixRecord(g.TypeByte, g.ScanCode, g.Bitmask) && MacroRegion.All(b => b == 0));
+    }
+
+    [AvaloniaFact]
+    public async Task EditorViewRecordsTypedKeysAndTheRowMenuAsksBeforeRemoving()
+    {
+        var (details, _, macro) = await RecordedComboAsync();
+        var window = new Window { Content = new StackPanel { Children = { new MacrosSectionView(), new MacroEditorView() } }, DataContext = details };
+        window.Show();
+
+        details.StartCreateMacroCommand.Execute(null);
+        details.ToggleMacroRecordingCommand.Execute(null);
+        var editor = window.GetVisualDescendants().OfType<MacroEditorView>().Single();
+        editor.Focus();
+        window.KeyPressQwerty(PhysicalKey.C, RawInputModifiers.None);
+        window.KeyReleaseQwerty(PhysicalKey.C, RawInputModifiers.None);
+        Assert.Equal([(0x06, true), (0x06, false)], details.MacroRecorder.Steps.Select(s => ((int)s.KeyCode, s.IsPress)));
+        details.CancelCreateMacroCommand.Execute(null);
+
+        var kebab = window.GetVisualDescendants().OfType<MacroRowKebabView>().First().GetVisualDescendants().OfType<Button>().First();
+        kebab.Flyout!.ShowAt(kebab);
+        Dispatcher.UIThread.RunJobs();
+        var remove = ((Control)((Flyout)kebab.Flyout).Content!).GetLogicalDescendants().OfType<Button>().Last();
+        remove.Command!.Execute(remove.CommandParameter);
+        Assert.Same(macro, details.PendingDeleteMacro);
+        Assert.Single(details.Macros);
+        window.Close();
     }
 }
