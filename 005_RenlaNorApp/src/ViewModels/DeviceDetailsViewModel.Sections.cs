@@ -54,8 +54,9 @@ public partial class DeviceDetailsViewModel
         StartNewPresetCommand = new RelayCommand(() => OpenPresetDialog(PresetDialogMode.Create, null));
         StartPresetRenameCommand = new RelayCommand<PresetViewModel>(p => OpenPresetDialog(PresetDialogMode.Edit, p));
         StartPresetDuplicateCommand = new RelayCommand<PresetViewModel>(p => OpenPresetDialog(PresetDialogMode.Duplicate, p));
-        StartPresetUpdateCommand = new AsyncRelayCommand<PresetViewModel>(UpdatePresetAsync);
-        StartPresetDeleteCommand = new AsyncRelayCommand<PresetViewModel>(DeletePresetAsync);
+        // Restore and delete ask first (ConfirmResetPresetCommand, ConfirmDeletePresetCommand).
+        StartPresetUpdateCommand = new AsyncRelayCommand<PresetViewModel>(p => { PendingResetPreset = p; return Task.CompletedTask; });
+        StartPresetDeleteCommand = new AsyncRelayCommand<PresetViewModel>(p => { PendingDeletePreset = p; return Task.CompletedTask; });
         ConfirmNewPresetCommand = new AsyncRelayCommand(ConfirmPresetDialogAsync);
         CancelNewPresetCommand = new RelayCommand(() => IsNewPresetOpen = false);
         OpenSavePresetCommand = new RelayCommand(() => { SavePresetSearchQuery = string.Empty; IsSavePresetOpen = true; });
@@ -68,6 +69,7 @@ public partial class DeviceDetailsViewModel
         BackCommand = new RelayCommand(RequestBack);
         CheckForUpdatesCommand = new RelayCommand(() => { }, () => FirmwareUpdateEnabled);
         InitializeMacroCommands();
+        InitializePresetConfirmCommands();
     }
 
     /// <summary>Builds the per-device rows once a card's state is loaded.</summary>
@@ -111,6 +113,10 @@ public partial class DeviceDetailsViewModel
         IsNewPresetOpen = false;
         IsSavePresetOpen = false;
         IsUnsavedChangesOpen = false;
+        PendingResetPreset = null;
+        PendingDeletePreset = null;
+        PendingDeleteMacro = null;
+        if (IsCreateMacroOpen) CloseMacroEditor();
     }
 
     // ── Navigation ──────────────────────────────────────────────────────

@@ -77,10 +77,8 @@ public sealed class MacroJobsTests : IDisposable
         [new MacroLibraryEntry(0, mode, [.. macro.Events.Select(e => new HostMacroEvent(e.KeyCode, e.IsPress, e.DelayMs))], macro.RepeatCount)],
         SmartInfiniteStandInDevice.MacroBytes).Buffer;
 
-    /// <summary>Shows the Aress (no stored macros yet, an empty library on the board), records A then B and saves them as "Combo".</summary>
-    private async Task<(DeviceDetailsViewModel Details, DeviceCardViewModel Card, MacroViewModel Macro)> RecordedComboAsync()
+    private async Task<(DeviceDetailsViewModel Details, DeviceCardViewModel Card)> ShownAressAsync()
     {
-        Assert.True(await Hid.SetMacrosAsync(SmartVid, AressPid, "unit-1", []));
         var card = new SingleCardViewModel
         {
             Name = "Aress", DeviceTypeLabel = "Keyboard", VendorId = SmartVid, ProductId = AressPid, DeviceKey = "unit-1",
@@ -88,6 +86,14 @@ public sealed class MacroJobsTests : IDisposable
         };
         var details = _provider.GetRequiredService<DeviceDetailsViewModel>();
         await details.SetDevice(card);
+        return (details, card);
+    }
+
+    /// <summary>Shows the Aress (no stored macros yet, an empty library on the board), records A then B and saves them as "Combo".</summary>
+    private async Task<(DeviceDetailsViewModel Details, DeviceCardViewModel Card, MacroViewModel Macro)> RecordedComboAsync()
+    {
+        Assert.True(await Hid.SetMacrosAsync(SmartVid, AressPid, "unit-1", []));
+        var (details, card) = await ShownAressAsync();
         details.ActiveSection = NavSection.Macros;
 
         details.StartCreateMacroCommand.Execute(null);
@@ -198,5 +204,33 @@ public sealed class MacroJobsTests : IDisposable
         Assert.Same(macro, details.PendingDeleteMacro);
         Assert.Single(details.Macros);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task PresetRestoreAndDeleteWaitForConfirmation()
+    {
+        var (details, _) = await ShownAressAsync();
+        var storage = _provider.GetRequiredService<LocalStorageService>();
+        details.StartNewPresetCommand.Execute(null);
+        details.NewPresetName = "P1";
+        await details.ConfirmNewPresetCommand.ExecuteAsync(null);
+        var preset = Assert.Single(details.PresetLayout);
+        storage.SetDeviceSetting("user", "7", SmartVid, AressPid, "unit-1", "key.5", 7);
+
+        await details.StartPresetUpdateCommand.ExecuteAsync(preset);
+        Assert.True(details.IsResetPresetOpen);
+        Assert.False(storage.GetPresetSettings(preset.Id).ContainsKey("key.5"));
+        await details.ConfirmResetPresetCommand.ExecuteAsync(null);
+        Assert.False(details.IsResetPresetOpen);
+        Assert.Equal(7, storage.GetPresetSettings(preset.Id)["key.5"]);
+
+        await details.StartPresetDeleteCommand.ExecuteAsync(preset);
+        Assert.True(details.IsDeletePresetOpen);
+        details.CancelDeletePresetCommand.Execute(null);
+        Assert.False(details.IsDeletePresetOpen);
+        await details.StartPresetDeleteCommand.ExecuteAsync(preset);
+        await details.ConfirmDeletePresetCommand.ExecuteAsync(null);
+        Assert.Empty(details.PresetLayout);
+        Assert.Empty(storage.GetPresets("user", "7", SmartVid, AressPid));
     }
 }
