@@ -91,6 +91,8 @@ public partial class DeviceDetailsViewModel
         var settingKey = KeySettingPrefix + key.MatrixIndex;
         // A key given its own output keeps no override (stored as -1); the push writes the overrides.
         var own = type == key.TypeByte && code1 == key.ScanCode && code2 == key.Bitmask;
+        // A macro bound to the key would be written over the new output, so the binding goes first.
+        if (_macroBindingsBySlot?.ContainsKey(key.MatrixIndex) == true) await UnbindKeyMacrosAsync([key.MatrixIndex]);
         await SaveAndPushAsync(() => _localStorage.RunOnStorageAsync(() => _localStorage.SetDeviceSetting(owner.Kind, owner.Id, vid, pid,
             deviceKey, settingKey, own ? -1 : type * 65536 + code1 * 256 + code2)), DeviceApplyAspects.None);
         if (own && card.Connected) await _usbHidDeviceService.SetKeyMappingAsync(card.VendorId, card.ProductId, key.MatrixIndex, type, code1, code2);

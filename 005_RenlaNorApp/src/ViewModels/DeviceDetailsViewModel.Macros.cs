@@ -140,6 +140,9 @@ public partial class DeviceDetailsViewModel
     private void OpenMacroEditor(MacroViewModel? macro)
     {
         IsRecording = false;
+        // Editing from the key dialog's macro list moves to the Macros section, where the editor shows.
+        IsKeyAssignmentDialogOpen = false;
+        ActiveSection = NavSection.Macros;
         InspectMacro(null);
         _editingMacroId = macro?.Id ?? 0;
         NewMacroName = macro?.Name ?? string.Empty;

@@ -147,6 +147,13 @@ public sealed class MacroJobsTests : IDisposable
 
         Assert.Equal(library, MacroRegion);
         Assert.Equal(new KeyMatrixRecord(SmartInfiniteProtocol.TypeMacroPlayCount, 0, 0), Slot(f.MatrixIndex));
+
+        // Remapping the key to another output drops its macro binding, so the remap is what stays.
+        f.SelectCommand!.Execute(f);
+        var h = details.PhysicalKeys.Single(k => k.DevKeyName == "H");
+        h.SelectCommand!.Execute(h);
+        await Until(() => Slot(f.MatrixIndex) == new KeyMatrixRecord(h.TypeByte, h.ScanCode, h.Bitmask));
+        Assert.Empty(_provider.GetRequiredService<LocalStorageService>().GetDeviceKeyMacroBindings("user", "7", SmartVid, AressPid, "unit-1"));
     }
 
     [AvaloniaFact]
