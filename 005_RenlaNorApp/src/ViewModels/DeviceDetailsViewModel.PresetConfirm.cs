@@ -34,40 +34,28 @@ public partial class DeviceDetailsViewModel
     public PresetViewModel? PendingResetPreset
     {
         get => _pendingResetPreset;
-        private set
-        {
-            _pendingResetPreset = value;
-            if (value is not null) value.IsKebabMenuOpen = false;
-            IsResetPresetOpen = value is not null;
-            OnPropertyChanged(nameof(ResetPresetBody));
-        }
+        private set => SetPendingPreset(ref _pendingResetPreset, ref _isResetPresetOpen, value, nameof(IsResetPresetOpen), nameof(ResetPresetBody));
     }
 
-    public bool IsResetPresetOpen
-    {
-        get => _isResetPresetOpen;
-        private set => SetProperty(ref _isResetPresetOpen, value);
-    }
-
+    public bool IsResetPresetOpen => _isResetPresetOpen;
     public string ResetPresetBody => string.Format(LocalizationManager.GetString("Presets_Reset_Body_Format"), _pendingResetPreset?.Name ?? string.Empty);
 
     public PresetViewModel? PendingDeletePreset
     {
         get => _pendingDeletePreset;
-        private set
-        {
-            _pendingDeletePreset = value;
-            if (value is not null) value.IsKebabMenuOpen = false;
-            IsDeletePresetOpen = value is not null;
-            OnPropertyChanged(nameof(DeletePresetBody));
-        }
+        private set => SetPendingPreset(ref _pendingDeletePreset, ref _isDeletePresetOpen, value, nameof(IsDeletePresetOpen), nameof(DeletePresetBody));
     }
 
-    public bool IsDeletePresetOpen
-    {
-        get => _isDeletePresetOpen;
-        private set => SetProperty(ref _isDeletePresetOpen, value);
-    }
-
+    public bool IsDeletePresetOpen => _isDeletePresetOpen;
     public string DeletePresetBody => string.Format(LocalizationManager.GetString("Presets_Delete_Body_Format"), _pendingDeletePreset?.Name ?? string.Empty);
+
+    /// <summary>Sets a pending preset (closing its row menu) and opens or closes its confirmation.</summary>
+    private void SetPendingPreset(ref PresetViewModel? pending, ref bool isOpen, PresetViewModel? value, string isOpenName, string bodyName)
+    {
+        pending = value;
+        if (value is not null) value.IsKebabMenuOpen = false;
+        isOpen = value is not null;
+        OnPropertyChanged(isOpenName);
+        OnPropertyChanged(bodyName);
+    }
 }
