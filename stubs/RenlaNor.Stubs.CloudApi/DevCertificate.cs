@@ -10,7 +10,9 @@ internal static class DevCertificate
     public static X509Certificate2 Create()
     {
         using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=RenlaNor cloud API stand-in", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        // A subject of its own per start: the chain finds its root by subject, so two runs at once (or one left in the
+        // store by a killed run) must not share one.
+        var request = new CertificateRequest($"CN=RenlaNor cloud API stand-in {Guid.NewGuid():N}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var san = new SubjectAlternativeNameBuilder();
         san.AddIpAddress(IPAddress.Loopback);
         san.AddDnsName("localhost");
