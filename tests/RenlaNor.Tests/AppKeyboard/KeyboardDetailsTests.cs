@@ -28,6 +28,28 @@ public sealed class AressHostFixture : IAsyncLifetime
 
     public Device.DeviceClient Client { get; private set; } = null!;
 
+    /// <summary>The stand-in keyboard the host serves, whose stores the tests read.</summary>
+    public SmartInfiniteStandInDevice Aress { get; } = new();
+
+    /// <summary>
+    /// The App's services as ServiceRegistration builds them on <paramref name="dataHome"/>, signed in as
+    /// customer 7, with the real UsbHidDeviceService talking to this host.
+    /// </summary>
+    public ServiceProvider BuildAppServices(string dataHome)
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        Environment.SetEnvironmentVariable("LOCALAPPDATA", dataHome);
+        var config = new RenlaNor.App.ConfigurationManager(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["ApiSettings:UsersApiBaseUrl"] = "http://127.0.0.1:9/",
+        }).Build());
+        var provider = new ServiceCollection().AddAppServices(config)
+            .AddSingleton<IUsbHidDeviceService>(new UsbHidDeviceService(Client))
+            .BuildServiceProvider();
+        provider.GetRequiredService<UserProfile>().CustomerId = 7;
+        return provider;
+    }
+
     public async ValueTask InitializeAsync()
     {
         var folder = "renlanor-devicehost-" + Environment.ProcessId;
@@ -37,7 +59,7 @@ public sealed class AressHostFixture : IAsyncLifetime
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("TMPDIR", folder);
         }
-        _app = Program.BuildApp([], new StandInHidDeviceProvider(new SmartInfiniteStandInDevice()));
+        _app = Program.BuildApp([], new StandInHidDeviceProvider(Aress));
         await _app.StartAsync();
         _channel = DeviceHostPipe.CreateChannel(true);
         Client = new Device.DeviceClient(_channel);
@@ -67,19 +89,7 @@ public sealed class KeyboardDetailsTests : IDisposable
     private readonly string _dataHome = Directory.CreateTempSubdirectory("renlanor-appkbd-").FullName;
     private readonly ServiceProvider _provider;
 
-    public KeyboardDetailsTests(AressHostFixture host)
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-        Environment.SetEnvironmentVariable("LOCALAPPDATA", _dataHome);
-        var config = new RenlaNor.App.ConfigurationManager(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["ApiSettings:UsersApiBaseUrl"] = "http://127.0.0.1:9/",
-        }).Build());
-        _provider = new ServiceCollection().AddAppServices(config)
-            .AddSingleton<IUsbHidDeviceService>(new UsbHidDeviceService(host.Client))
-            .BuildServiceProvider();
-        _provider.GetRequiredService<UserProfile>().CustomerId = 7;
-    }
+    public KeyboardDetailsTests(AressHostFixture host) => _provider = host.BuildAppServices(_dataHome);
 
     public void Dispose()
     {

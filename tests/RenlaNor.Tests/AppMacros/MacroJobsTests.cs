@@ -1,4 +1,3 @@
-using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
@@ -7,15 +6,12 @@ using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using Avalonia.Input;
 using Avalonia.Threading;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using RenlaNor.App;
 using RenlaNor.App.Models;
 using RenlaNor.App.Services;
 using RenlaNor.App.ViewModels;
 using RenlaNor.Infrastructure.Classes;
-using RenlaNor.Infrastructure.Interfaces;
 using RenlaNor.Stubs.Devices;
 using RenlaNor.App.Views.DeviceDetailsSections;
 using RenlaNor.Tests.AppKeyboard;
@@ -39,18 +35,8 @@ public sealed class MacroJobsTests : IDisposable
 
     public MacroJobsTests(AressHostFixture host)
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-        Environment.SetEnvironmentVariable("LOCALAPPDATA", _dataHome);
-        var config = new RenlaNor.App.ConfigurationManager(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["ApiSettings:UsersApiBaseUrl"] = "http://127.0.0.1:9/",
-        }).Build());
-        _provider = new ServiceCollection().AddAppServices(config)
-            .AddSingleton<IUsbHidDeviceService>(new UsbHidDeviceService(host.Client))
-            .BuildServiceProvider();
-        _provider.GetRequiredService<UserProfile>().CustomerId = 7;
-        var app = (WebApplication)typeof(AressHostFixture).GetField("_app", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(host)!;
-        _aress = app.Services.GetRequiredService<IHidDeviceProvider>().GetDevices().OfType<SmartInfiniteStandInDevice>().Single();
+        _provider = host.BuildAppServices(_dataHome);
+        _aress = host.Aress;
     }
 
     public void Dispose()
