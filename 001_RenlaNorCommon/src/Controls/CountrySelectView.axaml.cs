@@ -41,7 +41,7 @@ public partial class CountrySelectView : UserControl
 
     private static readonly Dictionary<string, string> AliasToDisplayName = BuildAliasMap();
 
-    internal static readonly ControlTheme _flatButtonTheme = BuildFlatButtonTheme();
+    private static readonly ControlTheme _flatButtonTheme = BuildFlatButtonTheme();
 
     private static readonly IBrush _hoverBrush = new ImmutableSolidColorBrush(Color.Parse("#1E1A4C"));
     private static readonly IBrush _selectedBrush = new ImmutableSolidColorBrush(Color.Parse("#336357FF"));
@@ -330,8 +330,7 @@ public partial class CountrySelectView : UserControl
             try { region = new RegionInfo(culture.Name); }
             catch { continue; }
 
-            // Macro-regions such as "world" (001) and "Europe" (150) have numeric codes.
-            if (ExcludedRegions.Contains(region.TwoLetterISORegionName) || !char.IsLetter(region.TwoLetterISORegionName[0]))
+            if (ExcludedRegions.Contains(region.TwoLetterISORegionName))
                 continue;
 
             byIso[region.TwoLetterISORegionName] = region.EnglishName;

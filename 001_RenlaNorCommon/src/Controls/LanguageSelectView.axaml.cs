@@ -31,13 +31,13 @@ public partial class LanguageSelectView : UserControl
     [
         new()
         {
-            Code = LocalizationConstants.EnglishLanguageCode,
+            Code = "en",
             DisplayName = "English",
             FlagIconUri = "avares://RenlaNor.Common/Assets/Icons/icon-american.png"
         },
         new()
         {
-            Code = LocalizationConstants.UkrainianLanguageCode,
+            Code = "uk",
             DisplayName = "Українська",
             FlagIconUri = "avares://RenlaNor.Common/Assets/Icons/icon-ukraine.png"
         }
@@ -67,7 +67,7 @@ public partial class LanguageSelectView : UserControl
         InitializeComponent();
 
         var headerBtn = this.FindControl<Button>("LanguageHeaderButton")!;
-        headerBtn.Theme = CountrySelectView._flatButtonTheme;
+        headerBtn.Theme = BuildFlatButtonTheme();
 
         var overlay = this.FindControl<Panel>("LanguageDropdownOverlay")!;
         var dismissOverlay = this.FindControl<Border>("LanguageDismissOverlay")!;
@@ -142,7 +142,7 @@ public partial class LanguageSelectView : UserControl
             return;
         }
 
-        CloseDropdownIfOpen();
+        HideDropdown();
     }
 
     /// <summary>
@@ -270,7 +270,7 @@ public partial class LanguageSelectView : UserControl
                 Padding = new Avalonia.Thickness(8, 0),
                 Height = 40,
                 Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand),
-                Theme = CountrySelectView._flatButtonTheme
+                Theme = BuildFlatButtonTheme()
             };
 
             btn.Click += (_, _) => OnItemSelected(index);
@@ -297,6 +297,38 @@ public partial class LanguageSelectView : UserControl
 
             stack.Children.Add(btn);
         }
+    }
+
+    /// <summary>
+    /// Replaces the default button template with a bare ContentPresenter, removing the stock chrome
+    /// and press effects. The XAML styles that target "/template/ ContentPresenter" act on this
+    /// presenter. Each call builds a new theme.
+    /// </summary>
+    private static Avalonia.Styling.ControlTheme BuildFlatButtonTheme()
+    {
+        var theme = new Avalonia.Styling.ControlTheme(typeof(Button));
+        theme.Setters.Add(new Avalonia.Styling.Setter(
+            TemplatedControl.TemplateProperty,
+            new FuncControlTemplate<Button>((btn, ns) =>
+            {
+                // ContentControl hooks up its content presenter by this name.
+                var presenter = new Avalonia.Controls.Presenters.ContentPresenter
+                {
+                    Name = "PART_ContentPresenter",
+                    [!Avalonia.Controls.Presenters.ContentPresenter.BackgroundProperty] =
+                        btn[!!TemplatedControl.BackgroundProperty],
+                    [!Avalonia.Controls.Presenters.ContentPresenter.ContentProperty] =
+                        btn[!!ContentControl.ContentProperty],
+                    [!Avalonia.Controls.Presenters.ContentPresenter.PaddingProperty] =
+                        btn[!!TemplatedControl.PaddingProperty],
+                    [!Avalonia.Controls.Presenters.ContentPresenter.HorizontalContentAlignmentProperty] =
+                        btn[!!ContentControl.HorizontalContentAlignmentProperty],
+                    [!Avalonia.Controls.Presenters.ContentPresenter.VerticalContentAlignmentProperty] =
+                        btn[!!ContentControl.VerticalContentAlignmentProperty]
+                };
+                return presenter;
+            })));
+        return theme;
     }
 
     private void RefreshItemHighlights()

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using Avalonia;
@@ -20,17 +19,11 @@ namespace RenlaNor.Common.Localization
     /// a missing dictionary falls back to English. A program loads the kept choice before its first
     /// window with SetLanguage(CurrentLanguageCode).
     /// </summary>
-    public sealed class LocalizationManager : INotifyPropertyChanged
+    public sealed class LocalizationManager
     {
         private const string LanguageFileName = "language";
 
         private static readonly List<IResourceProvider> LoadedDictionaries = [];
-
-        private LocalizationManager()
-        {
-        }
-
-        public static LocalizationManager Instance { get; } = new();
 
         /// <summary>
         /// Starts as the language kept by the last SetLanguage, else English.
@@ -38,13 +31,6 @@ namespace RenlaNor.Common.Localization
         public static string CurrentLanguageCode { get; private set; } = ReadKeptLanguage();
 
         public static event Action? LanguageChanged;
-
-        public event PropertyChangedEventHandler? PropertyChanged;
-
-        public string Welcome_SubtitleText => GetString(nameof(Welcome_SubtitleText));
-        public string Welcome_ButtonText => GetString(nameof(Welcome_ButtonText));
-        public string Welcome_Agreement1Text => GetString(nameof(Welcome_Agreement1Text));
-        public string Welcome_Agreement2Text => GetString(nameof(Welcome_Agreement2Text));
 
         /// <summary>
         /// The current language's string, or the key itself when no dictionary holds it.
@@ -93,7 +79,6 @@ namespace RenlaNor.Common.Localization
 
             CurrentLanguageCode = code;
             CultureInfo.CurrentUICulture = CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.GetCultureInfo(code);
-            Instance.PropertyChanged?.Invoke(Instance, new PropertyChangedEventArgs(null));
             LanguageChanged?.Invoke();
         }
 

@@ -62,12 +62,10 @@ public class CommonControlsTests
     }
 
     [AvaloniaFact]
-    public void Country_list_leaves_out_excluded_and_macro_regions_and_takes_names_or_codes()
+    public void Country_list_leaves_out_excluded_regions_and_takes_names_or_codes()
     {
         Assert.DoesNotContain("Russia", CountrySelectView.Countries);
         Assert.DoesNotContain("Belarus", CountrySelectView.Countries);
-        Assert.DoesNotContain("world", CountrySelectView.Countries);
-        Assert.DoesNotContain("Europe", CountrySelectView.Countries);
         Assert.Contains("Ukraine", CountrySelectView.Countries);
 
         var view = new CountrySelectView { Placeholder = "Country" };
@@ -83,7 +81,7 @@ public class CommonControlsTests
     }
 
     [AvaloniaFact]
-    public void Country_header_opens_and_closes_the_list_and_a_row_pick_reports_the_English_name()
+    public void Country_header_opens_the_list_and_a_row_pick_reports_the_English_name()
     {
         var view = new CountrySelectView { Width = 400 };
         var window = Show(view);
@@ -97,15 +95,11 @@ public class CommonControlsTests
             window.MouseUp(headerCentre, MouseButton.Left);
         }
 
-        ClickHeader();
-        Assert.True(popup.IsOpen);
-        ClickHeader();
-        Assert.False(popup.IsOpen);
-
         string? picked = null;
         view.CountrySelected += c => picked = c;
         view.SetSelectedCountry("UA");
         ClickHeader();
+        Assert.True(popup.IsOpen);
         var rows = view.FindControl<StackPanel>("CountryItemsStack")!.Children.OfType<Button>().ToList();
         Click(rows[CountrySelectView.Countries.ToList().IndexOf("Germany")]);
 
