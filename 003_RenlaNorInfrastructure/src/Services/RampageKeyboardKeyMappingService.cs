@@ -261,10 +261,39 @@ namespace RenlaNor.Infrastructure.Services
                 nameof(ReadTableAsync), cancellationToken), CancellationToken.None);
         }
 
-        // A null attempt, an I/O error or a timeout is retried; the loop is shared with the other
-        // HID services (HidRetry).
         private T? WithRetry<T>(Func<T?> operation, string tag, CancellationToken cancellationToken) where T : class
-            => HidRetry.Run(operation, MaxAttempts, RetryDelayMs, _logger, "KEY Rampage " + tag, _device.DevicePath, cancellationToken);
+        {
+            for (int attempt = 1; attempt <= MaxAttempts; attempt++)
+            {
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    _logger?.LogInformation("[KEY] Rampage {Tag} cancelled before attempt {Attempt}", tag, attempt);
+                    return null;
+                }
+                if (attempt > 1)
+                {
+                    _logger?.LogInformation("[KEY] Rampage {Tag} retry {Attempt}/{Max}", tag, attempt, MaxAttempts);
+                    Thread.Sleep(RetryDelayMs);
+                }
+                try
+                {
+                    var result = operation();
+                    // A null result counts as a failed attempt and moves on to the next one, the
+                    // same as an I/O error or a timeout.
+                    if (result is not null) return result;
+                }
+                catch (IOException ioEx)
+                {
+                    _logger?.LogWarning("[KEY] Rampage {Tag} I/O error on {Path}: {Msg}",
+                        tag, _device.DevicePath, ioEx.Message);
+                }
+                catch (TimeoutException)
+                {
+                    _logger?.LogWarning("[KEY] Rampage {Tag} timed out on {Path}", tag, _device.DevicePath);
+                }
+            }
+            return null;
+        }
 
         // ============================================================
         // 4. TABLE READ/WRITE ON AN OPEN STREAM

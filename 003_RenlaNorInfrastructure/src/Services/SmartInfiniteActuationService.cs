@@ -11,6 +11,7 @@ namespace RenlaNor.Infrastructure.Services;
 // travel area is read from table 56 (0x38) and written back whole to table 57 (0x39); every
 // record carries a slot's press, release, rapid-trigger flag, quick press and quick release in
 // device steps whose size in micrometres comes from Device Info.
+[SupportedOSPlatform("windows")]
 public class SmartInfiniteActuationService : IKeyboardActuationService
 {
     private readonly string _devicePath;

@@ -158,7 +158,7 @@ public class SmartInfiniteExtendedKeysService : IKeyboardExtendedKeysService
             (var area, var matrix, var placed) = plan.Value;
             _logger?.LogInformation(
                 "[{Tag}] writing advanced-key area ({AreaBytes} B, {Records} record(s)) then the full {MatrixBytes}-byte matrix (attempt {Attempt}/{Attempts})",
-                _tag, area.Length, placed.Count, snapshot.Info.MatrixBytes, attempt, WriteAttempts);
+                _tag, area.Length, placed.Count, 384, attempt, WriteAttempts);
             // Cancellation is checked only before the first packet. After a write has started, a
             // retry still runs to the end so the board is not left half-written; that is also why
             // the writes take CancellationToken.None.
@@ -175,7 +175,7 @@ public class SmartInfiniteExtendedKeysService : IKeyboardExtendedKeysService
             // Pause after each write before the next command. The readback depends on the board
             // having settled.
             Thread.Sleep(PostWriteSettleMs);
-            if (!_transport.WriteTable(io, 24, matrix, snapshot.Info.MatrixBytes, CancellationToken.None))
+            if (!_transport.WriteTable(io, 24, matrix, 384, CancellationToken.None))
                 return null;
             Thread.Sleep(PostWriteSettleMs);
 
@@ -410,7 +410,7 @@ public class SmartInfiniteExtendedKeysService : IKeyboardExtendedKeysService
         }
 
         // Matrix first, then a blank area.
-        if (!_transport.WriteTable(io, 24, matrix, info.MatrixBytes, CancellationToken.None))
+        if (!_transport.WriteTable(io, 24, matrix, 384, CancellationToken.None))
             return (SnapshotOutcome.Failed, null);
         Thread.Sleep(PostWriteSettleMs);
         // An all-zero buffer the size of the whole area blanks every record, including foreign

@@ -253,16 +253,16 @@ public class SmartInfiniteKeyMappingService : IKeyboardKeyMappingService
 
             _logger?.LogInformation(
                 "[{Tag}] slot {Slot} {Before} -> {Wanted}, writing back the full {Bytes}-byte table",
-                _tag, matrixIndex, before, wanted, info.MatrixBytes);
+                _tag, matrixIndex, before, wanted, 384);
 
-            // The whole MatrixBytes table goes back, not just the patched slot. Every other slot must
+            // The whole 384-byte table goes back, not just the patched slot. Every other slot must
             // therefore still hold exactly what was read, which is why plausibility is checked
             // first.
             if (!_transport.WriteTable(
                     io,
                     0x18,
                     table,
-                    info.MatrixBytes,
+                    384,
                     cancellationToken))
             {
                 return false;

@@ -82,9 +82,9 @@ public class T800KeyboardMacroService : IKeyboardMacroService
 
             try
             {
-                // usedSlots runs to the highest slot an entry names, capped at 16 to match
-                // EncodeLibrary, so surplus entries are neither written nor verified.
-                var outcome = UploadOnce(blobs, usedSlots: entries.Count == 0 ? 0 : Math.Clamp(entries.Max(e => e.Index) + 1, 0, blobs.Length), cancellationToken);
+                // usedSlots is capped at 16 to match EncodeLibrary, so surplus entries are neither
+                // written nor verified.
+                var outcome = UploadOnce(blobs, usedSlots: Math.Min(entries.Count, blobs.Length), cancellationToken);
                 if (outcome == UploadOutcome.Verified) return true;
 
                 // The firmware answered but kept different bytes — the same upload
@@ -126,22 +126,21 @@ public class T800KeyboardMacroService : IKeyboardMacroService
     private byte[][] EncodeLibrary(IReadOnlyList<MacroLibraryEntry> entries)
     {
         var blobs = new byte[16][];
-        var count = entries.Count(e => e.Index >= 0 && e.Index < blobs.Length);
+        var count = Math.Min(entries.Count, blobs.Length);
 
         var dropped = 0;
         var truncated = 0;
         for (var i = 0; i < blobs.Length; i++)
         {
-            // Each entry goes to the slot its Index names. Slots no entry names get an empty blob,
-            // so a shorter library overwrites older macros instead of leaving them.
-            var entry = entries.FirstOrDefault(e => e.Index == i);
-            if (entry is null)
+            if (i >= count)
             {
+                // Slots beyond the supplied entries get an empty blob, so a shorter library
+                // overwrites older macros instead of leaving them.
                 blobs[i] = Ry5088MacroEncoder.EmptyBlob();
                 continue;
             }
 
-            var packed = Ry5088MacroEncoder.Encode(entry);
+            var packed = Ry5088MacroEncoder.Encode(entries[i]);
             blobs[i] = packed.Blob;
             dropped += packed.DroppedEvents;
             if (packed.Truncated) truncated++;

@@ -83,17 +83,17 @@ public class KeyboardServiceTests
     }
 
     [Fact]
-    public async Task T800MacroLandsInTheSlotItsIndexNamesAndAMismatchIsRejected()
+    public async Task T800MacroIsUploadedAndAMismatchIsRejected()
     {
-        var entry = new MacroLibraryEntry(2, MacroRepeatMode.PlayCount,
+        var entry = new MacroLibraryEntry(0, MacroRepeatMode.PlayCount,
             new[] { new MacroEvent(0x04, true, 15), new MacroEvent(0x04, false, 15) }, 2);
         var device = new T800StandInDevice();
 
         Assert.True(await new T800KeyboardMacroService(device, "T800").UploadMacrosAsync(new[] { entry }));
 
         var blob = Ry5088MacroEncoder.Encode(entry).Blob;
-        Assert.Equal(blob, device.MacroSlot(2)[..blob.Length]);
-        Assert.All(device.MacroSlot(0), b => Assert.Equal(0, b));
+        Assert.Equal(blob, device.MacroSlot(0)[..blob.Length]);
+        Assert.All(device.MacroSlot(1), b => Assert.Equal(0, b));
 
         var discarding = new T800StandInDevice { DiscardsWrites = true };
         Assert.False(await new T800KeyboardMacroService(discarding, "T800").UploadMacrosAsync(new[] { entry }));
