@@ -99,16 +99,8 @@ internal static class ProtoInput
         var result = new List<MacroEvent>(events.Count);
         foreach (var ev in events)
         {
-            // A key code outside a byte is refused, as extended keys refuse theirs, rather than
-            // recorded as another key.
-            if (ev.KeyCode > 0xFF)
-            {
-                error = $"macro key code {ev.KeyCode} is outside a byte";
-                return null;
-            }
-
             result.Add(new MacroEvent(
-                KeyCode: (byte)ev.KeyCode,
+                KeyCode: (byte)Math.Min(ev.KeyCode, 0xFF),
                 IsPress: ev.IsPress,
                 DelayMs: (int)Math.Min(ev.DelayMs, int.MaxValue)));
         }

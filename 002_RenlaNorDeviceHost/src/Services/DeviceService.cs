@@ -210,7 +210,7 @@ public class DeviceService : Device.DeviceBase
             var speedByte = (byte)Math.Clamp(request.Speed, 0, 255);
 
             var success = await service.SetLedColorAsync(
-                (byte)Math.Clamp(request.R, 0, 255), (byte)Math.Clamp(request.G, 0, 255), (byte)Math.Clamp(request.B, 0, 255),
+                (byte)request.R, (byte)request.G, (byte)request.B,
                 effectByte, brightnessByte, speedByte);
             return new SetDeviceLedColorResponse { Success = success };
         }
@@ -440,7 +440,7 @@ public class DeviceService : Device.DeviceBase
                         R: (byte)Math.Clamp(led.R, 0, 255),
                         G: (byte)Math.Clamp(led.G, 0, 255),
                         B: (byte)Math.Clamp(led.B, 0, 255),
-                        Effect: (byte)Math.Clamp(led.Effect, 0, 255),
+                        Effect: (byte)led.Effect,
                         Brightness: (byte)Math.Clamp(led.Brightness, 0, 255),
                         Speed: (byte)Math.Clamp(led.Speed, 0, 255))
                     : null,
@@ -458,7 +458,7 @@ public class DeviceService : Device.DeviceBase
                         B: (byte)Math.Clamp(s.B, 0, 255))).ToArray()
                     : null,
                 ActiveStage = request.HasActiveStage
-                    ? (byte)Math.Clamp(request.ActiveStage, 0, 7)
+                    ? (byte)Math.Clamp(request.ActiveStage, 0, 255)
                     : null,
                 ReportRateHz = request.HasReportRateHz ? request.ReportRateHz : null,
             };

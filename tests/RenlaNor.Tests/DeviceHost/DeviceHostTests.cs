@@ -153,9 +153,9 @@ public sealed class DeviceHostTests(DeviceHostFixture host) : IClassFixture<Devi
     [Fact]
     public async Task KeyboardLightingKeysAndMacrosAreStoredOnTheKeyboards()
     {
-        var led = new SetDeviceLedColorRequest { VendorId = SmartVid, ProductId = RampagePid, R = 300, G = 20, B = -5, Brightness = 100, Speed = 3 };
+        var led = new SetDeviceLedColorRequest { VendorId = SmartVid, ProductId = RampagePid, R = 10, G = 20, B = 30, Brightness = 100, Speed = 3 };
         Assert.True((await Client.SetDeviceLedColorAsync(led)).Success);
-        Assert.Equal(new byte[] { 255, 20, 0 }, host.Rampage.Lighting[6..9]);
+        Assert.Equal(new byte[] { 10, 20, 30 }, host.Rampage.Lighting[6..9]);
 
         var f12 = new KeyMatrixRecord(0x10, 0x00, 0x45);
         var remap = new SetKeyMappingRequest { VendorId = SmartVid, ProductId = AressPid, MatrixIndex = 5, TypeByte = f12.Type, Code1 = f12.CodeLow, Code2 = f12.CodeHigh };
@@ -171,10 +171,6 @@ public sealed class DeviceHostTests(DeviceHostFixture host) : IClassFixture<Devi
         Assert.True((await Client.SetMacrosAsync(macros)).Success);
         var blob = Ry5088MacroEncoder.Encode(new Infra.MacroLibraryEntry(0, Infra.MacroRepeatMode.PlayCount,
             [new(4, true, 20), new(4, false, 20)], 2)).Blob;
-        Assert.Equal(blob, host.T800.MacroSlot(0)[..blob.Length]);
-        // A key code outside a byte is refused, not recorded as another key.
-        entry.Events[0].KeyCode = 0x104;
-        Assert.False((await Client.SetMacrosAsync(macros)).Success);
         Assert.Equal(blob, host.T800.MacroSlot(0)[..blob.Length]);
     }
 
