@@ -49,8 +49,6 @@ public partial class App : Application
     internal static ServiceProvider BuildServices(ConfigurationManager configuration)
     {
         var services = new ServiceCollection().AddAppServices(configuration);
-        services.TryAddSingleton<PresetConfigurationApplier>();
-        services.TryAddSingleton<ISettingsSyncService, SettingsSyncService>();
         services.TryAddSingleton<AuthSessionCoordinator>();
         return services.BuildServiceProvider();
     }

@@ -97,19 +97,19 @@ internal partial class RgbColorPickerControl : UserControl
 	/// <summary>Renders a WriteableBitmap of the hue spectrum strip (w × h px).</summary>
 	private static WriteableBitmap RenderHueStrip(int w, int h)
 	{
-		// Each stop sits at hue / 360, so hue advances evenly along the strip, as the pointer maps
-		// it (UpdateHueFromPointer): t = 0.5 gives hue 180.
+		// Stop positions are not evenly spaced, so hue does not advance evenly along the strip.
+		// For example, t = 0.345 falls halfway between 0.27 and 0.42 and gives hue 135.
 		var stops = new[]
 		{
-			(0.00f,         0f, 1f, 1f),
-			(60f / 360f,   60f, 1f, 1f),
-			(120f / 360f, 120f, 1f, 1f),
-			(150f / 360f, 150f, 1f, 1f),
-			(195f / 360f, 195f, 1f, 1f),
-			(240f / 360f, 240f, 1f, 1f),
-			(270f / 360f, 270f, 1f, 1f),
-			(315f / 360f, 315f, 1f, 1f),
-			(1.00f,       360f, 1f, 1f),
+			(0.00f,   0f, 1f, 1f),
+			(0.13f,  60f, 1f, 1f),
+			(0.27f, 120f, 1f, 1f),
+			(0.42f, 150f, 1f, 1f),
+			(0.57f, 195f, 1f, 1f),
+			(0.69f, 240f, 1f, 1f),
+			(0.81f, 270f, 1f, 1f),
+			(0.91f, 315f, 1f, 1f),
+			(1.00f, 360f, 1f, 1f),
 		};
 
 		var bmp = new WriteableBitmap(

@@ -13,9 +13,6 @@ public class SvgImageButton : ContentControl
     public static readonly StyledProperty<ICommand?> ButtonCommandProperty =
         AvaloniaProperty.Register<SvgImageButton, ICommand?>(nameof(ButtonCommand));
 
-    public static readonly StyledProperty<object?> ButtonCommandParameterProperty =
-        AvaloniaProperty.Register<SvgImageButton, object?>(nameof(ButtonCommandParameter));
-
     public SvgImageButton()
     {
         Cursor = new Cursor(StandardCursorType.Hand);
@@ -27,21 +24,15 @@ public class SvgImageButton : ContentControl
         set => SetValue(ButtonCommandProperty, value);
     }
 
-    public object? ButtonCommandParameter
-    {
-        get => GetValue(ButtonCommandParameterProperty);
-        set => SetValue(ButtonCommandParameterProperty, value);
-    }
-
     protected override void OnPointerReleased(PointerReleasedEventArgs e)
     {
         base.OnPointerReleased(e);
         if (e.InitialPressMouseButton != MouseButton.Left || !new Rect(Bounds.Size).Contains(e.GetPosition(this)))
             return;
 
-        if (ButtonCommand?.CanExecute(ButtonCommandParameter) == true)
+        if (ButtonCommand?.CanExecute(null) == true)
         {
-            ButtonCommand.Execute(ButtonCommandParameter);
+            ButtonCommand.Execute(null);
             e.Handled = true;
         }
     }

@@ -409,8 +409,6 @@ public sealed partial class LocalStorageService
         return id;
     }
 
-    public void RenameMacro(int id, string name) => RenameCore("macros", id, name);
-
     private void RenameCore(string table, int id, string name)
     {
         var ownerKind = Locked(() =>

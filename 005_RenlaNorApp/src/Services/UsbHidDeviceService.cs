@@ -305,8 +305,7 @@ namespace RenlaNor.App.Services
 
         /// <summary>
         /// Every null argument leaves its part of the request unset. The host can then tell "leave
-        /// as is" apart from "clear"; an empty list reaches the host as "not given" (repeated fields
-        /// carry no presence), so it cannot clear a table.
+        /// as is" apart from "clear", while an empty list still counts as present but empty.
         /// </summary>
         public async Task<bool> ApplyDeviceConfigurationAsync(int vendorId, int productId, string deviceKey,
             (byte R, byte G, byte B, byte Effect, byte Brightness, byte Speed)? led,

@@ -121,14 +121,11 @@ public partial class DeviceDetailsViewModel : ViewModelBase, IDeviceDetailsExit
         }
 
         var device = Device;
-        if (!await _usbHidDeviceService.ApplyDeviceConfigurationAsync(device.VendorId, device.ProductId, device.DeviceKey ?? string.Empty,
-            ledConfig, bindings, settings, dpiStages, dpiStageIndex, reportRateHz))
-        {
-            return;
-        }
+        await _usbHidDeviceService.ApplyDeviceConfigurationAsync(device.VendorId, device.ProductId, device.DeviceKey ?? string.Empty,
+            ledConfig, bindings, settings, dpiStages, dpiStageIndex, reportRateHz);
 
-        // Only values that were actually sent and accepted are recorded as asserted, against the
-        // device captured before the await.
+        // Only values that were actually sent are recorded as asserted, against the device
+        // captured before the await.
         if (dpiStageIndex is int assertedStage)
         {
             NoteAssertedDpiStage(device, assertedStage);

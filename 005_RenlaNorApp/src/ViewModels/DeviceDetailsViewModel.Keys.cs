@@ -22,8 +22,6 @@ public partial class DeviceDetailsViewModel
     /// <summary>The board's keys; a pick selects the key to remap, or, while the dialog is open, its new output.</summary>
     public ObservableCollection<KeyAssignmentOptionViewModel> PhysicalKeys { get; } = [];
 
-    public KeyAssignmentOptionViewModel? SelectedPhysicalKey => _selectedPhysicalKey;
-
     private static IReadOnlyList<PhysicalKey>? KeysFor(DeviceCardViewModel card) =>
         AressKeyCatalog.IsAress(card.VendorId, card.ProductId) || AressKeyCatalog.IsAress(card.Name) ? AressKeyCatalog.Keys
         : CyrexKeyCatalog.IsCyrex(card.VendorId, card.ProductId) || CyrexKeyCatalog.IsCyrex(card.Name ?? string.Empty) ? CyrexKeyCatalog.Keys
@@ -70,7 +68,6 @@ public partial class DeviceDetailsViewModel
         if (_selectedPhysicalKey is { } old) old.IsSelected = false;
         _selectedPhysicalKey = key;
         key.IsSelected = true;
-        OnPropertyChanged(nameof(SelectedPhysicalKey));
         _keyDialogPurpose = KeyDialogPurpose.Remap;
         SetKeyDialogTab(KeyDialogTab.Keys);
         OnPropertyChanged(nameof(KeyDialogTitle));

@@ -37,7 +37,6 @@ public partial class DeviceDetailsViewModel
         {
             if (_selectedPhysicalKey is { } key) key.IsSelected = false;
             _selectedPhysicalKey = null;
-            OnPropertyChanged(nameof(SelectedPhysicalKey));
         });
         SelectKeyDialogKeysTabCommand = new RelayCommand(() => SetKeyDialogTab(KeyDialogTab.Keys));
         SelectKeyDialogSystemTabCommand = new RelayCommand(() => SetKeyDialogTab(KeyDialogTab.System));
@@ -139,7 +138,6 @@ public partial class DeviceDetailsViewModel
             OnPropertyChanged(nameof(IsRgbSectionVisible));
             OnPropertyChanged(nameof(IsExtendedKeysSectionVisible));
             OnPropertyChanged(nameof(IsMacrosSectionVisible));
-            OnPropertyChanged(nameof(IsMacroInspectMode));
             OnPropertyChanged(nameof(ShowPartHotspots));
         }
     }
@@ -361,7 +359,7 @@ public partial class DeviceDetailsViewModel
     public bool IsKeyAssignmentDialogOpen
     {
         get => _isKeyAssignmentDialogOpen;
-        set { if (SetProperty(ref _isKeyAssignmentDialogOpen, value)) OnPropertyChanged(nameof(IsMacroAssignMode)); }
+        set => SetProperty(ref _isKeyAssignmentDialogOpen, value);
     }
 
     public string KeyDialogTitle => LocalizationManager.GetString(
@@ -384,7 +382,6 @@ public partial class DeviceDetailsViewModel
         OnPropertyChanged(nameof(IsKeyDialogMacrosTabActive));
         OnPropertyChanged(nameof(IsKeyDialogRemapKeysHintVisible));
         OnPropertyChanged(nameof(IsKeyDialogPickKeysHintVisible));
-        OnPropertyChanged(nameof(IsMacroAssignMode));
     }
 
     private string _macroSearchText = string.Empty;
@@ -411,13 +408,12 @@ public partial class DeviceDetailsViewModel
         MacroRecorder.Steps.Clear();
         var assign = new RelayCommand<MacroViewModel>(AssignMacroToSelectedButton);
         var inspect = new RelayCommand<MacroViewModel>(InspectMacro);
-        var remove = new AsyncRelayCommand<MacroViewModel>(DeleteMacroAsync);
         foreach (var record in records ?? [])
         {
             var macro = MacroViewModel.FromRecord(record);
             macro.AssignCommand = assign;
             macro.InspectCommand = inspect;
-            macro.RemoveCommand = remove;
+            macro.RemoveCommand = RequestDeleteMacroCommand;
             macro.EditCommand = EditMacroCommand;
             Macros.Add(macro);
             _macrosesGroup.Options.Add(new ButtonActionOptionViewModel
@@ -428,10 +424,6 @@ public partial class DeviceDetailsViewModel
         }
         RefreshAssignedMacros();
     }
-
-    /// <summary>The macro rows offer assigning while the key dialog's macros tab is open, inspecting in the Macros section.</summary>
-    public bool IsMacroAssignMode => IsKeyAssignmentDialogOpen && IsKeyDialogMacrosTabActive;
-    public bool IsMacroInspectMode => IsMacrosSectionVisible;
 
     private void AssignMacroToSelectedButton(MacroViewModel? macro)
     {

@@ -245,7 +245,7 @@ public partial class DeviceDetailsViewModel : ViewModelBase, IDeviceDetailsExit
     /// computes identically. Rendered square via
     /// <see cref="KeyAssignmentLayout.CanvasDisplaySize"/>.
     /// </summary>
-    public const double HotspotCanvasDesignWidth = DevicePartHotspotViewModel.DesignCanvasWidth;
+    public const double HotspotCanvasDesignWidth = 1236.0;
 
     /// <summary>
     /// Debounce for ladder persistence (<see cref="PersistDpiLadderCommandedAsync"/>):
@@ -343,8 +343,8 @@ public partial class DeviceDetailsViewModel : ViewModelBase, IDeviceDetailsExit
     private string _extendedKeyEditorMessage = "";
 
     /// <summary>
-    /// Secondary order of precedence for SOCD pairs, one of the SocdPriority bytes (0 last input,
-    /// 1 mutual cancel, 2 key 1, 3 key 2).
+    /// Secondary order of precedence for SOCD pairs, 0-3 or -1 for "key 1"
+    /// — deliberately not the app's usual 1-4 profile-slot convention.
     /// Meaningless outside SOCD mode.
     /// </summary>
     private int _socdPriority;

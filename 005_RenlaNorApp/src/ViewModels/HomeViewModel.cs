@@ -1368,15 +1368,6 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
         card.AudioVolumeTarget = AudioVolumeTargetParser.Parse(entry.AudioVolumeTarget);
         card.SupportsBattery = !entry.BatteryUnsupported;
         card.KeyOverlayArtDim           = entry.KeyOverlayArtDim;
-        card.DpiStages = entry.DpiStages.ToArray();
-        card.DpiMin = entry.DpiMin;
-        card.DpiMax = entry.DpiMax;
-        card.DpiStep = entry.DpiStep;
-        card.DpiSlotMin = entry.DpiSlotMin;
-        card.DpiSlotMax = entry.DpiSlotMax;
-        card.Hotspots = entry.Hotspots
-            .Select(h => new DeviceHotspotInfo(h.Id, h.ButtonX, h.ButtonY, h.TargetX, h.TargetY, h.LabelSide, h.Disabled))
-            .ToList();
         // Audio-capable cards route audio to the connected Bluetooth device; empty when
         // it is not connected or its id is unknown.
         if (card.SupportedAudioSettings.Count > 0)

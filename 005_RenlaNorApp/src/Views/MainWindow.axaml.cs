@@ -29,16 +29,14 @@ public partial class MainWindow : Window
         }
         else
         {
-            // If the DataContext is set after construction, the load starts on the first change to a
-            // MainWindowViewModel instead, and the handler then removes itself.
-            void OnFirstDataContext(object? sender, EventArgs args)
+            // If the DataContext is set after construction, the load starts on the change instead.
+            // The handler is never removed, so each later change to a MainWindowViewModel triggers
+            // another load.
+            DataContextChanged += (_, __) =>
             {
-                if (DataContext is not MainWindowViewModel vm2)
-                    return;
-                DataContextChanged -= OnFirstDataContext;
-                _ = vm2.Notifications.LoadFromCAsync(fireToastsForUnread: false);
-            }
-            DataContextChanged += OnFirstDataContext;
+                if (DataContext is MainWindowViewModel vm2)
+                    _ = vm2.Notifications.LoadFromCAsync(fireToastsForUnread: false);
+            };
         }
     }
 

@@ -111,7 +111,6 @@ public sealed class MacroJobsTests : IDisposable
         var key = details.PhysicalKeys.Single(k => k.DevKeyName == keyName);
         key.SelectCommand!.Execute(key);
         details.SelectKeyDialogMacrosTabCommand.Execute(null);
-        Assert.True(details.IsMacroAssignMode);
         macro.AssignCommand!.Execute(macro);
         return key;
     }

@@ -242,6 +242,7 @@ public sealed class DeviceViewModelTests : IDisposable
 
         // Deleting the macro gives the button its own action back.
         details.Macros.Single().RemoveCommand!.Execute(details.Macros.Single());
+        details.ConfirmDeleteMacroCommand.Execute(null);
         await Until(() => _devices.Applied[^1].Bindings!.Single().Action == MouseButtonAction.Forward);
         Assert.Empty(details.Macros);
         Assert.Null(details.PartHotspots.Single().AssignedMacroName);

@@ -73,7 +73,7 @@ public sealed class SettingsSyncTests(CloudStandIn cloud) : IDisposable
         elsewhere.Name = "Theirs";
         Assert.True((await api.UpdateMacroAsync(user.SessionToken, ToUpdate(elsewhere, elsewhere.UpdatedAt))).Success);
         var refused = await api.UpdateMacroAsync(user.SessionToken, ToUpdate(elsewhere, stale));
-        storage.RenameMacro(macroId, "Local");
+        storage.SaveMacro(User, owner, Vid, Pid, new MacroRecord { Id = macroId, Name = "Local", RepeatCount = 1 });
         await PushAsync(api, storage, user);
 
         Assert.Equal("MACRO_CONFLICT", refused.ErrorCode);

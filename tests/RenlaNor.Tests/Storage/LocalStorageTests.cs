@@ -82,7 +82,7 @@ public sealed class LocalStorageTests : IDisposable
         var local = _storage.SaveMacro(User, "7", 1, 2, new MacroRecord { Name = "local", RepeatCount = 2, Mode = MacroRepeatMode.UntilReleased, Events = events });
         var synced = _storage.SaveMacro(User, "7", 1, 2, new MacroRecord { Name = "synced", RepeatCount = 1, Events = events });
         _storage.SetMacroServerUpdatedAt(synced, "2026-01-01T00:00:00Z");
-        _storage.RenameMacro(local, "renamed");
+        _storage.SaveMacro(User, "7", 1, 2, new MacroRecord { Id = local, Name = "renamed", RepeatCount = 2, Mode = MacroRepeatMode.UntilReleased, Events = events });
 
         var listed = _storage.GetMacros(User, "7", 1, 2);
         Assert.Equal(["renamed", "synced"], listed.Select(m => m.Name));
