@@ -43,15 +43,6 @@ public sealed class StandInBluetoothDeviceDiscoveryService : IBluetoothDeviceDis
     /// <summary>A paired device comes into range (or pairs) with this battery level.</summary>
     public void Connect(string deviceId, string name, int batteryLevel) => Update(deviceId, name, true, batteryLevel);
 
-    /// <summary>A paired device goes out of range or is switched off; it stays paired.</summary>
-    public void Disconnect(string deviceId)
-    {
-        BluetoothDeviceState? known;
-        lock (_devices) _devices.TryGetValue(deviceId, out known);
-        if (known is not null)
-            Update(deviceId, known.Name, false, known.BatteryLevel);
-    }
-
     private void Update(string deviceId, string name, bool connected, int batteryLevel)
     {
         BluetoothDeviceState state;

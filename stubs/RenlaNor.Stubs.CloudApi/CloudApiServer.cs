@@ -22,8 +22,6 @@ public sealed class CloudApiOptions
     /// <summary>Put the run's certificate in the current user's Root store while the server runs.</summary>
     public bool Trust { get; set; }
 
-    public int TokenLifetimeDays { get; set; } = 30;
-
     public static CloudApiOptions Parse(string[] args)
     {
         var options = new CloudApiOptions { Port = 5080, HttpsPort = 5443 };
@@ -33,7 +31,6 @@ public sealed class CloudApiOptions
             {
                 case "--port": options.Port = int.Parse(args[++i], CultureInfo.InvariantCulture); break;
                 case "--https-port": options.HttpsPort = int.Parse(args[++i], CultureInfo.InvariantCulture); break;
-                case "--token-days": options.TokenLifetimeDays = int.Parse(args[++i], CultureInfo.InvariantCulture); break;
                 case "--trust": options.Trust = true; break;
                 default: throw new ArgumentException($"Unknown argument {args[i]}.");
             }
@@ -74,7 +71,7 @@ public sealed class CloudApiServer : IAsyncDisposable
             kestrel.Listen(IPAddress.Loopback, options.HttpsPort, listen => listen.UseHttps(certificate));
         });
         var app = builder.Build();
-        var state = new CloudState(TimeSpan.FromDays(options.TokenLifetimeDays));
+        var state = new CloudState(TimeSpan.FromDays(30));
         AccountEndpoints.Map(app, state);
         SyncEndpoints.Map(app, state);
         UpdateEndpoints.Map(app, state);

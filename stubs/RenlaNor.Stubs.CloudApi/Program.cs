@@ -1,5 +1,5 @@
 // Stand-in for the RenlaNor cloud API server: see CloudApiServer.cs.
-// Usage: dotnet run --project stubs/RenlaNor.Stubs.CloudApi -- --port 5080 --https-port 5443 [--trust] [--token-days 30]
+// Usage: dotnet run --project stubs/RenlaNor.Stubs.CloudApi -- --port 5080 --https-port 5443 [--trust]
 using RenlaNor.Stubs.CloudApi;
 
 var options = CloudApiOptions.Parse(args);
