@@ -8,7 +8,7 @@ namespace RenlaNor.Stubs.Devices;
 /// <summary>
 /// A HID interface held in memory. Each open stream gets its own reply queue, as a real handle
 /// does; the device's stores are shared by every stream. Subclasses answer output reports
-/// (<see cref="OnOutputReport"/>) and feature reports (<see cref="OnSetFeature"/>).
+/// (<see cref="OnOutputReport"/>) and feature reports (<see cref="OnSetFeature"/>, <see cref="OnGetFeature"/>).
 /// </summary>
 public abstract class StandInHidDevice : HidDevice
 {
@@ -61,6 +61,9 @@ public abstract class StandInHidDevice : HidDevice
 
     /// <summary>A feature report was set; the return value is what the next GetFeature reads.</summary>
     protected internal virtual byte[]? OnSetFeature(byte[] report) => null;
+
+    /// <summary>A feature report of <paramref name="reportId"/> is read with no SetFeature before it; null when there is none.</summary>
+    protected internal virtual byte[]? OnGetFeature(byte reportId) => null;
 
     /// <summary>Whether a write may change the stores, and whether it is to be acknowledged.</summary>
     protected bool StoresWrites => !RejectsWrites && !DiscardsWrites;

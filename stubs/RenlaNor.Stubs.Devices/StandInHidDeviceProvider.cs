@@ -16,6 +16,7 @@ public sealed class StandInHidDeviceProvider : IHidDeviceProvider
     public static StandInHidDeviceProvider CreateDefault() => new(
         new SmartInfiniteStandInDevice(SmartInfiniteStandInDevice.AressProductId, "Aress P1"),
         new SmartInfiniteStandInDevice(SmartInfiniteStandInDevice.CyrexProductId, "Cyrex"),
+        new CosmoStandInDevice(),
         new RampageStandInDevice(),
         new T800StandInDevice(),
         new RasterStandInDevice(),

@@ -8,7 +8,8 @@ namespace RenlaNor.Stubs.Devices;
 /// <summary>
 /// Write hands the report to the device, which queues its replies here; Read takes the next one
 /// or, after ReadTimeout, throws TimeoutException as HidSharp does. SetFeature/GetFeature go
-/// to the device the same way, GetFeature reading the answer to the last SetFeature.
+/// to the device the same way, GetFeature reading the answer to the last SetFeature, or with
+/// none, the device's report of the id in the buffer's first byte.
 /// </summary>
 public sealed class StandInHidStream : HidStream
 {
@@ -49,8 +50,8 @@ public sealed class StandInHidStream : HidStream
 
     public override void GetFeature(byte[] buffer, int offset, int count)
     {
-        // A device that did not answer the last SetFeature makes GetFeature time out.
-        var answer = _featureAnswer;
+        // A device that did not answer the last SetFeature, or has no report of that id, makes GetFeature time out.
+        var answer = _featureAnswer ?? (_device.Answers ? _device.OnGetFeature(buffer[offset]) : null);
         if (answer is null)
             throw new TimeoutException("The stand-in device answered no feature report.");
         Array.Copy(answer, 0, buffer, offset, Math.Min(count, answer.Length));

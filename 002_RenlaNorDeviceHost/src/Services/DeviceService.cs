@@ -23,6 +23,7 @@ public class DeviceService : Device.DeviceBase
     private readonly ILogger<DeviceService> _logger;
     private readonly IHidDeviceDiscoveryService _hidDeviceDiscoveryService;
     private readonly IBluetoothDeviceDiscoveryService _bluetoothDeviceDiscoveryService;
+    private readonly IHidDeviceProvider _hidDeviceProvider;
     private readonly IDeviceRgbServiceFactory _deviceRgbServiceFactory;
     private readonly DpiStageMonitor _dpiStageMonitor;
     private readonly TaipanStateMonitor _taipanStateMonitor;
@@ -44,6 +45,7 @@ public class DeviceService : Device.DeviceBase
         ILogger<DeviceService> logger,
         IHidDeviceDiscoveryService hidDeviceDiscoveryService,
         IBluetoothDeviceDiscoveryService bluetoothDeviceDiscoveryService,
+        IHidDeviceProvider hidDeviceProvider,
         IDeviceRgbServiceFactory deviceRgbServiceFactory,
         DpiStageMonitor dpiStageMonitor,
         TaipanStateMonitor taipanStateMonitor,
@@ -59,6 +61,7 @@ public class DeviceService : Device.DeviceBase
         _hidDeviceDiscoveryService =
             hidDeviceDiscoveryService ?? throw new ArgumentNullException(nameof(hidDeviceDiscoveryService));
         _bluetoothDeviceDiscoveryService = bluetoothDeviceDiscoveryService ?? throw new ArgumentNullException(nameof(bluetoothDeviceDiscoveryService));
+        _hidDeviceProvider = hidDeviceProvider ?? throw new ArgumentNullException(nameof(hidDeviceProvider));
         _deviceRgbServiceFactory = deviceRgbServiceFactory ?? throw new ArgumentNullException(nameof(deviceRgbServiceFactory));
         _dpiStageMonitor = dpiStageMonitor ?? throw new ArgumentNullException(nameof(dpiStageMonitor));
         _taipanStateMonitor = taipanStateMonitor ?? throw new ArgumentNullException(nameof(taipanStateMonitor));
@@ -118,16 +121,15 @@ public class DeviceService : Device.DeviceBase
     {
         try
         {
-            var candidates = DeviceList.Local
-                .GetHidDevices(0x0D8C, 0x0334);
+            var candidates = _hidDeviceProvider.GetDevices()
+                .Where(d => d.VendorID == 0x0D8C && d.ProductID == 0x0334);
             // With no key, the first enumerated match is used, which is only unambiguous while one
             // such device is connected. With a key, the device whose container ID equals it is
             // used.
             var target = string.IsNullOrEmpty(deviceKey)
                 ? candidates.FirstOrDefault()
                 : candidates.FirstOrDefault(d => DeviceContainerId.TryGet(d.DevicePath) == deviceKey);
-            var path = target?.DevicePath;
-            return path is null ? null : CosmoStateReader.TryRead(path);
+            return target is null ? null : CosmoStateReader.TryRead(target);
         }
         catch (Exception ex)
         {

@@ -19,13 +19,7 @@ public static class CosmoStateReader
     public const int ProductId = 0x0334;
     public const byte ReportId = 0x05;
 
-    /// <summary>Null when no attached device has this path or the report cannot be read.</summary>
-    public static CosmoStateReport? TryRead(string path)
-    {
-        var device = DeviceList.Local.GetHidDevices(VendorId, ProductId).FirstOrDefault(d => d.DevicePath == path);
-        return device is null ? null : TryRead(device);
-    }
-
+    /// <summary>Null when the report cannot be read.</summary>
     public static CosmoStateReport? TryRead(HidDevice device)
     {
         try
