@@ -38,7 +38,12 @@ public static class ServiceRegistration
         // Devices (the DeviceHost over its pipe) and audio endpoints.
         services.AddSingleton<IUsbHidDeviceService, UsbHidDeviceService>();
         services.AddSingleton<IDeviceCatalogResolver, DeviceCatalogResolver>();
+#if STAND_INS
+        // `-p:StandIns=true`: the stand-in Cosmo headset's endpoints, as the DeviceHost's stand-ins hold the headset.
+        services.AddSingleton(RenlaNor.Stubs.Audio.StandInAudioEndpointStore.CreateDefault());
+#else
         services.AddSingleton<RenlaNor.Stubs.Audio.StandInAudioEndpointStore>();
+#endif
         services.AddSingleton<IAudioEndpointService, OsAudioEndpointService>();
         services.AddSingleton<AudioMuteMonitor>();
 
