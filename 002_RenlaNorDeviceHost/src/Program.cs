@@ -11,7 +11,15 @@ IHidDeviceProvider hidDeviceProvider = RenlaNor.Stubs.Devices.StandInHidDevicePr
 #else
 IHidDeviceProvider hidDeviceProvider = new HidDeviceProvider();
 #endif
-Program.BuildApp(args, hidDeviceProvider).Run();
+var host = Program.BuildApp(args, hidDeviceProvider);
+#if STAND_INS
+// The stand-in Cosmo is paired on the Bluetooth stand-in too, with its dongle's battery: only a
+// Bluetooth card carries the container id that the headset's audio endpoints are found by.
+((StandInBluetoothDeviceDiscoveryService)host.Services.GetRequiredService<IBluetoothDeviceDiscoveryService>()).Connect(
+    RenlaNor.Stubs.Audio.StandInAudioEndpointStore.CosmoContainerId, "Cosmo",
+    hidDeviceProvider.GetDevices().OfType<RenlaNor.Stubs.Devices.CosmoStandInDevice>().First().BatteryPercent);
+#endif
+host.Run();
 
 public partial class Program
 {
