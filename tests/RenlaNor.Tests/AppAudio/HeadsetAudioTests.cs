@@ -9,6 +9,7 @@ using RenlaNor.App.Services;
 using RenlaNor.App.ViewModels;
 using RenlaNor.GrpcDependencies.Device;
 using RenlaNor.Stubs.Audio;
+using RenlaNor.Tests.AppKeyboard;
 using RenlaNor.Tests.AppViewModels;
 
 namespace RenlaNor.Tests.AppAudio;
@@ -46,7 +47,7 @@ public sealed class HeadsetAudioTests : IDisposable
 
     private StandInAudioEndpointStore Store => _provider.GetRequiredService<StandInAudioEndpointStore>();
 
-    private static async Task Until(Func<bool> done)
+    internal static async Task Until(Func<bool> done)
     {
         for (var i = 0; i < 400 && !done(); i++)
         {
@@ -97,27 +98,49 @@ public sealed class HeadsetAudioTests : IDisposable
         var stored = await _provider.GetRequiredService<ISettingsRepository>().LoadAudioSettingsAsync(3468, 820, string.Empty);
         Assert.Equal(90, stored!.OutputVolume);
     }
+}
+
+/// <summary>
+/// The stand-in Cosmo as the DeviceHost's stand-in start holds it (dongle and Bluetooth pairing) and
+/// the App's services as ServiceRegistration builds them, with its endpoints in the App's stand-in store.
+/// </summary>
+[Collection(nameof(KeyboardOnDeviceHost))]
+public sealed class CosmoOnTheDeviceHostTests(AressHostFixture host) : IDisposable
+{
+    private const string Container = StandInAudioEndpointStore.CosmoContainerId;
+    private readonly string _dataHome = Directory.CreateTempSubdirectory("renlanor-cosmo-").FullName;
+    private ServiceProvider? _provider;
+
+    public void Dispose()
+    {
+        _provider?.GetRequiredService<LocalStorageService>().Dispose();
+        Directory.Delete(_dataHome, recursive: true);
+    }
 
     [AvaloniaFact]
-    public async Task MuteInTheSystemShowsOnTheHeadsetCard()
+    public async Task CosmoCardShowsItsDongleBatteryAndTheEndpointMuteAndItsAudioSectionSetsTheEndpoint()
     {
-        Store.SetMuted(Container, AudioFlow.Capture, true);
+        var level = await host.Client.GetBatteryLevelAsync(new GetBatteryLevelRequest { VendorId = 0x0D8C, ProductId = 0x0334 });
+        Assert.Equal((true, 64), (level.Success, level.BatteryValue));
+        _provider = host.BuildAppServices(_dataHome);
+        var store = _provider.GetRequiredService<StandInAudioEndpointStore>();
+        store.Connect(Container, AudioFlow.Render, 30);
+        store.Connect(Container, AudioFlow.Capture, 40);
+        store.SetMuted(Container, AudioFlow.Capture, true);
         var home = _provider.GetRequiredService<HomeViewModel>();
         home.Start();
 
-        _devices.Raise(new SubscribeOnDevicesResponse
-        {
-            SenderType = SenderType.Bluetooth,
-            BluetoothEntry = new BluetoothDeviceResponse
-            {
-                DeviceId = Container, ClientName = "Cosmo", IsConnected = true, BatteryLevel = 70,
-                CatalogEntry = new DeviceCatalogEntry { Name = "Cosmo", DeviceType = "Headset", SupportedAudioSettings = { "OutputVolume", "MicrophoneVolume" } },
-            },
-        });
-        await Until(() => home.Devices.OfType<DeviceCardViewModel>().SingleOrDefault()?.IsAudioInMuted == true);
+        await HeadsetAudioTests.Until(() => home.Devices.OfType<DeviceCardViewModel>().Any(c => c is { Name: "Cosmo", IsAudioInMuted: true }));
+        var card = home.Devices.OfType<DeviceCardViewModel>().Single(c => c.Name == "Cosmo");
+        Assert.Equal((64, Container, false), (card.BatteryLevel, card.AudioContainerId, card.IsAudioOutMuted));
 
-        var card = home.Devices.OfType<DeviceCardViewModel>().Single();
-        Assert.Equal((Container, false, true), (card.AudioContainerId, card.IsAudioOutMuted, card.ShowAudioStatus));
+        var details = _provider.GetRequiredService<DeviceDetailsViewModel>();
+        await details.SetDevice(card);
+        details.SelectSectionCommand.Execute(NavSection.Audio);
+        Assert.True(details.IsAudioSectionVisible);
+        await HeadsetAudioTests.Until(() => details.OutputVolumeSetting?.Value == 30);
+        details.OutputVolumeSetting!.SetSliderFromPct(0.75);
+        await HeadsetAudioTests.Until(() => store.GetState(Container, AudioFlow.Render).VolumePercent == 75);
         home.Stop();
     }
 }

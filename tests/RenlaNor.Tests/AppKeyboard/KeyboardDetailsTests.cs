@@ -8,6 +8,9 @@ using RenlaNor.App.Services;
 using RenlaNor.App.ViewModels;
 using RenlaNor.GrpcDependencies;
 using RenlaNor.GrpcDependencies.Device;
+using RenlaNor.Infrastructure.Interfaces;
+using RenlaNor.Stubs.Audio;
+using RenlaNor.Stubs.Bluetooth;
 using RenlaNor.Stubs.Devices;
 using Grpc.Net.Client;
 using Microsoft.AspNetCore.Builder;
@@ -15,7 +18,9 @@ using Microsoft.AspNetCore.Builder;
 namespace RenlaNor.Tests.AppKeyboard;
 
 /// <summary>
-/// The DeviceHost as Program builds it, on its pipe, with a stand-in Aress. .NET fixes the folder
+/// The DeviceHost as Program builds it, on its pipe, with a stand-in Aress and, as its stand-in
+/// start has it, a stand-in Cosmo whose dongle is attached and which is paired on Bluetooth under
+/// the container id of its stand-in audio endpoints. .NET fixes the folder
 /// of its pipes at a process's first pipe connection and DeviceHostFixture (tests/DeviceHost) makes
 /// its folder under the current one, so this host takes that same folder whichever starts first;
 /// the collection runs alone, as two hosts on one pipe would take it from each other.
@@ -30,6 +35,8 @@ public sealed class AressHostFixture : IAsyncLifetime
 
     /// <summary>The stand-in keyboard the host serves, whose stores the tests read.</summary>
     public SmartInfiniteStandInDevice Aress { get; } = new();
+
+    public CosmoStandInDevice Cosmo { get; } = new(64);
 
     /// <summary>
     /// The App's services as ServiceRegistration builds them on <paramref name="dataHome"/>, signed in as
@@ -59,7 +66,9 @@ public sealed class AressHostFixture : IAsyncLifetime
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("TMPDIR", folder);
         }
-        _app = Program.BuildApp([], new StandInHidDeviceProvider(Aress));
+        _app = Program.BuildApp([], new StandInHidDeviceProvider(Aress, Cosmo));
+        ((StandInBluetoothDeviceDiscoveryService)_app.Services.GetRequiredService<IBluetoothDeviceDiscoveryService>())
+            .Connect(StandInAudioEndpointStore.CosmoContainerId, "Cosmo", Cosmo.BatteryPercent);
         await _app.StartAsync();
         _channel = DeviceHostPipe.CreateChannel(true);
         Client = new Device.DeviceClient(_channel);
