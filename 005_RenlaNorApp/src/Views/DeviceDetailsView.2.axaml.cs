@@ -35,7 +35,8 @@ public partial class DeviceDetailsView : UserControl
 
         var blur = new BlurEffect();
         // Blur radius binds per item, so each item controls its own glow width.
-        blur.Bind(BlurEffect.RadiusProperty, new Binding("BlurRadius"));
+        // The effect has no DataContext of its own: it reads the item through the path's.
+        blur.Bind(BlurEffect.RadiusProperty, new Binding("DataContext.BlurRadius") { Source = path });
         path.Effect = blur;
 
         return path;

@@ -139,6 +139,27 @@ public sealed class AppViewsTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void HeadsetDetails_DrawTheCatalogueGlowWithItsBlur_AndOfferTheAudioSection()
+    {
+        var (window, services) = StartWindow();
+        Welcome(window).GetStartedCommand.Execute(null);
+        var home = services.GetRequiredService<HomeViewModel>();
+        WaitUntil(() => home.NotificationsLoaded.IsCompleted);
+        Dispatcher.UIThread.RunJobs();
+        ((MainWindowViewModel)window.DataContext!).Notifications.IsPanelVisible = false;
+        home.Devices.Insert(0, new SingleCardViewModel { Name = "Cosmo", HasDongle = true, SupportedAudioSettings = ["OutputVolume", "MicrophoneVolume"] });
+        Dispatcher.UIThread.RunJobs();
+
+        Tap(window, window.GetVisualDescendants().OfType<SingleCard>().First(c => c.DataContext is SingleCardViewModel { Name: "Cosmo" }));
+        var details = Shown<DeviceDetailsView>(window)!;
+        bool GlowBlurred() => details.GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Path>().Any(p => p.Effect is BlurEffect { Radius: 45 });
+        bool AudioOffered() => details.FindControl<StackPanel>("NavPanel")!.Children.OfType<NavSectionButton>().Any(b => b is { Section: NavSection.Audio, IsVisible: true });
+        WaitUntil(() => GlowBlurred() && AudioOffered());
+        Assert.True(GlowBlurred());
+        Assert.True(AudioOffered());
+    }
+
+    [AvaloniaFact]
     public void NotificationPanel_ClosesOnAClickOutsideIt_AndCloseSendsTheAppToTheTray()
     {
         var (window, services) = StartWindow();
