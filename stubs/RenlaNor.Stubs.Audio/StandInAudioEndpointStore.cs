@@ -1,6 +1,7 @@
 // Stands in for the operating system's audio endpoints (Windows audio, matched by device
 // container id): each container may have a render (output) and a capture (microphone) endpoint,
-// each with a scalar volume 0-100 and a mute flag, held in memory. A container with no endpoint of
+// each with a scalar volume 0-100 and a mute flag, held in memory (and, for the App's stand-in start, in a
+// file, as the OS keeps them past the App). A container with no endpoint of
 // a flow answers null, never 0 or "not muted", and a write to it changes nothing.
 using System.Text.Json;
 
