@@ -76,7 +76,7 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
     {
         var nickname = EditNickname.Trim();
         var check = await _auth.CheckProfileNicknameAsync(User.SessionToken, nickname);
-        if (!check.Success) { ErrorMessage = check.Message ?? LocalizationManager.GetString("Auth_Error_Generic"); return; }
+        if (!check.Success) { ErrorMessage = ApiErrorMessages.Describe(check, "Auth_Error_Generic"); return; }
         if (await SaveAsync(User.Email, nickname)) { User.DisplayName = nickname; CancelEdit(); }
     }
 
@@ -98,7 +98,7 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
         {
             var result = await _auth.UpdateProfileAsync(User.SessionToken, email, nickname, User.FirstName, User.LastName,
                 User.Phone, User.Country, User.DateOfBirth?.ToString(DateFormat, CultureInfo.InvariantCulture) ?? string.Empty);
-            ErrorMessage = result.Success ? null : result.Message ?? LocalizationManager.GetString("Auth_Error_Generic");
+            ErrorMessage = result.Success ? null : ApiErrorMessages.Describe(result, "Auth_Error_Generic");
             return result.Success;
         }
         finally
@@ -122,7 +122,7 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
                 _ => "application/octet-stream",
             };
             var result = await _auth.UploadAvatarAsync(User.SessionToken, file, Path.GetFileName(path), contentType);
-            if (!result.Success) { ErrorMessage = result.Message ?? LocalizationManager.GetString("Auth_Error_Generic"); return; }
+            if (!result.Success) { ErrorMessage = ApiErrorMessages.Describe(result, "Auth_Error_Generic"); return; }
             User.AvatarUrl = result.AvatarUrl;
             AvatarImage = bitmap;
             AvatarChanged?.Invoke(bitmap);

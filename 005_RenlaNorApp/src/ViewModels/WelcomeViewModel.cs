@@ -47,6 +47,8 @@ public partial class WelcomeViewModel : ViewModelBase, IDisposable
     [ObservableProperty] private bool _signUpPasswordError;
     /// <summary>The message under the active form, or null.</summary>
     [ObservableProperty] private string? _errorMessage;
+    /// <summary>The note under the form once a password reset was sent, or null.</summary>
+    [ObservableProperty] private string? _infoMessage;
 
     [ObservableProperty] private bool _isSignInPasswordVisible;
     [ObservableProperty] private bool _isSignUpPasswordVisible;
@@ -57,8 +59,8 @@ public partial class WelcomeViewModel : ViewModelBase, IDisposable
 
     public bool AttemptsBlockVisible => UsedAttempts > 0;
 
-    [RelayCommand] private void SignInTab() { IsSignIn = true; ErrorMessage = null; }
-    [RelayCommand] private void SignUpTab() { IsSignIn = false; ErrorMessage = null; }
+    [RelayCommand] private void SignInTab() { IsSignIn = true; ErrorMessage = InfoMessage = null; }
+    [RelayCommand] private void SignUpTab() { IsSignIn = false; ErrorMessage = InfoMessage = null; }
     [RelayCommand] private void ToggleSignInPasswordVisibility() => IsSignInPasswordVisible = !IsSignInPasswordVisible;
     [RelayCommand] private void ToggleSignUpPasswordVisibility() => IsSignUpPasswordVisible = !IsSignUpPasswordVisible;
 
@@ -101,7 +103,7 @@ public partial class WelcomeViewModel : ViewModelBase, IDisposable
                 UsedAttempts = Math.Min(MaxAttempts, UsedAttempts + 1);
                 SignInEmailError = HasCode(login, AuthErrorCodes.InvalidEmail) || HasCode(login, AuthErrorCodes.EmailRequired);
                 SignInCredentialsError = !SignInEmailError;
-                ErrorMessage = login.Message;
+                ErrorMessage = ApiErrorMessages.Describe(login, "Auth_Error_Generic");
                 return;
             }
             UsedAttempts = 0;
@@ -116,6 +118,32 @@ public partial class WelcomeViewModel : ViewModelBase, IDisposable
                 _user.DisplayName = customer.Nickname;
             }
             SignInSucceeded?.Invoke();
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
+    /// <summary>Asks the server to mail a password reset to the e-mail typed in the sign-in form.</summary>
+    [RelayCommand]
+    private async Task ForgotPasswordAsync()
+    {
+        ValidateSignInEmail();
+        if (SignInEmailError || SignInEmail.Length == 0 || IsBusy)
+        {
+            SignInEmailError |= SignInEmail.Length == 0;
+            return;
+        }
+        IsBusy = true;
+        try
+        {
+            var result = await _auth.ForgottenPasswordAsync(SignInEmail.Trim());
+            if (_disposed) return;
+            var (keepForm, message) = result.Success ? (false, string.Empty) : ForgottenPasswordErrors.Resolve(result);
+            SignInEmailError = keepForm;
+            ErrorMessage = message.Length > 0 ? message : null;
+            InfoMessage = result.Success ? LocalizationManager.GetString("WelcomeView_Forgot_Sent") : null;
         }
         finally
         {
@@ -149,7 +177,7 @@ public partial class WelcomeViewModel : ViewModelBase, IDisposable
                     || HasCode(check, AuthErrorCodes.InvalidEmail) || HasCode(check, AuthErrorCodes.EmailRequired));
                 SignUpPasswordError = check.Errors?.Any(e => e?.ErrorCode?.StartsWith("PASSWORD_") == true) == true
                     || HasCode(check, AuthErrorCodes.InvalidPassword);
-                ErrorMessage = check.IsNetworkError ? LocalizationManager.GetString("Auth_Error_Network") : check.Message;
+                ErrorMessage = check.IsNetworkError ? LocalizationManager.GetString("Auth_Error_Network") : ApiErrorMessages.Describe(check, "Auth_Error_Generic");
                 return;
             }
             ErrorMessage = null;

@@ -180,7 +180,9 @@ public partial class MainWindow
                 form.AgreeTerms, form.AgreeNewsletter);
             if (!result.Succeeded)
             {
-                step.ShowError(result.NicknameError?.Message is { Length: > 0 } message ? message : result.ToastText);
+                step.ShowError(result.NicknameError is { } error
+                    ? ApiErrorMessages.ResolveAll(error).First(r => r.Field == AuthField.Nickname).Message
+                    : result.ToastText);
                 return;
             }
 

@@ -1,6 +1,7 @@
 using RenlaNor.App.Models;
 using RenlaNor.App.Services;
 using RenlaNor.App.ViewModels;
+using RenlaNor.Common.Localization;
 using RenlaNor.Tests.Cloud;
 
 namespace RenlaNor.Tests.AppViewModels;
@@ -23,6 +24,7 @@ public sealed class WelcomeViewModelTests(CloudStandIn cloud)
         welcome.SignInPassword = "Wrong0ne";
         await welcome.SignInCommand.ExecuteAsync(null);
         Assert.Equal((1, true, true, false), (welcome.UsedAttempts, welcome.AttemptsBlockVisible, welcome.SignInCredentialsError, welcome.SignInEmailError));
+        Assert.Equal(LocalizationManager.GetString("Auth_Error_INVALID_PASSWORD"), welcome.ErrorMessage);
 
         welcome.SignInPassword = "Passw0rd";
         await welcome.SignInCommand.ExecuteAsync(null);
@@ -47,6 +49,7 @@ public sealed class WelcomeViewModelTests(CloudStandIn cloud)
         welcome.SignUpPassword = "Passw0rd";
         await welcome.SignUpCommand.ExecuteAsync(null);
         Assert.True(welcome.SignUpEmailError);
+        Assert.Equal(LocalizationManager.GetString("Auth_Error_EMAIL_ALREADY_EXISTS"), welcome.ErrorMessage);
         Assert.Null(offered);
 
         // Rules checked before the server is asked: no upper-case letter, a space.
@@ -60,5 +63,26 @@ public sealed class WelcomeViewModelTests(CloudStandIn cloud)
         Assert.False(welcome.IsSignIn);
         Assert.Equal(3, offered!.Count);
         Assert.All(offered, n => Assert.StartsWith("newplayer", n));
+    }
+
+    [Fact]
+    public async Task ForgotPasswordSendsForAKnownEmailAndSaysWhenItIsUnknown()
+    {
+        using var http = cloud.NewClient();
+        var auth = new AuthApiService(http);
+        var (email, _, _) = await cloud.SignedInAsync(auth);
+        using var welcome = new WelcomeViewModel(auth, new UserProfile());
+
+        welcome.SignInEmail = "not-an-address";
+        await welcome.ForgotPasswordCommand.ExecuteAsync(null);
+        Assert.Equal((true, null, null), (welcome.SignInEmailError, welcome.ErrorMessage, welcome.InfoMessage));
+
+        welcome.SignInEmail = email;
+        await welcome.ForgotPasswordCommand.ExecuteAsync(null);
+        Assert.Equal((null, LocalizationManager.GetString("WelcomeView_Forgot_Sent")), (welcome.ErrorMessage, welcome.InfoMessage));
+
+        welcome.SignInEmail = "nobody@example.test";
+        await welcome.ForgotPasswordCommand.ExecuteAsync(null);
+        Assert.Equal((LocalizationManager.GetString("WelcomeView_Forgot_Error_NotFound"), null), (welcome.ErrorMessage, welcome.InfoMessage));
     }
 }
