@@ -89,6 +89,7 @@ public partial class WelcomeViewModel : ViewModelBase, IDisposable
             return;
         }
         IsBusy = true;
+        InfoMessage = null;
         try
         {
             var login = await _auth.LoginAsync(SignInEmail.Trim(), SignInPassword);
