@@ -10,7 +10,7 @@ namespace RenlaNor.App.ViewModels;
 
 /// <summary>
 /// The signed-in user's profile: loads it from the server, edits nickname, e-mail and the
-/// personal fields, and uploads the avatar. It is the App's IProfileSession.
+/// personal fields, uploads the avatar and deletes the account. It is the App's IProfileSession.
 /// </summary>
 public partial class ProfileViewModel : ViewModelBase, IProfileSession
 {
@@ -24,6 +24,8 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
     public event Action? BackRequested;
     /// <summary>Raised with the picture the user chose, for the screens that show the avatar.</summary>
     public event Action<Bitmap>? AvatarChanged;
+    /// <summary>Raised once the server deleted the account; the shell ends the session as log-out does.</summary>
+    public event Action? AccountDeleted;
 
     public ProfileViewModel(IAuthApiService auth, UserProfile user, ILogger<ProfileViewModel> logger)
     {
@@ -41,9 +43,14 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
     [ObservableProperty] private string? _errorMessage;
     [ObservableProperty] private Bitmap? _avatarImage;
     [ObservableProperty] private bool _isBusy;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsSecuritySection))] private ProfileSection _section;
+    [ObservableProperty] private string _deletePassword = string.Empty;
+
+    public bool IsSecuritySection => Section == ProfileSection.Security;
 
     [RelayCommand] private void Back() => BackRequested?.Invoke();
     [RelayCommand] private void ActivateNicknameField() => IsNicknameFieldActive = true;
+    [RelayCommand] private void ShowSection(ProfileSection section) { Section = section; CancelEdit(); }
 
     [RelayCommand]
     private void OpenEditNickname()
@@ -100,6 +107,24 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
                 User.Phone, User.Country, User.DateOfBirth?.ToString(DateFormat, CultureInfo.InvariantCulture) ?? string.Empty);
             ErrorMessage = result.Success ? null : ApiErrorMessages.Describe(result, "Auth_Error_Generic");
             return result.Success;
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
+    /// <summary>Deletes the account with the password typed again; a refusal shows its message.</summary>
+    [RelayCommand]
+    private async Task DeleteAccountAsync()
+    {
+        IsBusy = true;
+        try
+        {
+            var result = await _auth.DeleteAccountAsync(User.SessionToken, DeletePassword);
+            DeletePassword = string.Empty;
+            if (!result.Success) { ErrorMessage = ApiErrorMessages.Describe(result, "Auth_Error_Generic"); return; }
+            AccountDeleted?.Invoke();
         }
         finally
         {
@@ -175,6 +200,7 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
         User.SessionTokenExpiresAt = null;
         User.AvatarUrl = null;
         AvatarImage = null;
+        Section = ProfileSection.Account;
         CancelEdit();
     }
 }

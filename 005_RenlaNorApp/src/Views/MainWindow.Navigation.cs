@@ -39,6 +39,7 @@ public partial class MainWindow
         ShowPage(new SplashView());
         _session.SessionExpired += OnSessionExpired;
         _auth.TokenRejected += OnTokenRejected;
+        services.GetRequiredService<ProfileViewModel>().AccountDeleted += OnAccountDeleted;
         Dispatcher.UIThread.Post(ShowFirstScreen, DispatcherPriority.Background);
     }
 
@@ -271,6 +272,13 @@ public partial class MainWindow
     }
 
     // ── Session endings ──────────────────────────────────────────────────
+
+    /// <summary>The server has deleted the account: the session ends as log-out ends it.</summary>
+    private void OnAccountDeleted()
+    {
+        _auth.SignOut(notifySessionExpired: false, onWelcomeScreen: false);
+        ShowWelcome();
+    }
 
     private void OnSessionExpired()
     {

@@ -185,6 +185,10 @@ public partial class ProfileView : UserControl
             _vm.HoveredSection = ProfileSection.Security;
     }
 
+    private void OnAccountTapped(object? sender, TappedEventArgs e) => _vm?.ShowSectionCommand.Execute(ProfileSection.Account);
+
+    private void OnSecurityTapped(object? sender, TappedEventArgs e) => _vm?.ShowSectionCommand.Execute(ProfileSection.Security);
+
     /// <summary>
     /// One shared exit handler clears the hover for every nav item, so a section never stays
     /// highlighted after the pointer leaves it.

@@ -175,10 +175,10 @@ public sealed class AppViewsTests : IDisposable
     private static WelcomeViewModel Welcome(MainWindow window) =>
         (WelcomeViewModel)Shown<WelcomeView>(window)!.DataContext!;
 
-    private static T? Shown<T>(MainWindow window) where T : Control =>
+    internal static T? Shown<T>(MainWindow window) where T : Control =>
         window.FindControl<Grid>("BeddedContent")!.Children.OfType<T>().SingleOrDefault();
 
-    private static void Tap(Window window, Control target)
+    internal static void Tap(Window window, Control target)
     {
         var point = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value;
         window.MouseDown(point, MouseButton.Left);
@@ -186,7 +186,7 @@ public sealed class AppViewsTests : IDisposable
         Dispatcher.UIThread.RunJobs();
     }
 
-    private static void WaitUntil(Func<bool> done)
+    internal static void WaitUntil(Func<bool> done)
     {
         for (var tries = 0; tries < 100 && !done(); tries++)
         {
@@ -196,7 +196,7 @@ public sealed class AppViewsTests : IDisposable
     }
 
     /// <summary>The App's styles, the frame geometry App.axaml holds, and its English strings.</summary>
-    private static void UseAppResources()
+    internal static void UseAppResources()
     {
         var app = Application.Current!;
         if (app.Resources.ContainsKey("CutCornerFrameGeometry"))
