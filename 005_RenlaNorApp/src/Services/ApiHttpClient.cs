@@ -47,6 +47,19 @@ public sealed class ApiHttpClient : IDisposable
         return SendAsync<T>(path, form, token, ct);
     }
 
+    /// <summary>The bytes at an absolute address (a profile's avatar), or null when they can't be had.</summary>
+    public async Task<byte[]?> GetBytesAsync(string url)
+    {
+        try
+        {
+            return await _http.GetByteArrayAsync(url);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
+        {
+            return null;
+        }
+    }
+
     private async Task<T> SendAsync<T>(string path, HttpContent content, string? token, CancellationToken ct)
         where T : ApiResponse, new()
     {

@@ -17,6 +17,7 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
     private const string DateFormat = "yyyy-MM-dd";
 
     private readonly IAuthApiService _auth;
+    private readonly ApiHttpClient _http;
     private readonly ILogger<ProfileViewModel> _logger;
 
     public UserProfile User { get; }
@@ -27,9 +28,10 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
     /// <summary>Raised once the server deleted the account; the shell ends the session as log-out does.</summary>
     public event Action? AccountDeleted;
 
-    public ProfileViewModel(IAuthApiService auth, UserProfile user, ILogger<ProfileViewModel> logger)
+    public ProfileViewModel(IAuthApiService auth, ApiHttpClient http, UserProfile user, ILogger<ProfileViewModel> logger)
     {
         _auth = auth;
+        _http = http;
         User = user;
         _logger = logger;
     }
@@ -144,6 +146,8 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
             {
                 ".png" => "image/png",
                 ".jpg" or ".jpeg" => "image/jpeg",
+                ".gif" => "image/gif",
+                ".webp" => "image/webp",
                 _ => "application/octet-stream",
             };
             var result = await _auth.UploadAvatarAsync(User.SessionToken, file, Path.GetFileName(path), contentType);
@@ -159,7 +163,10 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
         }
     }
 
-    /// <summary>Reads the signed-in user's profile into User; a failed read leaves it as it was.</summary>
+    /// <summary>
+    /// Reads the signed-in user's profile into User, and shows the picture at its avatar address; a failed read
+    /// leaves it as it was.
+    /// </summary>
     public async Task LoadFromServerAsync()
     {
         if (string.IsNullOrEmpty(User.SessionToken)) return;
@@ -179,6 +186,17 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
         User.DateOfBirth = ParseDate(c.DateBirth);
         User.JoinedDate = ParseDate(c.DateJoined);
         User.AvatarUrl = string.IsNullOrEmpty(c.Avatar) ? null : c.Avatar;
+        if (User.AvatarUrl is not { } url || await _http.GetBytesAsync(url) is not { } bytes) return;
+        try
+        {
+            var bitmap = new Bitmap(new MemoryStream(bytes));
+            AvatarImage = bitmap;
+            AvatarChanged?.Invoke(bitmap);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "The avatar at {Url} could not be shown.", url);
+        }
     }
 
     private static DateOnly? ParseDate(string? text) =>

@@ -453,7 +453,7 @@ public partial class HomeView : UserControl
     /// </summary>
     private Geometry? FindFrameGeometry()
     {
-        return (this.FindResource(FrameGeometryKey) ?? Application.Current?.FindResource(FrameGeometryKey)) as Geometry;
+        return this.FindResource(FrameGeometryKey) as Geometry ?? Application.Current?.FindResource(FrameGeometryKey) as Geometry;
     }
 
     /// <summary>

@@ -71,6 +71,25 @@ public sealed class ProfileViewTests(CloudStandIn cloud) : IDisposable
         Assert.False((await new AuthApiService(http).LoginAsync(email, "Passw0rd")).Success);
     }
 
+    [AvaloniaFact]
+    public async Task GifAvatar_IsUploaded_ShowsInTheHomeHeader_AndAgainAfterARestart()
+    {
+        var (window, services, _) = await SignedInWindowAsync();
+        var gif = Path.Combine(_dataHome, "avatar.gif");
+        File.WriteAllBytes(gif, Convert.FromBase64String("R0lGODlhAQABAIAAAP///wAAACwAAAAAAQABAAACAkQBADs="));
+        await services.GetRequiredService<ProfileViewModel>().SetAvatarFromFileAsync(gif);
+        Assert.EndsWith(".gif", services.GetRequiredService<UserProfile>().AvatarUrl);
+        Dispatcher.UIThread.RunJobs();
+        var home = Shown<HomeView>(window)!;
+        var avatar = ((Canvas)home.ProfileBg.Parent!).Children.OfType<Avalonia.Controls.Shapes.Path>().Single(p => p.Fill is ImageBrush);
+        Assert.True(avatar.IsVisible);
+        Assert.NotNull(avatar.Data);
+
+        var (_, restarted) = StartWindow();
+        WaitUntil(() => restarted.GetRequiredService<HomeViewModel>().AvatarImage is not null);
+        Assert.NotNull(restarted.GetRequiredService<ProfileViewModel>().AvatarImage);
+    }
+
     private async Task<(MainWindow Window, ServiceProvider Services, string Email)> SignedInWindowAsync()
     {
         var (window, services) = StartWindow();
