@@ -70,6 +70,13 @@ public partial class MainWindow
             return;
         }
 
+        // A guest session past its length ends as the expiry timer ends one: its data cleared, on to sign-up.
+        if (storage.GetSessionState().State == SessionState.Expired)
+        {
+            OnSessionExpired();
+            return;
+        }
+
         ShowWelcome();
     }
 

@@ -8,6 +8,7 @@ using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using RenlaNor.App;
@@ -97,6 +98,33 @@ public sealed class AppViewsTests : IDisposable
         {
             LocalizationManager.SetLanguage("en");
         }
+    }
+
+    [AvaloniaFact]
+    public void Start_EndsAGuestSessionPastItsLength_AndTheNextGuestStartsAfresh()
+    {
+        var (window, services) = StartWindow();
+        Welcome(window).GetStartedCommand.Execute(null);
+        WaitUntil(() => services.GetRequiredService<LocalStorageService>().GetSessionState().State == SessionState.Active);
+        services.Dispose();
+        using (var db = new SqliteConnection($"Data Source={Path.Combine(_dataHome, "RenlaNor", "storage.db")};Pooling=False"))
+        {
+            db.Open();
+            using var backdate = db.CreateCommand();
+            backdate.CommandText = "UPDATE app_session SET started_at = $at";
+            backdate.Parameters.AddWithValue("$at", DateTime.UtcNow.AddHours(-AppSettings.SessionTimeHours - 1).ToString("O"));
+            backdate.ExecuteNonQuery();
+        }
+
+        var (again, restarted) = StartWindow();
+        var storage = restarted.GetRequiredService<LocalStorageService>();
+        Assert.True(Shown<WelcomeView>(again)?.IsVisible);
+        WaitUntil(() => storage.GetSessionState().State == SessionState.None);
+        Assert.Equal(SessionState.None, storage.GetSessionState().State);
+
+        Welcome(again).GetStartedCommand.Execute(null);
+        WaitUntil(() => storage.GetSessionState().State == SessionState.Active);
+        Assert.InRange(storage.GetSessionState().StartedAt!.Value, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
     }
 
     [AvaloniaFact]
