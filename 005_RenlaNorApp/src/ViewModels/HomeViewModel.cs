@@ -527,6 +527,8 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
         }
 
         ResetContactUsOwnerState();
+        // The header's picture was the previous owner's.
+        AvatarImage = null;
         LoadNotificationsForOwner();
     }
 
