@@ -10,13 +10,14 @@ namespace RenlaNor.App.ViewModels;
 
 /// <summary>
 /// The signed-in user's profile: loads it from the server, edits nickname, e-mail and the
-/// personal fields, and uploads the avatar. It is the App's IProfileSession.
+/// personal fields, uploads the avatar and deletes the account. It is the App's IProfileSession.
 /// </summary>
 public partial class ProfileViewModel : ViewModelBase, IProfileSession
 {
     private const string DateFormat = "yyyy-MM-dd";
 
     private readonly IAuthApiService _auth;
+    private readonly ApiHttpClient _http;
     private readonly ILogger<ProfileViewModel> _logger;
 
     public UserProfile User { get; }
@@ -24,10 +25,13 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
     public event Action? BackRequested;
     /// <summary>Raised with the picture the user chose, for the screens that show the avatar.</summary>
     public event Action<Bitmap>? AvatarChanged;
+    /// <summary>Raised once the server deleted the account; the shell ends the session as log-out does.</summary>
+    public event Action? AccountDeleted;
 
-    public ProfileViewModel(IAuthApiService auth, UserProfile user, ILogger<ProfileViewModel> logger)
+    public ProfileViewModel(IAuthApiService auth, ApiHttpClient http, UserProfile user, ILogger<ProfileViewModel> logger)
     {
         _auth = auth;
+        _http = http;
         User = user;
         _logger = logger;
     }
@@ -41,9 +45,14 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
     [ObservableProperty] private string? _errorMessage;
     [ObservableProperty] private Bitmap? _avatarImage;
     [ObservableProperty] private bool _isBusy;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsSecuritySection))] private ProfileSection _section;
+    [ObservableProperty] private string _deletePassword = string.Empty;
+
+    public bool IsSecuritySection => Section == ProfileSection.Security;
 
     [RelayCommand] private void Back() => BackRequested?.Invoke();
     [RelayCommand] private void ActivateNicknameField() => IsNicknameFieldActive = true;
+    [RelayCommand] private void ShowSection(ProfileSection section) { Section = section; CancelEdit(); }
 
     [RelayCommand]
     private void OpenEditNickname()
@@ -76,7 +85,7 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
     {
         var nickname = EditNickname.Trim();
         var check = await _auth.CheckProfileNicknameAsync(User.SessionToken, nickname);
-        if (!check.Success) { ErrorMessage = check.Message ?? LocalizationManager.GetString("Auth_Error_Generic"); return; }
+        if (!check.Success) { ErrorMessage = ApiErrorMessages.Describe(check, "Auth_Error_Generic"); return; }
         if (await SaveAsync(User.Email, nickname)) { User.DisplayName = nickname; CancelEdit(); }
     }
 
@@ -98,8 +107,26 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
         {
             var result = await _auth.UpdateProfileAsync(User.SessionToken, email, nickname, User.FirstName, User.LastName,
                 User.Phone, User.Country, User.DateOfBirth?.ToString(DateFormat, CultureInfo.InvariantCulture) ?? string.Empty);
-            ErrorMessage = result.Success ? null : result.Message ?? LocalizationManager.GetString("Auth_Error_Generic");
+            ErrorMessage = result.Success ? null : ApiErrorMessages.Describe(result, "Auth_Error_Generic");
             return result.Success;
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
+    /// <summary>Deletes the account with the password typed again; a refusal shows its message.</summary>
+    [RelayCommand]
+    private async Task DeleteAccountAsync()
+    {
+        IsBusy = true;
+        try
+        {
+            var result = await _auth.DeleteAccountAsync(User.SessionToken, DeletePassword);
+            DeletePassword = string.Empty;
+            if (!result.Success) { ErrorMessage = ApiErrorMessages.Describe(result, "Auth_Error_Generic"); return; }
+            AccountDeleted?.Invoke();
         }
         finally
         {
@@ -119,10 +146,12 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
             {
                 ".png" => "image/png",
                 ".jpg" or ".jpeg" => "image/jpeg",
+                ".gif" => "image/gif",
+                ".webp" => "image/webp",
                 _ => "application/octet-stream",
             };
             var result = await _auth.UploadAvatarAsync(User.SessionToken, file, Path.GetFileName(path), contentType);
-            if (!result.Success) { ErrorMessage = result.Message ?? LocalizationManager.GetString("Auth_Error_Generic"); return; }
+            if (!result.Success) { ErrorMessage = ApiErrorMessages.Describe(result, "Auth_Error_Generic"); return; }
             User.AvatarUrl = result.AvatarUrl;
             AvatarImage = bitmap;
             AvatarChanged?.Invoke(bitmap);
@@ -134,7 +163,10 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
         }
     }
 
-    /// <summary>Reads the signed-in user's profile into User; a failed read leaves it as it was.</summary>
+    /// <summary>
+    /// Reads the signed-in user's profile into User, and shows the picture at its avatar address; a failed read
+    /// leaves it as it was.
+    /// </summary>
     public async Task LoadFromServerAsync()
     {
         if (string.IsNullOrEmpty(User.SessionToken)) return;
@@ -154,6 +186,17 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
         User.DateOfBirth = ParseDate(c.DateBirth);
         User.JoinedDate = ParseDate(c.DateJoined);
         User.AvatarUrl = string.IsNullOrEmpty(c.Avatar) ? null : c.Avatar;
+        if (User.AvatarUrl is not { } url || await _http.GetBytesAsync(url) is not { } bytes) return;
+        try
+        {
+            var bitmap = new Bitmap(new MemoryStream(bytes));
+            AvatarImage = bitmap;
+            AvatarChanged?.Invoke(bitmap);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "The avatar at {Url} could not be shown.", url);
+        }
     }
 
     private static DateOnly? ParseDate(string? text) =>
@@ -175,6 +218,7 @@ public partial class ProfileViewModel : ViewModelBase, IProfileSession
         User.SessionTokenExpiresAt = null;
         User.AvatarUrl = null;
         AvatarImage = null;
+        Section = ProfileSection.Account;
         CancelEdit();
     }
 }

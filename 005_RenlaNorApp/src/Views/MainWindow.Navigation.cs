@@ -39,6 +39,7 @@ public partial class MainWindow
         ShowPage(new SplashView());
         _session.SessionExpired += OnSessionExpired;
         _auth.TokenRejected += OnTokenRejected;
+        services.GetRequiredService<ProfileViewModel>().AccountDeleted += OnAccountDeleted;
         Dispatcher.UIThread.Post(ShowFirstScreen, DispatcherPriority.Background);
     }
 
@@ -66,6 +67,13 @@ public partial class MainWindow
         {
             _session.RestoreSession(sessionId, startedAt: startedAt);
             ShowHome();
+            return;
+        }
+
+        // A guest session past its length ends as the expiry timer ends one: its data cleared, on to sign-up.
+        if (storage.GetSessionState().State == SessionState.Expired)
+        {
+            OnSessionExpired();
             return;
         }
 
@@ -180,7 +188,9 @@ public partial class MainWindow
                 form.AgreeTerms, form.AgreeNewsletter);
             if (!result.Succeeded)
             {
-                step.ShowError(result.NicknameError?.Message is { Length: > 0 } message ? message : result.ToastText);
+                step.ShowError(result.NicknameError is { } error
+                    ? ApiErrorMessages.ResolveAll(error).First(r => r.Field == AuthField.Nickname).Message
+                    : result.ToastText);
                 return;
             }
 
@@ -269,6 +279,13 @@ public partial class MainWindow
     }
 
     // ── Session endings ──────────────────────────────────────────────────
+
+    /// <summary>The server has deleted the account: the session ends as log-out ends it.</summary>
+    private void OnAccountDeleted()
+    {
+        _auth.SignOut(notifySessionExpired: false, onWelcomeScreen: false);
+        ShowWelcome();
+    }
 
     private void OnSessionExpired()
     {
