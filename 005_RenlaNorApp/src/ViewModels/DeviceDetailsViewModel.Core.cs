@@ -65,6 +65,7 @@ public partial class DeviceDetailsViewModel
             Title = LocalizationManager.GetString(MacrosesOptionsGroupName),
         };
         InitializeSectionCommands();
+        _usbHidDeviceService.DpiStageChanged += OnDeviceDpiStageChanged;
     }
 
     // ── The device ──────────────────────────────────────────────────────
@@ -142,6 +143,7 @@ public partial class DeviceDetailsViewModel
             effect.Brightness = saved?.Brightness ?? defaults?.RgbBrightness ?? FallbackRgbBrightness;
             effect.Speed = saved?.Speed ?? defaults?.RgbSpeed ?? FallbackRgbSpeed;
             if (effect.SupportsRainbow) effect.IsRainbow = saved?.IsRainbow ?? false;
+            effect.PropertyChanged += OnRgbSliderChanged;
             RgbEffects.Add(effect);
         }
         var selectedKey = rgb?.SelectedEffectKey ?? defaults?.RgbEffect;
@@ -160,16 +162,17 @@ public partial class DeviceDetailsViewModel
             : card.DpiStages.Select((dpi, i) => (dpi, StageColor(i).R, StageColor(i).G, StageColor(i).B));
         foreach (var (dpi, r, g, b) in stages)
             DpiPresets.Add(new DpiPresetViewModel(DpiPresets.Count, dpi, r, g, b, ActivateDpiPreset, isInteractive: true));
-        if (activeStage is int stage && stage >= 0 && stage < DpiPresets.Count)
-        {
-            _dpiStageKnown = true;
-            foreach (var p in DpiPresets) p.IsSelected = p.StageIndex == stage;
-        }
-        else if (_usbHidDeviceService.TryGetLastDpiStage(card.VendorId, card.ProductId, card.DeviceKey ?? string.Empty, out var last)
-                 && last < DpiPresets.Count)
+        // The stage the device last reported wins over the stored one: it may have been changed on the device.
+        if (_usbHidDeviceService.TryGetLastDpiStage(card.VendorId, card.ProductId, card.DeviceKey ?? string.Empty, out var last)
+            && last < DpiPresets.Count)
         {
             _dpiStageKnown = true;
             foreach (var p in DpiPresets) p.IsSelected = p.StageIndex == last;
+        }
+        else if (activeStage is int stage && stage >= 0 && stage < DpiPresets.Count)
+        {
+            _dpiStageKnown = true;
+            foreach (var p in DpiPresets) p.IsSelected = p.StageIndex == stage;
         }
         RefreshDpiRemovable();
 
@@ -187,6 +190,7 @@ public partial class DeviceDetailsViewModel
         if (mouse is not null) stored |= DeviceApplyAspects.Settings;
         ButtonDenounceSetting = CreateSetting(card, "ButtonDebounce", mouse?.ButtonDebounce ?? defaults?.ButtonDebounceMs);
         LiftOffSetting = CreateSetting(card, "LiftOffDistance", mouse?.LiftOffDistance ?? defaults?.LiftOffDistanceMm);
+        await LoadAppPreferencesAsync();
 
         // Button bindings, stored as device settings.
         if (_localStorage.RunOnStorageAsync(() => CurrentOwnerSettings(card)) is { } bindingsTask
@@ -363,6 +367,22 @@ public partial class DeviceDetailsViewModel
         _ = SaveAndPushAsync(() => _settings.SaveRgbAsync(vid, pid, key, state), DeviceApplyAspects.Led);
     }
 
+    /// <summary>A brightness or speed drag is stored and written once it settles.</summary>
+    private void OnRgbSliderChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is not (nameof(RgbEffectSettingsViewModel.Brightness) or nameof(RgbEffectSettingsViewModel.Speed))) return;
+        _sliderDebounceCts?.Cancel();
+        _sliderDebounceCts = new CancellationTokenSource();
+        _ = DebouncedRgbEditAsync(_sliderDebounceCts.Token);
+    }
+
+    private async Task DebouncedRgbEditAsync(CancellationToken token)
+    {
+        try { await Task.Delay(DeviceApplyDebounceMs, token); }
+        catch (OperationCanceledException) { return; }
+        OnRgbEdited();
+    }
+
     /// <summary>(R, G, B, effect, brightness, speed) of the selected effect, brightness and speed scaled to 0..255.</summary>
     internal (byte R, byte G, byte B, byte Effect, byte Brightness, byte Speed) BuildLedConfig()
     {
@@ -436,6 +456,16 @@ public partial class DeviceDetailsViewModel
         _assertedReportRate[(card.VendorId, card.ProductId, card.DeviceKey ?? string.Empty)] = hz;
         if (ReferenceEquals(card, _device)) _reportRateKnown = true;
     }
+
+    /// <summary>A stage changed on the device shows on the open page.</summary>
+    private void OnDeviceDpiStageChanged(object? sender, DpiStageChange e) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+    {
+        if (_device is not { } card || card.VendorId != e.VendorId || card.ProductId != e.ProductId
+            || (card.DeviceKey ?? string.Empty) != e.DeviceKey || e.StageIndex >= DpiPresets.Count) return;
+        _dpiStageKnown = true;
+        foreach (var p in DpiPresets) p.IsSelected = p.StageIndex == e.StageIndex;
+        RaiseCustomDpi();
+    });
 
     // ── Mouse settings and button bindings ──────────────────────────────
 

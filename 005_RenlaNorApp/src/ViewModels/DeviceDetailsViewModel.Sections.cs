@@ -617,10 +617,24 @@ public partial class DeviceDetailsViewModel
         set { if (SetProperty(ref _sleepTimer, value)) SaveAppPreferences(); }
     }
 
+    /// <summary>The owner's stored preferences, else the defaults; loading them stores nothing.</summary>
+    private async Task LoadAppPreferencesAsync()
+    {
+        var prefs = await _settings.LoadAppPreferencesAsync();
+        _suppressPreferencesSave = true;
+        _scrollOneScreenAtATime = prefs?.ScrollOneScreenAtATime ?? DefaultScrollOneScreenAtATime;
+        ScrollLines = prefs?.ScrollLines ?? DefaultScrollLines;
+        DoubleClickSpeed = prefs?.DoubleClickSpeed ?? DefaultDoubleClickSpeed;
+        SleepTimer = prefs?.SleepTimer ?? DefaultSleepTimer;
+        _liftOffDistance = prefs?.GenericLiftOffDistance ?? DefaultLiftOffDistance;
+        _suppressPreferencesSave = false;
+        _appPreferencesLoaded = true;
+    }
+
     /// <summary>The OS pointer settings are only stored; nothing here applies them to the system.</summary>
     private void SaveAppPreferences()
     {
-        if (_suppressPreferencesSave) return;
+        if (_suppressPreferencesSave || !_appPreferencesLoaded) return;
         var payload = new Models.Settings.AppPreferencesPayload(_scrollOneScreenAtATime, _scrollLines, _doubleClickSpeed, _sleepTimer, _liftOffDistance);
         _ = _settings.SaveAppPreferencesAsync(payload);
     }
