@@ -15,7 +15,7 @@ using Microsoft.AspNetCore.Builder;
 namespace RenlaNor.Tests.AppKeyboard;
 
 /// <summary>
-/// The DeviceHost as Program builds it, on its pipe, with a stand-in Aress. .NET fixes the folder
+/// The DeviceHost as Program builds it, on its pipe, with a stand-in Aress, Taipan and T800. .NET fixes the folder
 /// of its pipes at a process's first pipe connection and DeviceHostFixture (tests/DeviceHost) makes
 /// its folder under the current one, so this host takes that same folder whichever starts first;
 /// the collection runs alone, as two hosts on one pipe would take it from each other.
@@ -30,6 +30,8 @@ public sealed class AressHostFixture : IAsyncLifetime
 
     /// <summary>The stand-in keyboard the host serves, whose stores the tests read.</summary>
     public SmartInfiniteStandInDevice Aress { get; } = new();
+    public TaipanStandInDevice Taipan { get; } = new();
+    public T800StandInDevice T800 { get; } = new();
 
     /// <summary>
     /// The App's services as ServiceRegistration builds them on <paramref name="dataHome"/>, signed in as
@@ -59,7 +61,7 @@ public sealed class AressHostFixture : IAsyncLifetime
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("TMPDIR", folder);
         }
-        _app = Program.BuildApp([], new StandInHidDeviceProvider(Aress));
+        _app = Program.BuildApp([], new StandInHidDeviceProvider(Aress, Taipan, T800));
         await _app.StartAsync();
         _channel = DeviceHostPipe.CreateChannel(true);
         Client = new Device.DeviceClient(_channel);

@@ -142,7 +142,6 @@ public sealed class DeviceViewModelTests : IDisposable
             Name = "Taipan", VendorId = Vid, ProductId = Pid, DeviceKey = "unit-1", SettingsDeviceKey = "unit-1",
             HasWire = true, SupportsRgb = true, DpiStages = [800, 1600], DpiMin = 100, DpiMax = 16000, DpiStep = 50,
             SupportedMouseSettings = ["ButtonDebounce"], SupportsButtonRemap = true, SupportsMacros = true,
-            Hotspots = [new DeviceHotspotInfo("Forward", 100, 100, 300, 120, "left", false)],
         };
         var details = Get<DeviceDetailsViewModel>();
         await details.SetDevice(card);
@@ -208,43 +207,6 @@ public sealed class DeviceViewModelTests : IDisposable
         Assert.Equal("20/20", details.NewPresetNameCounter);
         await details.ConfirmNewPresetCommand.ExecuteAsync(null);
         Assert.Contains(details.PresetLayout, p => p.Name == "Turbo mode for ranke");
-    }
-
-    [AvaloniaFact]
-    public async Task ButtonBindingsAndMacrosAreStoredWrittenAndResent()
-    {
-        var storage = Get<LocalStorageService>();
-        storage.SaveMacro("user", "7", Vid, Pid, new MacroRecord
-        {
-            Name = "Reload", RepeatCount = 2, Mode = RenlaNor.App.MacroRepeatMode.UntilReleased,
-            Events = [new() { KeyCode = 0x15, IsPress = true, DelayMs = 30 }, new() { KeyCode = 0x15, IsPress = false }],
-        });
-        var (details, card) = await ShownMouseAsync();
-        details.SelectPartCommand.Execute(details.PartHotspots.Single());
-
-        var options = details.ButtonActionGroups.SelectMany(g => g.Options).ToList();
-        var playPause = options.Single(o => o.Action == MouseButtonAction.PlayPause);
-        playPause.SelectCommand.Execute(playPause);
-        await Until(() => _devices.Applied.Count == 1);
-        Assert.Equal((MouseButton.ButtonForward, MouseButtonAction.PlayPause), (_devices.Applied[0].Bindings![0].Button, _devices.Applied[0].Bindings![0].Action));
-
-        var reload = options.Single(o => o.Macro?.Name == "Reload");
-        reload.SelectCommand.Execute(reload);
-        await Until(() => _devices.Applied.Count == 2);
-        Assert.Equal("Reload", details.PartHotspots.Single().AssignedMacroName);
-
-        // On reconnect the stored binding goes out again with its macro.
-        _devices.Applied.Clear();
-        await details.ReapplyOnConnectAsync(card, resetWhenUnset: false);
-        var (_, action, macro) = Assert.Single(Assert.Single(_devices.Applied).Bindings!);
-        Assert.Equal(MouseButtonAction.Macro, action);
-        Assert.Equal((2u, RenlaNor.GrpcDependencies.Device.MacroRepeatMode.MacroWhileHeld, 2), (macro!.RepeatCount, macro.Mode, macro.Events.Count));
-
-        // Deleting the macro gives the button its own action back.
-        details.Macros.Single().RemoveCommand!.Execute(details.Macros.Single());
-        await Until(() => _devices.Applied[^1].Bindings!.Single().Action == MouseButtonAction.Forward);
-        Assert.Empty(details.Macros);
-        Assert.Null(details.PartHotspots.Single().AssignedMacroName);
     }
 
     [AvaloniaFact]

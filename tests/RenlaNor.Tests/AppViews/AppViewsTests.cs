@@ -196,7 +196,7 @@ public sealed class AppViewsTests : IDisposable
     }
 
     /// <summary>The App's styles, the frame geometry App.axaml holds, and its English strings.</summary>
-    private static void UseAppResources()
+    internal static void UseAppResources()
     {
         var app = Application.Current!;
         if (app.Resources.ContainsKey("CutCornerFrameGeometry"))
