@@ -18,7 +18,7 @@ using Microsoft.AspNetCore.Builder;
 namespace RenlaNor.Tests.AppKeyboard;
 
 /// <summary>
-/// The DeviceHost as Program builds it, on its pipe, with a stand-in Aress and, as its stand-in
+/// The DeviceHost as Program builds it, on its pipe, with a stand-in Aress, Taipan and T800 and, as its stand-in
 /// start has it, a stand-in Cosmo whose dongle is attached and which is paired on Bluetooth under
 /// the container id of its stand-in audio endpoints. .NET fixes the folder
 /// of its pipes at a process's first pipe connection and DeviceHostFixture (tests/DeviceHost) makes
@@ -35,6 +35,8 @@ public sealed class AressHostFixture : IAsyncLifetime
 
     /// <summary>The stand-in keyboard the host serves, whose stores the tests read.</summary>
     public SmartInfiniteStandInDevice Aress { get; } = new();
+    public TaipanStandInDevice Taipan { get; } = new();
+    public T800StandInDevice T800 { get; } = new();
 
     public CosmoStandInDevice Cosmo { get; } = new(64);
 
@@ -66,7 +68,7 @@ public sealed class AressHostFixture : IAsyncLifetime
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("TMPDIR", folder);
         }
-        _app = Program.BuildApp([], new StandInHidDeviceProvider(Aress, Cosmo));
+        _app = Program.BuildApp([], new StandInHidDeviceProvider(Aress, Taipan, T800, Cosmo));
         ((StandInBluetoothDeviceDiscoveryService)_app.Services.GetRequiredService<IBluetoothDeviceDiscoveryService>())
             .Connect(StandInAudioEndpointStore.CosmoContainerId, "Cosmo", Cosmo.BatteryPercent);
         await _app.StartAsync();
