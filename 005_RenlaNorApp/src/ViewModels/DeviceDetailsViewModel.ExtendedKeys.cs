@@ -10,9 +10,6 @@ namespace RenlaNor.App.ViewModels;
 /// </summary>
 public partial class DeviceDetailsViewModel
 {
-    /// <summary>The type byte of a keyboard-output code in an extended-key entry.</summary>
-    private const int ExtendedKeyKeyboardCodeType = 0x10;
-
     private IRelayCommand<object>? _openExtendedKeyEditorCommand;
     private IRelayCommand<string>? _targetExtendedKeyEditorKeyCommand;
     private IRelayCommand<string>? _pickExtendedKeyOutputCommand;
@@ -65,9 +62,9 @@ public partial class DeviceDetailsViewModel
     public string ExtendedKeyEditorHoldLabel => ExtendedKeyOutputLabel(_extendedKeyEditorHold) ?? LocalizationManager.GetString("ExtendedKeys_PickKey");
     public string ExtendedKeyEditorTapLabel => ExtendedKeyOutputLabel(_extendedKeyEditorTap) ?? LocalizationManager.GetString("ExtendedKeys_PickKey");
 
-    /// <summary>The label of the board's key whose usage a Mod-Tap/Toggle output sends; null for none.</summary>
+    /// <summary>The label of the board's key whose code (modifier mask, usage) a Mod-Tap/Toggle output sends; null for none.</summary>
     private string? ExtendedKeyOutputLabel(ExtendedKeyCodeRecord? code) => code is null || code.IsNone ? null
-        : PhysicalKeys.FirstOrDefault(k => k.ScanCode == code.Code1)?.KeyLabel ?? $"0x{code.Code1:X2}";
+        : PhysicalKeys.FirstOrDefault(k => k.Bitmask == code.Code1 && k.ScanCode == code.Code2)?.KeyLabel ?? $"0x{code.Code2:X2}";
 
     /// <summary>Opens the editor empty for <paramref name="mode"/>, or closes it (null).</summary>
     private void OpenExtendedKeyEditor(object? mode)
@@ -126,14 +123,15 @@ public partial class DeviceDetailsViewModel
         if (_extendedKeyEditorMode is null) return;
         _keyDialogPickCallback = picked =>
         {
-            var code = new ExtendedKeyCodeRecord(ExtendedKeyKeyboardCodeType, picked.Code, 0);
+            // A keyboard key's record carries its modifier mask, then its usage.
+            var mask = PhysicalKeys.FirstOrDefault(k => k.MatrixIndex == picked.Slot && k.ScanCode == picked.Code)?.Bitmask ?? 0;
+            var code = new ExtendedKeyCodeRecord(picked.Family, mask, picked.Code);
             if (which == "Tap") _extendedKeyEditorTap = code;
             else _extendedKeyEditorHold = code;
             RaiseExtendedKeyEditorChanged();
         };
-        _keyDialogPurpose = KeyDialogPurpose.PickExtendedKeyOutput;
+        SetKeyDialogPurpose(KeyDialogPurpose.PickExtendedKeyOutput);
         SetKeyDialogTab(KeyDialogTab.Keys);
-        OnPropertyChanged(nameof(KeyDialogTitle));
         IsKeyAssignmentDialogOpen = true;
     }
 

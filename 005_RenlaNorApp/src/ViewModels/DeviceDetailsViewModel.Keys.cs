@@ -33,6 +33,21 @@ public partial class DeviceDetailsViewModel
         : TRacerKeyCatalog.IsTRacer(card.VendorId, card.ProductId) || TRacerKeyCatalog.IsTRacer(card.Name) ? TRacerKeyCatalog.Keys
         : null;
 
+    /// <summary>The T800's artwork units to pixels: its keys come out about as large as the 34 px grid units of the others.</summary>
+    private const double T800ArtworkToPixels = 1.0 / 3;
+
+    /// <summary>The board's key rectangles by key name, and the factor that turns them into pixels.</summary>
+    private static (IReadOnlyDictionary<string, RasterKeyBounds> Bounds, double Scale)? LayoutFor(IReadOnlyList<PhysicalKey> keys) =>
+        keys == AressKeyCatalog.Keys ? (AressVisualLayout.Layout, 1)
+        : keys == CyrexKeyCatalog.Keys ? (CyrexVisualLayout.Layout, 1)
+        : keys == RampageKeyCatalog.Keys ? (RampageVisualLayout.Layout, 1)
+        : keys == RasterKeyCatalog.Keys ? (RasterVisualLayout.Layout, 1)
+        : keys == T800KeyCatalog.Keys ? (T800ArtworkLayout.LayoutFor(keys), T800ArtworkToPixels)
+        : null;
+
+    /// <summary>Matrix slots of the shown keyboard that have a stored remap.</summary>
+    private HashSet<byte> _keyOverrideSlots = [];
+
     private bool IsT800Board => _device is { } d && (T800KeyCatalog.IsT800(d.VendorId, d.ProductId) || T800KeyCatalog.IsT800(d.Name));
 
     private void LoadKeysForDevice(DeviceCardViewModel card)
@@ -40,16 +55,24 @@ public partial class DeviceDetailsViewModel
         PhysicalKeys.Clear();
         SystemCommandTargets.Clear();
         _selectedPhysicalKey = null;
+        _keyOverrideSlots = [];
         if (KeysFor(card) is not { } keys) return;
+        _ = LoadKeyOverridesAsync(card);
         var pick = new RelayCommand<KeyAssignmentOptionViewModel>(PickKey);
         var type = IsT800Board ? T800KbTypeByte : KbTypeByte;
+        var (layout, scale) = LayoutFor(keys) ?? (new Dictionary<string, RasterKeyBounds>(), 0);
         foreach (var key in keys)
+        {
+            var at = layout.GetValueOrDefault(key.DevKeyName);
             PhysicalKeys.Add(new KeyAssignmentOptionViewModel
             {
                 DevKeyName = key.DevKeyName, KeyLabel = key.KeyLabel, Category = key.Category, MatrixIndex = key.MatrixIndex,
                 CatalogMatrixIndex = key.MatrixIndex, ScanCode = key.HidUsageCode, Bitmask = key.ModifierMask, TypeByte = type,
+                CanvasX = (at?.X ?? 0) * scale, CanvasY = (at?.Y ?? 0) * scale,
+                PixelWidth = (at?.Width ?? 0) * scale, PixelHeight = (at?.Height ?? 0) * scale,
                 SelectCommand = pick,
             });
+        }
         foreach (var (labelKey, usage) in SystemCommands)
             SystemCommandTargets.Add(new KeyAssignmentOptionViewModel
             {
@@ -63,7 +86,7 @@ public partial class DeviceDetailsViewModel
         if (key is null || RoutePickedKey(key)) return;
         if (IsKeyAssignmentDialogOpen && _selectedPhysicalKey is { } source)
         {
-            _ = RemapKeyAsync(source, key.TypeByte, key.ScanCode, key.Bitmask);
+            _ = RemapKeyAsync(source, key.TypeByte, key.Bitmask, key.ScanCode);
             IsKeyAssignmentDialogOpen = false;
             return;
         }
@@ -71,16 +94,24 @@ public partial class DeviceDetailsViewModel
         _selectedPhysicalKey = key;
         key.IsSelected = true;
         OnPropertyChanged(nameof(SelectedPhysicalKey));
-        _keyDialogPurpose = KeyDialogPurpose.Remap;
+        OnPropertyChanged(nameof(CanResetSelectedMacroTarget));
+        SetKeyDialogPurpose(KeyDialogPurpose.Remap);
         SetKeyDialogTab(KeyDialogTab.Keys);
-        OnPropertyChanged(nameof(KeyDialogTitle));
         IsKeyAssignmentDialogOpen = true;
+    }
+
+    /// <summary>Sets what the key dialog is for; its title and the tabs it offers follow.</summary>
+    private void SetKeyDialogPurpose(KeyDialogPurpose purpose)
+    {
+        _keyDialogPurpose = purpose;
+        foreach (var name in new[] { nameof(KeyDialogTitle), nameof(IsKeyDialogSystemTabVisible), nameof(IsKeyDialogMacrosTabVisible), nameof(IsKeyDialogRemapPurpose) })
+            OnPropertyChanged(name);
     }
 
     /// <summary>Gives the selected key its own output back and forgets its override.</summary>
     private void ResetSelectedKey()
     {
-        if (_selectedPhysicalKey is { } key) _ = RemapKeyAsync(key, key.TypeByte, key.ScanCode, key.Bitmask);
+        if (_selectedPhysicalKey is { } key) _ = RemapKeyAsync(key, key.TypeByte, key.Bitmask, key.ScanCode);
         IsKeyAssignmentDialogOpen = false;
     }
 
@@ -90,12 +121,29 @@ public partial class DeviceDetailsViewModel
         var (vid, pid, deviceKey) = SettingsIdentity(card);
         var settingKey = KeySettingPrefix + key.MatrixIndex;
         // A key given its own output keeps no override (stored as -1); the push writes the overrides.
-        var own = type == key.TypeByte && code1 == key.ScanCode && code2 == key.Bitmask;
+        var own = type == key.TypeByte && code1 == key.Bitmask && code2 == key.ScanCode;
         // A macro bound to the key would be written over the new output, so the binding goes first.
         if (_macroBindingsBySlot?.ContainsKey(key.MatrixIndex) == true) await UnbindKeyMacrosAsync([key.MatrixIndex]);
+        if (own) _keyOverrideSlots.Remove(key.MatrixIndex);
+        else _keyOverrideSlots.Add(key.MatrixIndex);
+        OnPropertyChanged(nameof(CanResetSelectedMacroTarget));
         await SaveAndPushAsync(() => _localStorage.RunOnStorageAsync(() => _localStorage.SetDeviceSetting(owner.Kind, owner.Id, vid, pid,
             deviceKey, settingKey, own ? -1 : type * 65536 + code1 * 256 + code2)), DeviceApplyAspects.None);
         if (own && card.Connected) await _usbHidDeviceService.SetKeyMappingAsync(card.VendorId, card.ProductId, key.MatrixIndex, type, code1, code2);
+    }
+
+    /// <summary>Reads which keys have a stored remap or macro binding: the key dialog's Reset undoes them.</summary>
+    private async Task LoadKeyOverridesAsync(DeviceCardViewModel card)
+    {
+        if (_ownerProvider.GetCurrent() is not { } owner) return;
+        var (vid, pid, deviceKey) = SettingsIdentity(card);
+        var stored = await _localStorage.RunOnStorageAsync(() =>
+            (Values: CurrentOwnerSettings(card), Bindings: _localStorage.GetDeviceKeyMacroBindings(owner.Kind, owner.Id, vid, pid, deviceKey)));
+        if (!ReferenceEquals(card, _device)) return;
+        _keyOverrideSlots = (stored.Values ?? []).Where(v => v.Value >= 0 && v.Key.StartsWith(KeySettingPrefix))
+            .Select(v => byte.TryParse(v.Key.AsSpan(KeySettingPrefix.Length), out var matrix) ? matrix : (byte?)null).OfType<byte>().ToHashSet();
+        _macroBindingsBySlot ??= (stored.Bindings ?? []).ToDictionary(b => (byte)b.MatrixIndex, b => b.MacroId);
+        OnPropertyChanged(nameof(CanResetSelectedMacroTarget));
     }
 
     /// <summary>Writes every stored key override of the shown keyboard.</summary>

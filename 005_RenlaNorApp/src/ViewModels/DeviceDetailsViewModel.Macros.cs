@@ -247,7 +247,7 @@ public partial class DeviceDetailsViewModel
         });
         if (card.Connected)
             foreach (var key in PhysicalKeys.Where(k => keys.Contains(k.MatrixIndex)))
-                await _usbHidDeviceService.SetKeyMappingAsync(card.VendorId, card.ProductId, key.MatrixIndex, key.TypeByte, key.ScanCode, key.Bitmask);
+                await _usbHidDeviceService.SetKeyMappingAsync(card.VendorId, card.ProductId, key.MatrixIndex, key.TypeByte, key.Bitmask, key.ScanCode);
         await SaveAndPushAsync(() => Task.CompletedTask, DeviceApplyAspects.None);
     }
 

@@ -374,7 +374,8 @@ public partial class DeviceDetailsViewModel
     public bool IsKeyDialogRemapPurpose => _keyDialogPurpose == KeyDialogPurpose.Remap;
     public bool IsKeyDialogRemapKeysHintVisible => IsKeyDialogRemapPurpose && IsKeyDialogKeysTabActive;
     public bool IsKeyDialogPickKeysHintVisible => !IsKeyDialogRemapPurpose && IsKeyDialogKeysTabActive;
-    public bool CanResetSelectedMacroTarget => _selectedPhysicalKey is { } key && _macroBindingsBySlot?.ContainsKey(key.MatrixIndex) == true;
+    public bool CanResetSelectedMacroTarget => _selectedPhysicalKey is { } key
+        && (_macroBindingsBySlot?.ContainsKey(key.MatrixIndex) == true || _keyOverrideSlots.Contains(key.MatrixIndex));
 
     private void SetKeyDialogTab(KeyDialogTab tab)
     {

@@ -1,11 +1,18 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using RenlaNor.App;
 using RenlaNor.App.Models;
 using RenlaNor.App.Services;
 using RenlaNor.App.ViewModels;
+using RenlaNor.App.Views.DeviceDetailsDialogs;
+using RenlaNor.App.Views.DeviceDetailsSections;
 using RenlaNor.GrpcDependencies;
 using RenlaNor.GrpcDependencies.Device;
 using RenlaNor.Stubs.Devices;
@@ -129,6 +136,84 @@ public sealed class KeyboardDetailsTests : IDisposable
         return (details, card);
     }
 
+    /// <summary>Home's Aress card, made from the host's device list and its catalogue entry, shown on the details page.</summary>
+    private async Task<DeviceDetailsViewModel> CatalogueAressAsync(HomeViewModel home)
+    {
+        home.Start();
+        DeviceCardViewModel? Card() => home.Devices.OfType<DeviceCardViewModel>().FirstOrDefault(c => c is { Name: "Aress", Connected: true });
+        await Until(() => Task.FromResult(Card() is not null));
+        var details = _provider.GetRequiredService<DeviceDetailsViewModel>();
+        await details.SetDevice(Card()!);
+        return details;
+    }
+
+    private static void Click(Window window, Visual board, string key)
+    {
+        var button = board.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible
+            && (key == "Reset" ? b.Classes.Contains("keyDialogReset") : b.DataContext is KeyAssignmentOptionViewModel k && k.DevKeyName == key));
+        var at = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, Avalonia.Input.MouseButton.Left);
+        window.MouseUp(at, Avalonia.Input.MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public async Task KeyClickedOnTheBoardIsRemappedOnTheKeyboardAndResetToItsFactoryRecord()
+    {
+        var home = _provider.GetRequiredService<HomeViewModel>();
+        var details = await CatalogueAressAsync(home);
+        var q = details.PhysicalKeys.Single(k => k.DevKeyName == "Q");
+        var w = details.PhysicalKeys.Single(k => k.DevKeyName == "W");
+        async Task<(int, int, int)> SlotQ() => (await Hid.ReadKeyMatrixAsync(SmartVid, AressPid))![q.MatrixIndex];
+        Assert.Equal<(int, int, int)>((q.TypeByte, q.Bitmask, q.ScanCode), await SlotQ());
+        var board = new RasterKeyboardOverlayView { Keys = details.PhysicalKeys };
+        var dialog = new KeyAssignmentDialog();
+        var window = new Window { Width = 1000, Height = 900, DataContext = details, Content = new StackPanel { Children = { board, dialog } } };
+        window.Show();
+
+        Click(window, board, "Q");
+        Assert.True(details.IsKeyAssignmentDialogOpen);
+        Assert.False(details.CanResetSelectedMacroTarget);
+        Click(window, dialog, "W");
+        await Until(async () => await SlotQ() == (w.TypeByte, w.Bitmask, w.ScanCode));
+
+        Click(window, board, "Q");
+        Assert.True(details.CanResetSelectedMacroTarget);
+        Click(window, dialog, "Reset");
+        await Until(async () => await SlotQ() == (q.TypeByte, q.Bitmask, q.ScanCode));
+        Assert.False(details.CanResetSelectedMacroTarget);
+        window.Close();
+        home.Stop();
+    }
+
+    [AvaloniaFact]
+    public async Task ModTapOutputPickerOffersKeysOnlyAndWritesAModifierHoldAndAKeyTap()
+    {
+        var home = _provider.GetRequiredService<HomeViewModel>();
+        var details = await CatalogueAressAsync(home);
+        Assert.True(await Hid.SetExtendedKeysAsync(SmartVid, AressPid, []));
+        details.ActiveSection = NavSection.ExtendedKeys;
+        Pick(details, "Q");
+        Assert.True(details.IsKeyDialogSystemTabVisible);
+        details.CloseKeyAssignmentDialogCommand.Execute(null);
+
+        details.OpenExtendedKeyEditorCommand.Execute(ExtendedKeyMode.ModTap);
+        Pick(details, "CapsLock");
+        details.PickExtendedKeyOutputCommand.Execute("Hold");
+        Assert.False(details.IsKeyDialogSystemTabVisible || details.IsKeyDialogMacrosTabVisible);
+        Pick(details, "LeftShift");
+        details.PickExtendedKeyOutputCommand.Execute("Tap");
+        Pick(details, "Escape");
+        Assert.Equal(("SHIFT (L)", "ESC"), (details.ExtendedKeyEditorHoldLabel, details.ExtendedKeyEditorTapLabel));
+        await details.ConfirmExtendedKeyEditorCommand.ExecuteAsync(null);
+
+        var entry = Assert.Single((await Hid.GetExtendedKeysAsync(SmartVid, AressPid))!.Entries);
+        Assert.Equal((0x10, 0x02, 0x00), (entry.HoldKey.TypeByte, entry.HoldKey.Code1, entry.HoldKey.Code2));
+        Assert.Equal((0x10, 0x00, 0x29), (entry.TapKey.TypeByte, entry.TapKey.Code1, entry.TapKey.Code2));
+        Assert.True(await Hid.SetExtendedKeysAsync(SmartVid, AressPid, []));
+        home.Stop();
+    }
+
     private KeyAssignmentOptionViewModel Pick(DeviceDetailsViewModel details, string name)
     {
         var key = details.PhysicalKeys.Single(k => k.DevKeyName == name);
@@ -203,7 +288,7 @@ public sealed class KeyboardDetailsTests : IDisposable
         Pick(details, "W");
         await details.ConfirmExtendedKeyEditorCommand.ExecuteAsync(null);
         var written = Assert.Single((await Hid.GetExtendedKeysAsync(SmartVid, AressPid))!.Entries);
-        Assert.Equal(0x1A, written.HoldKey.Code1);
+        Assert.Equal((0, 0x1A), (written.HoldKey.Code1, written.HoldKey.Code2));
         details.SetActuationFromFraction("Press", 0);
         var press = details.ActuationPressCentiMm;
         await Until(async () => (await Hid.GetKeyActuationAsync(SmartVid, AressPid))!.PressCentiMm == press);

@@ -1,5 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Shapes;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
@@ -128,7 +130,7 @@ public sealed class MacroJobsTests : IDisposable
 
         // The keyboard loses its library and the key's binding, then comes back.
         Assert.True(await Hid.SetMacrosAsync(SmartVid, AressPid, "unit-1", []));
-        Assert.True(await Hid.SetKeyMappingAsync(SmartVid, AressPid, f.MatrixIndex, f.TypeByte, f.ScanCode, f.Bitmask));
+        Assert.True(await Hid.SetKeyMappingAsync(SmartVid, AressPid, f.MatrixIndex, f.TypeByte, f.Bitmask, f.ScanCode));
         await details.ReapplyOnConnectAsync(card, resetWhenUnset: false);
 
         Assert.Equal(library, MacroRegion);
@@ -138,7 +140,7 @@ public sealed class MacroJobsTests : IDisposable
         f.SelectCommand!.Execute(f);
         var h = details.PhysicalKeys.Single(k => k.DevKeyName == "H");
         h.SelectCommand!.Execute(h);
-        await Until(() => Slot(f.MatrixIndex) == new KeyMatrixRecord(h.TypeByte, h.ScanCode, h.Bitmask));
+        await Until(() => Slot(f.MatrixIndex) == new KeyMatrixRecord(h.TypeByte, h.Bitmask, h.ScanCode));
         Assert.Empty(_provider.GetRequiredService<LocalStorageService>().GetDeviceKeyMacroBindings("user", "7", SmartVid, AressPid, "unit-1"));
     }
 
@@ -170,7 +172,7 @@ public sealed class MacroJobsTests : IDisposable
         await details.ConfirmDeleteMacroCommand.ExecuteAsync(null);
         Assert.Empty(details.Macros);
         Assert.Empty(_provider.GetRequiredService<LocalStorageService>().GetDeviceKeyMacroBindings("user", "7", SmartVid, AressPid, "unit-1"));
-        await Until(() => Slot(g.MatrixIndex) == new KeyMatrixRecord(g.TypeByte, g.ScanCode, g.Bitmask) && MacroRegion.All(b => b == 0));
+        await Until(() => Slot(g.MatrixIndex) == new KeyMatrixRecord(g.TypeByte, g.Bitmask, g.ScanCode) && MacroRegion.All(b => b == 0));
     }
 
     [AvaloniaFact]
@@ -178,6 +180,7 @@ public sealed class MacroJobsTests : IDisposable
     {
         var (details, _, macro) = await RecordedComboAsync();
         var window = new Window { Content = new StackPanel { Children = { new MacrosSectionView(), new MacroEditorView() } }, DataContext = details };
+        window.Styles.Add(new StyleInclude(new Uri("avares://RenlaNor.Tests/")) { Source = new Uri("avares://RenlaNor.App/src/Styles/AppStyles.axaml") });
         window.Show();
 
         details.StartCreateMacroCommand.Execute(null);
@@ -190,6 +193,7 @@ public sealed class MacroJobsTests : IDisposable
         details.CancelCreateMacroCommand.Execute(null);
 
         var kebab = window.GetVisualDescendants().OfType<MacroRowKebabView>().First().GetVisualDescendants().OfType<Button>().First();
+        Assert.All(kebab.GetVisualDescendants().OfType<Ellipse>(), dot => Assert.Equal((3d, true), (dot.Bounds.Height, dot.Fill is not null)));
         kebab.Flyout!.ShowAt(kebab);
         Dispatcher.UIThread.RunJobs();
         var remove = ((Control)((Flyout)kebab.Flyout).Content!).GetLogicalDescendants().OfType<Button>().Last();
