@@ -260,21 +260,21 @@ public sealed class DeviceViewModelTests : IDisposable
         Assert.True(details.IsKeyAssignmentDialogOpen);
         f1.SelectCommand!.Execute(f1);
         await Until(() => _devices.KeyMaps.Count == 1);
-        Assert.Equal(((byte)0, (byte)16, (byte)58, (byte)0), _devices.KeyMaps[0]);
+        Assert.Equal(((byte)0, (byte)16, (byte)0, (byte)58), _devices.KeyMaps[0]);
         Assert.False(details.IsKeyAssignmentDialogOpen);
 
         _devices.KeyMaps.Clear();
         await details.ReapplyOnConnectAsync(keyboard, resetWhenUnset: false);
         // Written before and again after the actuation and extended-key writes.
         Assert.Equal(2, _devices.KeyMaps.Count);
-        Assert.All(_devices.KeyMaps, m => Assert.Equal(((byte)0, (byte)16, (byte)58, (byte)0), m));
+        Assert.All(_devices.KeyMaps, m => Assert.Equal(((byte)0, (byte)16, (byte)0, (byte)58), m));
 
         // Reset gives Escape its own code back, and a later reconnect sends no override.
         _devices.KeyMaps.Clear();
         escape.SelectCommand!.Execute(escape);
         details.ResetKeyFromDialogCommand.Execute(null);
         await Until(() => _devices.KeyMaps.Count == 1);
-        Assert.Equal(((byte)0, (byte)16, (byte)41, (byte)0), _devices.KeyMaps[0]);
+        Assert.Equal(((byte)0, (byte)16, (byte)0, (byte)41), _devices.KeyMaps[0]);
         _devices.KeyMaps.Clear();
         await details.ReapplyOnConnectAsync(keyboard, resetWhenUnset: false);
         Assert.Empty(_devices.KeyMaps);
