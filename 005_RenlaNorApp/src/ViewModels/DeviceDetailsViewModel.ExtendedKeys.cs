@@ -130,8 +130,9 @@ public partial class DeviceDetailsViewModel
             else _extendedKeyEditorHold = code;
             RaiseExtendedKeyEditorChanged();
         };
-        SetKeyDialogPurpose(KeyDialogPurpose.PickExtendedKeyOutput);
+        _keyDialogPurpose = KeyDialogPurpose.PickExtendedKeyOutput;
         SetKeyDialogTab(KeyDialogTab.Keys);
+        RaiseKeyDialogChanged();
         IsKeyAssignmentDialogOpen = true;
     }
 

@@ -94,17 +94,17 @@ public partial class DeviceDetailsViewModel
         _selectedPhysicalKey = key;
         key.IsSelected = true;
         OnPropertyChanged(nameof(SelectedPhysicalKey));
-        OnPropertyChanged(nameof(CanResetSelectedMacroTarget));
-        SetKeyDialogPurpose(KeyDialogPurpose.Remap);
+        _keyDialogPurpose = KeyDialogPurpose.Remap;
         SetKeyDialogTab(KeyDialogTab.Keys);
+        RaiseKeyDialogChanged();
         IsKeyAssignmentDialogOpen = true;
     }
 
-    /// <summary>Sets what the key dialog is for; its title and the tabs it offers follow.</summary>
-    private void SetKeyDialogPurpose(KeyDialogPurpose purpose)
+    /// <summary>The dialog's title, the tabs its purpose offers and its Reset follow the purpose and the selected key.</summary>
+    private void RaiseKeyDialogChanged()
     {
-        _keyDialogPurpose = purpose;
-        foreach (var name in new[] { nameof(KeyDialogTitle), nameof(IsKeyDialogSystemTabVisible), nameof(IsKeyDialogMacrosTabVisible), nameof(IsKeyDialogRemapPurpose) })
+        foreach (var name in new[] { nameof(KeyDialogTitle), nameof(IsKeyDialogSystemTabVisible), nameof(IsKeyDialogMacrosTabVisible),
+                     nameof(IsKeyDialogRemapPurpose), nameof(CanResetSelectedMacroTarget) })
             OnPropertyChanged(name);
     }
 
