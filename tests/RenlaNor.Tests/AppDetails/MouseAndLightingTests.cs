@@ -155,9 +155,6 @@ public sealed class MouseAndLightingTests : IDisposable
     public async Task T800BrightnessSliderAloneIsStoredAndWritten()
     {
         var (details, card) = await ShownAsync("T800");
-        // Keyboard writes wait for the catalogue's keyboard flag (SupportsConfiguration), which
-        // the keyboards issue brings; until it lands the card is given it here.
-        card.SupportsConfiguration = true;
         var effect = details.RgbEffects.Single(e => e.IsSelected);
         effect.Brightness = 100;
         await Until(() => _host.T800.Lighting.Brightness == 4);
