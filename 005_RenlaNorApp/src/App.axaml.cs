@@ -52,6 +52,9 @@ public partial class App : Application
         services.TryAddSingleton<PresetConfigurationApplier>();
         services.TryAddSingleton<ISettingsSyncService, SettingsSyncService>();
         services.TryAddSingleton<AuthSessionCoordinator>();
-        return services.BuildServiceProvider();
+        var provider = services.BuildServiceProvider();
+        // Made at the start, so the changes made in the App are pushed to the cloud.
+        provider.GetRequiredService<SyncCoordinator>();
+        return provider;
     }
 }

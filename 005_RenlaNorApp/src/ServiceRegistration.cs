@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using RenlaNor.App.Models;
+using Serilog;
 using RenlaNor.App.Services;
 using RenlaNor.App.ViewModels;
 
@@ -16,7 +17,8 @@ public static class ServiceRegistration
     {
         // Loading the settings file also sets the static AppSettings the session code reads.
         configuration ??= ConfigurationManager.Load();
-        services.AddLogging();
+        // The ILoggers write to the Serilog log the App's start sets up (Log.Logger).
+        services.AddLogging(logging => logging.AddSerilog());
         services.AddSingleton(configuration);
         services.AddSingleton(configuration.ApiSettings);
 
@@ -34,6 +36,9 @@ public static class ServiceRegistration
         services.AddSingleton<ISettingsRepository, SettingsRepository>();
         services.AddSingleton<PresetConfigurationApplier>();
         services.AddSingleton<ISettingsSyncService, SettingsSyncService>();
+        // The push side of the sync: once made, it runs from its own subscriptions and timers.
+        services.AddSingleton<PresetConfigurationBuilder>();
+        services.AddSingleton<SyncCoordinator>();
 
         // Devices (the DeviceHost over its pipe) and audio endpoints.
         services.AddSingleton<IUsbHidDeviceService, UsbHidDeviceService>();
