@@ -64,13 +64,17 @@ public sealed class AuthSessionCoordinator
         remove => _settingsSync.PullCompletedWithChanges -= value;
     }
 
-    /// <summary>Resets the token-rejection latch and reloads the profile for a restored session.</summary>
+    /// <summary>
+    ///     Resets the token-rejection latch, loads the restored customer's stored state, then reloads the profile and
+    ///     pulls, as a sign-in does.
+    /// </summary>
     public void ResumeRestoredSession()
     {
         // Reset before the profile reload so that reload's requests run under a fresh latch for
         // the restored token.
         _apiHttp.ResetTokenRejectionLatch();
-        _profileSession.LoadFromServerAsync();
+        _ownerScopedState.ReloadOwnerScopedState();
+        _ = FinishSignInAsync();
     }
 
     /// <summary>
