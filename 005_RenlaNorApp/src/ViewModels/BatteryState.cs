@@ -10,4 +10,6 @@ public enum BatteryState
     Low,
     Critical,
     Charging,
+    /// <summary>No reading: no glyph.</summary>
+    None,
 }

@@ -72,6 +72,9 @@ public partial class DeviceCardViewModel : ViewModelBase
     [ObservableProperty, NotifyPropertyChangedFor(nameof(BatteryState), nameof(BatteryForeground), nameof(BatteryLevelBrush))]
     private bool _isCharging;
     [ObservableProperty] private bool _supportsBattery = true;
+    /// <summary>The leg the battery is read from (a merged card's receiver); set with the card's HID identity.</summary>
+    public int BatteryVendorId { get; set; }
+    public int BatteryProductId { get; set; }
     [ObservableProperty] private int _lowBatteryAnnouncedBand;
 
     // ── Capabilities ────────────────────────────────────────────────────
@@ -131,7 +134,7 @@ public partial class DeviceCardViewModel : ViewModelBase
     public BatteryState BatteryState => IsCharging ? BatteryState.Charging
         : BatteryLevel switch
         {
-            null => BatteryState.Normal,
+            null => BatteryState.None,
             <= HomeViewModel.CriticalBatteryBand => BatteryState.Critical,
             <= HomeViewModel.LowBatteryBand => BatteryState.Low,
             >= 80 => BatteryState.Full,

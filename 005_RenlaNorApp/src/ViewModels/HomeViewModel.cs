@@ -620,7 +620,7 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
         // Cards that dropped off HID → inactive, unless a Bluetooth link keeps them live.
         foreach (var card in allCards
             .Where(x => x.Connected && !devicesModels.Any(dm =>
-                string.Equals(dm.ClientName?.ToUpperInvariant(), x.Name, StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(CardName(dm.CatalogEntry, dm.ClientName), x.Name, StringComparison.OrdinalIgnoreCase) &&
                 (x.MergeTransports || string.IsNullOrEmpty(x.DeviceKey) ||
                  string.Equals(dm.DeviceKey, x.DeviceKey, StringComparison.OrdinalIgnoreCase)))))
         {
@@ -645,7 +645,7 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
         foreach (var group in devicesModels
             .Where(dm => !string.IsNullOrEmpty(dm.ClientName))
             .GroupBy(dm => (
-                Name: dm.ClientName.ToUpper(),
+                Name: CardName(dm.CatalogEntry, dm.ClientName).ToUpper(),
                 DeviceKey: dm.CatalogEntry?.MergeTransports == true ? string.Empty : (dm.DeviceKey ?? string.Empty))))
         {
             var clientName = group.Key.Name;
@@ -655,6 +655,7 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
             var vendorId = 0;
             var productId = 0;
             string routingKey = string.Empty;
+            (int VendorId, int ProductId)? batteryLeg = null;
 
             DeviceCatalogEntry? entry = null;
 
@@ -668,6 +669,8 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
                 // ReapplyOnConnect.
                 int.TryParse(dm.VendorId, out var vid);
                 int.TryParse(dm.ProductId, out var pid);
+                if (!e.BatteryUnsupported)
+                    batteryLeg = (vid, pid);
 
                 switch (ParseConnectionType(e.ConnectionType))
                 {
@@ -726,10 +729,11 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
                 var settingsIdentity = SettingsIdentityOf(found);
                 FillConnectionCard(found, entry, hasWired, hasDongle, hasBluetoothHid);
                 ApplyDeviceIdentity(found, entry, vendorId, productId, routingKey);
+                ApplyBatteryLeg(found, batteryLeg);
                 HealSettingsVendor(entry);
                 // Started without awaiting so the retry delays do not hold the event gate.
                 if (ShouldPollHidBattery(found, hasHidBatterySource))
-                    _ = RefreshBatteryAsync(found, vendorId, productId);
+                    _ = RefreshBatteryAsync(found, found.BatteryVendorId, found.BatteryProductId);
 
                 // Persist when the routing or settings identity changed.
                 if (CardIdentity(found) != identity || SettingsIdentityOf(found) != settingsIdentity)
@@ -752,9 +756,10 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
                 DeviceCardViewModel deviceCard = (DeviceCardViewModel)_services.GetRequiredService(ParseCardSize(entry.CardType));
                 FillConnectionCard(deviceCard, entry, hasWired, hasDongle, hasBluetoothHid);
                 ApplyDeviceIdentity(deviceCard, entry, vendorId, productId, routingKey);
+                ApplyBatteryLeg(deviceCard, batteryLeg);
                 HealSettingsVendor(entry);
                 if (ShouldPollHidBattery(deviceCard, hasHidBatterySource))
-                    _ = RefreshBatteryAsync(deviceCard, vendorId, productId);
+                    _ = RefreshBatteryAsync(deviceCard, deviceCard.BatteryVendorId, deviceCard.BatteryProductId);
                 // Wired before persisting, so the first low-battery check runs with the filled
                 // state.
                 WireDelete(deviceCard);
@@ -901,6 +906,23 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
     }
 
     /// <summary>
+    /// The card's name for a leg the host lists: its catalogue entry's DeviceName, as the card takes it.
+    /// </summary>
+    private static string CardName(DeviceCatalogEntry? entry, string? clientName) =>
+        entry is null ? clientName ?? string.Empty
+        : string.IsNullOrEmpty(entry.DeviceName) ? entry.Name : entry.DeviceName;
+
+    /// <summary>
+    /// The leg the card's battery is read from: a merged card's leg that has one (the Aress P1's
+    /// receiver), else the card's own ids.
+    /// </summary>
+    private static void ApplyBatteryLeg(DeviceCardViewModel card, (int VendorId, int ProductId)? batteryLeg)
+    {
+        card.SupportsBattery |= batteryLeg is not null;
+        (card.BatteryVendorId, card.BatteryProductId) = batteryLeg ?? (card.VendorId, card.ProductId);
+    }
+
+    /// <summary>
     /// Re-sends the card's settings to a device that just became reachable. Cards without
     /// a known vendor id have no route yet and are skipped.
     /// </summary>
@@ -965,7 +987,7 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
         if (deviceModel.CatalogEntry is not { } entry) return;
 
         var found = Devices.OfType<DeviceCardViewModel>()
-            .FirstOrDefault(x => string.Equals(x.Name, deviceModel.ClientName.ToUpper(), StringComparison.OrdinalIgnoreCase));
+            .FirstOrDefault(x => string.Equals(x.Name, CardName(entry, deviceModel.ClientName), StringComparison.OrdinalIgnoreCase));
 
         if (found != null)
         {
@@ -1127,13 +1149,13 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
         // source twice.
         var cardList = cards as IReadOnlyCollection<DeviceCardViewModel>
             ?? cards.ToList();
-        var exact = cardList.FirstOrDefault(c => c.VendorId == vendorId && c.ProductId == productId
+        var exact = cardList.FirstOrDefault(c => c.BatteryVendorId == vendorId && c.BatteryProductId == productId
             && string.Equals(c.DeviceKey ?? string.Empty, key, StringComparison.OrdinalIgnoreCase));
         // A reading with a key returns only an exact match, even if null, so two units of the same
         // model with different keys never take each other's level.
         if (exact != null || key.Length > 0)
             return exact;
-        return cardList.FirstOrDefault(c => c.VendorId == vendorId && c.ProductId == productId);
+        return cardList.FirstOrDefault(c => c.BatteryVendorId == vendorId && c.BatteryProductId == productId);
     }
 
     private void OnBatteryChanged(object? sender, BatteryChange e)
@@ -1176,10 +1198,10 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
         {
             // Only devices with no battery on any transport are listed here; cards whose catalog
             // promises a battery are never added by RefreshBatteryAsync.
-            if (_knownNoBattery.ContainsKey((card.VendorId, card.ProductId))) continue;
+            if (_knownNoBattery.ContainsKey((card.BatteryVendorId, card.BatteryProductId))) continue;
             try
             {
-                var (battery, isCharging) = await _usbHidDeviceService.GetBatteryLevelAsync(card.VendorId, card.ProductId, card.DeviceKey);
+                var (battery, isCharging) = await _usbHidDeviceService.GetBatteryLevelAsync(card.BatteryVendorId, card.BatteryProductId, card.DeviceKey);
                 var identity = (card.VendorId, card.ProductId, card.DeviceKey ?? string.Empty);
 
                 // A negative value means no reading. One miss keeps the shown value; the second in
@@ -1425,7 +1447,7 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
             return;
 
         var (wire, dongle) = DeriveHidTransports(
-            hidDevices.Select(d => (d.ClientName, d.CatalogEntry?.ConnectionType)), card.Name);
+            hidDevices.Select(d => (CardName(d.CatalogEntry, d.ClientName), d.CatalogEntry?.ConnectionType)), card.Name);
 
         card.HasWire = wire;
         card.HasDongle = dongle;
