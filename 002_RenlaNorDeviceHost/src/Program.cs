@@ -8,6 +8,10 @@ using RenlaNor.Stubs.Bluetooth;
 
 #if STAND_INS
 IHidDeviceProvider hidDeviceProvider = RenlaNor.Stubs.Devices.StandInHidDeviceProvider.CreateDefault();
+// The stand-in receiver's battery percent, from the setting StandInBatteryPercent (e.g. --StandInBatteryPercent=15).
+if (int.TryParse(new ConfigurationBuilder().AddEnvironmentVariables().AddCommandLine(args).Build()["StandInBatteryPercent"], out var standInBattery))
+    foreach (var receiver in hidDeviceProvider.GetDevices().OfType<RenlaNor.Stubs.Devices.SmartInfiniteReceiverStandInDevice>())
+        receiver.SetBattery(standInBattery, charging: false);
 #else
 IHidDeviceProvider hidDeviceProvider = new HidDeviceProvider();
 #endif
