@@ -53,7 +53,7 @@ public partial class DeviceCardViewModel : ViewModelBase
     /// <summary>Live on any transport.</summary>
     public bool Connected => HasWire || HasDongle || HasBluetooth;
 
-    /// <summary>Drops every transport; the card stays as an inactive card.</summary>
+    /// <summary>Drops every transport and the battery reading; the card stays as an inactive card.</summary>
     public void MakeInactive()
     {
         HasWire = false;
@@ -61,6 +61,8 @@ public partial class DeviceCardViewModel : ViewModelBase
         HasBluetooth = false;
         BluetoothLinkUp = false;
         IsCharging = false;
+        BatteryLevel = null;
+        HasBattery = false;
     }
 
     // ── Battery ─────────────────────────────────────────────────────────
