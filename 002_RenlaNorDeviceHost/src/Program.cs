@@ -8,10 +8,14 @@ using RenlaNor.Stubs.Bluetooth;
 
 #if STAND_INS
 IHidDeviceProvider hidDeviceProvider = RenlaNor.Stubs.Devices.StandInHidDeviceProvider.CreateDefault();
-// The stand-in receiver's battery percent, from the setting StandInBatteryPercent (e.g. --StandInBatteryPercent=15).
-if (int.TryParse(new ConfigurationBuilder().AddEnvironmentVariables().AddCommandLine(args).Build()["StandInBatteryPercent"], out var standInBattery))
-    foreach (var receiver in hidDeviceProvider.GetDevices().OfType<RenlaNor.Stubs.Devices.SmartInfiniteReceiverStandInDevice>())
-        receiver.SetBattery(standInBattery, charging: false);
+// Stand-in settings (--Name=value or the environment): StandInBatteryPercent, the receiver's battery percent;
+// StandInAressUnplugged=true, the Aress P1 on its receiver alone (off its cable, so not charging).
+var standInSettings = new ConfigurationBuilder().AddEnvironmentVariables().AddCommandLine(args).Build();
+foreach (var device in hidDeviceProvider.GetDevices())
+    if (device is RenlaNor.Stubs.Devices.SmartInfiniteReceiverStandInDevice receiver && int.TryParse(standInSettings["StandInBatteryPercent"], out var percent))
+        receiver.SetBattery(percent, charging: false);
+    else if (device.ProductID == RenlaNor.Stubs.Devices.SmartInfiniteStandInDevice.AressProductId && standInSettings.GetValue<bool>("StandInAressUnplugged"))
+        ((RenlaNor.Stubs.Devices.StandInHidDeviceProvider)hidDeviceProvider).Detach(device);
 #else
 IHidDeviceProvider hidDeviceProvider = new HidDeviceProvider();
 #endif
