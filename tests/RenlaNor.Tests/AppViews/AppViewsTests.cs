@@ -18,6 +18,7 @@ using RenlaNor.App.Views;
 using RenlaNor.App.Views.DeviceDetailsSections;
 using RenlaNor.App.Views.Information;
 using RenlaNor.Common.Localization;
+using RenlaNor.Tests.Cloud;
 
 namespace RenlaNor.Tests.AppViews;
 
@@ -26,7 +27,7 @@ namespace RenlaNor.Tests.AppViews;
 /// no account server), its styles and English strings on the headless application.
 /// </summary>
 [Collection("FreshDatabases")]
-public sealed class AppViewsTests : IDisposable
+public sealed class AppViewsTests(CloudStandIn cloud) : IDisposable
 {
     private readonly string _dataHome = Directory.CreateTempSubdirectory("renlanor-appviews-").FullName;
     private readonly List<ServiceProvider> _providers = [];
@@ -72,6 +73,46 @@ public sealed class AppViewsTests : IDisposable
 
         var (expired, _) = StartWindow();
         Assert.True(Shown<WelcomeView>(expired)?.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task ARememberedSignIn_ShowsTheStoredCardAndNotificationOnce_AndPulls()
+    {
+        var (_, token, customerId) = await cloud.SignedInAsync(new AuthApiService(cloud.NewClient()));
+        var owner = customerId.ToString();
+        await new SyncApiService(cloud.NewClient()).CreateMacroAsync(token,
+            SettingsSyncService.BuildMacroRequest(new MacroRecord { Uid = Guid.NewGuid().ToString(), Name = "Burst", RepeatCount = 1 }, 0x3554, 0xF58A));
+        var (_, first) = StartWindow(cloud.Server.HttpBaseUrl);
+        var storage = first.GetRequiredService<LocalStorageService>();
+        storage.SaveAuth(customerId, "kept@example.com", "kept", token, DateTime.UtcNow.AddDays(1));
+        storage.AddDevice("user", owner, new DeviceRecord { Name = "Taipan", VendorId = 0x3554, ProductId = 0xF58A, CardType = "single" }, schedule: false);
+        storage.AddNotification("user", owner, new NotificationRecord { Title = "Kept", CreatedAt = DateTime.Now }, schedule: false);
+        first.Dispose();
+
+        var (_, resumed) = StartWindow(cloud.Server.HttpBaseUrl);
+        var home = resumed.GetRequiredService<HomeViewModel>();
+        var pulled = resumed.GetRequiredService<LocalStorageService>();
+        WaitUntil(() => home.NotificationsLoaded.IsCompleted && pulled.GetMacros("user", owner, 0x3554, 0xF58A).Count > 0);
+
+        Assert.Equal("Taipan", Assert.Single(home.Devices.OfType<DeviceCardViewModel>()).Name);
+        Assert.Equal("Kept", Assert.Single(home.Notifications).Title);
+        Assert.Equal("Burst", Assert.Single(pulled.GetMacros("user", owner, 0x3554, 0xF58A)).Name);
+    }
+
+    [AvaloniaFact]
+    public void ContactUs_SendStaysDisabledUntilTheFormIsValid()
+    {
+        var (window, services) = StartWindow();
+        Welcome(window).GetStartedCommand.Execute(null);
+        var home = services.GetRequiredService<HomeViewModel>();
+        home.OpenContactUs();
+        Dispatcher.UIThread.RunJobs();
+        var send = window.GetVisualDescendants().OfType<Button>().Single(b => b.Command == home.SendContactUsCommand);
+        Assert.False(send.IsEffectivelyEnabled);
+
+        (home.ContactUsEmail, home.ContactUsTopic, home.ContactUsMessage) = ("a@example.com", "Battery", "The receiver's level shows.");
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(send.IsEffectivelyEnabled);
     }
 
     [AvaloniaFact]
@@ -154,13 +195,13 @@ public sealed class AppViewsTests : IDisposable
         Assert.True(services.GetRequiredService<SessionService>().IsInTray);
     }
 
-    private (MainWindow Window, ServiceProvider Services) StartWindow()
+    private (MainWindow Window, ServiceProvider Services) StartWindow(string apiUrl = "http://127.0.0.1:9/")
     {
         UseAppResources();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
         Environment.SetEnvironmentVariable("LOCALAPPDATA", _dataHome);
         var configuration = new App.ConfigurationManager(new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["ApiSettings:UsersApiBaseUrl"] = "http://127.0.0.1:9/" })
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["ApiSettings:UsersApiBaseUrl"] = apiUrl })
             .Build());
         var services = App.App.BuildServices(configuration);
         _providers.Add(services);
