@@ -485,9 +485,10 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
 
             foreach (var card in Devices.OfType<DeviceCardViewModel>().ToList())
             {
-                // A zero id makes PersistDeviceCard add a new row under the new owner instead of
-                // updating the old owner's row.
-                card.StorageId = 0;
+                // The new owner's stored row of the card is updated; else a zero id makes
+                // PersistDeviceCard add a new row under the new owner instead of updating the old
+                // owner's row.
+                card.StorageId = persisted.FirstOrDefault(r => IsRepresentedOnScreen(r, [CardKey.From(card)]))?.Id ?? 0;
                 PersistDeviceCard(card);
             }
             // Insert the loaded cards immediately before the add-device card so it stays last.
