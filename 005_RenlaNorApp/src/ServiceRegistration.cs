@@ -1,8 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
 using RenlaNor.App.Models;
-using Serilog;
 using RenlaNor.App.Services;
 using RenlaNor.App.ViewModels;
+using Serilog;
 
 namespace RenlaNor.App;
 
