@@ -50,6 +50,9 @@ public partial class App : Application
     {
         var services = new ServiceCollection().AddAppServices(configuration);
         services.TryAddSingleton<AuthSessionCoordinator>();
-        return services.BuildServiceProvider();
+        var provider = services.BuildServiceProvider();
+        // Made at the start, so the changes made in the App are pushed to the cloud.
+        provider.GetRequiredService<SyncCoordinator>();
+        return provider;
     }
 }

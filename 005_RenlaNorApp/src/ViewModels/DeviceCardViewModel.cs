@@ -53,7 +53,7 @@ public partial class DeviceCardViewModel : ViewModelBase
     /// <summary>Live on any transport.</summary>
     public bool Connected => HasWire || HasDongle || HasBluetooth;
 
-    /// <summary>Drops every transport; the card stays as an inactive card.</summary>
+    /// <summary>Drops every transport and the battery reading; the card stays as an inactive card.</summary>
     public void MakeInactive()
     {
         HasWire = false;
@@ -61,6 +61,8 @@ public partial class DeviceCardViewModel : ViewModelBase
         HasBluetooth = false;
         BluetoothLinkUp = false;
         IsCharging = false;
+        BatteryLevel = null;
+        HasBattery = false;
     }
 
     // ── Battery ─────────────────────────────────────────────────────────
@@ -72,6 +74,9 @@ public partial class DeviceCardViewModel : ViewModelBase
     [ObservableProperty, NotifyPropertyChangedFor(nameof(BatteryState), nameof(BatteryForeground), nameof(BatteryLevelBrush))]
     private bool _isCharging;
     [ObservableProperty] private bool _supportsBattery = true;
+    /// <summary>The leg the battery is read from (a merged card's receiver); set with the card's HID identity.</summary>
+    public int BatteryVendorId { get; set; }
+    public int BatteryProductId { get; set; }
     [ObservableProperty] private int _lowBatteryAnnouncedBand;
 
     // ── Capabilities ────────────────────────────────────────────────────
@@ -131,7 +136,7 @@ public partial class DeviceCardViewModel : ViewModelBase
     public BatteryState BatteryState => IsCharging ? BatteryState.Charging
         : BatteryLevel switch
         {
-            null => BatteryState.Normal,
+            null => BatteryState.None,
             <= HomeViewModel.CriticalBatteryBand => BatteryState.Critical,
             <= HomeViewModel.LowBatteryBand => BatteryState.Low,
             >= 80 => BatteryState.Full,
