@@ -200,9 +200,10 @@ public sealed class KeyboardDetailsTests : IDisposable
     [AvaloniaFact]
     public async Task ModTapOutputPickerOffersKeysOnlyAndWritesAModifierHoldAndAKeyTap()
     {
+        // The stand-in keeps its entries across tests: none before the page reads them.
+        Assert.True(await Hid.SetExtendedKeysAsync(SmartVid, AressPid, []));
         var home = _provider.GetRequiredService<HomeViewModel>();
         var details = await CatalogueAressAsync(home);
-        Assert.True(await Hid.SetExtendedKeysAsync(SmartVid, AressPid, []));
         details.ActiveSection = NavSection.ExtendedKeys;
         Pick(details, "Q");
         Assert.True(details.IsKeyDialogSystemTabVisible);
