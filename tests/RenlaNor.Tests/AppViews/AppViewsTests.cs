@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
@@ -171,13 +172,7 @@ public sealed class AppViewsTests(CloudStandIn cloud) : IDisposable
     [AvaloniaFact]
     public void DeviceCard_TapOpensItsDetails_ButATapOnItsMenuDoesNot()
     {
-        var (window, services) = StartWindow();
-        Welcome(window).GetStartedCommand.Execute(null);
-        // Home announces the stored unread notifications once loaded, opening the panel over it.
-        var home = services.GetRequiredService<HomeViewModel>();
-        WaitUntil(() => home.NotificationsLoaded.IsCompleted);
-        Dispatcher.UIThread.RunJobs();
-        ((MainWindowViewModel)window.DataContext!).Notifications.IsPanelVisible = false;
+        var (window, services, home) = GuestHome();
         var card = new SingleCardViewModel { Name = "Test Mouse", HasWire = true, SupportsButtonRemap = true };
         home.Devices.Insert(0, card);
         Dispatcher.UIThread.RunJobs();
@@ -210,12 +205,7 @@ public sealed class AppViewsTests(CloudStandIn cloud) : IDisposable
     [AvaloniaFact]
     public void HeadsetDetails_DrawTheCatalogueGlowWithItsBlur_AndOfferTheAudioSection()
     {
-        var (window, services) = StartWindow();
-        Welcome(window).GetStartedCommand.Execute(null);
-        var home = services.GetRequiredService<HomeViewModel>();
-        WaitUntil(() => home.NotificationsLoaded.IsCompleted);
-        Dispatcher.UIThread.RunJobs();
-        ((MainWindowViewModel)window.DataContext!).Notifications.IsPanelVisible = false;
+        var (window, services, home) = GuestHome();
         home.Devices.Insert(0, new SingleCardViewModel { Name = "Cosmo", HasDongle = true, SupportedAudioSettings = ["OutputVolume", "MicrophoneVolume"] });
         Dispatcher.UIThread.RunJobs();
 
@@ -262,13 +252,108 @@ public sealed class AppViewsTests(CloudStandIn cloud) : IDisposable
         return (window, services);
     }
 
+    [AvaloniaFact]
+    public async Task NamesAndPhone_AreSavedFromTheirFields_AndShownAfterARestart()
+    {
+        var (window, _, _) = await SignedInWindowAsync();
+        var profile = OpenProfile(window);
+        profile.FindControl<TextBox>("FirstNameTextBox")!.Text = "Ann";
+        profile.FindControl<TextBox>("LastNameTextBox")!.Text = "Kovalenko";
+        profile.FindControl<TextBox>("PhoneTextBox")!.Text = "+380441234567";
+        await ((ProfileViewModel)profile.DataContext!).SaveProfileCommand.ExecuteAsync(null);
+
+        var (again, services) = StartWindow(cloud.Server.HttpBaseUrl);
+        WaitUntil(() => services.GetRequiredService<UserProfile>().Phone.Length > 0);
+        var shown = OpenProfile(again);
+        Assert.Equal(("Ann", "Kovalenko", "+380441234567"), (shown.FindControl<TextBox>("FirstNameTextBox")!.Text,
+            shown.FindControl<TextBox>("LastNameTextBox")!.Text, shown.FindControl<TextBox>("PhoneTextBox")!.Text));
+    }
+
+    [AvaloniaFact]
+    public async Task Security_RefusesAWrongPassword_AndDeletingTheAccountEndsTheSession()
+    {
+        var (window, services, email) = await SignedInWindowAsync();
+        var profile = OpenProfile(window);
+        Tap(window, profile.FindControl<Border>("SecurityNavItem")!);
+        Assert.True(profile.FindControl<TextBox>("DeletePasswordTextBox")!.IsEffectivelyVisible);
+        var vm = (ProfileViewModel)profile.DataContext!;
+
+        vm.DeletePassword = "Wrong0ne";
+        await vm.DeleteAccountCommand.ExecuteAsync(null);
+        Assert.Equal(LocalizationManager.GetString("Auth_Error_INVALID_PASSWORD"), vm.ErrorMessage);
+        Assert.Same(profile, Shown<ProfileView>(window));
+
+        vm.DeletePassword = "Passw0rd";
+        await vm.DeleteAccountCommand.ExecuteAsync(null);
+        Assert.True(Shown<WelcomeView>(window)?.IsVisible);
+        var storage = services.GetRequiredService<LocalStorageService>();
+        WaitUntil(() => storage.LoadSavedAuth() is null);
+        Assert.Null(storage.LoadSavedAuth());
+        using var http = cloud.NewClient();
+        Assert.False((await new AuthApiService(http).LoginAsync(email, "Passw0rd")).Success);
+    }
+
+    [AvaloniaFact]
+    public async Task GifAvatar_IsUploaded_ShowsInTheHomeHeader_AndAgainAfterARestart()
+    {
+        var (window, services, _) = await SignedInWindowAsync();
+        var gif = Path.Combine(_dataHome, "avatar.gif");
+        File.WriteAllBytes(gif, Convert.FromBase64String("R0lGODlhAQABAIAAAP///wAAACwAAAAAAQABAAACAkQBADs="));
+        await services.GetRequiredService<ProfileViewModel>().SetAvatarFromFileAsync(gif);
+        Assert.EndsWith(".gif", services.GetRequiredService<UserProfile>().AvatarUrl);
+        Dispatcher.UIThread.RunJobs();
+        var home = Shown<HomeView>(window)!;
+        var avatar = ((Canvas)home.ProfileBg.Parent!).Children.OfType<Avalonia.Controls.Shapes.Path>().Single(p => p.Fill is ImageBrush);
+        Assert.True(avatar.IsVisible);
+        Assert.NotNull(avatar.Data);
+
+        var (_, restarted) = StartWindow(cloud.Server.HttpBaseUrl);
+        WaitUntil(() => restarted.GetRequiredService<HomeViewModel>().AvatarImage is not null);
+        Assert.NotNull(restarted.GetRequiredService<ProfileViewModel>().AvatarImage);
+    }
+
+    private async Task<(MainWindow Window, ServiceProvider Services, string Email)> SignedInWindowAsync()
+    {
+        var (window, services) = StartWindow(cloud.Server.HttpBaseUrl);
+        using var http = cloud.NewClient();
+        var (email, _, _) = await cloud.SignedInAsync(new AuthApiService(http));
+        var welcome = (WelcomeViewModel)Shown<WelcomeView>(window)!.DataContext!;
+        welcome.SignInEmail = email;
+        welcome.SignInPassword = "Passw0rd";
+        await welcome.SignInCommand.ExecuteAsync(null);
+        WaitUntil(() => Shown<HomeView>(window)?.IsVisible == true && services.GetRequiredService<UserProfile>().Email == email);
+        return (window, services, email);
+    }
+
+    /// <summary>Profile from the Home header's menu, as a click opens it.</summary>
+    private static ProfileView OpenProfile(MainWindow window)
+    {
+        var home = Shown<HomeView>(window)!;
+        home.ProfileButton.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        home.ProfilePopup.GetLogicalDescendants().OfType<Button>().First().RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        return Shown<ProfileView>(window)!;
+    }
+
+    /// <summary>A guest on Home, with the panel of stored notifications that Home announces once loaded closed.</summary>
+    private (MainWindow Window, ServiceProvider Services, HomeViewModel Home) GuestHome()
+    {
+        var (window, services) = StartWindow();
+        Welcome(window).GetStartedCommand.Execute(null);
+        var home = services.GetRequiredService<HomeViewModel>();
+        WaitUntil(() => home.NotificationsLoaded.IsCompleted);
+        Dispatcher.UIThread.RunJobs();
+        ((MainWindowViewModel)window.DataContext!).Notifications.IsPanelVisible = false;
+        return (window, services, home);
+    }
+
     private static WelcomeViewModel Welcome(MainWindow window) =>
         (WelcomeViewModel)Shown<WelcomeView>(window)!.DataContext!;
 
-    internal static T? Shown<T>(MainWindow window) where T : Control =>
+    private static T? Shown<T>(MainWindow window) where T : Control =>
         window.FindControl<Grid>("BeddedContent")!.Children.OfType<T>().SingleOrDefault();
 
-    internal static void Tap(Window window, Control target)
+    private static void Tap(Window window, Control target)
     {
         var point = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value;
         window.MouseDown(point, MouseButton.Left);
@@ -276,7 +361,7 @@ public sealed class AppViewsTests(CloudStandIn cloud) : IDisposable
         Dispatcher.UIThread.RunJobs();
     }
 
-    internal static void WaitUntil(Func<bool> done)
+    private static void WaitUntil(Func<bool> done)
     {
         for (var tries = 0; tries < 100 && !done(); tries++)
         {
