@@ -162,14 +162,17 @@ public partial class DeviceDetailsViewModel
             : card.DpiStages.Select((dpi, i) => (dpi, StageColor(i).R, StageColor(i).G, StageColor(i).B));
         foreach (var (dpi, r, g, b) in stages)
             DpiPresets.Add(new DpiPresetViewModel(DpiPresets.Count, dpi, r, g, b, ActivateDpiPreset, isInteractive: true));
-        // The stage the device last reported wins over the stored one: it may have been changed on the device.
-        if (_usbHidDeviceService.TryGetLastDpiStage(card.VendorId, card.ProductId, card.DeviceKey ?? string.Empty, out var last)
-            && last < DpiPresets.Count)
+        // A stage the device reported that the App did not know yet (changed on the device) is stored and shown;
+        // otherwise the stored one wins, e.g. an applied preset's.
+        var deviceId = (Vid: card.VendorId, Pid: card.ProductId, Key: card.DeviceKey ?? string.Empty);
+        if (_usbHidDeviceService.TryGetLastDpiStage(deviceId.Vid, deviceId.Pid, deviceId.Key, out var last)
+            && last < DpiPresets.Count && (!_assertedDpiStage.TryGetValue(deviceId, out var known) || known != last))
         {
-            _dpiStageKnown = true;
-            foreach (var p in DpiPresets) p.IsSelected = p.StageIndex == last;
+            _assertedDpiStage[deviceId] = last;
+            activeStage = last;
+            await _settings.SaveActiveDpiStageAsync(vid, pid, key, last);
         }
-        else if (activeStage is int stage && stage >= 0 && stage < DpiPresets.Count)
+        if (activeStage is int stage && stage >= 0 && stage < DpiPresets.Count)
         {
             _dpiStageKnown = true;
             foreach (var p in DpiPresets) p.IsSelected = p.StageIndex == stage;
@@ -465,6 +468,10 @@ public partial class DeviceDetailsViewModel
         _dpiStageKnown = true;
         foreach (var p in DpiPresets) p.IsSelected = p.StageIndex == e.StageIndex;
         RaiseCustomDpi();
+        // Stored too, so that a preset made or saved now captures it.
+        _assertedDpiStage[(e.VendorId, e.ProductId, e.DeviceKey)] = e.StageIndex;
+        var (vid, pid, key) = SettingsIdentity(card);
+        _ = _settings.SaveActiveDpiStageAsync(vid, pid, key, e.StageIndex);
     });
 
     // ── Mouse settings and button bindings ──────────────────────────────

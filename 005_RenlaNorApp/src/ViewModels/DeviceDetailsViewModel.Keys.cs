@@ -81,7 +81,7 @@ public partial class DeviceDetailsViewModel
 
     private void PickKey(KeyAssignmentOptionViewModel? key)
     {
-        if (key is null || RoutePickedKey(key)) return;
+        if (key is null || RoutePickedKey(key) || !IsButtonRemapSupported) return;
         if (IsKeyAssignmentDialogOpen && _selectedPhysicalKey is { } source)
         {
             _ = RemapKeyAsync(source, key.TypeByte, key.Bitmask, key.ScanCode);

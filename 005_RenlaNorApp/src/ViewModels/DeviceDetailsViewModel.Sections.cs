@@ -326,8 +326,8 @@ public partial class DeviceDetailsViewModel
     private void AssignSelectedButton(ButtonActionOptionViewModel? option)
     {
         if (option is null || ButtonOf(SelectedButtonHotspot) is not { } button) return;
-        if (option.Macro is { } macro) { AssignMacroToSelectedButton(macro); MarkSelectedButtonAction(); return; }
-        _ = SetButtonBindingAsync(button, option.Action);
+        if (option.Macro is { } macro) AssignMacroToSelectedButton(macro);
+        else _ = SetButtonBindingAsync(button, option.Action);
         MarkSelectedButtonAction();
         OnPropertyChanged(nameof(CanResetButton));
         ResetButtonCommand.NotifyCanExecuteChanged();
@@ -467,9 +467,12 @@ public partial class DeviceDetailsViewModel
     private void RefreshAssignedMacros()
     {
         foreach (var hotspot in PartHotspots)
+        {
             hotspot.AssignedMacroName = ButtonOf(hotspot) is { } b && _buttonBindings.GetValueOrDefault(b) == MouseButtonAction.Macro
                 ? Macros.FirstOrDefault(m => m.Id == _buttonMacros.GetValueOrDefault(b))?.Name
                 : null;
+            hotspot.ShowAssignedMacro = hotspot.AssignedMacroName is not null;
+        }
     }
 
     // ── DPI cells and the custom DPI editor ─────────────────────────────

@@ -90,8 +90,11 @@ public sealed class MouseAndLightingTests : IDisposable
         Assert.Equal((double)Infra.MouseButtonAction.Forward, stored["button.5"]);
 
         var reload = options.Single(o => o.Macro?.Name == "Reload");
+        var resetRaised = false;
+        details.ResetButtonCommand.CanExecuteChanged += (_, _) => resetRaised = true;
         reload.SelectCommand.Execute(reload);
         await Until(() => _host.Taipan.Table(TaipanButtonMap.ButtonCommand)[TaipanButtonMap.EntryOffset(5)] == 0x91);
+        Assert.True(back.ShowAssignedMacro && resetRaised);
         Assert.Equal("Reload", back.AssignedMacroName);
         stored = storage.GetDeviceSettings("user", "7", TaipanVid, TaipanPid, card.SettingsDeviceKey ?? string.Empty);
         Assert.Equal(((double)Infra.MouseButtonAction.Macro, reload.Macro!.Id), (stored["button.5"], (int)stored["button.5.macro"]));
@@ -110,10 +113,16 @@ public sealed class MouseAndLightingTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task AStageSetOutsideTheAppShowsOnTheOpenPageAndOnThePageOpenedLater()
+    public async Task AStageSetOutsideTheAppShowsOnTheOpenPageAndOnThePageOpenedLaterAndAPresetsStageWins()
     {
         var (details, card) = await ShownAsync("Taipan");
         await Get<ISettingsRepository>().SaveActiveDpiStageAsync(TaipanVid, TaipanPid, card.SettingsDeviceKey ?? string.Empty, 0);
+        async Task<PresetViewModel> NewPreset(string name)
+        {
+            details.NewPresetName = name;
+            await details.ConfirmNewPresetCommand.ExecuteAsync(null);
+            return details.PresetLayout.Single(p => p.Name == name);
+        }
         Task SetOnDevice(int stage) => _host.Client.SetActiveDpiStageAsync(new SetActiveDpiStageRequest
         {
             VendorId = TaipanVid, ProductId = TaipanPid, StageIndex = stage, DeviceKey = card.DeviceKey ?? string.Empty,
@@ -123,8 +132,11 @@ public sealed class MouseAndLightingTests : IDisposable
         var ladder = new SetDpiStagesRequest { VendorId = TaipanVid, ProductId = TaipanPid, DeviceKey = card.DeviceKey ?? string.Empty };
         ladder.Stages.Add(card.DpiStages.Select(dpi => new DpiStage { DpiValue = dpi }));
         Assert.True((await _host.Client.SetDpiStagesAsync(ladder)).Success);
+        var stageZero = await NewPreset("Stage 0");
         await SetOnDevice(2);
         await Until(() => details.DpiPresets.SingleOrDefault(p => p.IsSelected)?.StageIndex == 2);
+        var stageTwo = await NewPreset("Stage 2");
+        Assert.Equal(2, Get<LocalStorageService>().GetPresetSettings(stageTwo.Id)[SettingsRepository.KeyDpiActiveStage]);
 
         var t800 = _home!.Devices.OfType<DeviceCardViewModel>().First(c => c.Name == "T800");
         await details.SetDevice(t800);
@@ -132,6 +144,13 @@ public sealed class MouseAndLightingTests : IDisposable
         await Until(() => Get<IUsbHidDeviceService>().TryGetLastDpiStage(TaipanVid, TaipanPid, card.DeviceKey ?? string.Empty, out var s) && s == 1);
         await details.SetDevice(card);
         Assert.Equal(1, details.DpiPresets.Single(p => p.IsSelected).StageIndex);
+
+        // Applying a preset writes and shows its own stage.
+        await details.PresetComboRaceCommand.ExecuteAsync(stageZero);
+        Assert.Equal(0, details.DpiPresets.Single(p => p.IsSelected).StageIndex);
+        Assert.Equal(0, TaipanMsConfig.ActiveDpiStage(_host.Taipan.Table(1)));
+        // The host reports the written stage back before the next test's App starts.
+        await Until(() => Get<IUsbHidDeviceService>().TryGetLastDpiStage(TaipanVid, TaipanPid, card.DeviceKey ?? string.Empty, out var s) && s == 0);
     }
 
     [AvaloniaFact]

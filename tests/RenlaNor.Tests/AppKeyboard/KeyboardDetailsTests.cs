@@ -44,6 +44,7 @@ public sealed class AressHostFixture : IAsyncLifetime
     public SmartInfiniteStandInDevice Aress { get; } = new();
     public TaipanStandInDevice Taipan { get; } = new();
     public T800StandInDevice T800 { get; } = new();
+    public RasterStandInDevice Raster { get; } = new();
 
     public CosmoStandInDevice Cosmo { get; } = new(64);
 
@@ -75,7 +76,7 @@ public sealed class AressHostFixture : IAsyncLifetime
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("TMPDIR", folder);
         }
-        _app = Program.BuildApp([], new StandInHidDeviceProvider(Aress, Taipan, T800, Cosmo));
+        _app = Program.BuildApp([], new StandInHidDeviceProvider(Aress, Taipan, T800, Raster, Cosmo));
         ((StandInBluetoothDeviceDiscoveryService)_app.Services.GetRequiredService<IBluetoothDeviceDiscoveryService>())
             .Connect(StandInAudioEndpointStore.CosmoContainerId, "Cosmo", Cosmo.BatteryPercent);
         await _app.StartAsync();
@@ -193,6 +194,14 @@ public sealed class KeyboardDetailsTests : IDisposable
         Click(window, dialog, "Reset");
         await Until(async () => await SlotQ() == (q.TypeByte, q.Bitmask, q.ScanCode));
         Assert.False(details.CanResetSelectedMacroTarget);
+
+        // The Raster has no key-mapping code: a click on its keys opens no remap dialog.
+        DeviceCardViewModel? Raster() => home.Devices.OfType<DeviceCardViewModel>().FirstOrDefault(c => c is { Name: "Raster", Connected: true });
+        await Until(() => Task.FromResult(Raster() is not null));
+        await details.SetDevice(Raster()!);
+        Dispatcher.UIThread.RunJobs();
+        Click(window, board, "Q");
+        Assert.False(details.IsKeyAssignmentDialogOpen);
         window.Close();
         home.Stop();
     }
