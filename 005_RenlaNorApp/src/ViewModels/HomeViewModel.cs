@@ -458,14 +458,14 @@ public class HomeViewModel : ViewModelBase, IOwnerScopedState
     }
 
     /// <summary>
-    /// Owner handoff under the same VM instance: for a signed-in user, seeds the stored
+    /// Owner handoff under the same VM instance: for a signed-in user or a resumed guest, seeds the stored
     /// low-battery bands into the on-screen cards, re-persists those cards under the new
     /// owner, and inserts the owner's stored cards that are not already on screen ahead
     /// of the add-device card. Then resets the contact form and reloads notifications.
     /// </summary>
     public void ReloadOwnerScopedState()
     {
-        if (CurrentOwner is { Kind: "user" } owner)
+        if (CurrentOwner is { } owner)
         {
             var persisted = _localStorage.GetDevices(owner.Kind, owner.Id);
             // Taken before new cards are inserted, so only cards present at the handoff count as

@@ -65,7 +65,8 @@ public partial class MainWindow
 
         if (storage.GetSessionState() is (SessionState.Active, { } sessionId, var startedAt))
         {
-            _session.RestoreSession(sessionId, startedAt: startedAt);
+            _session.RestoreSession(sessionId, storage.GetDevices(LocalStorageService.OwnerKindGuest, sessionId.ToString()), startedAt);
+            _services.GetRequiredService<IOwnerScopedState>().ReloadOwnerScopedState();
             ShowHome();
             return;
         }

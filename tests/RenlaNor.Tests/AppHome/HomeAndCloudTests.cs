@@ -108,14 +108,14 @@ public sealed class HomeAndCloudTests(CloudStandIn cloud) : IDisposable
         return provider;
     }
 
-    private static async Task<WebApplication> StartHostAsync(HidSharp.HidDevice[] devices)
+    internal static async Task<WebApplication> StartHostAsync(HidSharp.HidDevice[] devices)
     {
         var host = Program.BuildApp([], new StandInHidDeviceProvider(devices));
         await host.StartAsync();
         return host;
     }
 
-    private static async Task Until(Func<bool> done)
+    internal static async Task Until(Func<bool> done)
     {
         for (var i = 0; i < 400 && !done(); i++)
         {

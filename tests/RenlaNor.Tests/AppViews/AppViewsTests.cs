@@ -20,6 +20,8 @@ using RenlaNor.App.Views;
 using RenlaNor.App.Views.DeviceDetailsSections;
 using RenlaNor.App.Views.Information;
 using RenlaNor.Common.Localization;
+using RenlaNor.Stubs.Devices;
+using RenlaNor.Tests.AppHome;
 using RenlaNor.Tests.Cloud;
 
 namespace RenlaNor.Tests.AppViews;
@@ -56,6 +58,34 @@ public sealed class AppViewsTests(CloudStandIn cloud) : IDisposable
         var (again, _) = StartWindow();
         Assert.Null(Shown<WelcomeView>(again));
         Assert.True(Shown<HomeView>(again)?.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task ARestartedGuest_KeepsItsStoredCard_AndDoesNotAnnounceItAsNewAgain()
+    {
+        var host = await HomeAndCloudTests.StartHostAsync([new TaipanStandInDevice()]);
+        try
+        {
+            var (window, services, _) = GuestHome();
+            var guest = services.GetRequiredService<SessionService>().SessionId.ToString();
+            var storage = services.GetRequiredService<LocalStorageService>();
+            await HomeAndCloudTests.Until(() => storage.GetDevices("guest", guest).Count == 1 && storage.GetNotifications("guest", guest).Count == 1);
+            window.Close();
+            services.Dispose();
+
+            var (_, restarted) = StartWindow();
+            var home = restarted.GetRequiredService<HomeViewModel>();
+            await HomeAndCloudTests.Until(() => home.NotificationsLoaded.IsCompleted && home.Devices.OfType<DeviceCardViewModel>().Any(c => c.Connected));
+            Assert.Equal("Taipan", Assert.Single(home.Devices.OfType<DeviceCardViewModel>()).Name);
+            Assert.Single(home.Notifications, n => n.Title == LocalizationManager.GetString("Notification_NewDeviceConnected"));
+            Assert.Single(restarted.GetRequiredService<LocalStorageService>().GetDevices("guest", guest));
+            restarted.Dispose();
+        }
+        finally
+        {
+            await host.StopAsync();
+            await host.DisposeAsync();
+        }
     }
 
     [AvaloniaFact]
