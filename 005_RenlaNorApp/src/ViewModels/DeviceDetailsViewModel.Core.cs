@@ -383,7 +383,7 @@ public partial class DeviceDetailsViewModel
         OnRgbEdited();
     }
 
-    /// <summary>(R, G, B, effect, brightness, speed) of the selected effect, brightness and speed scaled to 0..255.</summary>
+    /// <summary>(R, G, B, effect, brightness, speed) of the selected effect, brightness scaled to 0..255 and speed to the keyboards' 1..7.</summary>
     internal (byte R, byte G, byte B, byte Effect, byte Brightness, byte Speed) BuildLedConfig()
     {
         var effect = _selectedEffect;
@@ -393,7 +393,7 @@ public partial class DeviceDetailsViewModel
         if (effect.SupportsRainbow && effect.IsRainbow) code = AppEffectRainbowBreathing;
         return (color.R, color.G, color.B, code,
             (byte)Math.Round(Math.Clamp(effect.Brightness, 0, 100) * 2.55),
-            (byte)Math.Round(Math.Clamp(effect.Speed, 0, 100) * 2.55));
+            (byte)(1 + Math.Round(Math.Clamp(effect.Speed, 0, 100) * 0.06)));
     }
 
     private async Task PushRgbToDeviceAsync()

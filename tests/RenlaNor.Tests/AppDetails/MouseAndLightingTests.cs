@@ -163,6 +163,18 @@ public sealed class MouseAndLightingTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task T800SpeedSliderAtTenAndNinetyPercentGivesTwoSteps()
+    {
+        var (details, _) = await ShownAsync("T800");
+        var breathing = details.RgbEffects.Single(e => e.EffectKey == "Breathing");
+        breathing.SelectCommand.Execute(null);
+        breathing.Speed = 10;
+        await Until(() => _host.T800.Lighting.Speed == 4);
+        breathing.Speed = 90;
+        await Until(() => _host.T800.Lighting.Speed == 2);
+    }
+
+    [AvaloniaFact]
     public async Task NewPresetAndSaveButtonsCreateAPresetAndStoreAChangeIntoIt()
     {
         var (details, card) = await ShownAsync("Taipan");
