@@ -1,8 +1,11 @@
 using Avalonia;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using RenlaNor.App.Models;
 using RenlaNor.App.Services;
@@ -172,6 +175,45 @@ public sealed class MouseAndLightingTests : IDisposable
         await Until(() => _host.T800.Lighting.Speed == 4);
         breathing.Speed = 90;
         await Until(() => _host.T800.Lighting.Speed == 2);
+    }
+
+    [AvaloniaFact]
+    public async Task T800SwatchAndGradientPickedInTheOpenPickerAreWrittenOnApply()
+    {
+        var (details, _) = await ShownAsync("T800");
+        AppViews.AppViewsTests.UseAppResources();
+        var view = new DeviceDetailsView();
+        var window = new Window { Content = view, DataContext = details, Width = 1400, Height = 900 };
+        window.Show();
+        details.ActiveSection = NavSection.RgbLighting;
+        var breathing = details.RgbEffects.Single(e => e.EffectKey == "Breathing");
+        breathing.SelectCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        var picker = view.GetVisualDescendants().OfType<RenlaNor.App.Controls.RgbColorPickerControl>().Single(p => p.DataContext == breathing);
+        Button In(Visual parent, Func<Button, bool> which) =>
+            parent.GetVisualDescendants().OfType<Button>().Single(b => b.IsEffectivelyVisible && which(b));
+        // The box's chamfer clip defeats headless hit-testing, so a click goes through the button's automation peer,
+        // once the write of the last edit has ended and the section is enabled again.
+        async Task Click(Button button)
+        {
+            await Until(() => button.IsEffectivelyEnabled);
+            ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
+            Dispatcher.UIThread.RunJobs();
+        }
+        // Opens the picker, clicks a swatch inside its box, then Apply.
+        async Task Pick(Func<Button, bool> swatch)
+        {
+            await Click(In(picker, b => b.Command == breathing.OpenPickerCommand));
+            var box = In(picker, b => b.Command == breathing.ApplyPickerCommand).FindAncestorOfType<Border>()!;
+            await Click(In(box, swatch));
+            await Click(In(box, b => b.Command == breathing.ApplyPickerCommand));
+        }
+
+        await Pick(b => "#00CC44".Equals(b.CommandParameter));
+        await Until(() => _host.T800.Lighting is (false, false, 0x02, _, _, 0x07, 0x00, 0xCC, 0x44));
+        await Pick(b => b.Command == breathing.SelectGradientCommand);
+        await Until(() => _host.T800.Lighting is (false, false, 0x02, _, _, 0x08, _, _, _));
+        window.Close();
     }
 
     [AvaloniaFact]
