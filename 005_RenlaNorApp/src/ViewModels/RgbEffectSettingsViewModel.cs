@@ -115,7 +115,7 @@ public class RgbEffectSettingsViewModel : ViewModelBase
     /// </summary>
     private void SetPickerHexColor(string value, bool updateHue)
     {
-        if (SetProperty(ref _pickerHexColor, value))
+        if (SetProperty(ref _pickerHexColor, value, nameof(PickerHexColor)))
         {
             // Any concrete hex ends rainbow mode. Callers that want rainbow must set it
             // afterwards.
@@ -260,7 +260,7 @@ public class RgbEffectSettingsViewModel : ViewModelBase
             OnPropertyChanged(nameof(PickerHueColor));
             OnPropertyChanged(nameof(PickerHueBrush));
         }
-        SetProperty(ref _pickerHexColor, SelectedHexColor);
+        SetProperty(ref _pickerHexColor, SelectedHexColor, nameof(PickerHexColor));
         // Rainbow is restored after the hex copy, so the committed rainbow choice survives.
         PickerIsRainbow = IsRainbow;
         OnPropertyChanged(nameof(PickerSelectedSwatch));
@@ -302,7 +302,7 @@ public class RgbEffectSettingsViewModel : ViewModelBase
             OnPropertyChanged(nameof(PickerHueColor));
             OnPropertyChanged(nameof(PickerHueBrush));
         }
-        SetProperty(ref _pickerHexColor, colorHex);
+        SetProperty(ref _pickerHexColor, colorHex, nameof(PickerHexColor));
         PickerIsRainbow = false;
         OnPropertyChanged(nameof(PickerSelectedSwatch));
     }

@@ -225,6 +225,8 @@ public sealed class MouseAndLightingTests : IDisposable
             await Click(In(picker, b => b.Command == breathing.OpenPickerCommand));
             var box = In(picker, b => b.Command == breathing.ApplyPickerCommand).FindAncestorOfType<Border>()!;
             await Click(In(box, swatch));
+            // The hex field shows the picked colour.
+            Assert.Equal(breathing.PickerHexColor, box.GetVisualDescendants().OfType<TextBox>().Single().Text);
             await Click(In(box, b => b.Command == breathing.ApplyPickerCommand));
         }
 
