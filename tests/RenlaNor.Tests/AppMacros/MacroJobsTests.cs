@@ -70,7 +70,7 @@ public sealed class MacroJobsTests : IDisposable
         var card = new SingleCardViewModel
         {
             Name = "Aress", DeviceTypeLabel = "Keyboard", VendorId = SmartVid, ProductId = AressPid, DeviceKey = "unit-1",
-            SettingsDeviceKey = "unit-1", HasWire = true, SupportsMacros = true,
+            SettingsDeviceKey = "unit-1", HasWire = true, SupportsButtonRemap = true, SupportsMacros = true,
         };
         var details = _provider.GetRequiredService<DeviceDetailsViewModel>();
         await details.SetDevice(card);

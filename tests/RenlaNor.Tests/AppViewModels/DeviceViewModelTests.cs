@@ -212,7 +212,7 @@ public sealed class DeviceViewModelTests : IDisposable
     [AvaloniaFact]
     public async Task KeyboardRemapIsWrittenStoredAndResentUntilReset()
     {
-        var keyboard = new SingleCardViewModel { Name = "Raster", DeviceTypeLabel = "Keyboard", VendorId = 1, ProductId = 2, HasWire = true };
+        var keyboard = new SingleCardViewModel { Name = "Rampage", DeviceTypeLabel = "Keyboard", VendorId = 1, ProductId = 2, HasWire = true, SupportsButtonRemap = true };
         var details = Get<DeviceDetailsViewModel>();
         await details.SetDevice(keyboard);
         var escape = details.PhysicalKeys.Single(k => k.DevKeyName == "Escape");
