@@ -69,6 +69,19 @@ public sealed class MouseAndLightingTests : IDisposable
         return (details, card!);
     }
 
+    /// <summary>Opens the card named <paramref name="name"/> on <paramref name="section"/> of a shown DeviceDetailsView.</summary>
+    private async Task<(DeviceDetailsViewModel Details, DeviceCardViewModel Card, DeviceDetailsView View, Window Window)> InWindowAsync(
+        string name, NavSection section)
+    {
+        var (details, card) = await ShownAsync(name);
+        AppViews.AppViewsTests.UseAppResources();
+        var view = new DeviceDetailsView();
+        var window = new Window { Content = view, DataContext = details, Width = 1400, Height = 900 };
+        window.Show();
+        details.ActiveSection = section;
+        return (details, card, view, window);
+    }
+
     [AvaloniaFact]
     public async Task TaipanHotspotsFromTheCatalogueTakeAnActionThenAMacroStoredAndWritten()
     {
@@ -199,12 +212,7 @@ public sealed class MouseAndLightingTests : IDisposable
     [AvaloniaFact]
     public async Task T800SwatchAndGradientPickedInTheOpenPickerAreWrittenOnApply()
     {
-        var (details, _) = await ShownAsync("T800");
-        AppViews.AppViewsTests.UseAppResources();
-        var view = new DeviceDetailsView();
-        var window = new Window { Content = view, DataContext = details, Width = 1400, Height = 900 };
-        window.Show();
-        details.ActiveSection = NavSection.RgbLighting;
+        var (details, _, view, window) = await InWindowAsync("T800", NavSection.RgbLighting);
         var breathing = details.RgbEffects.Single(e => e.EffectKey == "Breathing");
         breathing.SelectCommand.Execute(null);
         Dispatcher.UIThread.RunJobs();
@@ -240,12 +248,7 @@ public sealed class MouseAndLightingTests : IDisposable
     [AvaloniaFact]
     public async Task NewPresetAndSaveButtonsCreateAPresetAndStoreAChangeIntoIt()
     {
-        var (details, card) = await ShownAsync("Taipan");
-        AppViews.AppViewsTests.UseAppResources();
-        var view = new DeviceDetailsView();
-        var window = new Window { Content = view, DataContext = details, Width = 1400, Height = 900 };
-        window.Show();
-        details.ActiveSection = NavSection.Presets;
+        var (details, card, view, window) = await InWindowAsync("Taipan", NavSection.Presets);
         void Click(string name)
         {
             Dispatcher.UIThread.RunJobs();
