@@ -65,7 +65,18 @@ public sealed class MouseAndLightingTests : IDisposable
         DeviceCardViewModel? card = null;
         await Until(() => (card = _home.Devices.OfType<DeviceCardViewModel>().FirstOrDefault(c => c.Name == name && c.Connected)) is not null);
         var details = Get<DeviceDetailsViewModel>();
-        await details.SetDevice(card!);
+        // Home re-applies each card's settings as it connects, and each re-apply builds the shown page's rows anew:
+        // the page is taken once a second has passed without that.
+        for (RgbEffectSettingsViewModel? seen = null; seen is null || !ReferenceEquals(seen, details.RgbEffects[0]);)
+        {
+            await details.SetDevice(card!);
+            seen = details.RgbEffects[0];
+            for (var i = 0; i < 50; i++)
+            {
+                Dispatcher.UIThread.RunJobs();
+                await Task.Delay(20);
+            }
+        }
         return (details, card!);
     }
 
