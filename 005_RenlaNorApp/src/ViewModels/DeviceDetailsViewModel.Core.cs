@@ -168,7 +168,7 @@ public partial class DeviceDetailsViewModel
         if (_usbHidDeviceService.TryGetLastDpiStage(deviceId.Vid, deviceId.Pid, deviceId.Key, out var last)
             && last < DpiPresets.Count && (!_assertedDpiStage.TryGetValue(deviceId, out var known) || known != last))
         {
-            _assertedDpiStage[deviceId] = last;
+            NoteAssertedDpiStage(card, last);
             activeStage = last;
             await _settings.SaveActiveDpiStageAsync(vid, pid, key, last);
         }
@@ -469,7 +469,7 @@ public partial class DeviceDetailsViewModel
         foreach (var p in DpiPresets) p.IsSelected = p.StageIndex == e.StageIndex;
         RaiseCustomDpi();
         // Stored too, so that a preset made or saved now captures it.
-        _assertedDpiStage[(e.VendorId, e.ProductId, e.DeviceKey)] = e.StageIndex;
+        NoteAssertedDpiStage(card, e.StageIndex);
         var (vid, pid, key) = SettingsIdentity(card);
         _ = _settings.SaveActiveDpiStageAsync(vid, pid, key, e.StageIndex);
     });
