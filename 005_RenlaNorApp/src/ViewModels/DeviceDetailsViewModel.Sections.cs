@@ -255,7 +255,7 @@ public partial class DeviceDetailsViewModel
 
     public string SelectedButtonTitle => SelectedButtonHotspot?.Label ?? string.Empty;
     public bool IsResetButtonVisible => SelectedButtonHotspot is not null;
-    public bool CanResetButton => ButtonOf(SelectedButtonHotspot) is { } b && _buttonBindings.ContainsKey(b);
+    public bool CanResetButton => ButtonOf(SelectedButtonHotspot) is { } b && _buttonBindings.TryGetValue(b, out var action) && action != (MouseButtonAction)(int)b;
     public IRelayCommand ResetButtonCommand { get; private set; } = null!;
 
     private string _buttonActionSearchText = string.Empty;
@@ -341,6 +341,8 @@ public partial class DeviceDetailsViewModel
         _ = SetButtonBindingAsync(button, (MouseButtonAction)(int)button);
         MarkSelectedButtonAction();
         RefreshAssignedMacros();
+        OnPropertyChanged(nameof(CanResetButton));
+        ResetButtonCommand.NotifyCanExecuteChanged();
     }
 
     // ── Key dialog ──────────────────────────────────────────────────────
@@ -647,6 +649,9 @@ public partial class DeviceDetailsViewModel
             if (ButtonDenounceSetting is { } debounce) debounce.Value = debounce.DefaultValue;
             if (LiftOffSetting is { } liftOff) liftOff.Value = liftOff.DefaultValue;
         }
+        ScrollLines = DefaultScrollLines;
+        DoubleClickSpeed = DefaultDoubleClickSpeed;
+        SleepTimer = DefaultSleepTimer;
     }
 
     // ── Presets ─────────────────────────────────────────────────────────

@@ -115,13 +115,16 @@ public sealed class MouseAndLightingTests : IDisposable
             .SequenceEqual(TaipanButtonMap.BuildTable([new(Infra.MouseButton.Back, Infra.MouseButtonAction.Forward)])));
         var stored = storage.GetDeviceSettings("user", "7", TaipanVid, TaipanPid, card.SettingsDeviceKey ?? string.Empty);
         Assert.Equal((double)Infra.MouseButtonAction.Forward, stored["button.5"]);
+        details.ResetButtonCommand.Execute(null);
+        Assert.False(details.ResetButtonCommand.CanExecute(null));
+        await Until(() => _host.Taipan.Table(TaipanButtonMap.ButtonCommand).SequenceEqual(TaipanButtonMap.CreateDefault()));
 
         var reload = options.Single(o => o.Macro?.Name == "Reload");
         var resetRaised = false;
         details.ResetButtonCommand.CanExecuteChanged += (_, _) => resetRaised = true;
         reload.SelectCommand.Execute(reload);
         await Until(() => _host.Taipan.Table(TaipanButtonMap.ButtonCommand)[TaipanButtonMap.EntryOffset(5)] == 0x91);
-        Assert.True(back.ShowAssignedMacro && resetRaised);
+        Assert.True(back.ShowAssignedMacro && resetRaised && details.ResetButtonCommand.CanExecute(null));
         Assert.Equal("Reload", back.AssignedMacroName);
         stored = storage.GetDeviceSettings("user", "7", TaipanVid, TaipanPid, card.SettingsDeviceKey ?? string.Empty);
         Assert.Equal(((double)Infra.MouseButtonAction.Macro, reload.Macro!.Id), (stored["button.5"], (int)stored["button.5.macro"]));
@@ -195,6 +198,9 @@ public sealed class MouseAndLightingTests : IDisposable
         _provider = _host.BuildAppServices(_dataHome);
         (details, _) = await ShownAsync("Taipan");
         Assert.Equal((7d, 450d, 200d), (details.ScrollLines, details.DoubleClickSpeed, details.SleepTimer));
+        details.ResetDefaultSettingsCommand.Execute(null);
+        var prefs = (await Get<ISettingsRepository>().LoadAppPreferencesAsync())!;
+        Assert.Equal((3d, 550d, 120d), (prefs.ScrollLines, prefs.DoubleClickSpeed, prefs.SleepTimer));
     }
 
     [AvaloniaFact]
@@ -249,6 +255,11 @@ public sealed class MouseAndLightingTests : IDisposable
             await Click(In(box, b => b.Command == breathing.ApplyPickerCommand));
         }
 
+        // A mistyped hex keeps the chip filled, with the colour the keyboard gets, so a click on it still opens the picker.
+        await Click(In(picker, b => b.Command == breathing.OpenPickerCommand));
+        picker.GetVisualDescendants().OfType<TextBox>().Single().Text = "#GG00ZZ";
+        await Click(In(picker, b => b.Command == breathing.ApplyPickerCommand));
+        Assert.Equal(Avalonia.Media.Color.Parse("#7620EE"), (In(picker, b => b.Command == breathing.OpenPickerCommand).Background as Avalonia.Media.ISolidColorBrush)?.Color);
         await Pick(b => "#00CC44".Equals(b.CommandParameter));
         await Until(() => _host.T800.Lighting is (false, false, 0x02, _, _, 0x07, 0x00, 0xCC, 0x44));
         await Pick(b => b.Command == breathing.SelectGradientCommand);
