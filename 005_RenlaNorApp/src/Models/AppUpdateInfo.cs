@@ -31,8 +31,8 @@ public sealed class AppUpdateInfo
         // branch.
         if (languageCode?.StartsWith("uk", StringComparison.OrdinalIgnoreCase) == true)
             return string.IsNullOrWhiteSpace(ReleaseNotesUk) ? ReleaseNotes ?? string.Empty : ReleaseNotesUk;
-        // Every other language reads only the English notes. There is no fallback to the general
-        // notes here.
-        return ReleaseNotesEn ?? string.Empty;
+        // Every other language reads the English notes, falling back to the general
+        // notes when they are absent.
+        return string.IsNullOrWhiteSpace(ReleaseNotesEn) ? ReleaseNotes ?? string.Empty : ReleaseNotesEn;
     }
 }
