@@ -116,9 +116,9 @@ public sealed class UpdateCheckService : IDisposable
 
     public void Start()
     {
-        if (string.IsNullOrWhiteSpace(_manifestUrl))
+        if (string.IsNullOrWhiteSpace(_manifestUrl) || !IsHttpsUrl(_manifestUrl))
         {
-            _logger.LogDebug("Update check disabled: AppUpdateManifestUrl is not configured.");
+            _logger.LogDebug("Update check disabled: AppUpdateManifestUrl is not configured as an HTTPS URL.");
             return;
         }
 

@@ -1,6 +1,8 @@
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using RenlaNor.App;
 using RenlaNor.App.Services;
+using ConfigurationManager = RenlaNor.App.ConfigurationManager;
 
 namespace RenlaNor.Tests.Cloud;
 
@@ -43,5 +45,19 @@ public sealed class UpdateCheckServiceTests(CloudStandIn cloud)
         Assert.True(UpdateCheckService.IsInstallable(newer.AvailableUpdate!));
         Assert.True(older.Success);
         Assert.Null(older.AvailableUpdate);
+
+        // The background poll, like the manual check, fetches the manifest over https only.
+        var plainHttp = new ConfigurationManager(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["ApiSettings:AppUpdateManifestUrl"] = cloud.Server.HttpBaseUrl + "updates/manifest.json",
+        }).Build());
+        using var unencrypted = new UpdateCheckService(plainHttp, NullLogger<UpdateCheckService>.Instance);
+        await Publish("99.0.0");
+        updates.Start();
+        unencrypted.Start();
+        for (var waited = 0; updates.LatestKnownUpdate is null && waited < 200; waited++) await Task.Delay(50);
+        await Task.Delay(500);
+        Assert.Equal("99.0.0", updates.LatestKnownUpdate?.Version);
+        Assert.Null(unencrypted.LatestKnownUpdate);
     }
 }
