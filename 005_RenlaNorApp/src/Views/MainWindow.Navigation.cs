@@ -10,7 +10,7 @@ using RenlaNor.App.ViewModels;
 namespace RenlaNor.App.Views;
 
 /// <summary>
-/// The window's steps. Each step's view goes into BeddedContent under the notification layers.
+/// The window's steps. Each step's view goes into PageHost under the notification layers.
 /// Home stays in the tree once made and is only hidden (unloading it stops device I/O); Settings,
 /// Information and DeviceDetails are made once; Welcome and Profile are new per visit. Agreement
 /// terms and the nickname step lie over a hidden Welcome, which keeps what was typed.
@@ -84,10 +84,10 @@ public partial class MainWindow
     private void ShowPage(Control? page)
     {
         if (_page is not null)
-            BeddedContent.Children.Remove(_page);
+            PageHost.Children.Remove(_page);
         _page = page;
         if (page is not null)
-            BeddedContent.Children.Insert(0, page);
+            PageHost.Children.Insert(0, page);
     }
 
     private void SetStep(AppStep step, Control? page)
@@ -121,13 +121,13 @@ public partial class MainWindow
         _welcomeOverlay = overlay;
         if (_welcome is not null)
             _welcome.IsVisible = false;
-        BeddedContent.Children.Insert(0, overlay);
+        PageHost.Children.Insert(0, overlay);
     }
 
     private void CloseWelcomeOverlay()
     {
         if (_welcomeOverlay is not null)
-            BeddedContent.Children.Remove(_welcomeOverlay);
+            PageHost.Children.Remove(_welcomeOverlay);
         _welcomeOverlay = null;
         if (_welcome is not null)
             _welcome.IsVisible = true;
@@ -219,7 +219,7 @@ public partial class MainWindow
             _home.DeviceDetailsRequested += ShowDeviceDetails;
             _home.GuestRequested += () => ShowWelcome(signUpTab: true);
             _home.LogoutRequested += OnLogoutRequested;
-            BeddedContent.Children.Insert(0, _home);
+            PageHost.Children.Insert(0, _home);
             _ = (DataContext as MainWindowViewModel)?.Notifications.LoadFromCAsync(fireToastsForUnread: true);
         }
 

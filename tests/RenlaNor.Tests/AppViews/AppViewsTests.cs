@@ -381,7 +381,7 @@ public sealed class AppViewsTests(CloudStandIn cloud) : IDisposable
         (WelcomeViewModel)Shown<WelcomeView>(window)!.DataContext!;
 
     private static T? Shown<T>(MainWindow window) where T : Control =>
-        window.FindControl<Grid>("BeddedContent")!.Children.OfType<T>().SingleOrDefault();
+        window.FindControl<Grid>("PageHost")!.Children.OfType<T>().SingleOrDefault();
 
     private static void Tap(Window window, Control target)
     {
