@@ -53,7 +53,7 @@ public partial class NotificationPanelViewModel : ViewModelBase
     /// Waits for the current owner's stored notifications; with <paramref name="fireToastsForUnread"/>
     /// the unread ones are announced and shown in the panel.
     /// </summary>
-    public async Task LoadFromCAsync(bool fireToastsForUnread)
+    public async Task LoadStoredNotificationsAsync(bool fireToastsForUnread)
     {
         await _home.NotificationsLoaded;
         if (!fireToastsForUnread) return;

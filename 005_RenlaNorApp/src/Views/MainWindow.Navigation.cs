@@ -220,7 +220,7 @@ public partial class MainWindow
             _home.GuestRequested += () => ShowWelcome(signUpTab: true);
             _home.LogoutRequested += OnLogoutRequested;
             PageHost.Children.Insert(0, _home);
-            _ = (DataContext as MainWindowViewModel)?.Notifications.LoadFromCAsync(fireToastsForUnread: true);
+            _ = (DataContext as MainWindowViewModel)?.Notifications.LoadStoredNotificationsAsync(fireToastsForUnread: true);
         }
 
         SetStep(AppStep.Home, null);

@@ -25,7 +25,7 @@ public partial class MainWindow : Window
             // The load is fire-and-forget; any exception stays in the discarded task. Toasts are
             // off so opening the window does not pop a toast for every existing unread
             // notification.
-            _ = vm.Notifications.LoadFromCAsync(fireToastsForUnread: false);
+            _ = vm.Notifications.LoadStoredNotificationsAsync(fireToastsForUnread: false);
         }
         else
         {
@@ -35,7 +35,7 @@ public partial class MainWindow : Window
             DataContextChanged += (_, __) =>
             {
                 if (DataContext is MainWindowViewModel vm2)
-                    _ = vm2.Notifications.LoadFromCAsync(fireToastsForUnread: false);
+                    _ = vm2.Notifications.LoadStoredNotificationsAsync(fireToastsForUnread: false);
             };
         }
     }
