@@ -83,7 +83,7 @@ public partial class DeviceDetailsViewModel
     public bool HasRgbLighting => IsRgbSupported;
     public bool IsButtonRemapSupported => _device?.SupportsButtonRemap == true;
     public bool IsButtonRemappingSupported => IsButtonRemapSupported;
-    public bool HasButtonDebounce => ButtonDenounceSetting is not null;
+    public bool HasButtonDebounce => ButtonDebounceSetting is not null;
     public bool IsButtonDebounceSupported => HasButtonDebounce;
     public bool HasLiftOffDistance => LiftOffSetting is not null;
     public bool IsLiftOffVisible => HasLiftOffDistance;
@@ -191,7 +191,7 @@ public partial class DeviceDetailsViewModel
         // Mouse settings the catalogue names.
         var mouse = await _settings.LoadMouseSettingsAsync(vid, pid, key);
         if (mouse is not null) stored |= DeviceApplyAspects.Settings;
-        ButtonDenounceSetting = CreateSetting(card, "ButtonDebounce", mouse?.ButtonDebounce ?? defaults?.ButtonDebounceMs);
+        ButtonDebounceSetting = CreateSetting(card, "ButtonDebounce", mouse?.ButtonDebounce ?? defaults?.ButtonDebounceMs);
         LiftOffSetting = CreateSetting(card, "LiftOffDistance", mouse?.LiftOffDistance ?? defaults?.LiftOffDistanceMm);
         await LoadAppPreferencesAsync();
 
@@ -480,7 +480,7 @@ public partial class DeviceDetailsViewModel
     private MouseSettingViewModel? _liftOffSetting;
 
     /// <summary>Button debounce slider (the views name it so).</summary>
-    public MouseSettingViewModel? ButtonDenounceSetting
+    public MouseSettingViewModel? ButtonDebounceSetting
     {
         get => _buttonDebounceSetting;
         private set
@@ -505,7 +505,7 @@ public partial class DeviceDetailsViewModel
         if (e.PropertyName != nameof(MouseSettingViewModel.Value) || _device is not { } card || _suppressMouseSettingsSave) return;
         var (vid, pid, key) = SettingsIdentity(card);
         var payload = new MouseSettingsPayload(
-            (byte)Math.Clamp(Math.Round(ButtonDenounceSetting?.Value ?? 8d), 0d, 255d),
+            (byte)Math.Clamp(Math.Round(ButtonDebounceSetting?.Value ?? 8d), 0d, 255d),
             (byte)Math.Clamp(Math.Round(LiftOffSetting?.Value ?? 2d), 2d, 3d));
         _ = SaveAndPushAsync(() => _settings.SaveMouseSettingsAsync(vid, pid, key, payload), DeviceApplyAspects.Settings);
     }

@@ -71,7 +71,7 @@ public partial class DeviceDetailsViewModel : ViewModelBase, IDeviceDetailsExit
         {
             // Debounce defaults to 8 and is clamped to 0–255 so the byte cast cannot wrap.
             // Lift-off defaults to 2 and is held to 2–3.
-            var debounce = (byte)Math.Clamp(Math.Round(ButtonDenounceSetting?.Value ?? 8d), 0d, 255d);
+            var debounce = (byte)Math.Clamp(Math.Round(ButtonDebounceSetting?.Value ?? 8d), 0d, 255d);
             var liftOff = (byte)Math.Clamp(Math.Round(LiftOffSetting?.Value ?? 2d), 2d, 3d);
             settings = (debounce, liftOff);
         }

@@ -641,12 +641,12 @@ public partial class DeviceDetailsViewModel
     {
         if (_device?.Defaults is { } d)
         {
-            if (ButtonDenounceSetting is { } debounce) debounce.Value = d.ButtonDebounceMs ?? debounce.DefaultValue;
+            if (ButtonDebounceSetting is { } debounce) debounce.Value = d.ButtonDebounceMs ?? debounce.DefaultValue;
             if (LiftOffSetting is { } liftOff) liftOff.Value = d.LiftOffDistanceMm ?? liftOff.DefaultValue;
         }
         else
         {
-            if (ButtonDenounceSetting is { } debounce) debounce.Value = debounce.DefaultValue;
+            if (ButtonDebounceSetting is { } debounce) debounce.Value = debounce.DefaultValue;
             if (LiftOffSetting is { } liftOff) liftOff.Value = liftOff.DefaultValue;
         }
         ScrollLines = DefaultScrollLines;

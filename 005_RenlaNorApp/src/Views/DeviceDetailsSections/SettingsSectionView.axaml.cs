@@ -23,7 +23,7 @@ internal partial class SettingsSectionView : UserControl
         UpdateDeviceSliderFromPointer(
             grid,
             e.GetPosition(grid),
-            static vm => vm.ButtonDenounceSetting);
+            static vm => vm.ButtonDebounceSetting);
         e.Handled = true;
     }
 
@@ -36,7 +36,7 @@ internal partial class SettingsSectionView : UserControl
         UpdateDeviceSliderFromPointer(
             grid,
             e.GetPosition(grid),
-            static vm => vm.ButtonDenounceSetting);
+            static vm => vm.ButtonDebounceSetting);
         e.Handled = true;
     }
 
@@ -55,7 +55,7 @@ internal partial class SettingsSectionView : UserControl
         if (DataContext is not DeviceDetailsViewModel vm) return;
         var ms = getSetting(vm);
         // The clamp pins drags past either end to 0 or 1, and nothing changes when
-        // ButtonDenounceSetting is null.
+        // ButtonDebounceSetting is null.
         ms?.SetSliderFromPct(Math.Clamp(position.X / width, 0, 1));
     }
 
