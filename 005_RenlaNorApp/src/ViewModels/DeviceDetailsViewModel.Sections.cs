@@ -48,7 +48,7 @@ public partial class DeviceDetailsViewModel
         DeleteDpiPointCommand = new RelayCommand<DpiPresetViewModel>(DeleteDpiPoint);
         OpenDpiRecommendationsCommand = new RelayCommand(() => IsCustomDpiVisible = !IsCustomDpiVisible);
         ResetDefaultSettingsCommand = new RelayCommand(ResetDefaultSettings);
-        PresetComboRaceCommand = new AsyncRelayCommand<PresetViewModel>(ApplyPresetAsync);
+        ApplyPresetCommand = new AsyncRelayCommand<PresetViewModel>(ApplyPresetAsync);
         SelectPresetCommand = new RelayCommand<PresetViewModel>(RequestPresetSwitch);
         StartNewPresetCommand = new RelayCommand(() => OpenPresetDialog(PresetDialogMode.Create, null));
         StartPresetRenameCommand = new RelayCommand<PresetViewModel>(p => OpenPresetDialog(PresetDialogMode.Edit, p));
@@ -659,7 +659,7 @@ public partial class DeviceDetailsViewModel
     public ObservableCollection<PresetViewModel> PresetLayout { get; } = [];
     public bool IsPresetLayoutEmpty => PresetLayout.Count == 0;
     public string ReceivedConfigs => string.Format(LocalizationManager.GetString("Presets_Count_Format"), PresetLayout.Count);
-    public IAsyncRelayCommand<PresetViewModel> PresetComboRaceCommand { get; private set; } = null!;
+    public IAsyncRelayCommand<PresetViewModel> ApplyPresetCommand { get; private set; } = null!;
     public IRelayCommand<PresetViewModel> SelectPresetCommand { get; private set; } = null!;
     public IRelayCommand StartNewPresetCommand { get; private set; } = null!;
     public IRelayCommand<PresetViewModel> StartPresetRenameCommand { get; private set; } = null!;
@@ -706,7 +706,7 @@ public partial class DeviceDetailsViewModel
             IsUnsavedChangesOpen = true;
             return;
         }
-        _ = PresetComboRaceCommand.ExecuteAsync(preset);
+        _ = ApplyPresetCommand.ExecuteAsync(preset);
     }
 
     /// <summary>The preset's snapshot becomes the device's settings, which are then written to it.</summary>
@@ -889,7 +889,7 @@ public partial class DeviceDetailsViewModel
         if (_unsavedChangesReason == UnsavedChangesReason.SwitchingPreset && _pendingPresetSwitch is { } next)
         {
             _pendingPresetSwitch = null;
-            await PresetComboRaceCommand.ExecuteAsync(next);
+            await ApplyPresetCommand.ExecuteAsync(next);
         }
         else if (_unsavedChangesReason == UnsavedChangesReason.LeavingView)
         {

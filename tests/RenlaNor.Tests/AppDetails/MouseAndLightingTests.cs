@@ -176,7 +176,7 @@ public sealed class MouseAndLightingTests : IDisposable
         Assert.Equal(1, details.DpiPresets.Single(p => p.IsSelected).StageIndex);
 
         // Applying a preset writes and shows its own stage.
-        await details.PresetComboRaceCommand.ExecuteAsync(stageZero);
+        await details.ApplyPresetCommand.ExecuteAsync(stageZero);
         Assert.Equal(0, details.DpiPresets.Single(p => p.IsSelected).StageIndex);
         Assert.Equal(0, TaipanMsConfig.ActiveDpiStage(_host.Taipan.Table(1)));
         // The host reports the written stage back before the next test's App starts.
@@ -285,7 +285,7 @@ public sealed class MouseAndLightingTests : IDisposable
         details.NewPresetName = "Quiet";
         await details.ConfirmNewPresetCommand.ExecuteAsync(null);
         var preset = Assert.Single(details.PresetLayout);
-        await details.PresetComboRaceCommand.ExecuteAsync(preset);
+        await details.ApplyPresetCommand.ExecuteAsync(preset);
 
         details.PollingRateOptions.Single(o => o.Hz == 250).SelectCommand.Execute(null);
         var storage = Get<LocalStorageService>();

@@ -196,7 +196,7 @@ public sealed class DeviceViewModelTests : IDisposable
         Assert.True(details.PresetLayout.Single(p => p.Name == "Quiet").IsDefault);
 
         _devices.Applied.Clear();
-        await details.PresetComboRaceCommand.ExecuteAsync(details.PresetLayout.Single(p => p.Name == "Quiet"));
+        await details.ApplyPresetCommand.ExecuteAsync(details.PresetLayout.Single(p => p.Name == "Quiet"));
 
         Assert.Equal(250, details.PollingRateOptions.Single(o => o.IsSelected).Hz);
         Assert.Equal(250, Assert.Single(_devices.Applied).RateHz);
