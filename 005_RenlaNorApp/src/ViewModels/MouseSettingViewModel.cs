@@ -24,11 +24,11 @@ public partial class MouseSettingViewModel : CommunityToolkit.Mvvm.ComponentMode
     // Weergavewaarde met eenheid (1000Hz, 4mm, etc.)
     public string DisplayValue => $"{(int)Math.Round(Value)}{Unit}";
 
-    public void SetSliderFromPct(double pct)
+    public void SetSliderFromFraction(double fraction)
     {
-        // Here pct is a fraction of the range: 0.5 on 2..50 gives 26. The result is clamped to
+        // The fraction is of the range: 0.5 on 2..50 gives 26. The result is clamped to
         // Min..Max.
-        Value = Math.Clamp(Min + pct * (Max - Min), Min, Max);
+        Value = Math.Clamp(Min + fraction * (Max - Min), Min, Max);
     }
 
     /// <summary>

@@ -73,7 +73,7 @@ public sealed class HeadsetAudioTests : IDisposable
         details.SelectSectionCommand.Execute(NavSection.Audio);
         Assert.True(details.IsAudioSectionVisible);
 
-        details.OutputVolumeSetting!.SetSliderFromPct(0.75);
+        details.OutputVolumeSetting!.SetSliderFromFraction(0.75);
         await Until(() => Store.GetState(Container, AudioFlow.Render).VolumePercent == 75);
         var repository = _provider.GetRequiredService<ISettingsRepository>();
         Assert.Equal(new AudioSettingsPayload(75, 40), await repository.LoadAudioSettingsAsync(3468, 820, string.Empty));
@@ -91,7 +91,7 @@ public sealed class HeadsetAudioTests : IDisposable
         await details.SetDevice(Headset(AudioVolumeTarget.Device));
         await Until(() => details.OutputVolumeSetting is not null);
 
-        details.OutputVolumeSetting!.SetSliderFromPct(0.9);
+        details.OutputVolumeSetting!.SetSliderFromFraction(0.9);
         await Task.Delay(400);
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(30, Store.GetState(Container, AudioFlow.Render).VolumePercent);
@@ -139,7 +139,7 @@ public sealed class CosmoOnTheDeviceHostTests(AressHostFixture host) : IDisposab
         details.SelectSectionCommand.Execute(NavSection.Audio);
         Assert.True(details.IsAudioSectionVisible);
         await HeadsetAudioTests.Until(() => details.OutputVolumeSetting?.Value == 30);
-        details.OutputVolumeSetting!.SetSliderFromPct(0.75);
+        details.OutputVolumeSetting!.SetSliderFromFraction(0.75);
         await HeadsetAudioTests.Until(() => store.GetState(Container, AudioFlow.Render).VolumePercent == 75);
         home.Stop();
     }

@@ -11,8 +11,8 @@ internal partial class AudioSectionView : UserControl
     }
 
     private void OnOutputVolumeFractionChanged(object? sender, double fraction) =>
-        (DataContext as DeviceDetailsViewModel)?.OutputVolumeSetting?.SetSliderFromPct(fraction);
+        (DataContext as DeviceDetailsViewModel)?.OutputVolumeSetting?.SetSliderFromFraction(fraction);
 
     private void OnMicrophoneVolumeFractionChanged(object? sender, double fraction) =>
-        (DataContext as DeviceDetailsViewModel)?.MicrophoneVolumeSetting?.SetSliderFromPct(fraction);
+        (DataContext as DeviceDetailsViewModel)?.MicrophoneVolumeSetting?.SetSliderFromFraction(fraction);
 }

@@ -64,7 +64,7 @@ internal partial class DpiSectionView : UserControl
         }
 
         // Captured positions can fall outside the grid: X = 250 on a 200-wide grid clamps to 1.0.
-        vm.LiftOffSetting?.SetSliderFromPct(Math.Clamp(position.X / width, 0.0, 1.0));
+        vm.LiftOffSetting?.SetSliderFromFraction(Math.Clamp(position.X / width, 0.0, 1.0));
     }
 
     private void OnCustomDpiFractionChanged(object? sender, double fraction)

@@ -56,7 +56,7 @@ internal partial class SettingsSectionView : UserControl
         var ms = getSetting(vm);
         // The clamp pins drags past either end to 0 or 1, and nothing changes when
         // ButtonDebounceSetting is null.
-        ms?.SetSliderFromPct(Math.Clamp(position.X / width, 0, 1));
+        ms?.SetSliderFromFraction(Math.Clamp(position.X / width, 0, 1));
     }
 
     private void OnScrollLinesPointerPressed(object? sender, PointerPressedEventArgs e)
