@@ -264,12 +264,12 @@ public partial class MainWindow : Window
             }
         }
 
-        if (GetOwningItemsControl(b) is ItemsControl item2)
+        if (GetOwningItemsControl(b) is ItemsControl itemsHost)
         {
             for (int i = 0; i < vmRoot.Notifications.Items.Count; i++)
             {
                 var candidate = vmRoot.Notifications.Items[i];
-                var container = item2.ContainerFromIndex(i) as Control;
+                var container = itemsHost.ContainerFromIndex(i) as Control;
                 if (container == null)
                     continue;
 
@@ -314,7 +314,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (IsInteractiveSource(e.Source))
+        if (KeepsNotificationPanelOpen(e.Source))
             return;
 
         // A click outside the panel closes it.
@@ -324,9 +324,10 @@ public partial class MainWindow : Window
     /// <summary>
     /// Returns true when the click source is an interactive UI element that should
     /// receive the click without the panel's outside-click collapse intercepting it.
-    /// Walks up the visual tree to detect Button / SvgImageButton / any clickable control.
+    /// Walks up the visual tree: a Button or SvgImageButton returns false, so the panel
+    /// still closes; any other enabled, focusable control returns true.
     /// </summary>
-    private static bool IsInteractiveSource(object? source)
+    private static bool KeepsNotificationPanelOpen(object? source)
     {
         if (source is not Visual visual)
             return false;
