@@ -11,7 +11,7 @@ internal partial class ExtendedKeysSectionView : UserControl
     {
         InitializeComponent();
         // The row is the decompiled builder in ExtendedKeysSectionView.cs.
-        ExtendedKeysList.ItemTemplate = new FuncDataTemplate<ExtendedKeyRowViewModel>((_, _) => (Control)XamlClosure_11.Build_4(null));
+        ExtendedKeysList.ItemTemplate = new FuncDataTemplate<ExtendedKeyRowViewModel>((_, _) => (Control)ExtendedKeyRow.Build(null));
     }
 
     /// <summary>

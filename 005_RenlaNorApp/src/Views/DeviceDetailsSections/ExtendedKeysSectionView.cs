@@ -10,13 +10,13 @@ namespace RenlaNor.App.Views.DeviceDetailsSections
 {
     partial class ExtendedKeysSectionView : global::Avalonia.Controls.UserControl
     {
-        private partial class XamlClosure_11
+        private partial class ExtendedKeyRow
         {
             /// <summary>
             /// Builds a fresh row tree each time it is called, one per assignment. The row's
             /// DataContext supplies every binding path, and serviceProvider is not read here.
             /// </summary>
-            public static object Build_4(IServiceProvider? serviceProvider)
+            public static object Build(IServiceProvider? serviceProvider)
             {
                 var row = new Border();
                 row.Classes.Add("extendedKeyRow");
@@ -48,76 +48,76 @@ namespace RenlaNor.App.Views.DeviceDetailsSections
                 keyText.Bind(TextBlock.TextProperty, new Binding("Key1Label"));
                 keyChip.Child = keyText;
 
-                var codeText = new TextBlock();
-                codeText.Classes.Add("extendedKeyPriorityTag");
-                codeText.Bind(TextBlock.ForegroundProperty, new Binding("BadgeBrush"));
-                codeText.Bind(TextBlock.TextProperty, new Binding("Key1BadgeText"));
-                // When ShowCode is false, the key chip stands alone and the panel shrinks to the
+                var key1BadgeText = new TextBlock();
+                key1BadgeText.Classes.Add("extendedKeyPriorityTag");
+                key1BadgeText.Bind(TextBlock.ForegroundProperty, new Binding("BadgeBrush"));
+                key1BadgeText.Bind(TextBlock.TextProperty, new Binding("Key1BadgeText"));
+                // When HasKey1Badge is false, the key chip stands alone and the panel shrinks to the
                 // chip's height.
-                codeText.Bind(Visual.IsVisibleProperty, new Binding("HasKey1Badge"));
-                keyPanel.Children.Add(codeText);
+                key1BadgeText.Bind(Visual.IsVisibleProperty, new Binding("HasKey1Badge"));
+                keyPanel.Children.Add(key1BadgeText);
 
-                // Children[1]/Border: modifiers badge
+                // Children[1]/Border: mode badge
                 var badge = new Border { Margin = new Thickness(8D, 0D, 8D, 0D) };
                 Grid.SetColumn(badge, 1);
                 badge.Classes.Add("extendedKeyBadge");
-                // Both the badge background and the code text colour use AccentBrush, so one value
+                // Both the badge background and the code text colour use BadgeBrush, so one value
                 // keeps the row's accent consistent.
                 badge.Bind(Border.BackgroundProperty, new Binding("BadgeBrush"));
                 grid.Children.Add(badge);
 
-                var modifiersText = new TextBlock();
-                modifiersText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
-                badge.Child = modifiersText;
+                var modeText = new TextBlock();
+                modeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+                badge.Child = modeText;
 
-                // Children[2]/StackPanel: post modifier chip and its code
-                var postPanel = new StackPanel
+                // Children[2]/StackPanel: second key chip and its code
+                var key2Panel = new StackPanel
                 {
                     Spacing = 2D,
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                Grid.SetColumn(postPanel, 2);
-                // Hiding the panel hides the chip and its code together, so ShowPostCode only
-                // matters when HasPostModifier is true.
-                postPanel.Bind(Visual.IsVisibleProperty, new Binding("HasKey2"));
-                grid.Children.Add(postPanel);
+                Grid.SetColumn(key2Panel, 2);
+                // Hiding the panel hides the chip and its code together, so HasKey2Badge only
+                // matters when HasKey2 is true.
+                key2Panel.Bind(Visual.IsVisibleProperty, new Binding("HasKey2"));
+                grid.Children.Add(key2Panel);
 
-                var postChip = new Border { HorizontalAlignment = HorizontalAlignment.Center };
-                postChip.Classes.Add("extendedKeyChip");
-                postPanel.Children.Add(postChip);
+                var key2Chip = new Border { HorizontalAlignment = HorizontalAlignment.Center };
+                key2Chip.Classes.Add("extendedKeyChip");
+                key2Panel.Children.Add(key2Chip);
 
-                var postText = new TextBlock();
-                postText.Bind(TextBlock.TextProperty, new Binding("Key2Label"));
-                postChip.Child = postText;
+                var key2Text = new TextBlock();
+                key2Text.Bind(TextBlock.TextProperty, new Binding("Key2Label"));
+                key2Chip.Child = key2Text;
 
-                var postCodeText = new TextBlock();
-                postCodeText.Classes.Add("extendedKeyPriorityTag");
-                postCodeText.Bind(TextBlock.ForegroundProperty, new Binding("BadgeBrush"));
-                postCodeText.Bind(TextBlock.TextProperty, new Binding("Key2BadgeText"));
-                postCodeText.Bind(Visual.IsVisibleProperty, new Binding("HasKey2Badge"));
-                postPanel.Children.Add(postCodeText);
+                var key2BadgeText = new TextBlock();
+                key2BadgeText.Classes.Add("extendedKeyPriorityTag");
+                key2BadgeText.Bind(TextBlock.ForegroundProperty, new Binding("BadgeBrush"));
+                key2BadgeText.Bind(TextBlock.TextProperty, new Binding("Key2BadgeText"));
+                key2BadgeText.Bind(Visual.IsVisibleProperty, new Binding("HasKey2Badge"));
+                key2Panel.Children.Add(key2BadgeText);
 
-                // Children[3]/Border: HID chip
-                var hidChip = new Border { Margin = new Thickness(0D, 0D, 4D, 0D) };
-                Grid.SetColumn(hidChip, 3);
-                hidChip.Classes.Add("extendedKeyChip");
-                hidChip.Bind(Visual.IsVisibleProperty, new Binding("HasHoldLabel"));
-                grid.Children.Add(hidChip);
+                // Children[3]/Border: hold chip
+                var holdChip = new Border { Margin = new Thickness(0D, 0D, 4D, 0D) };
+                Grid.SetColumn(holdChip, 3);
+                holdChip.Classes.Add("extendedKeyChip");
+                holdChip.Bind(Visual.IsVisibleProperty, new Binding("HasHoldLabel"));
+                grid.Children.Add(holdChip);
 
-                var hidText = new TextBlock();
-                hidText.Bind(TextBlock.TextProperty, new Binding("HoldLabel"));
-                hidChip.Child = hidText;
+                var holdText = new TextBlock();
+                holdText.Bind(TextBlock.TextProperty, new Binding("HoldLabel"));
+                holdChip.Child = holdText;
 
-                // Children[4]/Border: virtual key chip
-                var virtualChip = new Border();
-                Grid.SetColumn(virtualChip, 4);
-                virtualChip.Classes.Add("extendedKeyChip");
-                virtualChip.Bind(Visual.IsVisibleProperty, new Binding("HasTapLabel"));
-                grid.Children.Add(virtualChip);
+                // Children[4]/Border: tap chip
+                var tapChip = new Border();
+                Grid.SetColumn(tapChip, 4);
+                tapChip.Classes.Add("extendedKeyChip");
+                tapChip.Bind(Visual.IsVisibleProperty, new Binding("HasTapLabel"));
+                grid.Children.Add(tapChip);
 
-                var virtualText = new TextBlock();
-                virtualText.Bind(TextBlock.TextProperty, new Binding("TapLabel"));
-                virtualChip.Child = virtualText;
+                var tapText = new TextBlock();
+                tapText.Bind(TextBlock.TextProperty, new Binding("TapLabel"));
+                tapChip.Child = tapText;
 
                 // Children[5]/TextBlock: note
                 var note = new TextBlock { Margin = new Thickness(12D, 0D, 8D, 0D) };
