@@ -53,10 +53,9 @@ internal partial class SettingsSectionView : UserControl
         if (width <= 0) return;
 
         if (DataContext is not DeviceDetailsViewModel vm) return;
-        var ms = getSetting(vm);
         // The clamp pins drags past either end to 0 or 1, and nothing changes when
         // ButtonDebounceSetting is null.
-        ms?.SetSliderFromFraction(Math.Clamp(position.X / width, 0, 1));
+        getSetting(vm)?.SetSliderFromFraction(Math.Clamp(position.X / width, 0, 1));
     }
 
     private void OnScrollLinesPointerPressed(object? sender, PointerPressedEventArgs e)
