@@ -162,14 +162,14 @@ namespace RenlaNor.Infrastructure.Services
         /// </summary>
         private void LogBothTableViews(HidStream stream, byte matrixIndex, string tag, CancellationToken cancellationToken)
         {
-            var a16 = ReadTableOnStream(stream, 0x16, cancellationToken);
-            var a17 = ReadTableOnStream(stream, 0x17, cancellationToken);
-            var db16 = a16 is null ? "read failed" : RampageProtocol.ReadSlot(a16, matrixIndex).ToString();
-            var db17 = a17 is null ? "read failed" : RampageProtocol.ReadSlot(a17, matrixIndex).ToString();
+            var defaultTable = ReadTableOnStream(stream, 0x16, cancellationToken);
+            var currentTable = ReadTableOnStream(stream, 0x17, cancellationToken);
+            var defaultSlot = defaultTable is null ? "read failed" : RampageProtocol.ReadSlot(defaultTable, matrixIndex).ToString();
+            var currentSlot = currentTable is null ? "read failed" : RampageProtocol.ReadSlot(currentTable, matrixIndex).ToString();
             _logger?.LogWarning(
                 "[KEY-DIAG] {Tag} slot {Slot}: via 0x16 (\"default\") = {Default}, via 0x17 (\"current\") = {Current}{Note}",
-                tag, matrixIndex, db16, db17,
-                db16 == db17 ? "  (identical)" : "  <-- THE TWO TABLES DIFFER");
+                tag, matrixIndex, defaultSlot, currentSlot,
+                defaultSlot == currentSlot ? "  (identical)" : "  <-- THE TWO TABLES DIFFER");
         }
 
         /// <summary>

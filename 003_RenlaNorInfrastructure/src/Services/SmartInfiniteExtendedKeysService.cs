@@ -419,29 +419,29 @@ public class SmartInfiniteExtendedKeysService : IKeyboardExtendedKeysService
             return (SnapshotOutcome.Failed, null);
         Thread.Sleep(PostWriteSettleMs);
 
-        var (currentOutcome, current2) = ReadPlausibleTable(io, 23, info, "current", cancellationToken);
-        if (current2 == null)
+        var (currentOutcome, currentAfterReset) = ReadPlausibleTable(io, 23, info, "current", cancellationToken);
+        if (currentAfterReset == null)
             return (currentOutcome, null);
-        var area2 = ReadArea(io, info, cancellationToken);
-        if (area2 == null)
+        var areaAfterReset = ReadArea(io, info, cancellationToken);
+        if (areaAfterReset == null)
         {
             _logger?.LogWarning("[{Tag}] advanced-key area read failed after the reset on {Path}", _tag, _devicePath);
             return (SnapshotOutcome.Failed, null);
         }
 
-        var records2 = SmartInfiniteAdvancedKeyArea.ParseRecords(current2, info.MatrixSlots, area2);
+        var recordsAfterReset = SmartInfiniteAdvancedKeyArea.ParseRecords(currentAfterReset, info.MatrixSlots, areaAfterReset);
         // A second failure to parse is reported as Unsupported, not Failed, so WithRetry does not
         // repeat the reset.
-        if (records2 == null)
+        if (recordsAfterReset == null)
         {
             _logger?.LogError("[{Tag}] advanced-key area still does not parse after the reset — refusing extended keys on this board", _tag);
             return (SnapshotOutcome.Unsupported, null);
         }
 
-        _logger?.LogWarning("[{Tag}] advanced keys reset: the board's records were unreachable and have been dropped, {Records} left", _tag, records2.Count);
+        _logger?.LogWarning("[{Tag}] advanced keys reset: the board's records were unreachable and have been dropped, {Records} left", _tag, recordsAfterReset.Count);
         // Repaired = true passes through to ExtendedKeysState, so the caller can tell that
         // advanced keys were dropped.
-        return (SnapshotOutcome.Ok, new BoardSnapshot(info, factory, current2, area2, records2, true));
+        return (SnapshotOutcome.Ok, new BoardSnapshot(info, factory, currentAfterReset, areaAfterReset, recordsAfterReset, true));
     }
 
     /// <summary>Read a table region and refuse one that is not plausibly a key table.</summary>

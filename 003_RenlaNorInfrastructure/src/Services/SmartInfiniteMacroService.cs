@@ -44,23 +44,23 @@ public class SmartInfiniteMacroService : IKeyboardMacroService
     private readonly SmartInfiniteTransport _transport;
 
     public SmartInfiniteMacroService(
-        HidDevice device, string tag, ILogger? logger = null, int maxPayload = 56)
+        HidDevice device, string modelName, ILogger? logger = null, int maxPayload = 56)
     {
         ArgumentNullException.ThrowIfNull(device);
         _devicePath = device.DevicePath;
-        // A blank tag falls back to the family name so log lines always carry a prefix.
-        _tag = string.IsNullOrWhiteSpace(tag) ? "SmartInfinite" : tag;
+        // A blank model name falls back to the family name so log lines always carry a prefix.
+        _tag = string.IsNullOrWhiteSpace(modelName) ? "SmartInfinite" : modelName;
         _logger = logger;
 
         // Keep every generated report within a 64-byte HID output report.
         _transport = new SmartInfiniteTransport(device, _tag, logger, maxPayload);
     }
 
-    internal SmartInfiniteMacroService(SmartInfiniteTransport transport, string tag, ILogger? logger = null)
+    internal SmartInfiniteMacroService(SmartInfiniteTransport transport, string modelName, ILogger? logger = null)
     {
         _transport = transport ?? throw new ArgumentNullException(nameof(transport));
         _devicePath = transport.DevicePath;
-        _tag = string.IsNullOrWhiteSpace(tag) ? "SmartInfinite" : tag;
+        _tag = string.IsNullOrWhiteSpace(modelName) ? "SmartInfinite" : modelName;
         _logger = logger;
     }
 

@@ -325,17 +325,17 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
             int start = address + offset;
             await WriteFrameAsync(stream,
                 TaipanFrame.Build(readCmd, (byte)(start & 0xFF), (byte)(start >> 8), (byte)chunk, 0, ReadOnlySpan<byte>.Empty));
-            byte[]? txt;
+            byte[]? reply;
             try
             {
                 // WaitAsync caps the whole read.
-                txt = await Task.Run(() => ReadReply(stream, readCmd)).WaitAsync(TimeSpan.FromMilliseconds(ReadWindowMs + 250));
+                reply = await Task.Run(() => ReadReply(stream, readCmd)).WaitAsync(TimeSpan.FromMilliseconds(ReadWindowMs + 250));
             }
-            catch (TimeoutException) { txt = null; }
-            if (txt == null) return null;
+            catch (TimeoutException) { reply = null; }
+            if (reply == null) return null;
             // Reply payload starts at byte 8; chunk is at most 25, so bytes 8..32 fit the 33-byte
             // reply buffer exactly.
-            txt.AsSpan(8, chunk).CopyTo(result.AsSpan(offset, chunk));
+            reply.AsSpan(8, chunk).CopyTo(result.AsSpan(offset, chunk));
             offset += chunk;
         }
         return result;
