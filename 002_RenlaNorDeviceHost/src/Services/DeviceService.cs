@@ -96,7 +96,7 @@ public class DeviceService : Device.DeviceBase
         {
             // The registry lookup takes the IDs as strings, so the numeric request fields are
             // converted with ToString first.
-            var entry = _registry.FindCatalogEntryByPidVid(request.VendorId.ToString(), request.ProductId.ToString());
+            var entry = _registry.FindCatalogEntryByVidPid(request.VendorId.ToString(), request.ProductId.ToString());
             var response = new GetDeviceCatalogEntryResponse { Found = entry is not null };
             if (entry is not null)
                 response.CatalogEntry = entry;
@@ -954,7 +954,7 @@ public class DeviceService : Device.DeviceBase
                     // copies it to a local and drops its event while it is null, so it must be set
                     // first for events to reach this client.
                     _serverStreamWriter = responseStream;
-                    _hidDeviceDiscoveryService.HidDeviceListUsbConnected += HidDeviceDiscoveryService_DeviceListChanged;
+                    _hidDeviceDiscoveryService.HidDeviceListChanged += HidDeviceDiscoveryService_DeviceListChanged;
                     _bluetoothDeviceDiscoveryService.DeviceConnectionChanged += BluetoothDeviceDiscoveryService_DeviceConnectionChanged;
                     _dpiStageMonitor.StageChanged += DpiStageMonitor_StageChanged;
                     _dpiStageMonitor.ReportRateChanged += DpiStageMonitor_ReportRateChanged;
@@ -990,7 +990,7 @@ public class DeviceService : Device.DeviceBase
             {
                 // Every handler attached above is detached here; a handler left attached would
                 // keep pushing to a stream that has ended.
-                _hidDeviceDiscoveryService.HidDeviceListUsbConnected -= HidDeviceDiscoveryService_DeviceListChanged;
+                _hidDeviceDiscoveryService.HidDeviceListChanged -= HidDeviceDiscoveryService_DeviceListChanged;
                 _bluetoothDeviceDiscoveryService.DeviceConnectionChanged -= BluetoothDeviceDiscoveryService_DeviceConnectionChanged;
                 _dpiStageMonitor.StageChanged -= DpiStageMonitor_StageChanged;
                 _dpiStageMonitor.ReportRateChanged -= DpiStageMonitor_ReportRateChanged;
@@ -1097,7 +1097,7 @@ public class DeviceService : Device.DeviceBase
     private HidDeviceResponse MapHidWithCatalog(HidDeviceState hidDeviceState)
     {
         var response = DevicesHelper.Map(hidDeviceState);
-        var catalogEntry = _registry.FindCatalogEntryByPidVid(hidDeviceState.VendorId, hidDeviceState.ProductId) ??
+        var catalogEntry = _registry.FindCatalogEntryByVidPid(hidDeviceState.VendorId, hidDeviceState.ProductId) ??
                            _registry.FindCatalogEntry(hidDeviceState.ClientName, hidDeviceState.ProductName);
         if (catalogEntry is not null)
             response.CatalogEntry = catalogEntry;

@@ -305,7 +305,7 @@ public sealed class DpiStageMonitor : BackgroundService
                             break;
                         }
 
-                        if (X43StateReport.TryParse(buf.AsSpan(0, (int)bytesRead), out var rawStage, out var rateHz, out var rgbEnabled))
+                        if (X43StateReport.TryParse(buf.AsSpan(0, (int)bytesRead), out var rawStage, out var rateHz, out var ledEffect))
                         {
                             // DPI stage echo
                             if (rawStage >= 0 && rawStage != state.LastStage)
@@ -326,7 +326,7 @@ public sealed class DpiStageMonitor : BackgroundService
                             }
 
                             // LED status
-                            if (rgbEnabled >= 0)
+                            if (ledEffect >= 0)
                             {
                                 // Sync the singleton in-memory color state
                                 // so AddColor / PruneColors operate on the current hardware truth,

@@ -9,7 +9,7 @@ namespace RenlaNor.DeviceHost.Services;
 /// <summary>
 /// The attached HID interfaces of catalogue devices. Enumerates through the device provider
 /// on Start and on every plug or unplug, keeps the catalogue devices with their catalogue name,
-/// and raises <see cref="HidDeviceListUsbConnected"/> with the full list after each change.
+/// and raises <see cref="HidDeviceListChanged"/> with the full list after each change.
 /// </summary>
 public sealed class HidDeviceDiscoveryService : IHidDeviceDiscoveryService
 {
@@ -36,7 +36,7 @@ public sealed class HidDeviceDiscoveryService : IHidDeviceDiscoveryService
         _deviceInfoProvider = deviceInfoProvider;
     }
 
-    public event EventHandler<HidDeviceListChangedEventArgs>? HidDeviceListUsbConnected;
+    public event EventHandler<HidDeviceListChangedEventArgs>? HidDeviceListChanged;
 
     // Bluetooth adapters are not HID interfaces this service enumerates; nothing raises it here.
     public event EventHandler<HidDeviceListChangedEventArgs>? HidDeviceListBluetoothAdapterConnected { add { } remove { } }
@@ -103,12 +103,12 @@ public sealed class HidDeviceDiscoveryService : IHidDeviceDiscoveryService
                     for (int attempt = 0; attempt < BatteryReadAttempts; attempt++)
                     {
                         int read = stream.Read(reply);
-                        int data = taipan ? TaipanFrame.HeaderLength : SmartInfiniteProtocol.ResponsePayloadOffset;
+                        int payloadOffset = taipan ? TaipanFrame.HeaderLength : SmartInfiniteProtocol.ResponsePayloadOffset;
                         bool match = taipan
                             ? reply[0] == TaipanFrame.ReportId && reply[3] == cmd
                             : reply[1] == cmd && reply[SmartInfiniteProtocol.ResponseStatusOffset] == SmartInfiniteProtocol.ResponseSuccess;
-                        if (read >= data + 2 && match)
-                            return (reply[data], reply[data + 1] == 1);
+                        if (read >= payloadOffset + 2 && match)
+                            return (reply[payloadOffset], reply[payloadOffset + 1] == 1);
                     }
                 }
             }
@@ -143,6 +143,6 @@ public sealed class HidDeviceDiscoveryService : IHidDeviceDiscoveryService
 
         lock (_sync) _devices = devices;
         _logger.LogInformation("[HID] {Count} catalogue interface(s) attached", devices.Count);
-        HidDeviceListUsbConnected?.Invoke(this, new HidDeviceListChangedEventArgs(GetClientUsbDevicesList()));
+        HidDeviceListChanged?.Invoke(this, new HidDeviceListChangedEventArgs(GetClientUsbDevicesList()));
     }
 }

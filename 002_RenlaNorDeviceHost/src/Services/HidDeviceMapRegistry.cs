@@ -12,7 +12,7 @@ namespace RenlaNor.DeviceHost.Services
     public class HidDeviceMapRegistry
     {
         private readonly Dictionary<string, DeviceMap> _maps = new();
-        private readonly Dictionary<string, DeviceMap> _mapsByPidVid = new();
+        private readonly Dictionary<string, DeviceMap> _mapsByVidPid = new();
         private readonly Dictionary<string, DeviceMap> _bluetoothMapsByName = new();
         private readonly Dictionary<string, int> _settingsProductIdByName = new();
         private readonly Dictionary<string, int> _settingsVendorIdByName = new();
@@ -79,13 +79,13 @@ namespace RenlaNor.DeviceHost.Services
                     _maps[primaryKey] = dm;
                 }
 
-                // Secondary index by PID:VID; the first map seen for each key wins.
-                var pidVidKey = BuildPidVidKey(dm.VendorId, dm.ProductId, dm.HasBluetooth);
+                // Secondary index by VID:PID; the first map seen for each key wins.
+                var vidPidKey = BuildVidPidKey(dm.VendorId, dm.ProductId, dm.HasBluetooth);
                 // The key carries the transport, so a wired and a Bluetooth entry with the same
                 // IDs are both kept. Vendor and product IDs are compared as raw strings, so "0x1"
                 // and "1" are different keys.
-                if (!_mapsByPidVid.ContainsKey(pidVidKey))
-                    _mapsByPidVid[pidVidKey] = dm;
+                if (!_mapsByVidPid.ContainsKey(vidPidKey))
+                    _mapsByVidPid[vidPidKey] = dm;
 
                 // Track Bluetooth devices by vendor name so a catalog entry can be resolved by name alone.
                 if (dm.HasBluetooth)
@@ -140,21 +140,21 @@ namespace RenlaNor.DeviceHost.Services
         }
 
         /// <summary>
-        /// Resolves a catalog entry by PID:VID, preferring the wired variant over the Bluetooth one.
+        /// Resolves a catalog entry by VID:PID, preferring the wired variant over the Bluetooth one.
         /// </summary>
-        public DeviceCatalogEntry? FindCatalogEntryByPidVid(string vendorId, string productId)
+        public DeviceCatalogEntry? FindCatalogEntryByVidPid(string vendorId, string productId)
         {
             if (string.IsNullOrEmpty(vendorId) || string.IsNullOrEmpty(productId))
                 return null;
 
             // Try wired first (hasBluetooth = false)
-            var key = BuildPidVidKey(vendorId, productId, false);
-            if (_mapsByPidVid.TryGetValue(key, out var map))
+            var key = BuildVidPidKey(vendorId, productId, false);
+            if (_mapsByVidPid.TryGetValue(key, out var map))
                 return ToCatalogEntry(map);
 
             // Fall back to wireless variant (hasBluetooth = true)
-            key = BuildPidVidKey(vendorId, productId, true);
-            if (_mapsByPidVid.TryGetValue(key, out map))
+            key = BuildVidPidKey(vendorId, productId, true);
+            if (_mapsByVidPid.TryGetValue(key, out map))
                 return ToCatalogEntry(map);
 
             return null;
@@ -169,7 +169,7 @@ namespace RenlaNor.DeviceHost.Services
                 ? name.ToUpper()
                 : $"{name.ToUpper()}|{productName.ToUpper()}";
 
-        private static string BuildPidVidKey(string vendorId, string productId, bool hasBluetooth)
+        private static string BuildVidPidKey(string vendorId, string productId, bool hasBluetooth)
             => $"{vendorId}:{productId}:{(hasBluetooth ? "bt" : "usb")}";
 
         /// <summary>

@@ -9,7 +9,7 @@ namespace RenlaNor.Infrastructure.Interfaces
 
         void Stop();
 
-        event EventHandler<HidDeviceListChangedEventArgs> HidDeviceListUsbConnected;
+        event EventHandler<HidDeviceListChangedEventArgs> HidDeviceListChanged;
 
         event EventHandler<HidDeviceListChangedEventArgs> HidDeviceListBluetoothAdapterConnected;
 
