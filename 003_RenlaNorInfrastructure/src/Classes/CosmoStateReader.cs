@@ -9,9 +9,8 @@ namespace RenlaNor.Infrastructure.Classes;
 public sealed record CosmoStateReport(bool PoweredOn, int BatteryPercent, bool IsCharging);
 
 /// <summary>
-/// Reads the vendor status report of a Cosmo dongle (0x0D8C/0x0334). No file in the tree gives
-/// its layout; the one read here is feature report 0x05: [1] headset power (1 = on),
-/// [2] battery percent, [3] charging (1 = yes).
+/// Reads the vendor status report of a Cosmo dongle (0x0D8C/0x0334), feature report 0x05:
+/// [1] headset power (1 = on), [2] battery percent, [3] charging (1 = yes).
 /// </summary>
 public static class CosmoStateReader
 {

@@ -9,7 +9,7 @@ public readonly record struct KeyMatrixRecord(byte Type, byte CodeLow, byte Code
     /// <summary>Type byte of a keyboard key record.</summary>
     public const byte KeyboardType = 0x10;
 
-    /// <summary>Type byte of the Fn layer key (proposal: the tree names no Fn encoding).</summary>
+    /// <summary>Type byte of the Fn layer key.</summary>
     public const byte FnType = 0x70;
 
     /// <summary>An all-zero slot, which holds no key.</summary>

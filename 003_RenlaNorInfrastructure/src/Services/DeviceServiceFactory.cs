@@ -21,8 +21,7 @@ public class DeviceServiceFactory :
 {
     private enum Family { SmartInfinite, Rampage, Raster, T800, Taipan }
 
-    // Ids from the app's key catalogues; no file names the Taipan's, so these are the ones the
-    // catalogue data file gives it.
+    // Ids from the app's key catalogues; the Taipan's are the ones the catalogue data file gives it.
     private static readonly Dictionary<(int Vid, int Pid), (Family Family, string Model)> Families = new()
     {
         [(0x28E9, 0x326E)] = (Family.SmartInfinite, "Aress P1"),

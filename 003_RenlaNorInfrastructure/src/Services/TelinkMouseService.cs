@@ -26,13 +26,13 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
     private byte[]? _lastMsConfig;
 
     private readonly SemaphoreSlim _writeLock = new SemaphoreSlim(1, 1);
-    // D.7: when set, all writes reuse this open stream (no re-open per write, so no enter/exit flicker) instead
+    // When set, all writes reuse this open stream (no re-open per write, so no enter/exit flicker) instead
     // of opening their own. Per-async-flow (AsyncLocal) so it's safe if apply batches are ever issued
     // concurrently — e.g. across different connections. Null in the one-off path, which opens/closes per write.
     private readonly AsyncLocal<HidStream?> _sharedStream = new();
     private readonly AsyncLocal<int> _sessionDepth = new();
 
-    // D.7: the active DPI stage last committed or observed on the device.
+    // The active DPI stage last committed or observed on the device.
     private volatile int _liveDpiStage = -1; // unknown until a GetState/apply echo is observed.
     public TelinkMouseService(HidDevice device, ILogger? logger = null, string deviceKey = "")
     {
@@ -112,7 +112,7 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
         finally { _writeLock.Release(); }
     }
 
-    // D.7: 4000-byte macro table (20 × 200), uploaded SEPARATELY from the button map and committed
+    // 4000-byte macro table (20 × 200), uploaded SEPARATELY from the button map and committed
     // with the word mask 4095. Only runs when a binding is a Macro.
     private async Task UploadMacrosAsync(HidStream stream, IReadOnlyList<ButtonBinding>? bindings, byte[] table)
     {
@@ -173,7 +173,7 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
         await Task.Delay(PacketDelayMs);
     }
 
-    // D.6: the stage table (DPI 1-6 + colour) is written as one config table under the config session
+    // The stage table (DPI 1-6 + colour) is written as one config table under the config session
     // and committed with the commit mask.
     public Task<bool> SetDpiStagesAsync(DpiStageParams[] stages)
     {
@@ -187,10 +187,10 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
         }));
     }
 
-    // Change the active DPI stage only — other calls merge them so stage/rate/lift-off can land in one transaction (D.7).
+    // Change the active DPI stage only — other calls merge them so stage/rate/lift-off can land in one transaction.
     public async Task<bool> SetActiveDpiStageAsync(byte stageIndex)
     {
-        // D.8a: remember what we committed — the adapter reads this back as the mouse's value.
+        // Remember what we committed — the adapter reads this back as the mouse's value.
         var applied = await PatchMsConfigAsync(b => TaipanMsConfig.PatchActiveDpiStage(b, stageIndex),
             "active DPI stage", stageIndex, true);
         // Recorded only on success, so a failed write keeps the last known stage.
@@ -268,7 +268,7 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
         });
     }
 
-    // D.8a: read the device's active DPI stage from its MsConfig block together with the stage count —
+    // Read the device's active DPI stage from its MsConfig block together with the stage count —
     // one read, no apply loop, no write.
     public async Task<int?> TryInferActiveDpiStageAsync()
     {
@@ -341,7 +341,7 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
         return result;
     }
 
-    // D.12: config writes run inside the device's config mode. Nested calls share the outer session so the
+    // Config writes run inside the device's config mode. Nested calls share the outer session so the
     // enter/exit brackets issue once per user action, not once per table write.
     private async Task<bool> InConfigSessionAsync(HidStream stream, Func<Task<bool>> body)
     {
@@ -442,7 +442,7 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
         await CommitAndApplyAsync(stream, cmd, bankIdOffset);
     }
 
-    // D.7: buttons, DPI table, stage/rate/lift-off and lighting in one transaction.
+    // Buttons, DPI table, stage/rate/lift-off and lighting in one transaction.
     public async Task<bool> ApplyConfigurationAsync(DeviceConfiguration config)
     {
         // one write session for the whole configuration; the nested writers reuse the open stream.
@@ -502,7 +502,7 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
     public Task<bool> RequestCurrentStateAsync()
         => NotImplemented(nameof(RequestCurrentStateAsync));
 
-    // D.7: mirror a connect-time state read. Never writes.
+    // Mirror a connect-time state read. Never writes.
     public void SyncStateFromDevice(byte reportRateRaw, byte dpiStage, byte ledEffect)
     {
         // Only the DPI stage is kept; the report rate and LED effect arguments are ignored.
