@@ -80,7 +80,7 @@ public class SmartInfiniteExtendedKeysService : IKeyboardExtendedKeysService
     {
         var (snapshotOutcome, snapshot) = ReadSnapshot(io, cancellationToken);
         if (snapshot == null)
-            return snapshotOutcome == SnapshotOutcome.Unsupported ? ExtendedKeysReadResult.Unsupported : (ExtendedKeysReadResult?)null;
+            return snapshotOutcome == SnapshotOutcome.Unsupported ? ExtendedKeysReadResult.Unsupported : null;
 
         var entries = new List<ExtendedKeyEntry>();
         var blocked = new List<int>();

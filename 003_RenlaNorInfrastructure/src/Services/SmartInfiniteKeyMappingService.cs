@@ -123,7 +123,7 @@ public class SmartInfiniteKeyMappingService : IKeyboardKeyMappingService
             // boxed true and a failed one to null. A non-null result means a verified write, and
             // every other result is false.
             return await Task.Run(() => _transport.WithRetry<object>(
-                () => WriteSlotOnce(matrixIndex, wanted, cancellationToken) ? (object)true : null,
+                () => WriteSlotOnce(matrixIndex, wanted, cancellationToken) ? true : null,
                 "SetKeyMappingAsync", cancellationToken) != null,
                 CancellationToken.None)
                 .ConfigureAwait(false);

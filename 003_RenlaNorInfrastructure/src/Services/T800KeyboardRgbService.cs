@@ -80,17 +80,17 @@ public class T800KeyboardRgbService : IDeviceRgbService
         // The gate is taken before the device is opened, and the grant is held until the method
         // returns. A timeout reports failure without touching the device.
         using var grant = await DeviceGate.TryAcquireAsync(
-            ((HidSharp.Device)_device).DevicePath, DeviceGate.ForegroundWriteTimeout)
+            _device.DevicePath, DeviceGate.ForegroundWriteTimeout)
             .ConfigureAwait(false);
         if (grant is null)
         {
-            _logger?.LogWarning("[LED] T800 gave up waiting for the device gate on {Path}", ((HidSharp.Device)_device).DevicePath);
+            _logger?.LogWarning("[LED] T800 gave up waiting for the device gate on {Path}", _device.DevicePath);
             return false;
         }
 
         if (!_device.TryOpen(out var stream))
         {
-            _logger?.LogWarning("[LED] T800 HidSharp TryOpen failed on {Path}", ((HidSharp.Device)_device).DevicePath);
+            _logger?.LogWarning("[LED] T800 HidSharp TryOpen failed on {Path}", _device.DevicePath);
             return false;
         }
 
