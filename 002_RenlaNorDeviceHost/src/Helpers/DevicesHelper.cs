@@ -57,7 +57,7 @@ namespace RenlaNor.DeviceHost.Helpers
         public static HidDeviceResponse Map(HidDeviceState hidDeviceState)
         {
             ArgumentNullException.ThrowIfNull(hidDeviceState);
-            var hidDeviceResponse = new HidDeviceResponse
+            return new HidDeviceResponse
             {
                 ProductId = hidDeviceState.ProductId,
                 VendorId = hidDeviceState.VendorId,
@@ -72,7 +72,6 @@ namespace RenlaNor.DeviceHost.Helpers
                 DeviceKey = hidDeviceState.DeviceKey ?? string.Empty,
                 LastTimeUpdated = Timestamp.FromDateTime(DateTime.UtcNow)
             };
-            return hidDeviceResponse;
         }
 
         public static BluetoothDeviceState Map(BluetoothDeviceConnectionChangedEventArgs e)
@@ -93,7 +92,7 @@ namespace RenlaNor.DeviceHost.Helpers
         public static BluetoothDeviceResponse Map(BluetoothDeviceState bluetoothDeviceState)
         {
             ArgumentNullException.ThrowIfNull(bluetoothDeviceState);
-            var bluetoothDeviceResponse = new BluetoothDeviceResponse
+            return new BluetoothDeviceResponse
             {
                 DeviceId = bluetoothDeviceState.DeviceId,
                 Name = bluetoothDeviceState.Name,
@@ -103,7 +102,6 @@ namespace RenlaNor.DeviceHost.Helpers
                 ClientName = bluetoothDeviceState.ClientName,
                 BatteryLevel = bluetoothDeviceState.BatteryLevel
             };
-            return bluetoothDeviceResponse;
         }
     }
 }

@@ -970,9 +970,7 @@ public class DeviceService : Device.DeviceBase
                     await SendHidDevicesChanged(responseStream, 0, hidDevices);
                     // Bluetooth devices are sent one message each, and all with RequestId 0 like
                     // the event-driven pushes.
-                    var bluetoothDevicesList = await _bluetoothDeviceDiscoveryService.GetBluetoothDevicesAsync();
-
-                    foreach (var bluetoothDevice in bluetoothDevicesList)
+                    foreach (var bluetoothDevice in await _bluetoothDeviceDiscoveryService.GetBluetoothDevicesAsync())
                         await SendBluetoothDevicesChanged(responseStream, 0, bluetoothDevice);
 
                     // Ask the monitors to push the current state right away:
