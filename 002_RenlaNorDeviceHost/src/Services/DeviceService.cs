@@ -122,7 +122,7 @@ public class DeviceService : Device.DeviceBase
         try
         {
             var candidates = _hidDeviceProvider.GetDevices()
-                .Where(d => d.VendorID == 0x0D8C && d.ProductID == 0x0334);
+                .Where(d => d.VendorID == CosmoStateReader.VendorId && d.ProductID == CosmoStateReader.ProductId);
             // With no key, the first enumerated match is used, which is only unambiguous while one
             // such device is connected. With a key, the device whose container ID equals it is
             // used.
