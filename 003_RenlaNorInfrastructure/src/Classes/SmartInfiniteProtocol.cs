@@ -123,8 +123,8 @@ public static class SmartInfiniteProtocol
         int sum = report[1] + report[2] + report[3] + report[4];
         // Only report[4] payload bytes are summed, and the bound on report.Length keeps a length
         // above 56 from reading past a 64-byte report.
-        for (int i = 0; i < len && 8 + i < report.Length; i++)
-            sum += report[8 + i];
+        for (int i = 0; i < len && HeaderLength + i < report.Length; i++)
+            sum += report[HeaderLength + i];
         // The sum is truncated to 16 bits; with at most 4 + 56 bytes of 255 each it stays at
         // 15300, so no wrap occurs for a full report.
         return (ushort)sum;

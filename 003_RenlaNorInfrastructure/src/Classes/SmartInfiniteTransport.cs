@@ -106,11 +106,11 @@ internal sealed class SmartInfiniteTransport
     /// </summary>
     public byte[]? ReadBlock(ISmartInfiniteIo io, byte readCommand)
     {
-        var block = new byte[64];
+        var block = new byte[SmartInfiniteDeviceInfo.Length];
         bool got = false;
         // Device info is fetched as a 56-byte chunk then an 8-byte chunk because one report
         // carries at most 56 payload bytes; together they fill the 64-byte block.
-        foreach (var (addr, len) in new (ushort, int)[] { (0, 56), (56, 8) })
+        foreach (var (addr, len) in new (ushort, int)[] { (0, SmartInfiniteProtocol.MaxPayloadLength), (SmartInfiniteProtocol.MaxPayloadLength, 8) })
         {
             io.Write(SmartInfiniteProtocol.BuildReadCommand(readCommand, addr, (byte)len));
             var reply = ReplyFor(io, readCommand, addr);
@@ -217,7 +217,7 @@ internal sealed class SmartInfiniteTransport
         const int maxReadsPerCommand = 5;
         for (int i = 0; i < maxReadsPerCommand; i++)
         {
-            var report = new byte[64];
+            var report = new byte[SmartInfiniteProtocol.ReportLength];
             int read;
             try { read = io.Read(report); }
             // A read timeout means no reply is coming.

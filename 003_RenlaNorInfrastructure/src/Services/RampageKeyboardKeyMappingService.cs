@@ -59,7 +59,7 @@ namespace RenlaNor.Infrastructure.Services
         /// maxPayload is not range-checked here, unlike in RampageKeyboardRgbService. It sets the
         /// chunk size for both the read and the write chunk lists.
         /// </summary>
-        public RampageKeyboardKeyMappingService(HidDevice device, ILogger? logger = null, int maxPayload = 56)
+        public RampageKeyboardKeyMappingService(HidDevice device, ILogger? logger = null, int maxPayload = SmartInfiniteProtocol.MaxPayloadLength)
         {
             _device  = device ?? throw new ArgumentNullException(nameof(device));
             _logger  = logger;
@@ -93,7 +93,7 @@ namespace RenlaNor.Infrastructure.Services
             using var gate = await DeviceGate.AcquireAsync(_device.DevicePath, cancellationToken).ConfigureAwait(false);
 
             // The "current" table (cmd 0x17), the same one the write path reads and verifies against.
-            var table = await ReadTableAsync(0x17, cancellationToken).ConfigureAwait(false);
+            var table = await ReadTableAsync(SmartInfiniteProtocol.CmdReadKeyInfo, cancellationToken).ConfigureAwait(false);
             if (table is null)
             {
                 _logger?.LogWarning("[KEY] Rampage key-matrix read failed on {Path}", _device.DevicePath);
@@ -105,7 +105,7 @@ namespace RenlaNor.Infrastructure.Services
             {
                 _logger?.LogError(
                     "[KEY] Rampage key-matrix read looks misaligned ({Valid}/{Total} slots have a known TYPE byte) — discarding",
-                    validSlots, 96);
+                    validSlots, RampageProtocol.KeySlots);
                 return null;
             }
             var result = RampageProtocol.ParseTable(table, maxSlot);
@@ -162,8 +162,8 @@ namespace RenlaNor.Infrastructure.Services
         /// </summary>
         private void LogBothTableViews(HidStream stream, byte matrixIndex, string tag, CancellationToken cancellationToken)
         {
-            var defaultTable = ReadTableOnStream(stream, 0x16, cancellationToken);
-            var currentTable = ReadTableOnStream(stream, 0x17, cancellationToken);
+            var defaultTable = ReadTableOnStream(stream, SmartInfiniteProtocol.CmdReadDefaultKeyInfo, cancellationToken);
+            var currentTable = ReadTableOnStream(stream, SmartInfiniteProtocol.CmdReadKeyInfo, cancellationToken);
             var defaultSlot = defaultTable is null ? "read failed" : RampageProtocol.ReadSlot(defaultTable, matrixIndex).ToString();
             var currentSlot = currentTable is null ? "read failed" : RampageProtocol.ReadSlot(currentTable, matrixIndex).ToString();
             _logger?.LogWarning(
@@ -192,7 +192,7 @@ namespace RenlaNor.Infrastructure.Services
 
                 // One point of reference for the whole cycle: the copy-out, and the verification
                 // after the write, both read the same table.
-                var table = ReadTableOnStream(stream, 0x17, cancellationToken);
+                var table = ReadTableOnStream(stream, SmartInfiniteProtocol.CmdReadKeyInfo, cancellationToken);
                 if (table is null)
                 {
                     _logger?.LogWarning("[KEY] Rampage aborting write to slot {Slot}: could not read the current table", matrixIndex);
@@ -206,7 +206,7 @@ namespace RenlaNor.Infrastructure.Services
                 {
                     _logger?.LogError(
                         "[KEY] Rampage aborting write to slot {Slot}: the table we read does not look like a key matrix ({Valid}/{Total} slots have a known TYPE byte). Refusing to write it back.",
-                        matrixIndex, validSlots, 96);
+                        matrixIndex, validSlots, RampageProtocol.KeySlots);
                     return false;
                 }
                 var before = RampageProtocol.ReadSlot(table, matrixIndex);
@@ -222,7 +222,7 @@ namespace RenlaNor.Infrastructure.Services
                 // Gives the firmware time to commit the write before the table is read back.
                 Thread.Sleep(PostWriteSettleMs);
                 // Verify from the same table the copy-out read.
-                var after = ReadTableOnStream(stream, 0x17, cancellationToken);
+                var after = ReadTableOnStream(stream, SmartInfiniteProtocol.CmdReadKeyInfo, cancellationToken);
                 if (after is null)
                 {
                     _logger?.LogWarning("[KEY] Rampage wrote slot {Slot} but could not read it back", matrixIndex);
@@ -310,10 +310,10 @@ namespace RenlaNor.Infrastructure.Services
             if (reply[1] != readCommand) return false;
             // Only status 0x55 is accepted. Any other status drops the reply, and the chunk stays
             // missing until it is re-requested.
-            if (reply[7] != 0x55)
+            if (reply[SmartInfiniteProtocol.ResponseStatusOffset] != SmartInfiniteProtocol.ResponseSuccess)
             {
                 _logger?.LogWarning("[KEY] Rampage cmd 0x{Cmd:X2} reply status 0x{Status:X2} (expected 0x55)",
-                    reply[1], reply[7]);
+                    reply[1], reply[SmartInfiniteProtocol.ResponseStatusOffset]);
                 return false;
             }
             // The address is little-endian, for example bytes 0x38 and 0x00 give 0x0038 = 56.
@@ -332,7 +332,7 @@ namespace RenlaNor.Infrastructure.Services
 
             // The echoed address doubles as the table offset, and the length comes from the
             // requested chunk, not from the reply.
-            Buffer.BlockCopy(reply, 8, table, addr, chunks[index].length);
+            Buffer.BlockCopy(reply, SmartInfiniteProtocol.ResponsePayloadOffset, table, addr, chunks[index].length);
             filled[index] = true;
             return true;
         }
@@ -364,10 +364,10 @@ namespace RenlaNor.Infrastructure.Services
         {
             // The buffer is 384 bytes, but only the first 288 are requested. The bytes beyond 288
             // stay zero.
-            var table  = new byte[384];
+            var table  = new byte[SmartInfiniteProtocol.KeyMatrixTableSize];
             // With the default payload of 56, and assuming EnumerateChunks splits the 288 bytes
             // evenly, there would be six chunks: five of 56 and one of 8.
-            IReadOnlyList<(ushort addr, int length)> chunks = RampageProtocol.EnumerateChunks(288, _maxPayload);
+            IReadOnlyList<(ushort addr, int length)> chunks = RampageProtocol.EnumerateChunks(RampageProtocol.KeyTableBytes, _maxPayload);
             var filled = new bool[chunks.Count];
             int remaining = chunks.Count;
 
@@ -428,10 +428,10 @@ namespace RenlaNor.Infrastructure.Services
                     _logger?.LogInformation("[KEY] Rampage write cancelled at addr=0x{Addr:X4}; the partial transfer is discarded by the firmware", addr);
                     return false;
                 }
-                var request = RampageProtocol.BuildCommand(0x18, addr, table.AsSpan(addr, length));
+                var request = RampageProtocol.BuildCommand(SmartInfiniteProtocol.CmdSetKeyInfo, addr, table.AsSpan(addr, length));
                 stream.Write(request);
 
-                var ack = ReadAckFor(stream, 0x18, addr);
+                var ack = ReadAckFor(stream, SmartInfiniteProtocol.CmdSetKeyInfo, addr);
                 if (ack is null)
                 {
                     // A missing ack is only logged. The write keeps going and still reports
@@ -441,11 +441,11 @@ namespace RenlaNor.Infrastructure.Services
                 }
                 else
                 {
-                    byte status = ack[7];
-                    if (status == 0x55) acked++;
+                    byte status = ack[SmartInfiniteProtocol.ResponseStatusOffset];
+                    if (status == SmartInfiniteProtocol.ResponseSuccess) acked++;
                     _logger?.LogInformation("[KEY] Rampage write addr=0x{Addr:X4} req={Req} ack={Ack} status=0x{Status:X2}{Note}",
                         addr, BitConverter.ToString(request, 0, 8), BitConverter.ToString(ack, 0, 8), status,
-                        status == 0x55 ? "" : "  <-- NOT 0x55, firmware rejected this packet");
+                        status == SmartInfiniteProtocol.ResponseSuccess ? "" : "  <-- NOT 0x55, firmware rejected this packet");
                 }
                 Thread.Sleep(InterPacketDelayMs);
             }
@@ -476,13 +476,13 @@ namespace RenlaNor.Infrastructure.Services
 
         private byte[]? ReadReply(HidStream stream)
         {
-            var buffer = new byte[64];
+            var buffer = new byte[SmartInfiniteProtocol.ReportLength];
             try
             {
                 int count = stream.Read(buffer);
                 // At least 8 bytes are needed for the header fields read at indexes 1-7. The full
                 // buffer is returned either way, and its unread tail is zero.
-                if (count >= 8) return buffer;
+                if (count >= SmartInfiniteProtocol.ResponsePayloadOffset) return buffer;
                 _logger?.LogWarning("[KEY] Rampage short reply ({N} bytes)", count);
                 return null;
             }

@@ -43,7 +43,7 @@ namespace RenlaNor.Infrastructure.Services
         private readonly ILogger? _logger;
         private readonly int _maxPayload;
 
-        public RampageKeyboardRgbService(HidDevice device, ILogger? logger = null, int maxPayload = 56)
+        public RampageKeyboardRgbService(HidDevice device, ILogger? logger = null, int maxPayload = SmartInfiniteProtocol.MaxPayloadLength)
         {
             _device  = device ?? throw new ArgumentNullException(nameof(device));
             _logger  = logger;
@@ -55,7 +55,7 @@ namespace RenlaNor.Infrastructure.Services
         private static int ValidateMaxPayload(int maxPayload)
         {
             ArgumentOutOfRangeException.ThrowIfLessThan(maxPayload, 1, nameof(maxPayload));
-            ArgumentOutOfRangeException.ThrowIfGreaterThan(maxPayload, 56, nameof(maxPayload));
+            ArgumentOutOfRangeException.ThrowIfGreaterThan(maxPayload, SmartInfiniteProtocol.MaxPayloadLength, nameof(maxPayload));
             return maxPayload;
         }
 

@@ -23,7 +23,7 @@ public class SmartInfiniteActuationService : IKeyboardActuationService
     private const int PostWriteSettleMs = 80;
 
     /// <summary>
-    /// Table 56 is handed to the transport here; reads of the travel area go to table 56 and writes
+    /// The transport carries up to 56 payload bytes a report; reads of the travel area go to table 56 and writes
     /// go to table 57 (see ReadArea and the WriteTable calls).
     /// </summary>
     public SmartInfiniteActuationService(HidDevice device, string modelName,
@@ -33,7 +33,7 @@ public class SmartInfiniteActuationService : IKeyboardActuationService
         _devicePath = device.DevicePath;
         _logger = logger;
         _tag = $"ACT {modelName}";
-        _transport = new SmartInfiniteTransport(device, _tag, logger, 56);
+        _transport = new SmartInfiniteTransport(device, _tag, logger, SmartInfiniteProtocol.MaxPayloadLength);
     }
 
     // Test seam: drive the service through a supplied transport.
@@ -208,7 +208,7 @@ public class SmartInfiniteActuationService : IKeyboardActuationService
                 _tag, press, release, values.RapidTrigger, quickPress, quickRelease, area.Length);
             // The full area is sent back, so every byte that was not patched is written again with
             // the value just read.
-            if (!_transport.WriteTable(io, 57, area,
+            if (!_transport.WriteTable(io, SmartInfiniteProtocol.CmdWriteTravelArea, area,
                     area.Length, cancellationToken))
             {
                 return null;
@@ -293,7 +293,7 @@ public class SmartInfiniteActuationService : IKeyboardActuationService
             _logger?.LogInformation(
                 "[{Tag}] writing travel area for {Count} slots: press={Press} release={Release} rt={Rt} qp={Qp} qr={Qr} steps",
                 _tag, targets.Count, press, release, values.RapidTrigger, quickPress, quickRelease);
-            if (!_transport.WriteTable(io, 57, area,
+            if (!_transport.WriteTable(io, SmartInfiniteProtocol.CmdWriteTravelArea, area,
                     area.Length, cancellationToken))
             {
                 return null;
@@ -405,6 +405,6 @@ public class SmartInfiniteActuationService : IKeyboardActuationService
     /// read at exactly the size Device Info reports.
     /// </summary>
     private byte[]? ReadArea(ISmartInfiniteIo io, int dataSize, CancellationToken cancellationToken) =>
-        _transport.ReadTable(io, 56, dataSize, dataSize,
+        _transport.ReadTable(io, SmartInfiniteProtocol.CmdReadTravelArea, dataSize, dataSize,
             cancellationToken);
 }

@@ -40,7 +40,7 @@ public class SmartInfiniteExtendedKeysService : IKeyboardExtendedKeysService
         _tag = "EXT " + modelName;
         // This service creates the transport itself. The injected constructor below leaves
         // ownership with the caller.
-        _transport = new SmartInfiniteTransport(device, _tag, logger, 56);
+        _transport = new SmartInfiniteTransport(device, _tag, logger, SmartInfiniteProtocol.MaxPayloadLength);
     }
 
     /// <summary>
@@ -158,7 +158,7 @@ public class SmartInfiniteExtendedKeysService : IKeyboardExtendedKeysService
             (var area, var matrix, var placed) = plan.Value;
             _logger?.LogInformation(
                 "[{Tag}] writing advanced-key area ({AreaBytes} B, {Records} record(s)) then the full {MatrixBytes}-byte matrix (attempt {Attempt}/{Attempts})",
-                _tag, area.Length, placed.Count, 384, attempt, WriteAttempts);
+                _tag, area.Length, placed.Count, SmartInfiniteProtocol.KeyMatrixTableSize, attempt, WriteAttempts);
             // Cancellation is checked only before the first packet. After a write has started, a
             // retry still runs to the end so the board is not left half-written; that is also why
             // the writes take CancellationToken.None.
@@ -170,18 +170,18 @@ public class SmartInfiniteExtendedKeysService : IKeyboardExtendedKeysService
 
             // In order: the records exist before anything points at them, and the
             // matrix goes last.
-            if (!_transport.WriteTable(io, 59, area, area.Length, CancellationToken.None))
+            if (!_transport.WriteTable(io, SmartInfiniteProtocol.CmdWriteAdvancedKeyArea, area, area.Length, CancellationToken.None))
                 return null;
             // Pause after each write before the next command. The readback depends on the board
             // having settled.
             Thread.Sleep(PostWriteSettleMs);
-            if (!_transport.WriteTable(io, 24, matrix, 384, CancellationToken.None))
+            if (!_transport.WriteTable(io, SmartInfiniteProtocol.CmdSetKeyInfo, matrix, SmartInfiniteProtocol.KeyMatrixTableSize, CancellationToken.None))
                 return null;
             Thread.Sleep(PostWriteSettleMs);
 
             // Verify the readback against what was just committed — byte-exact.
             var areaAfter = ReadArea(io, snapshot.Info, cancellationToken);
-            var matrixAfter = ReadTable(io, 23, snapshot.Info, cancellationToken);
+            var matrixAfter = ReadTable(io, SmartInfiniteProtocol.CmdReadKeyInfo, snapshot.Info, cancellationToken);
             if (areaAfter == null || matrixAfter == null)
             {
                 _logger?.LogWarning("[{Tag}] wrote both regions but could not read them back", _tag);
@@ -363,10 +363,10 @@ public class SmartInfiniteExtendedKeysService : IKeyboardExtendedKeysService
             return (SnapshotOutcome.Unsupported, null);
         }
 
-        var (factoryOutcome, factory) = ReadPlausibleTable(io, 22, info, "factory", cancellationToken);
+        var (factoryOutcome, factory) = ReadPlausibleTable(io, SmartInfiniteProtocol.CmdReadDefaultKeyInfo, info, "factory", cancellationToken);
         if (factory == null)
             return (factoryOutcome, null);
-        var (currentOutcome, current) = ReadPlausibleTable(io, 23, info, "current", cancellationToken);
+        var (currentOutcome, current) = ReadPlausibleTable(io, SmartInfiniteProtocol.CmdReadKeyInfo, info, "current", cancellationToken);
         if (current == null)
             return (currentOutcome, null);
 
@@ -410,16 +410,16 @@ public class SmartInfiniteExtendedKeysService : IKeyboardExtendedKeysService
         }
 
         // Matrix first, then a blank area.
-        if (!_transport.WriteTable(io, 24, matrix, 384, CancellationToken.None))
+        if (!_transport.WriteTable(io, SmartInfiniteProtocol.CmdSetKeyInfo, matrix, SmartInfiniteProtocol.KeyMatrixTableSize, CancellationToken.None))
             return (SnapshotOutcome.Failed, null);
         Thread.Sleep(PostWriteSettleMs);
         // An all-zero buffer the size of the whole area blanks every record, including foreign
         // ones.
-        if (!_transport.WriteTable(io, 59, new byte[info.AdvancedKeyAreaBytes], info.AdvancedKeyAreaBytes, CancellationToken.None))
+        if (!_transport.WriteTable(io, SmartInfiniteProtocol.CmdWriteAdvancedKeyArea, new byte[info.AdvancedKeyAreaBytes], info.AdvancedKeyAreaBytes, CancellationToken.None))
             return (SnapshotOutcome.Failed, null);
         Thread.Sleep(PostWriteSettleMs);
 
-        var (currentOutcome, currentAfterReset) = ReadPlausibleTable(io, 23, info, "current", cancellationToken);
+        var (currentOutcome, currentAfterReset) = ReadPlausibleTable(io, SmartInfiniteProtocol.CmdReadKeyInfo, info, "current", cancellationToken);
         if (currentAfterReset == null)
             return (currentOutcome, null);
         var areaAfterReset = ReadArea(io, info, cancellationToken);
@@ -473,11 +473,11 @@ public class SmartInfiniteExtendedKeysService : IKeyboardExtendedKeysService
     /// Every failure mode is a <c>null</c> the caller reports.
     /// </summary>
     private byte[]? ReadTable(ISmartInfiniteIo io, byte readCommand, SmartInfiniteDeviceInfo info, CancellationToken cancellationToken)
-        => _transport.ReadTable(io, readCommand, info.MatrixBytes, 384, cancellationToken);
+        => _transport.ReadTable(io, readCommand, info.MatrixBytes, SmartInfiniteProtocol.KeyMatrixTableSize, cancellationToken);
 
     /// <summary>The advanced-key area, read whole.</summary>
     private byte[]? ReadArea(ISmartInfiniteIo io, SmartInfiniteDeviceInfo info, CancellationToken cancellationToken)
-        => _transport.ReadTable(io, 58, info.AdvancedKeyAreaBytes, info.AdvancedKeyAreaBytes, cancellationToken);
+        => _transport.ReadTable(io, SmartInfiniteProtocol.CmdReadAdvancedKeyArea, info.AdvancedKeyAreaBytes, info.AdvancedKeyAreaBytes, cancellationToken);
 
     /// <summary>Managed-payload encoder for the requested mode (no eligibility here).</summary>
     private static byte[]? TryEncodeManaged(ExtendedKeyEntry entry, byte[] factory, out string? reason)
@@ -510,7 +510,7 @@ public class SmartInfiniteExtendedKeysService : IKeyboardExtendedKeysService
                 return SmartInfiniteAdvancedKeyArea.EncodeSocd(entry.Slot1, socdKeys.Value.Key1, entry.Slot2, socdKeys.Value.Key2, entry.Priority);
 
             case ExtendedKeyMode.ModTap:
-                if (entry.Slot2 != -1 || entry.Priority != 0)
+                if (entry.Slot2 != ExtendedKeyEntry.NoSlot || entry.Priority != 0)
                 {
                     reason = "a Mod-Tap entry carries no second slot and no priority";
                     return null;
@@ -535,7 +535,7 @@ public class SmartInfiniteExtendedKeysService : IKeyboardExtendedKeysService
             case ExtendedKeyMode.Toggle:
                 // A Toggle uses only HoldKey as its output, so any TapKey is refused rather than
                 // silently ignored.
-                if (entry.Slot2 != -1 || entry.Priority != 0 || !entry.TapKey.IsNone)
+                if (entry.Slot2 != ExtendedKeyEntry.NoSlot || entry.Priority != 0 || !entry.TapKey.IsNone)
                 {
                     reason = "a Toggle entry carries no second slot, no priority and no tap output";
                     return null;
@@ -572,7 +572,7 @@ public class SmartInfiniteExtendedKeysService : IKeyboardExtendedKeysService
     }
 
     /// <summary>The record types this build manages: Mod-Tap, Toggle, SOCD and Rapid Snap.</summary>
-    private static bool IsManagedType(byte type) => type is >= 0x81 and <= 0x84;
+    private static bool IsManagedType(byte type) => type is >= SmartInfiniteProtocol.TypeExtendedModTap and <= SmartInfiniteProtocol.TypeExtendedRapidSnap;
 
     /// <summary>A record is managed when its type is managed and it decodes back into an entry.</summary>
     private static bool IsManagedRecord(AdvancedKeyRecord record) => IsManagedType(record.Type) && TryDecodeManaged(record) != null;
@@ -583,14 +583,14 @@ public class SmartInfiniteExtendedKeysService : IKeyboardExtendedKeysService
     /// </summary>
     private static ExtendedKeyEntry? TryDecodeManaged(AdvancedKeyRecord record)
     {
-        if (record.Type == 0x84
+        if (record.Type == SmartInfiniteProtocol.TypeExtendedRapidSnap
             && SmartInfiniteAdvancedKeyArea.TryDecodeRapidSnap(record.Bytes, out var rapidSnap)
             && PointersNameTheSamePair(record, rapidSnap.Slot1, rapidSnap.Slot2))
         {
             return ExtendedKeyEntry.RapidSnap(rapidSnap.Slot1, rapidSnap.Slot2);
         }
 
-        if (record.Type == 0x83
+        if (record.Type == SmartInfiniteProtocol.TypeExtendedSocd
             && SmartInfiniteAdvancedKeyArea.TryDecodeSocd(record.Bytes, out var socd)
             && IsSocdPriority(socd.Priority)
             && PointersNameTheSamePair(record, socd.Slot1, socd.Slot2))
@@ -598,7 +598,7 @@ public class SmartInfiniteExtendedKeysService : IKeyboardExtendedKeysService
             return ExtendedKeyEntry.Socd(socd.Slot1, socd.Slot2, socd.Priority);
         }
 
-        if (record.Type == 0x81
+        if (record.Type == SmartInfiniteProtocol.TypeExtendedModTap
             && record.Slots.Count == 1
             && SmartInfiniteAdvancedKeyArea.TryDecodeModTap(record.Bytes, out var modTap)
             && IsTimeMs(modTap.TimeMs)
@@ -608,7 +608,7 @@ public class SmartInfiniteExtendedKeysService : IKeyboardExtendedKeysService
             return ExtendedKeyEntry.ModTap(record.Slots[0], modTap.TimeMs, ExtendedKeyCode.FromMatrixRecord(holdRecord), ExtendedKeyCode.FromMatrixRecord(tapRecord));
         }
 
-        if (record.Type == 0x82
+        if (record.Type == SmartInfiniteProtocol.TypeExtendedToggle
             && record.Slots.Count == 1
             && SmartInfiniteAdvancedKeyArea.TryDecodeToggle(record.Bytes, out var toggle)
             && IsTimeMs(toggle.TimeMs)
@@ -654,7 +654,7 @@ public class SmartInfiniteExtendedKeysService : IKeyboardExtendedKeysService
         reason = null;
         // Only this type byte is checked for a mask plus a usage. Other outputs go straight to the
         // plain-key test.
-        if (output.TypeByte == 0x10 && output.Code1 != 0 && output.Code2 != 0)
+        if (output.TypeByte == KeyMatrixRecord.KeyboardType && output.Code1 != 0 && output.Code2 != 0)
         {
             reason = $"the {role} output {output} carries both a modifier mask and a usage";
             return null;

@@ -29,7 +29,7 @@ public class SmartInfiniteKeyMappingService : IKeyboardKeyMappingService
         _logger = logger;
         _tag = "KEY " + modelName;
         // 56 keeps every report inside the full-size control-interface output report.
-        _transport = new SmartInfiniteTransport(device, _tag, logger, 56);
+        _transport = new SmartInfiniteTransport(device, _tag, logger, SmartInfiniteProtocol.MaxPayloadLength);
     }
 
     internal SmartInfiniteKeyMappingService(SmartInfiniteTransport transport, string modelName, ILogger? logger = null)
@@ -253,16 +253,16 @@ public class SmartInfiniteKeyMappingService : IKeyboardKeyMappingService
 
             _logger?.LogInformation(
                 "[{Tag}] slot {Slot} {Before} -> {Wanted}, writing back the full {Bytes}-byte table",
-                _tag, matrixIndex, before, wanted, 384);
+                _tag, matrixIndex, before, wanted, SmartInfiniteProtocol.KeyMatrixTableSize);
 
             // The whole 384-byte table goes back, not just the patched slot. Every other slot must
             // therefore still hold exactly what was read, which is why plausibility is checked
             // first.
             if (!_transport.WriteTable(
                     io,
-                    0x18,
+                    SmartInfiniteProtocol.CmdSetKeyInfo,
                     table,
-                    384,
+                    SmartInfiniteProtocol.KeyMatrixTableSize,
                     cancellationToken))
             {
                 return false;
@@ -309,9 +309,9 @@ public class SmartInfiniteKeyMappingService : IKeyboardKeyMappingService
         // family.
         return _transport.ReadTable(
             io,
-            0x17,
+            SmartInfiniteProtocol.CmdReadKeyInfo,
             info.MatrixBytes,
-            384,
+            SmartInfiniteProtocol.KeyMatrixTableSize,
             cancellationToken);
     }
 }

@@ -44,7 +44,7 @@ public class SmartInfiniteMacroService : IKeyboardMacroService
     private readonly SmartInfiniteTransport _transport;
 
     public SmartInfiniteMacroService(
-        HidDevice device, string modelName, ILogger? logger = null, int maxPayload = 56)
+        HidDevice device, string modelName, ILogger? logger = null, int maxPayload = SmartInfiniteProtocol.MaxPayloadLength)
     {
         ArgumentNullException.ThrowIfNull(device);
         _devicePath = device.DevicePath;
@@ -177,11 +177,11 @@ public class SmartInfiniteMacroService : IKeyboardMacroService
                 "[{Tag}] library did not fit entirely: {Mouse} mouse event(s) dropped, " +
                 "{Trunc} macro(s) truncated at {Cap} events, {Skipped} macro(s) skipped",
                 _tag, packed.DroppedMouseEvents, packed.TruncatedMacros,
-                60, packed.SkippedMacros);
+                SmartInfiniteMacroEncoder.MaxEventsPerMacro, packed.SkippedMacros);
         }
 
         if (!_transport.WriteTable(
-                io, 0x1C, packed.Buffer, packed.Buffer.Length,
+                io, SmartInfiniteProtocol.CmdWriteMacroInfo, packed.Buffer, packed.Buffer.Length,
                 cancellationToken))
         {
             // write did not complete; the transport's retry decides
@@ -203,13 +203,13 @@ public class SmartInfiniteMacroService : IKeyboardMacroService
         // Only DataLen bytes are read and compared, not the whole macro region. Bytes past the
         // packed data are never checked.
         var verified = _transport.ReadTable(
-            io, 0x1B, total, total, cancellationToken);
+            io, SmartInfiniteProtocol.CmdReadMacroInfo, total, total, cancellationToken);
 
         if (verified == null)
         {
             _logger?.LogWarning(
                 "[{Tag}] could not read the macro library back (cmd 0x{Cmd:X2}); retrying the upload",
-                _tag, (byte)0x1B);
+                _tag, SmartInfiniteProtocol.CmdReadMacroInfo);
 
             return null;
         }
