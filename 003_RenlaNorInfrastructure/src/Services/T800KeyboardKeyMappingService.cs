@@ -102,11 +102,11 @@ public partial class T800KeyboardKeyMappingService : IKeyboardKeyMappingService
 
         // The slot range is fixed at 128 whatever maxSlot callers pass elsewhere. It is checked
         // before taking the device gate, so a bad slot never waits on other operations.
-        if (matrixIndex >= 128)
+        if (matrixIndex >= Ry5088Protocol.MatrixSlots)
         {
             _logger?.LogWarning(
                 "[{Tag}] slot {Slot} is outside this model's {Total}-slot matrix",
-                _tag, matrixIndex, 128);
+                _tag, matrixIndex, Ry5088Protocol.MatrixSlots);
             return false;
         }
 
@@ -227,10 +227,10 @@ public partial class T800KeyboardKeyMappingService : IKeyboardKeyMappingService
         {
             // 512 bytes is eight pages of 64, and page N lands at offset N*64, so page 3 fills
             // bytes 192..255.
-            var matrix = new byte[512];
+            var matrix = new byte[Ry5088Protocol.MatrixBytes];
             // One byte more than a page, because byte 0 of a feature report is the report ID and
             // the 64 data bytes start at index 1.
-            var report = new byte[65];
+            var report = new byte[Ry5088Protocol.ReportLength];
 
             for (byte page = 0; page < 8; page++)
             {
@@ -261,7 +261,7 @@ public partial class T800KeyboardKeyMappingService : IKeyboardKeyMappingService
 
                 // Skips the report-ID byte and copies exactly 64 data bytes, so the destination
                 // never runs past 512 for pages 0..7.
-                Buffer.BlockCopy(report, 1, matrix, page * 64, 64);
+                Buffer.BlockCopy(report, 1, matrix, page * Ry5088Protocol.ReadPageBytes, Ry5088Protocol.ReadPageBytes);
             }
 
             return matrix;

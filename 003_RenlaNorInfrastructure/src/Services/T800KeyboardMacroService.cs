@@ -157,7 +157,7 @@ public class T800KeyboardMacroService : IKeyboardMacroService
         {
             _logger?.LogWarning(
                 "[{Tag}] library did not fit entirely: {Dropped} unsupported event(s) dropped, {Trunc} macro(s) truncated at {Cap} events",
-                _tag, dropped, truncated, 60);
+                _tag, dropped, truncated, Ry5088MacroEncoder.MaxEvents);
         }
 
         return blobs;
@@ -187,7 +187,7 @@ public class T800KeyboardMacroService : IKeyboardMacroService
                 var blob = blobs[slot];
                 // This rounds up to whole 56-byte write pages, so a 120-byte blob is sent as three
                 // pages: 56, 56 and 8.
-                var pages = (blob.Length + 56 - 1) / 56;
+                var pages = (blob.Length + Ry5088Protocol.MacroWritePageBytes - 1) / Ry5088Protocol.MacroWritePageBytes;
 
                 for (byte page = 0; page < pages; page++)
                 {
@@ -198,10 +198,10 @@ public class T800KeyboardMacroService : IKeyboardMacroService
                         return false;
                     }
 
-                    var offset = page * 56;
+                    var offset = page * Ry5088Protocol.MacroWritePageBytes;
                     // The last page carries only the remainder. The final-page flag below marks it
                     // so the firmware can tell where the blob ends.
-                    var length = Math.Min(56, blob.Length - offset);
+                    var length = Math.Min(Ry5088Protocol.MacroWritePageBytes, blob.Length - offset);
 
                     var packet = Ry5088Protocol.BuildSetMacroPage(
                         slot, page, blob.AsSpan(offset, length),
@@ -240,7 +240,7 @@ public class T800KeyboardMacroService : IKeyboardMacroService
 
         using (stream)
         {
-            var report = new byte[65];
+            var report = new byte[Ry5088Protocol.ReportLength];
 
             // Only slots that held real entries are read back. The trailing empty slots are
             // trusted from the write alone.
@@ -249,7 +249,7 @@ public class T800KeyboardMacroService : IKeyboardMacroService
                 var blob = blobs[slot];
                 // Verify pages are 64 bytes, not the 56 used for writing, so the same 120-byte
                 // blob is read back as two pages: 64 and 56.
-                var pages = (blob.Length + 64 - 1) / 64;
+                var pages = (blob.Length + Ry5088Protocol.ReadPageBytes - 1) / Ry5088Protocol.ReadPageBytes;
 
                 for (byte page = 0; page < pages; page++)
                 {
@@ -275,8 +275,8 @@ public class T800KeyboardMacroService : IKeyboardMacroService
                         return null;
                     }
 
-                    var offset = page * 64;
-                    var length = Math.Min(64, blob.Length - offset);
+                    var offset = page * Ry5088Protocol.ReadPageBytes;
+                    var length = Math.Min(Ry5088Protocol.ReadPageBytes, blob.Length - offset);
 
                     for (var i = 0; i < length; i++)
                     {
