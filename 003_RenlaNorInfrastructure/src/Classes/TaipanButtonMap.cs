@@ -94,7 +94,7 @@ public static class TaipanButtonMap
                 // index outside 1 to 25.
                 if (index < 1 || index > MaxButtons) continue;
                 var entry = EncodeAction(binding.Action);
-                if (entry is not null) Buffer.BlockCopy(entry, 0, table, EntryOffset(index), 4);
+                if (entry is not null) Buffer.BlockCopy(entry, 0, table, EntryOffset(index), EntryLength);
             }
         }
         return table;
@@ -130,7 +130,7 @@ public static class TaipanButtonMap
     public static byte[] CreateDefault()
     {
         var table = new byte[TableLength];
-        table[0] = 0x0A; // 10 packed button events
+        table[0] = MaxButtonEventCount; // 10 packed button events
         table[1] = 0x00;
         SetEntry(table, 1, FnLeft, 0, 0, 0);
         SetEntry(table, 2, FnRight, 0, 0, 0);

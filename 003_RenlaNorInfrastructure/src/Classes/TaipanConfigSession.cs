@@ -38,7 +38,7 @@ public static class TaipanConfigSession
         // The offset is split LSB first, so 127 is written as 0x7F, 0x00 and 4095 as 0xFF, 0x0F.
         // Only the low 16 bits of the offset are sent.
         return TaipanFrame.Build(cmd, (byte)(bankIdOffset & 0xFF), (byte)(bankIdOffset >> 8),
-            0x01, 0xD3, new byte[] { 26 });
+            0x01, 0xD3, new byte[] { TaipanButtonMap.ValidBankId });
     }
 
     /// <summary>Config-family commit without a bank id.</summary>
@@ -56,16 +56,16 @@ public static class TaipanConfigSession
     /// <summary>Reply carries the commit gate byte at offset 7
     /// (success iff reply[0]==5 && reply[2]==0xFA && reply[7]==0xEE).</summary>
     public static bool IsCommitted(ReadOnlySpan<byte> reply) =>
-        reply.Length > 7 && reply[0] == 0x05 && reply[2] == 0xFA && reply[7] == CommittedPara4;
+        reply.Length > 7 && reply[0] == TaipanFrame.ReportId && reply[2] == 0xFA && reply[7] == CommittedPara4;
 
     /// <summary>Map a config command to its apply-latch mask bit.</summary>
     public static byte? ApplyMaskFor(byte cmd) => cmd switch
     {
         0x01 => ApplyMaskConfig,
-        0x02 => ApplyMaskDpi,
-        0x03 => ApplyMaskButton,
+        TaipanDpiTable.DpiCommand => ApplyMaskDpi,
+        TaipanButtonMap.ButtonCommand => ApplyMaskButton,
         0x04 => ApplyMaskLight,
-        0x05 => ApplyMaskMacro,
+        TaipanButtonMap.MacroCommand => ApplyMaskMacro,
         _ => null
     };
 }

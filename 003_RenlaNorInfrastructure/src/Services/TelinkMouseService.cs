@@ -56,19 +56,19 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
             await UploadMacrosAsync(stream, bindings, table);
             // Command 3 carries the button table; its first two bytes go alone at address 0xD1 and
             // the entries follow at 0xD2 in 24-byte chunks.
-            byte cmd = 3;
-            await WriteFrameAsync(stream, TaipanFrame.Build(cmd, 0, 0, 2, 0xD1, table.AsSpan(0, 2)));
-            var entriesLength = table.Length - 2;
+            byte cmd = TaipanButtonMap.ButtonCommand;
+            await WriteFrameAsync(stream, TaipanFrame.Build(cmd, 0, 0, TaipanButtonMap.HeaderLength, 0xD1, table.AsSpan(0, TaipanButtonMap.HeaderLength)));
+            var entriesLength = table.Length - TaipanButtonMap.HeaderLength;
             // Offsets start at 2 to skip the header. For example, a 2 + 50 byte table gives chunks
             // of 24, 24 and 2 at offsets 2, 26 and 50.
             for (int written = 0; written < entriesLength; written += EntryPacketBytes)
             {
                 var chunkLen = Math.Min(EntryPacketBytes, entriesLength - written);
-                var offset   = 2 + written;
+                var offset   = TaipanButtonMap.HeaderLength + written;
                 await WriteFrameAsync(stream, TaipanFrame.Build(cmd, (byte)(offset & 0xFF), (byte)(offset >> 8),
                     (byte)chunkLen, 0xD2, table.AsSpan(offset, chunkLen)));
             }
-            await CommitAndApplyAsync(stream, cmd, 127);
+            await CommitAndApplyAsync(stream, cmd, TaipanButtonMap.ValidBankIdOffset);
             _logger?.LogInformation("[Taipan][Buttons] button map written for unit={Key} ({N} bindings)",
                 _deviceKey, bindings?.Count ?? 0);
             return true;
@@ -127,26 +127,26 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
             // macro bindings are dropped without error.
             if (idx < 1 || slot >= 20) continue;
             Buffer.BlockCopy(TaipanMacroEncoder.Encode(b.Macro), 0,
-                macroTable, slot * 200, 200);
+                macroTable, slot * TaipanMacroEncoder.SlotBytes, TaipanMacroEncoder.SlotBytes);
             Buffer.BlockCopy(TaipanButtonMap.EncodeMacroEntry(slot, b.Macro.Mode, b.Macro.RepeatCount), 0,
-                table, TaipanButtonMap.EntryOffset(idx), 4);
+                table, TaipanButtonMap.EntryOffset(idx), TaipanButtonMap.EntryLength);
             slot++;
         }
         if (slot == 0) return;
 
-        byte cmd = 5;
+        byte cmd = TaipanButtonMap.MacroCommand;
         // Only filled slots are sent. Three macros give 600 bytes, which is 24 frames of 25 bytes.
-        int used = slot * 200;
-        for (int off = 0; off < used; off += 25)
+        int used = slot * TaipanMacroEncoder.SlotBytes;
+        for (int off = 0; off < used; off += TaipanFrame.MaxDataLength)
         {
-            int chunk = Math.Min(25, used - off);
+            int chunk = Math.Min(TaipanFrame.MaxDataLength, used - off);
             // Matches WriteTableAsync: the first chunk is addressed 0xD1 and every later chunk
             // 0xD2.
             byte addr = (byte)(off == 0 ? 0xD1 : 0xD2);
             await WriteFrameAsync(stream, TaipanFrame.Build(cmd, (byte)(off & 0xFF), (byte)(off >> 8),
                 (byte)chunk, addr, macroTable.AsSpan(off, chunk)));
         }
-        await CommitAndApplyAsync(stream, cmd, 4095);
+        await CommitAndApplyAsync(stream, cmd, TaipanButtonMap.MacroValidBankIdOffset);
         _logger?.LogInformation("[Taipan][Macro] {N} macro slot(s) uploaded for unit={Key}", slot, _deviceKey);
     }
 
@@ -181,7 +181,7 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
         return RunWriteAsync("DPI", stream => InConfigSessionAsync(stream, async () =>
         {
             byte[] table = TaipanDpiTable.BuildTable(stages);
-            await WriteTableAsync(stream, 2, table, 127);
+            await WriteTableAsync(stream, TaipanDpiTable.DpiCommand, table, 127);
             _logger?.LogInformation("[Taipan][DPI] {N} stage(s) written for unit={Key}", stages.Length, _deviceKey);
             return true;
         }));
@@ -247,7 +247,7 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
             {
                 _logger?.LogWarning(
                     "[Taipan][Config] no known DPI stage — leaving 0x{Offset:X2} as read for {What} write on unit={Key}",
-                    17, what, _deviceKey);
+                    TaipanMsConfig.DpiStageOffset, what, _deviceKey);
             }
             // Called with -1 too; ResolveStageForWrite handles the unknown-stage case and the
             // patch may then set the stage explicitly.
@@ -285,7 +285,7 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
             if (block == null) return null;
             // A missing or empty reply leaves the stage count at 0, and LiveDpiStage is still
             // asked to infer a stage from it.
-            var countReply = await ReadTableAsync(stream, 0x42, 0, 1);
+            var countReply = await ReadTableAsync(stream, TaipanDpiTable.ReadCommand, 0, 1);
             int stageCount = countReply == null || countReply.Length <= 0 ? 0 : countReply[0];
             int live = TaipanMsConfig.LiveDpiStage(block, stageCount);
             if (_lastMsConfig == null) _lastMsConfig = block;
@@ -303,7 +303,7 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
         for (int attempt = 0; attempt < retries; attempt++)
         {
             if (attempt > 0) await Task.Delay(ReadRetryDelayMs);
-            var raw = await ReadTableAsync(stream, 0x41, 0, 19);
+            var raw = await ReadTableAsync(stream, 0x41, 0, TaipanMsConfig.Length);
             // Implausible blocks are retried like empty ones; after the last attempt null is
             // returned, never the implausible block.
             if (raw != null && TaipanMsConfig.IsPlausible(raw)) return raw;
@@ -321,7 +321,7 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
         int offset = 0;
         while (offset < length)
         {
-            int chunk = Math.Min(25, length - offset);
+            int chunk = Math.Min(TaipanFrame.MaxDataLength, length - offset);
             int start = address + offset;
             await WriteFrameAsync(stream,
                 TaipanFrame.Build(readCmd, (byte)(start & 0xFF), (byte)(start >> 8), (byte)chunk, 0, ReadOnlySpan<byte>.Empty));
@@ -335,7 +335,7 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
             if (reply == null) return null;
             // Reply payload starts at byte 8; chunk is at most 25, so bytes 8..32 fit the 33-byte
             // reply buffer exactly.
-            reply.AsSpan(8, chunk).CopyTo(result.AsSpan(offset, chunk));
+            reply.AsSpan(TaipanFrame.HeaderLength, chunk).CopyTo(result.AsSpan(offset, chunk));
             offset += chunk;
         }
         return result;
@@ -376,15 +376,15 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
     // Send the config enter until the device acks it (0x46 reply + committed check), up to five attempts.
     private async Task<bool> EnterConfigModeAsync(HidStream stream)
     {
-        for (int attempt = 1; attempt <= 5; attempt++)
+        for (int attempt = 1; attempt <= TaipanConfigSession.EnterAttempts; attempt++)
         {
             await WriteFrameAsync(stream, TaipanConfigSession.EnterFrame());
             // ConfigAckWindowMs is 250 ms, so each attempt waits about 250 ms plus the 12 ms
             // packet delay and 170 ms settle; five failed attempts cost roughly 2.2 s before
             // writing anyway.
-            byte[]? reply = await Task.Run(() => ReadReply(stream, 0x46, ConfigAckWindowMs)).WaitAsync(TimeSpan.FromMilliseconds(ConfigAckWindowMs + 250));
+            byte[]? reply = await Task.Run(() => ReadReply(stream, TaipanConfigSession.SetMouseStateAckCommand, ConfigAckWindowMs)).WaitAsync(TimeSpan.FromMilliseconds(ConfigAckWindowMs + 250));
             if (reply != null && TaipanConfigSession.IsCommitted(reply)) return true;
-            await Task.Delay(170); // settle after the ignored enter before retrying
+            await Task.Delay(TaipanConfigSession.EnterGapMs); // settle after the ignored enter before retrying
         }
         return false;
     }
@@ -403,7 +403,7 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
     }
 
     // Replies start with 05, carry 0xFA at [2] and echo the command at [3].
-    private static byte[]? ReadReply(HidStream stream, byte expectedCmd) => ReadReply(stream, expectedCmd, 1500);
+    private static byte[]? ReadReply(HidStream stream, byte expectedCmd) => ReadReply(stream, expectedCmd, ReadWindowMs);
 
     // Find the command's reply within a time window. MUST filter by cmd: a config-mode ack is also
     // 8 bytes, so a "first 8-byte reply" reader would accept the stale ack instead of the actual read reply.
@@ -413,15 +413,15 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
         var deadline = DateTime.UtcNow.AddMilliseconds(windowMs);
         // The returned buffer is this fresh 33-byte array, so replies from separate calls never
         // share storage.
-        var buf = new byte[33];
+        var buf = new byte[TaipanFrame.Length];
         while (DateTime.UtcNow < deadline)
         {
             int n;
             try { n = stream.Read(buf); }
             catch (TimeoutException) { continue; }
             // Frames shorter than 8 bytes cannot hold the fields checked below and are skipped.
-            if (n < 8) continue;
-            if (buf[0] == 0x05
+            if (n < TaipanFrame.HeaderLength) continue;
+            if (buf[0] == TaipanFrame.ReportId
                 && buf[2] == 0xFA
                 && buf[3] == expectedCmd)
                 return buf;
@@ -432,9 +432,9 @@ public class TelinkMouseService : IMouseRgbService, IDeviceRgbService
     // Write ≤25byte chunks into a config block — first chunk at 0xD1, continued at 0xD2.
     private async Task WriteTableAsync(HidStream stream, byte cmd, byte[] table, int? bankIdOffset)
     {
-        for (int offset = 0; offset < table.Length; offset += 25)
+        for (int offset = 0; offset < table.Length; offset += TaipanFrame.MaxDataLength)
         {
-            int chunk = Math.Min(25, table.Length - offset);
+            int chunk = Math.Min(TaipanFrame.MaxDataLength, table.Length - offset);
             byte addr = (byte)(offset == 0 ? 0xD1 : 0xD2);
             await WriteFrameAsync(stream, TaipanFrame.Build(cmd, (byte)(offset & 0xFF), (byte)(offset >> 8),
                 (byte)chunk, addr, table.AsSpan(offset, chunk)));
