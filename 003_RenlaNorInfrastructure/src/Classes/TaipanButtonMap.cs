@@ -27,8 +27,7 @@ public static class TaipanButtonMap
     /// <summary>Offset of the macro record's validity byte.</summary>
     public const int MacroValidBankIdOffset = 4095;
     /// <summary>
-    /// Function ids match the numeric values of the MouseButtonAction enum, for example FnLeft 0x81
-    /// = LeftClick 129.
+    /// Function ids (entry byte 0), for example FnLeft 0x81 = 129.
     /// </summary>
     private const byte FnLeft = 0x81, FnRight = 0x82, FnMiddle = 0x83,
         FnBack = 0x84, FnForward = 0x85, FnDpiCycle = 0x88,
