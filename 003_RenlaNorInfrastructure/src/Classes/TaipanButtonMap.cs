@@ -27,8 +27,7 @@ public static class TaipanButtonMap
     /// <summary>Offset of the macro record's validity byte.</summary>
     public const int MacroValidBankIdOffset = 4095;
     /// <summary>
-    /// Function ids match the numeric values of the MouseButtonAction enum, for example FnLeft 0x81
-    /// = LeftClick 129.
+    /// Function ids (entry byte 0), for example FnLeft 0x81 = 129.
     /// </summary>
     private const byte FnLeft = 0x81, FnRight = 0x82, FnMiddle = 0x83,
         FnBack = 0x84, FnForward = 0x85, FnDpiCycle = 0x88,
@@ -94,7 +93,7 @@ public static class TaipanButtonMap
                 // index outside 1 to 25.
                 if (index < 1 || index > MaxButtons) continue;
                 var entry = EncodeAction(binding.Action);
-                if (entry is not null) Buffer.BlockCopy(entry, 0, table, EntryOffset(index), 4);
+                if (entry is not null) Buffer.BlockCopy(entry, 0, table, EntryOffset(index), EntryLength);
             }
         }
         return table;
@@ -130,7 +129,7 @@ public static class TaipanButtonMap
     public static byte[] CreateDefault()
     {
         var table = new byte[TableLength];
-        table[0] = 0x0A; // 10 packed button events
+        table[0] = MaxButtonEventCount; // 10 packed button events
         table[1] = 0x00;
         SetEntry(table, 1, FnLeft, 0, 0, 0);
         SetEntry(table, 2, FnRight, 0, 0, 0);
