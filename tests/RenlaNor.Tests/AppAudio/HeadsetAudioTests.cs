@@ -104,8 +104,8 @@ public sealed class HeadsetAudioTests : IDisposable
 /// The stand-in Cosmo as the DeviceHost's stand-in start holds it (dongle and Bluetooth pairing) and
 /// the App's services as ServiceRegistration builds them, with its endpoints in the App's stand-in store.
 /// </summary>
-[Collection(nameof(KeyboardOnDeviceHost))]
-public sealed class CosmoOnTheDeviceHostTests(AressHostFixture host) : IDisposable
+[Collection(nameof(StandInDeviceHostCollection))]
+public sealed class CosmoOnTheDeviceHostTests(StandInDeviceHostFixture host) : IDisposable
 {
     private const string Container = StandInAudioEndpointStore.CosmoContainerId;
     private readonly string _dataHome = Directory.CreateTempSubdirectory("renlanor-cosmo-").FullName;

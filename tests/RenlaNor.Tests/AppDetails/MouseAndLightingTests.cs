@@ -23,16 +23,16 @@ namespace RenlaNor.Tests.AppDetails;
 /// with the real UsbHidDeviceService on AppKeyboard's DeviceHost: the cards come from its catalogue
 /// and its stand-in Taipan and T800.
 /// </summary>
-[Collection(nameof(KeyboardOnDeviceHost))]
+[Collection(nameof(StandInDeviceHostCollection))]
 public sealed class MouseAndLightingTests : IDisposable
 {
     private const int TaipanVid = 0x3554, TaipanPid = 0xF58A;
     private readonly string _dataHome = Directory.CreateTempSubdirectory("renlanor-appdetails-").FullName;
-    private readonly AressHostFixture _host;
+    private readonly StandInDeviceHostFixture _host;
     private ServiceProvider _provider;
     private HomeViewModel? _home;
 
-    public MouseAndLightingTests(AressHostFixture host)
+    public MouseAndLightingTests(StandInDeviceHostFixture host)
     {
         _host = host;
         _provider = host.BuildAppServices(_dataHome);

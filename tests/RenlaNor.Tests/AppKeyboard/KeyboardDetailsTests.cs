@@ -32,7 +32,7 @@ namespace RenlaNor.Tests.AppKeyboard;
 /// its folder under the current one, so this host takes that same folder whichever starts first;
 /// the collection runs alone, as two hosts on one pipe would take it from each other.
 /// </summary>
-public sealed class AressHostFixture : IAsyncLifetime
+public sealed class StandInDeviceHostFixture : IAsyncLifetime
 {
     private readonly string? _tmpDir = Environment.GetEnvironmentVariable("TMPDIR");
     private GrpcChannel? _channel;
@@ -93,22 +93,22 @@ public sealed class AressHostFixture : IAsyncLifetime
     }
 }
 
-[CollectionDefinition(nameof(KeyboardOnDeviceHost), DisableParallelization = true)]
-public sealed class KeyboardOnDeviceHost : ICollectionFixture<AressHostFixture>;
+[CollectionDefinition(nameof(StandInDeviceHostCollection), DisableParallelization = true)]
+public sealed class StandInDeviceHostCollection : ICollectionFixture<StandInDeviceHostFixture>;
 
 /// <summary>
 /// The App's DeviceDetailsViewModel, built by ServiceRegistration on a temporary data folder and
 /// signed in as customer 7, with the real UsbHidDeviceService talking to the DeviceHost's stand-in
 /// Aress (a SmartInfinite keyboard).
 /// </summary>
-[Collection(nameof(KeyboardOnDeviceHost))]
+[Collection(nameof(StandInDeviceHostCollection))]
 public sealed class KeyboardDetailsTests : IDisposable
 {
     private const int SmartVid = 0x28E9, AressPid = 0x326E;
     private readonly string _dataHome = Directory.CreateTempSubdirectory("renlanor-appkbd-").FullName;
     private readonly ServiceProvider _provider;
 
-    public KeyboardDetailsTests(AressHostFixture host) => _provider = host.BuildAppServices(_dataHome);
+    public KeyboardDetailsTests(StandInDeviceHostFixture host) => _provider = host.BuildAppServices(_dataHome);
 
     public void Dispose()
     {

@@ -27,7 +27,7 @@ namespace RenlaNor.Tests.AppMacros;
 /// real UsbHidDeviceService on AppKeyboard's DeviceHost and its stand-in Aress; the stand-in's macro
 /// region and key table are read from the host's device provider.
 /// </summary>
-[Collection(nameof(KeyboardOnDeviceHost))]
+[Collection(nameof(StandInDeviceHostCollection))]
 public sealed class MacroJobsTests : IDisposable
 {
     private const int SmartVid = 0x28E9, AressPid = 0x326E;
@@ -35,7 +35,7 @@ public sealed class MacroJobsTests : IDisposable
     private readonly ServiceProvider _provider;
     private readonly SmartInfiniteStandInDevice _aress;
 
-    public MacroJobsTests(AressHostFixture host)
+    public MacroJobsTests(StandInDeviceHostFixture host)
     {
         _provider = host.BuildAppServices(_dataHome);
         _aress = host.Aress;
