@@ -28,14 +28,14 @@ namespace RenlaNor.Tests.AppMacros;
 /// region and key table are read from the host's device provider.
 /// </summary>
 [Collection(nameof(StandInDeviceHostCollection))]
-public sealed class MacroJobsTests : IDisposable
+public sealed class MacroDetailsTests : IDisposable
 {
     private const int SmartVid = 0x28E9, AressPid = 0x326E;
     private readonly string _dataHome = Directory.CreateTempSubdirectory("renlanor-appmacros-").FullName;
     private readonly ServiceProvider _provider;
     private readonly SmartInfiniteStandInDevice _aress;
 
-    public MacroJobsTests(StandInDeviceHostFixture host)
+    public MacroDetailsTests(StandInDeviceHostFixture host)
     {
         _provider = host.BuildAppServices(_dataHome);
         _aress = host.Aress;
