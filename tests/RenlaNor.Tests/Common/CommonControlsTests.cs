@@ -33,8 +33,8 @@ public class CommonControlsTests
         Show(new StackPanel { Children = { languages, dates } });
         languages.LanguageSelected += LocalizationManager.SetLanguage; // as the App's SettingsView does
         LocalizationManager.SetLanguage("en");
-        var placeholder = dates.FindControl<CalendarDatePicker>("DateInput")!;
-        Assert.Equal("Select a date", placeholder.PlaceholderText);
+        var dateInput = dates.FindControl<CalendarDatePicker>("DateInput")!;
+        Assert.Equal("Select a date", dateInput.PlaceholderText);
 
         var changes = 0;
         Action onChange = () => changes++;
@@ -48,7 +48,7 @@ public class CommonControlsTests
             Assert.Equal(1, changes);
             Assert.Equal("uk", LocalizationManager.CurrentLanguageCode);
             Assert.Equal("Оберіть дату", LocalizationManager.GetString("DatePicker_Placeholder"));
-            Assert.Equal("Оберіть дату", placeholder.PlaceholderText);
+            Assert.Equal("Оберіть дату", dateInput.PlaceholderText);
             Assert.Equal("No_Such_Key", LocalizationManager.GetString("No_Such_Key"));
             var kept = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 InstallLayout.AppDataFolderName, "language");
