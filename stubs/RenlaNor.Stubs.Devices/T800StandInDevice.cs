@@ -63,25 +63,25 @@ public sealed class T800StandInDevice : StandInHidDevice
 
     private bool Handle(byte[] r, byte[] answer)
     {
-        bool Sum(int last) => Ry5088Protocol.Checksum(r, 1, last - 1) == r[last];
+        bool SumMatches(int last) => Ry5088Protocol.Checksum(r, 1, last - 1) == r[last];
         bool write = r[1] is CmdLedOnOff or CmdLedParam or Ry5088Protocol.CmdSetKeyRecord or Ry5088Protocol.CmdSetMacroPage;
         if (write && RejectsWrites) return false;
         switch (r[1])
         {
-            case CmdLedOnOff when Sum(8):
+            case CmdLedOnOff when SumMatches(8):
                 if (StoresWrites) { _mainOff = r[2] == 1; _sideOff = r[3] == 1; }
                 break;
-            case CmdLedParam when Sum(9):
+            case CmdLedParam when SumMatches(9):
                 if (StoresWrites) Array.Copy(r, 2, _led, 0, 7);
                 break;
-            case CmdGetLed when Sum(8):
+            case CmdGetLed when SumMatches(8):
                 answer[1] = CmdGetLed;
                 Array.Copy(_led, 0, answer, 2, 7);
                 break;
-            case Ry5088Protocol.CmdSetKeyRecord when Sum(9) && r[2] < Ry5088Protocol.MatrixSlots:
+            case Ry5088Protocol.CmdSetKeyRecord when SumMatches(9) && r[2] < Ry5088Protocol.MatrixSlots:
                 if (StoresWrites) Array.Copy(r, 3, _matrix, r[2] * Ry5088Protocol.MatrixRecordBytes, 3);
                 break;
-            case Ry5088Protocol.CmdGetKeyMatrixPage when Sum(8) && r[2] < Ry5088Protocol.MatrixBytes / Ry5088Protocol.ReadPageBytes:
+            case Ry5088Protocol.CmdGetKeyMatrixPage when SumMatches(8) && r[2] < Ry5088Protocol.MatrixBytes / Ry5088Protocol.ReadPageBytes:
                 Array.Copy(_matrix, r[2] * Ry5088Protocol.ReadPageBytes, answer, 1, Ry5088Protocol.ReadPageBytes);
                 break;
             case Ry5088Protocol.CmdSetMacroPage when r[2] < MacroSlots && r[4] <= Ry5088Protocol.MacroWritePageBytes
@@ -89,7 +89,7 @@ public sealed class T800StandInDevice : StandInHidDevice
                                                        && (byte)(Ry5088Protocol.Checksum(r, 1, 7) + Ry5088Protocol.Checksum(r, 9, 8 + r[4])) == r[8]:
                 if (StoresWrites) Array.Copy(r, 9, _macros[r[2]], r[3] * Ry5088Protocol.MacroWritePageBytes, r[4]);
                 break;
-            case Ry5088Protocol.CmdGetMacroPage when Sum(8) && r[2] < MacroSlots && (r[3] + 1) * Ry5088Protocol.ReadPageBytes <= MacroSlotBytes:
+            case Ry5088Protocol.CmdGetMacroPage when SumMatches(8) && r[2] < MacroSlots && (r[3] + 1) * Ry5088Protocol.ReadPageBytes <= MacroSlotBytes:
                 Array.Copy(_macros[r[2]], r[3] * Ry5088Protocol.ReadPageBytes, answer, 1, Ry5088Protocol.ReadPageBytes);
                 break;
             default:
