@@ -12,7 +12,7 @@ public sealed class StandInHidDeviceProvider : IHidDeviceProvider
 
     public StandInHidDeviceProvider(params HidDevice[] devices) => _devices.AddRange(devices);
 
-    /// <summary>One stand-in of every family a job uses.</summary>
+    /// <summary>One stand-in of every family the tests and the stand-in start use.</summary>
     public static StandInHidDeviceProvider CreateDefault() => new(
         new SmartInfiniteStandInDevice(SmartInfiniteStandInDevice.AressProductId, "Aress P1"),
         new SmartInfiniteStandInDevice(SmartInfiniteStandInDevice.CyrexProductId, "Cyrex"),
