@@ -100,7 +100,7 @@ public sealed class DeviceViewModelTests : IDisposable
         // Nothing was stored for the lighting, so the device keeps its own.
         Assert.Null(applied.Led);
 
-        // An unnamed entry beside it no longer throws the whole list away.
+        // An unnamed entry beside it does not throw the whole list away.
         var renamed = Mouse();
         renamed.CatalogEntry.DisplayName = "Taipan Pro";
         _devices.Raise(UsbList(Mouse(clientName: null), renamed));
