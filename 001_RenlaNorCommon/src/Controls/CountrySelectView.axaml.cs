@@ -239,7 +239,7 @@ public partial class CountrySelectView : UserControl
     {
         var template = new FuncControlTemplate<Button>((btn, _) =>
         {
-            var cp = new ContentPresenter
+            return new ContentPresenter
             {
                 Name = "PART_ContentPresenter",
                 [!ContentPresenter.BackgroundProperty] = btn[!!Button.BackgroundProperty],
@@ -248,7 +248,6 @@ public partial class CountrySelectView : UserControl
                 [!ContentPresenter.HorizontalContentAlignmentProperty] = btn[!!ContentControl.HorizontalContentAlignmentProperty],
                 [!ContentPresenter.VerticalContentAlignmentProperty] = btn[!!ContentControl.VerticalContentAlignmentProperty],
             };
-            return cp;
         });
 
         return new ControlTheme(typeof(Button))

@@ -172,8 +172,7 @@ public partial class LanguageSelectView : UserControl
     {
         HideDropdown();
 
-        var topLevel = TopLevel.GetTopLevel(this);
-        topLevel?.RemoveHandler(InputElement.PointerPressedEvent, TopLevelPointerPressedHandler);
+        TopLevel.GetTopLevel(this)?.RemoveHandler(InputElement.PointerPressedEvent, TopLevelPointerPressedHandler);
     }
 
     /// <summary>
@@ -312,7 +311,7 @@ public partial class LanguageSelectView : UserControl
             new FuncControlTemplate<Button>((btn, ns) =>
             {
                 // ContentControl hooks up its content presenter by this name.
-                var presenter = new Avalonia.Controls.Presenters.ContentPresenter
+                return new Avalonia.Controls.Presenters.ContentPresenter
                 {
                     Name = "PART_ContentPresenter",
                     [!Avalonia.Controls.Presenters.ContentPresenter.BackgroundProperty] =
@@ -326,7 +325,6 @@ public partial class LanguageSelectView : UserControl
                     [!Avalonia.Controls.Presenters.ContentPresenter.VerticalContentAlignmentProperty] =
                         btn[!!ContentControl.VerticalContentAlignmentProperty]
                 };
-                return presenter;
             })));
         return theme;
     }
