@@ -31,13 +31,13 @@ public partial class LanguageSelectView : UserControl
     [
         new()
         {
-            Code = "en",
+            Code = LocalizationConstants.EnglishLanguageCode,
             DisplayName = "English",
             FlagIconUri = "avares://RenlaNor.Common/Assets/Icons/icon-american.png"
         },
         new()
         {
-            Code = "uk",
+            Code = LocalizationConstants.UkrainianLanguageCode,
             DisplayName = "Українська",
             FlagIconUri = "avares://RenlaNor.Common/Assets/Icons/icon-ukraine.png"
         }
