@@ -93,16 +93,16 @@ internal partial class MainWindow : Window
             }))
         );
 
-        // Exit code 0 is success; 2 is handled separately below as a refusal, and any other code
+        // Exit code Succeeded is success; Refused is handled separately below, and any other code
         // is shown as a failure.
-        var succeeded = exitCode == 0;
+        var succeeded = exitCode == UninstallService.Succeeded;
 
         // The step views may only be changed on the UI thread, and after Task.Run the continuation
         // is not guaranteed to be there.
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
             _progressStep.SetProgress(1);
-            if (exitCode == 2)
+            if (exitCode == UninstallService.Refused)
                 _completeStep.SetRefused();
             else
                 _completeStep.SetResult(succeeded);
