@@ -15,7 +15,7 @@ public sealed class SmartInfiniteStandInDevice : VendorTableDevice
     public const int KeyCount = 75;
     public const int MatrixSlots = 128;
     public const int FnSlot = 70;
-    public const int MacroBytes = 2048;
+    public const int MacroBytes = SmartInfiniteProtocol.MacroTableSize;
     public const int AdvancedKeyAreaBytes = 256;
     public const int TravelSlots = 75;
     public const int TravelRecordBytes = 10;

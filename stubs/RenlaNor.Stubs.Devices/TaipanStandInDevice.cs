@@ -18,14 +18,14 @@ public sealed class TaipanStandInDevice : StandInHidDevice
     public const int DefaultVendorId = 0x3554, DefaultProductId = 0xF58A;
     public const byte ReplyMarker = 0xFA;
     public const byte ChunkFirst = 0xD1, ChunkNext = 0xD2, Commit = 0xD3;
-    public const byte ReadMsConfig = 0x41, ReadDpi = 0x42;
+    public const byte ReadMsConfig = 0x41, ReadDpi = TaipanDpiTable.ReadCommand;
 
     private readonly Dictionary<byte, byte[]> _tables = new()
     {
         [1] = TaipanMsConfig.GetFactoryDefaultBlock(),
-        [2] = TaipanDpiTable.BuildTable(new[] { new Infrastructure.Services.DpiStageParams(800, 255, 0, 0), new(1600, 0, 255, 0) }),
-        [3] = TaipanButtonMap.CreateDefault(),
-        [5] = new byte[4000],
+        [TaipanDpiTable.DpiCommand] = TaipanDpiTable.BuildTable(new[] { new Infrastructure.Services.DpiStageParams(800, 255, 0, 0), new(1600, 0, 255, 0) }),
+        [TaipanButtonMap.ButtonCommand] = TaipanButtonMap.CreateDefault(),
+        [TaipanButtonMap.MacroCommand] = new byte[4000],
     };
     private readonly Dictionary<byte, byte[]> _pending = new();
     private bool _configMode;
@@ -65,7 +65,7 @@ public sealed class TaipanStandInDevice : StandInHidDevice
                     if (_configMode) answer[7] = TaipanConfigSession.CommittedPara4;
                     break;
                 case ReadMsConfig or ReadDpi:
-                    var table = _tables[cmd == ReadMsConfig ? (byte)1 : (byte)2];
+                    var table = _tables[cmd == ReadMsConfig ? (byte)1 : TaipanDpiTable.DpiCommand];
                     if (length > TaipanFrame.MaxDataLength || addr + length > table.Length) return;
                     Array.Copy(table, addr, answer, TaipanFrame.HeaderLength, length);
                     break;

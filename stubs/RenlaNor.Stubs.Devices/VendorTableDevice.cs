@@ -14,7 +14,7 @@ namespace RenlaNor.Stubs.Devices;
 /// </summary>
 public abstract class VendorTableDevice : StandInHidDevice
 {
-    public const byte StatusDone = 0x55;
+    public const byte StatusDone = SmartInfiniteProtocol.ResponseSuccess;
     public const byte StatusBadChecksum = 0xE1;
     public const byte StatusOutOfRange = 0xE2;
     public const byte StatusRefused = 0xE3;
@@ -64,14 +64,14 @@ public abstract class VendorTableDevice : StandInHidDevice
         lock (Sync)
         {
             if (BinaryPrimitives.ReadUInt16LittleEndian(report.AsSpan(5)) != SmartInfiniteProtocol.ComputeChecksum(report))
-                answer[7] = StatusBadChecksum;
+                answer[SmartInfiniteProtocol.ResponseStatusOffset] = StatusBadChecksum;
             else if (_readTables.TryGetValue(command, out var readTable))
-                answer[7] = Copy(readTable, addr, length, from: null, to: answer);
+                answer[SmartInfiniteProtocol.ResponseStatusOffset] = Copy(readTable, addr, length, from: null, to: answer);
             else if (_writeTables.TryGetValue(command, out var writeTable))
-                answer[7] = RejectsWrites ? StatusRefused
+                answer[SmartInfiniteProtocol.ResponseStatusOffset] = RejectsWrites ? StatusRefused
                     : Copy(writeTable, addr, length, from: DiscardsWrites ? null : report, to: null);
             else if (_plainCommands.Contains(command))
-                answer[7] = StatusDone;
+                answer[SmartInfiniteProtocol.ResponseStatusOffset] = StatusDone;
             else
                 return; // unknown commands get no answer
         }
