@@ -8,6 +8,7 @@ using RenlaNor.App.Models.Settings;
 using RenlaNor.App.Services;
 using RenlaNor.App.ViewModels;
 using RenlaNor.GrpcDependencies.Device;
+using RenlaNor.Infrastructure.Classes;
 using RenlaNor.Stubs.Audio;
 using RenlaNor.Tests.AppKeyboard;
 using RenlaNor.Tests.AppViewModels;
@@ -59,7 +60,7 @@ public sealed class HeadsetAudioTests : IDisposable
 
     private static SingleCardViewModel Headset(AudioVolumeTarget target = AudioVolumeTarget.OperatingSystem) => new()
     {
-        Name = "Cosmo", VendorId = 3468, ProductId = 820, HasBluetooth = true, AudioVolumeTarget = target,
+        Name = "Cosmo", VendorId = CosmoStateReader.VendorId, ProductId = CosmoStateReader.ProductId, HasBluetooth = true, AudioVolumeTarget = target,
         SupportedAudioSettings = ["OutputVolume", "MicrophoneVolume"], AudioContainerId = Container,
     };
 
@@ -76,12 +77,12 @@ public sealed class HeadsetAudioTests : IDisposable
         details.OutputVolumeSetting!.SetSliderFromPct(0.75);
         await Until(() => Store.GetState(Container, AudioFlow.Render).VolumePercent == 75);
         var repository = _provider.GetRequiredService<ISettingsRepository>();
-        Assert.Equal(new AudioSettingsPayload(75, 40), await repository.LoadAudioSettingsAsync(3468, 820, string.Empty));
+        Assert.Equal(new AudioSettingsPayload(75, 40), await repository.LoadAudioSettingsAsync(CosmoStateReader.VendorId, CosmoStateReader.ProductId, string.Empty));
 
         // A change made in the system shows on the slider and is not written back as the user's.
         Store.SetVolume(Container, AudioFlow.Capture, 10);
         await Until(() => details.MicrophoneVolumeSetting.Value == 10);
-        Assert.Equal(new AudioSettingsPayload(75, 40), await repository.LoadAudioSettingsAsync(3468, 820, string.Empty));
+        Assert.Equal(new AudioSettingsPayload(75, 40), await repository.LoadAudioSettingsAsync(CosmoStateReader.VendorId, CosmoStateReader.ProductId, string.Empty));
     }
 
     [AvaloniaFact]
@@ -95,7 +96,7 @@ public sealed class HeadsetAudioTests : IDisposable
         await Task.Delay(400);
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(30, Store.GetState(Container, AudioFlow.Render).VolumePercent);
-        var stored = await _provider.GetRequiredService<ISettingsRepository>().LoadAudioSettingsAsync(3468, 820, string.Empty);
+        var stored = await _provider.GetRequiredService<ISettingsRepository>().LoadAudioSettingsAsync(CosmoStateReader.VendorId, CosmoStateReader.ProductId, string.Empty);
         Assert.Equal(90, stored!.OutputVolume);
     }
 }
@@ -120,7 +121,7 @@ public sealed class CosmoOnTheDeviceHostTests(StandInDeviceHostFixture host) : I
     [AvaloniaFact]
     public async Task CosmoCardShowsItsDongleBatteryAndTheEndpointMuteAndItsAudioSectionSetsTheEndpoint()
     {
-        var level = await host.Client.GetBatteryLevelAsync(new GetBatteryLevelRequest { VendorId = 0x0D8C, ProductId = 0x0334 });
+        var level = await host.Client.GetBatteryLevelAsync(new GetBatteryLevelRequest { VendorId = CosmoStateReader.VendorId, ProductId = CosmoStateReader.ProductId });
         Assert.Equal((true, 64), (level.Success, level.BatteryValue));
         _provider = host.BuildAppServices(_dataHome);
         var store = _provider.GetRequiredService<StandInAudioEndpointStore>();

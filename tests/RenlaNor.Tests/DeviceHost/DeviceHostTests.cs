@@ -131,17 +131,17 @@ public sealed class DeviceHostTests(DeviceHostFixture host) : IClassFixture<Devi
         var stages = new SetDpiStagesRequest { VendorId = TaipanVid, ProductId = TaipanPid };
         stages.Stages.Add(new[] { new DpiStage { DpiValue = 400 }, new DpiStage { DpiValue = 3200 }, new DpiStage { DpiValue = 6400 } });
         Assert.True((await Client.SetDpiStagesAsync(stages)).Success);
-        Assert.Equal(TaipanDpiTable.BuildTable([new(400, 0, 0, 0), new(3200, 0, 0, 0), new(6400, 0, 0, 0)]), host.Taipan.Table(2));
+        Assert.Equal(TaipanDpiTable.BuildTable([new(400, 0, 0, 0), new(3200, 0, 0, 0), new(6400, 0, 0, 0)]), host.Taipan.Table(TaipanDpiTable.DpiCommand));
 
         var bindings = new SetButtonBindingsRequest { VendorId = TaipanVid, ProductId = TaipanPid };
         bindings.Bindings.Add(new Proto.ButtonBinding { Button = Proto.MouseButton.ButtonBack, Action = Proto.MouseButtonAction.VolumeUp });
         Assert.True((await Client.SetButtonBindingsAsync(bindings)).Success);
         var table = TaipanButtonMap.BuildTable([new(Infra.MouseButton.Back, Infra.MouseButtonAction.VolumeUp, null)]);
-        Assert.Equal(table, host.Taipan.Table(3));
+        Assert.Equal(table, host.Taipan.Table(TaipanButtonMap.ButtonCommand));
         // An undefined button refuses the whole request and leaves the table alone.
         bindings.Bindings.Add(new Proto.ButtonBinding { Button = (Proto.MouseButton)99, Action = Proto.MouseButtonAction.Mute });
         Assert.False((await Client.SetButtonBindingsAsync(bindings)).Success);
-        Assert.Equal(table, host.Taipan.Table(3));
+        Assert.Equal(table, host.Taipan.Table(TaipanButtonMap.ButtonCommand));
 
         var profile = new ApplyDeviceConfigurationRequest { VendorId = TaipanVid, ProductId = TaipanPid, ActiveStage = 1, ReportRateHz = 500 };
         Assert.True((await Client.ApplyDeviceConfigurationAsync(profile)).Success);

@@ -105,7 +105,7 @@ public class SmartInfiniteServiceTests
     {
         var device = new SmartInfiniteStandInDevice();
         // A Rapid Snap pointer into an empty area: the matrix names a record that is not there.
-        Assert.True(await new SmartInfiniteKeyMappingService(device, "Aress").SetKeyMappingAsync(20, 0x84, 0x40, 0x00));
+        Assert.True(await new SmartInfiniteKeyMappingService(device, "Aress").SetKeyMappingAsync(20, SmartInfiniteProtocol.TypeExtendedRapidSnap, 0x40, 0x00));
 
         var read = await new SmartInfiniteExtendedKeysService(device, "Aress").ReadAsync();
         Assert.True(read.State!.Repaired);
