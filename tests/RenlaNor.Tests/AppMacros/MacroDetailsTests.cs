@@ -27,15 +27,15 @@ namespace RenlaNor.Tests.AppMacros;
 /// real UsbHidDeviceService on AppKeyboard's DeviceHost and its stand-in Aress; the stand-in's macro
 /// region and key table are read from the host's device provider.
 /// </summary>
-[Collection(nameof(KeyboardOnDeviceHost))]
-public sealed class MacroJobsTests : IDisposable
+[Collection(nameof(StandInDeviceHostCollection))]
+public sealed class MacroDetailsTests : IDisposable
 {
     private const int SmartVid = 0x28E9, AressPid = 0x326E;
     private readonly string _dataHome = Directory.CreateTempSubdirectory("renlanor-appmacros-").FullName;
     private readonly ServiceProvider _provider;
     private readonly SmartInfiniteStandInDevice _aress;
 
-    public MacroJobsTests(AressHostFixture host)
+    public MacroDetailsTests(StandInDeviceHostFixture host)
     {
         _provider = host.BuildAppServices(_dataHome);
         _aress = host.Aress;
