@@ -22,10 +22,10 @@ public sealed class PresetConfigurationApplier
     /// </summary>
     private const int KeyboardRecordType = 0x10;
 
-    private const int TimeDelayedMode = 129;
-    private const int MacroTimeDelayedMode = 130;
+    private const int ModTapMode = 129;
+    private const int ToggleMode = 130;
     private const int SocdMode = 131;
-    private const int NeutralMode = 132;
+    private const int RapidSnapMode = 132;
 
     /// <summary>
     /// The logger is optional; see the fault handling in ApplySection.
@@ -199,7 +199,7 @@ public sealed class PresetConfigurationApplier
 
     /// <summary>
     /// The Extended Keys entries. Read by hand and validated (mode, slots, priority, time bounds - including the keyboard-output-only
-    /// rules on the time-delayed entries), normalised so the stored entry is well-formed, and no slot is used by two entries. The payload
+    /// rules on the Mod-Tap and Toggle entries), normalised so the stored entry is well-formed, and no slot is used by two entries. The payload
     /// stores each code as the decoded <c>{type_byte, code1, code2}</c> object.
     /// </summary>
     private void ApplyExtendedKeys(int presetId, JsonElement configuration)
@@ -233,7 +233,7 @@ public sealed class PresetConfigurationApplier
                 continue;
             }
 
-            // A SOCD NEUTRAL pair reserves the priority as 0, so it is read but not range-gated here.
+            // A Rapid Snap pair reserves the priority as 0, so it is read but not range-gated here.
             var priority = GetInt(item, "priority") ?? 0;
             if (mode == SocdMode && !SocdPriority.IsDefined(priority))
             {
@@ -245,18 +245,18 @@ public sealed class PresetConfigurationApplier
 
             var holdKey = GetCode(item, "hold_key");
 
-            // Time Delayed HOLD/TAP validates both codes as keyboard outputs.
+            // Mod-Tap validates both codes as keyboard outputs.
             var tapKey = GetCode(item, "tap_key");
-            // Time Delayed needs a defined time and two keyboard-output codes. Macro Time Delayed
+            // Mod-Tap needs a defined time and two keyboard-output codes. Toggle
             // needs a defined time, a keyboard-output hold code and no tap code.
-            if (mode == TimeDelayedMode)
+            if (mode == ModTapMode)
             {
                 if (!ExtendedKeyTime.IsDefined(timeMs) || !IsKeyboardOutput(holdKey) || !IsKeyboardOutput(tapKey))
                 {
                     continue;
                 }
             }
-            else if (mode == MacroTimeDelayedMode && (!ExtendedKeyTime.IsDefined(timeMs) || !IsKeyboardOutput(holdKey) || !tapKey.IsNone))
+            else if (mode == ToggleMode && (!ExtendedKeyTime.IsDefined(timeMs) || !IsKeyboardOutput(holdKey) || !tapKey.IsNone))
             {
                 continue;
             }
@@ -274,7 +274,7 @@ public sealed class PresetConfigurationApplier
             }
 
             // A static pair has no time and no actions; guard the stored copy.
-            if (ExtendedKeyMode.IsPair(mode) && (timeMs != 0 || !holdKey.IsNone || !tapKey.IsNone || (mode == NeutralMode && priority != 0)))
+            if (ExtendedKeyMode.IsPair(mode) && (timeMs != 0 || !holdKey.IsNone || !tapKey.IsNone || (mode == RapidSnapMode && priority != 0)))
             {
                 continue;
             }

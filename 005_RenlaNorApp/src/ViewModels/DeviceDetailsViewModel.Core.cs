@@ -59,10 +59,10 @@ public partial class DeviceDetailsViewModel
         _audioEndpoints = audioEndpoints;
         _settingsSync = settingsSync;
         _logger = logger;
-        _macrosesGroup = new ButtonActionGroupViewModel
+        _macrosGroup = new ButtonActionGroupViewModel
         {
-            TitleKey = MacrosesOptionsGroupName,
-            Title = LocalizationManager.GetString(MacrosesOptionsGroupName),
+            TitleKey = MacrosOptionsGroupName,
+            Title = LocalizationManager.GetString(MacrosOptionsGroupName),
         };
         InitializeSectionCommands();
         _usbHidDeviceService.DpiStageChanged += OnDeviceDpiStageChanged;

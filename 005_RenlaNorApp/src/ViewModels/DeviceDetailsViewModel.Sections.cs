@@ -301,8 +301,8 @@ public partial class DeviceDetailsViewModel
             ButtonActionGroups.Add(group);
         }
         // Saved macros are offered as one more group once they are loaded.
-        _macrosesGroup.Options.Clear();
-        if (_device?.SupportsMacros == true) ButtonActionGroups.Add(_macrosesGroup);
+        _macrosGroup.Options.Clear();
+        if (_device?.SupportsMacros == true) ButtonActionGroups.Add(_macrosGroup);
     }
 
     private static MouseButton? ButtonOf(DevicePartHotspotViewModel? hotspot) =>
@@ -406,7 +406,7 @@ public partial class DeviceDetailsViewModel
         var records = await _localStorage.RunOnStorageAsync(() => _localStorage.GetMacros(owner.Kind, owner.Id, vid, pid));
         if (!ReferenceEquals(card, _device)) return;
         Macros.Clear();
-        _macrosesGroup.Options.Clear();
+        _macrosGroup.Options.Clear();
         _inspectedMacro = null;
         MacroRecorder.Steps.Clear();
         var assign = new RelayCommand<MacroViewModel>(AssignMacroToSelectedButton);
@@ -419,9 +419,9 @@ public partial class DeviceDetailsViewModel
             macro.RemoveCommand = RequestDeleteMacroCommand;
             macro.EditCommand = EditMacroCommand;
             Macros.Add(macro);
-            _macrosesGroup.Options.Add(new ButtonActionOptionViewModel
+            _macrosGroup.Options.Add(new ButtonActionOptionViewModel
             {
-                GroupName = MacrosesOptionsGroupName, Label = macro.DisplayName, Action = MouseButtonAction.Macro, Macro = macro,
+                GroupName = MacrosOptionsGroupName, Label = macro.DisplayName, Action = MouseButtonAction.Macro, Macro = macro,
                 SelectCommand = new RelayCommand<ButtonActionOptionViewModel>(AssignSelectedButton),
             });
         }
@@ -658,7 +658,7 @@ public partial class DeviceDetailsViewModel
 
     public ObservableCollection<PresetViewModel> PresetLayout { get; } = [];
     public bool IsPresetLayoutEmpty => PresetLayout.Count == 0;
-    public string ReceivedConfigs => string.Format(LocalizationManager.GetString("Presets_Count_Format"), PresetLayout.Count);
+    public string PresetsCountText => string.Format(LocalizationManager.GetString("Presets_Count_Format"), PresetLayout.Count);
     public IAsyncRelayCommand<PresetViewModel> ApplyPresetCommand { get; private set; } = null!;
     public IRelayCommand<PresetViewModel> SelectPresetCommand { get; private set; } = null!;
     public IRelayCommand StartNewPresetCommand { get; private set; } = null!;
@@ -691,7 +691,7 @@ public partial class DeviceDetailsViewModel
     private void RaisePresets()
     {
         OnPropertyChanged(nameof(IsPresetLayoutEmpty));
-        OnPropertyChanged(nameof(ReceivedConfigs));
+        OnPropertyChanged(nameof(PresetsCountText));
         OnPropertyChanged(nameof(FilteredSavePresets));
         OnPropertyChanged(nameof(PresetsCountLabel));
     }

@@ -155,8 +155,8 @@ public partial class DeviceDetailsViewModel : ViewModelBase, IDeviceDetailsExit
     /// </summary>
     private Avalonia.Threading.DispatcherTimer? _volumeTrackTimer;
 
-    private readonly ButtonActionGroupViewModel _macrosesGroup;
-    private const string MacrosesOptionsGroupName = "DeviceDetailsButtonsGroupMacrosesOptions";
+    private readonly ButtonActionGroupViewModel _macrosGroup;
+    private const string MacrosOptionsGroupName = "DeviceDetailsButtonsGroupMacrosesOptions";
 
     /// <summary>
     /// Mirrors AssignedMacrosesViewModel's _isCreateMacroOpen — when true the
