@@ -306,7 +306,7 @@ public partial class DeviceDetailsViewModel : ViewModelBase, IDeviceDetailsExit
     /// into a row collection that has since been rebuilt. Not target
     /// identity: every command's act after its await re-reads the target it
     /// captured pre-await, so a reload landing mid-command can't change what
-    /// the command acts on. See EXTENDED_KEYS_CLIENT_SDK.md.
+    /// the command acts on.
     /// </summary>
     private int _extendedKeysLoadGeneration;
 
@@ -331,7 +331,7 @@ public partial class DeviceDetailsViewModel : ViewModelBase, IDeviceDetailsExit
     /// than int so the popup can bind outlines to it directly. Only Mod-Tap
     /// has two distinct pickers with different roles; SOCD targets Key 2
     /// exclusively — its first key is only ever chosen by opening the popup
-    /// off that key (SOCD_PICKER_v2.md) — and Rapid Snap routes both
+    /// off that key — and Rapid Snap routes both
     /// picker-activating handlers to key 1 since it has only one key.
     /// </summary>
     private bool _extendedKeyEditorTargetIsKey2;
@@ -351,9 +351,9 @@ public partial class DeviceDetailsViewModel : ViewModelBase, IDeviceDetailsExit
 
     /// <summary>
     /// The Mod-Tap held action once the first shortcut has been read —
-    /// a modifier, per MOD_TAP_PICKER_v2.md. N-key rollover isn't
+    /// a modifier. N-key rollover isn't
     /// directly possible on any of these keyboards, so "both shortcuts
-    /// held simultaneously" from the spec works differently: the first
+    /// held simultaneously" works differently: the first
     /// shortcut arms this field and relays messages until the second
     /// completes, at which point both records are defined at once.
     /// null while the first shortcut hasn't finished. Captured by
@@ -382,8 +382,7 @@ public partial class DeviceDetailsViewModel : ViewModelBase, IDeviceDetailsExit
     /// <summary>
     /// Text of the blocked-message banner at the top of the Special Key
     /// Features tab; empty when no message is up. Reassigned per block with
-    /// its own 5-second auto-hide countdown
-    /// (EXTENDED_KEYS_XAML_SMARTBITE_INTEGRATION.md).
+    /// its own 5-second auto-hide countdown.
     /// </summary>
     private string _extendedKeyBlockedMessage = "";
     private CancellationTokenSource? _extendedKeyBlockedCts;
@@ -492,7 +491,7 @@ public partial class DeviceDetailsViewModel : ViewModelBase, IDeviceDetailsExit
     /// <summary>
     /// Set when a macro slot read or download failed outright (a malformed
     /// block or an outpoint that didn't answer) — what flips the Macros tab
-    /// into its warning state from SETTINGS_UX_BACKEND.md item 1d.
+    /// into its warning state.
     /// </summary>
     private bool _macroUploadFailed;
 
@@ -500,7 +499,7 @@ public partial class DeviceDetailsViewModel : ViewModelBase, IDeviceDetailsExit
     /// Stale layout invalidation counter — every async layout handler captures
     /// it before doing work and discards its result if it has moved since.
     /// Incremented only on device teardown now: cardinality changes rebuild
-    /// the items collection in place (@ LAYOUT_CARDINALITY), so a layout
+    /// the items collection in place, so a layout
     /// result arriving mid-teardown must not write into the cleared items
     /// and re-publish changes with no device behind them.
     /// </summary>
@@ -516,10 +515,9 @@ public partial class DeviceDetailsViewModel : ViewModelBase, IDeviceDetailsExit
 
     /// <summary>
     /// Highest index valid in GetMacro/SetMacro's 0x3D byte — 16 macro slots,
-    /// 0-15, no off slot (see MACRO_LIBRARY_SPEC.md's GetMacro/SetMacro section).
+    /// 0-15, no off slot.
     /// Shared by every macro wire family (Taipan 0xA0, Bladeshark 0x49/0x96) and
-    /// Blaze's 0x74/0x6D/0xA9, each of which carries its own safety cap instead
-    /// (THE_SAMURAI_INTEGRATION.md, "Macros (Blaze / 0x74 + 0xA9)").
+    /// Blaze's 0x74/0x6D/0xA9, each of which carries its own safety cap instead.
     /// </summary>
     private const int MacroLibrarySlots = 16;
     private const byte RasterMacroBindingTypePlay = 0x60;
@@ -527,8 +525,8 @@ public partial class DeviceDetailsViewModel : ViewModelBase, IDeviceDetailsExit
     private const byte SmartInfiniteMacroBindingTypeStopMode = 0x50;
     private const byte SmartInfiniteMacroBindingTypePlayCount = 0x51;
 
-    // T800/Kylix (companion 41) macro-binding wire layout, T800_SPEC.md
-    // sections 4-6: binding type 9 (cls13StructB09_on_device TRUE),
+    // T800/Kylix (companion 41) macro-binding wire layout:
+    // binding type 9 (cls13StructB09_on_device TRUE),
     // attr[0] = play type (0 repeat / 2 while-held — NOT the shared
     // 0/1 tap/hold-to-repeat vocabulary; type 2 is "exclusive: stops
     // if another key is pressed", same activation family as 0/6),
