@@ -180,8 +180,8 @@ public sealed class SyncCoordinator : IDisposable
                 return;
             }
             // _passRunning is set under the same lock that checks it, so at most one pass loop
-            // exists at a time. Every exit from the loop must reset it (lines 191, 1497, 1520,
-            // 1528).
+            // exists at a time. Every exit from the loop must reset it (in RunPassLoopAsync and
+            // WaitOutRateLimitCooldownAsync).
             _passRunning = true;
             // Task.Run only schedules the loop, so starting it inside the lock does not run pass
             // code while holding _gate.
@@ -393,7 +393,7 @@ public sealed class SyncCoordinator : IDisposable
             return false;
         }
 
-        // Exactly one conflict retry per item per pass. A second conflict at line 364 waits for a
+        // Exactly one conflict retry per item per pass. A second conflict waits for a
         // later pass, so two writers cannot loop each other here.
         if (SettingsSyncService.HasErrorCode(response, MacroConflict))
         {
@@ -925,7 +925,7 @@ public sealed class SyncCoordinator : IDisposable
             return false;
         }
         // Unresolvable settings would fail every pass, so the flag is dropped. It is removed only
-        // if it still holds the value read at line 823.
+        // if it still holds the value read into dirtyFlag.
         if (state.Settings == null)
         {
             // Nothing resolvable to send: drop the flag.
@@ -1005,7 +1005,7 @@ public sealed class SyncCoordinator : IDisposable
     private async Task<bool> PushDeviceStateAsync(string ownerId, string token)
     {
         // This phase runs after presets, so marks written by a preset create in the same pass
-        // (line 612) are already present when these keys are read.
+        // (PushPresetsAsync) are already present when these keys are read.
         var markKeys = await _storage.RunOnStorageAsync(
             () => _storage.GetSyncMetaByPrefix("user", ownerId, "devicestate."));
         if (markKeys == null)
@@ -1620,8 +1620,8 @@ public sealed class SyncCoordinator : IDisposable
             var cooldown = SelectCooldown(response.RetryAfter, _rateLimitCooldown);
             lock (_gate)
             {
-                // The deadline is written under _gate because the pass loop reads it there (lines
-                // 188 and 1500). A later rate limit in the same pass overwrites an earlier
+                // The deadline is written under _gate because the pass loop reads it there (in
+                // RunPassLoopAsync and WaitOutRateLimitCooldownAsync). A later rate limit in the same pass overwrites an earlier
                 // deadline.
                 _rateLimitedUntil = DateTimeOffset.UtcNow + cooldown;
             }
@@ -1669,11 +1669,11 @@ public sealed class SyncCoordinator : IDisposable
                 return true;
             }
             // The deadline is cleared before waiting, so after the next pass _rateLimitedUntil is
-            // non-null only if that pass was rate limited again. Without this, line 188 would see
+            // non-null only if that pass was rate limited again. Without this, RunPassLoopAsync would see
             // a stale deadline and the cooldown retry would be spent wrongly.
             _rateLimitedUntil = null;
             // This can be zero or negative when the deadline passed while the previous pass was
-            // still finishing. Line 1508 then skips the delay.
+            // still finishing. The check below then skips the delay.
             remaining = until - DateTimeOffset.UtcNow;
             shutdown = _lifetimeCts.Token;
         }
@@ -1715,8 +1715,8 @@ public sealed class SyncCoordinator : IDisposable
                 return;
             }
             // Once set, Signal, StartPass and the cooldown wait all refuse to start new work. A
-            // pass already inside RunPassAsync still runs to its end, and the loop exits at line
-            // 189.
+            // pass already inside RunPassAsync still runs to its end, and RunPassLoopAsync then exits
+            // on _disposed.
             _disposed = true;
             _debounceCts?.Cancel();
             _debounceCts?.Dispose();
