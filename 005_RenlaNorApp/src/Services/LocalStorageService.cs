@@ -478,8 +478,7 @@ public sealed partial class LocalStorageService : IDisposable
             cmd.CommandText = "SELECT COUNT(*) FROM app_session WHERE id = 1";
             // The session is a single row with id 1. If that row already exists, it is kept so the
             // original start time is not reset.
-            var count = (long)cmd.ExecuteScalar()!;
-            if (count > 0) return;
+            if ((long)cmd.ExecuteScalar()! > 0) return;
 
             cmd.CommandText = "INSERT INTO app_session (id, session_uuid, started_at) VALUES (1, $uuid, $at)";
             cmd.Parameters.AddWithValue("$uuid", sessionId.ToString());

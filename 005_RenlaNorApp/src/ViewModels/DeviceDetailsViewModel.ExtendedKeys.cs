@@ -100,7 +100,7 @@ public partial class DeviceDetailsViewModel
         if (IsKeyAssignmentDialogOpen)
         {
             if (_keyDialogPurpose != KeyDialogPurpose.PickExtendedKeyOutput) return false;
-            _keyDialogPickCallback?.Invoke(((byte)key.MatrixIndex, key.TypeByte, key.ScanCode, key.KeyLabel));
+            _keyDialogPickCallback?.Invoke((key.MatrixIndex, key.TypeByte, key.ScanCode, key.KeyLabel));
             IsKeyAssignmentDialogOpen = false;
             return true;
         }
