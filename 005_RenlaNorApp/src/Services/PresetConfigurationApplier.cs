@@ -263,8 +263,8 @@ public sealed class PresetConfigurationApplier
 
             // A missing slot2 reads as -1. That satisfies single-key modes but fails the pair
             // check below.
-            var slot2 = GetInt(item, "slot2") ?? -1;
-            if (ExtendedKeyMode.IsSingleKey(mode) && (slot2 != -1 || priority != 0))
+            var slot2 = GetInt(item, "slot2") ?? ExtendedKeyRecord.NoSlot;
+            if (ExtendedKeyMode.IsSingleKey(mode) && (slot2 != ExtendedKeyRecord.NoSlot || priority != 0))
             {
                 continue;
             }
@@ -284,7 +284,7 @@ public sealed class PresetConfigurationApplier
             // any later entry that touches either slot is dropped. For example, after {slot1 3,
             // slot2 7}, an entry with slot1 7 is skipped.
             var normalized = new ExtendedKeyRecord(mode, slot1, slot2, priority, timeMs, holdKey, tapKey).Normalized();
-            if (seenSlots.Contains(normalized.Slot1) || (normalized.Slot2 != -1 && seenSlots.Contains(normalized.Slot2)))
+            if (seenSlots.Contains(normalized.Slot1) || (normalized.Slot2 != ExtendedKeyRecord.NoSlot && seenSlots.Contains(normalized.Slot2)))
             {
                 continue;
             }
@@ -292,7 +292,7 @@ public sealed class PresetConfigurationApplier
             seenSlots.Add(normalized.Slot1);
             // -1 means "no second slot" and is never put in the set, so single-key entries never
             // clash on it.
-            if (normalized.Slot2 != -1)
+            if (normalized.Slot2 != ExtendedKeyRecord.NoSlot)
             {
                 seenSlots.Add(normalized.Slot2);
             }

@@ -934,7 +934,7 @@ public partial class DeviceDetailsViewModel
             });
         }
         SocdPriorityOptions.Clear();
-        foreach (var priority in new[] { 0, 1, 2, 3 })
+        foreach (var priority in new[] { SocdPriority.LastInput, SocdPriority.MutualCancel, SocdPriority.Key1, SocdPriority.Key2 })
             SocdPriorityOptions.Add(new SocdPriorityOptionViewModel(priority, o => _socdPriority = o.Priority) { IsSelected = priority == _socdPriority });
     }
 

@@ -179,7 +179,7 @@ public sealed class DevicePartHotspotViewModel : ViewModelBase
     /// <summary>
     /// Offset by 2, the connector point radius, so the 4-unit dot is centred on the line.
     /// </summary>
-    public double ConnectorPointY => ButtonPoint.Y - 2;
+    public double ConnectorPointY => ButtonPoint.Y - ConnectorPointRadius;
 
     public double ConnectorPointSize => ConnectorPointRadius * 2;
 

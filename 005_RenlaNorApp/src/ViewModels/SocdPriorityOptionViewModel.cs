@@ -16,14 +16,14 @@ public sealed class SocdPriorityOptionViewModel(int priority, Action<SocdPriorit
     /// </summary>
     public string Label => Priority switch
     {
-        1 => LocalizationManager.GetString("ExtendedKeys_Socd_MutualCancel"),
-        2 or 3 => LocalizationManager.GetString("ExtendedKeys_Socd_Absolute"),
+        Models.SocdPriority.MutualCancel => LocalizationManager.GetString("ExtendedKeys_Socd_MutualCancel"),
+        Models.SocdPriority.Key1 or Models.SocdPriority.Key2 => LocalizationManager.GetString("ExtendedKeys_Socd_Absolute"),
         _ => LocalizationManager.GetString("ExtendedKeys_Socd_LastInput"),
     };
     public string Tooltip => Priority switch
     {
-        1 => LocalizationManager.GetString("ExtendedKeys_Socd_MutualCancel_Tip"),
-        2 or 3 => string.Format(LocalizationManager.GetString("ExtendedKeys_Socd_Absolute_Tip_Format"), KeyLabel),
+        Models.SocdPriority.MutualCancel => LocalizationManager.GetString("ExtendedKeys_Socd_MutualCancel_Tip"),
+        Models.SocdPriority.Key1 or Models.SocdPriority.Key2 => string.Format(LocalizationManager.GetString("ExtendedKeys_Socd_Absolute_Tip_Format"), KeyLabel),
         _ => LocalizationManager.GetString("ExtendedKeys_Socd_LastInput_Tip"),
     };
     public string? KeyLabel

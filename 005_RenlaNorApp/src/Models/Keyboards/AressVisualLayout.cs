@@ -9,10 +9,10 @@ namespace RenlaNor.App.Models.Keyboards;
 public static class AressVisualLayout
 {
     /// <summary>One grid unit in pixels.</summary>
-    public const double UnitSize = 34.0;
+    public const double UnitSize = SmartInfinite65Geometry.UnitSize;
 
     /// <summary>Canvas width in pixels.</summary>
-    public const double CanvasWidth = 552.5;
+    public const double CanvasWidth = SmartInfinite65Geometry.CanvasWidth;
 
     /// <summary>Canvas height: five full rows at <see cref="UnitSize" />.</summary>
     public const double CanvasHeight = UnitSize * 5;

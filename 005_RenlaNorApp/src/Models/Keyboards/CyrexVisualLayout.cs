@@ -8,12 +8,12 @@ namespace RenlaNor.App.Models.Keyboards
     /// </summary>
     public static class CyrexVisualLayout
     {
-        public const double UnitSize = 34.0;
+        public const double UnitSize = SmartInfinite65Geometry.UnitSize;
         /// <summary>
         /// 170 is exactly five units of 34, and 552.5 is 16.25 units.
         /// </summary>
-        public const double CanvasWidth = 552.5;
-        public const double CanvasHeight = 170.0;
+        public const double CanvasWidth = SmartInfinite65Geometry.CanvasWidth;
+        public const double CanvasHeight = SmartInfinite65Geometry.CanvasHeight;
 
         public static IReadOnlyDictionary<string, RasterKeyBounds> Layout { get; } =
             SmartInfinite65Geometry.LayoutFor(CyrexKeyCatalog.Keys);
