@@ -22,11 +22,6 @@ public sealed class PresetConfigurationApplier
     /// </summary>
     private const int KeyboardRecordType = 0x10;
 
-    private const int ModTapMode = 129;
-    private const int ToggleMode = 130;
-    private const int SocdMode = 131;
-    private const int RapidSnapMode = 132;
-
     /// <summary>
     /// The logger is optional; see the fault handling in ApplySection.
     /// </summary>
@@ -235,7 +230,7 @@ public sealed class PresetConfigurationApplier
 
             // A Rapid Snap pair reserves the priority as 0, so it is read but not range-gated here.
             var priority = GetInt(item, "priority") ?? 0;
-            if (mode == SocdMode && !SocdPriority.IsDefined(priority))
+            if (mode == ExtendedKeyMode.Socd && !SocdPriority.IsDefined(priority))
             {
                 continue;
             }
@@ -249,14 +244,14 @@ public sealed class PresetConfigurationApplier
             var tapKey = GetCode(item, "tap_key");
             // Mod-Tap needs a defined time and two keyboard-output codes. Toggle
             // needs a defined time, a keyboard-output hold code and no tap code.
-            if (mode == ModTapMode)
+            if (mode == ExtendedKeyMode.ModTap)
             {
                 if (!ExtendedKeyTime.IsDefined(timeMs) || !IsKeyboardOutput(holdKey) || !IsKeyboardOutput(tapKey))
                 {
                     continue;
                 }
             }
-            else if (mode == ToggleMode && (!ExtendedKeyTime.IsDefined(timeMs) || !IsKeyboardOutput(holdKey) || !tapKey.IsNone))
+            else if (mode == ExtendedKeyMode.Toggle && (!ExtendedKeyTime.IsDefined(timeMs) || !IsKeyboardOutput(holdKey) || !tapKey.IsNone))
             {
                 continue;
             }
@@ -274,7 +269,7 @@ public sealed class PresetConfigurationApplier
             }
 
             // A static pair has no time and no actions; guard the stored copy.
-            if (ExtendedKeyMode.IsPair(mode) && (timeMs != 0 || !holdKey.IsNone || !tapKey.IsNone || (mode == RapidSnapMode && priority != 0)))
+            if (ExtendedKeyMode.IsPair(mode) && (timeMs != 0 || !holdKey.IsNone || !tapKey.IsNone || (mode == ExtendedKeyMode.RapidSnap && priority != 0)))
             {
                 continue;
             }
