@@ -482,7 +482,7 @@ namespace RenlaNor.Infrastructure.Services
                 int count = stream.Read(buffer);
                 // At least 8 bytes are needed for the header fields read at indexes 1-7. The full
                 // buffer is returned either way, and its unread tail is zero.
-                if (count >= SmartInfiniteProtocol.ResponsePayloadOffset) return buffer;
+                if (count >= SmartInfiniteProtocol.HeaderLength) return buffer;
                 _logger?.LogWarning("[KEY] Rampage short reply ({N} bytes)", count);
                 return null;
             }
